@@ -1,0 +1,9 @@
+/// <summary>
+/// Each member has an explicit value, so reordering members keeps them.
+/// </summary>
+public enum PauseOutcome
+{
+    Designed = 0,
+    NoWindow = 1,
+    NoWalls = 2,
+}

@@ -1,0 +1,78 @@
+using System;
+
+namespace Etabs.Plugins.Ca
+{
+    /// <summary>
+    /// Metric reinforcing bar designations — single source of truth for rebar
+    /// sizing, area, mass and diameter.
+    /// </summary>
+    public sealed class CaRebarSpec
+    {
+        public string Designation { get; private set; }
+        public int SizeNumber { get; private set; }
+        public double NominalDiameterMm { get; private set; }
+        public double AreaMm2 { get; private set; }
+        public double MassKgPerM { get; private set; }
+
+        public CaRebarSpec(string designation, int sizeNumber, double nominalDiameterMm, double areaMm2, double massKgPerM)
+        {
+            Designation = designation;
+            SizeNumber = sizeNumber;
+            NominalDiameterMm = nominalDiameterMm;
+            AreaMm2 = areaMm2;
+            MassKgPerM = massKgPerM;
+        }
+    }
+
+    /// <summary>
+    /// All is listed in ascending size and area; FindSmallestForArea depends on that order.
+    /// </summary>
+    public static class CaRebar
+    {
+        public static readonly CaRebarSpec Bar10M = new CaRebarSpec("10M", 10, 11.3, 100.0, 0.785);
+        public static readonly CaRebarSpec Bar15M = new CaRebarSpec("15M", 15, 16.0, 200.0, 1.57);
+        public static readonly CaRebarSpec Bar20M = new CaRebarSpec("20M", 20, 19.5, 300.0, 2.355);
+        public static readonly CaRebarSpec Bar25M = new CaRebarSpec("25M", 25, 25.2, 500.0, 3.925);
+        public static readonly CaRebarSpec Bar30M = new CaRebarSpec("30M", 30, 29.9, 700.0, 5.495);
+        public static readonly CaRebarSpec Bar35M = new CaRebarSpec("35M", 35, 35.7, 1000.0, 7.85);
+        public static readonly CaRebarSpec Bar45M = new CaRebarSpec("45M", 45, 43.7, 1500.0, 11.775);
+        public static readonly CaRebarSpec Bar55M = new CaRebarSpec("55M", 55, 56.4, 2500.0, 19.625);
+
+        public static readonly CaRebarSpec[] All = new CaRebarSpec[]
+        {
+            Bar10M, Bar15M, Bar20M, Bar25M, Bar30M, Bar35M, Bar45M, Bar55M
+        };
+
+        public static CaRebarSpec Get(string designation)
+        {
+            if (string.IsNullOrWhiteSpace(designation)) return null;
+            string d = designation.Trim().ToUpperInvariant();
+            // The suffix is added so that "10", "10m" and "10M" all resolve to 10M.
+            if (!d.EndsWith("M", StringComparison.Ordinal)) d += "M";
+            for (int i = 0; i < All.Length; i++)
+                if (string.Equals(All[i].Designation, d, StringComparison.Ordinal)) return All[i];
+            return null;
+        }
+
+        /// <summary>
+        /// Returns null for a size that is not listed, such as 40.
+        /// </summary>
+        public static CaRebarSpec GetBySize(int sizeNumber)
+        {
+            for (int i = 0; i < All.Length; i++)
+                if (All[i].SizeNumber == sizeNumber) return All[i];
+            return null;
+        }
+
+        /// <summary>
+        /// Example: 250 mm² skips 15M (200) and returns 20M (300). Zero or negative returns 10M;
+        /// above 2500 mm² returns null.
+        /// </summary>
+        public static CaRebarSpec FindSmallestForArea(double minAreaMm2)
+        {
+            for (int i = 0; i < All.Length; i++)
+                if (All[i].AreaMm2 >= minAreaMm2) return All[i];
+            return null;
+        }
+    }
+}
