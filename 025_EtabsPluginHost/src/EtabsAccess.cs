@@ -32,6 +32,9 @@ namespace Etabs.PluginHost
 
         public string ModelPath { get { return _modelCopyPath; } }
 
+        /// <summary>ایتبس در این اجرا باز شده است (میزبان پس از کار، کپیِ مدل را ذخیره می‌کند).</summary>
+        internal bool IsOpen { get { return _opened; } }
+
         public bool Visible { get; set; }
         public bool KeepOpen { get; set; }
         public string ExePath { get; set; }

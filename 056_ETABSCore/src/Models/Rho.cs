@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+
+namespace ETABS.Models
+{
+    /// <summary>نتیجهٔ کنترل ضریب نامعینی ρ.</summary>
+    public class RhoResult
+    {
+        public double RhoCoefficient { get; set; }
+        public bool IsIrregular { get; set; }
+        public bool ConditionMet { get; set; }
+        public double DurationMinutes { get; set; }
+        public string CriticalStory { get; set; }
+        public string CriticalMember { get; set; }
+        public List<string> Reasons { get; set; } = new List<string>();
+    }
+
+    public class RhoParameters
+    {
+    }
+}

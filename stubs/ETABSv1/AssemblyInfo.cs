@@ -1,0 +1,8 @@
+// Stand-in for the ETABS API: assembly identity (the host reads FileMajorPart of this dll as "the ETABS version").
+using System.Reflection;
+
+[assembly: AssemblyTitle("ETABSv1 (stand-in)")]
+[assembly: AssemblyProduct("ETABS API stand-in")]
+[assembly: AssemblyVersion("1.0.0.0")]
+[assembly: AssemblyFileVersion("21.0.0.0")]
+[assembly: AssemblyInformationalVersion("21.0.0")]

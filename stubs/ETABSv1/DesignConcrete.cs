@@ -1,0 +1,43 @@
+// Stand-in for the ETABS API: cDesignConcrete. The code in force is the one whose "Concrete Frame Design Preferences - <code>" table the model holds
+// (one such table, as ETABS shows only the current code's preferences). StartDesign designs nothing: it makes results readable (see Analyze.cs).
+using System;
+using System.Linq;
+
+namespace ETABSv1
+{
+    public class cDesignConcrete
+    {
+        internal const string Prefix = "Concrete Frame Design Preferences - ";
+        readonly cSapModel _sap;
+        internal cDesignConcrete(cSapModel sap) { _sap = sap; }
+        ModelStore M { get { return _sap.Store; } }
+
+        /// <summary>Sets the design code: the model keeps one "Concrete Frame Design Preferences - <code>" table (a fresh one, with default preferences, when the code changes).</summary>
+        public int SetCode(string CodeName)
+        {
+            if (string.IsNullOrWhiteSpace(CodeName)) return 1;
+            CodeName = CodeName.Trim();
+            if (M.Table(Prefix + CodeName) != null) return 0;
+            foreach (var t in M.TablesStartingWith(Prefix).ToList()) M.RemoveTable(t.Name);
+            string[] d = { "Multi-Response Case Design", "Step-by-Step - All", "Seismic Design Category", "D", "Design System Omega0", "2.5", "Design System Rho", "1", "Design System Sds", "0.5" };
+            var p = M.Table(Prefix + CodeName, true);
+            var r = p.NewRow();
+            for (int i = 0; i + 1 < d.Length; i += 2) p.Set(r, d[i], d[i + 1]);
+            M.Touch();
+            return 0;
+        }
+
+        public int GetCode(ref string CodeName)
+        {
+            var t = M.TablesStartingWith(Prefix).FirstOrDefault();
+            CodeName = t == null ? "" : t.Name.Substring(Prefix.Length);
+            return t == null ? 1 : 0;
+        }
+
+        /// <summary>Nothing is designed: like Analyze.RunAnalysis, the result tables the model file carries become readable.</summary>
+        public int StartDesign()
+        {
+            return _sap.Analyze.RunAnalysis();
+        }
+    }
+}

@@ -1,0 +1,134 @@
+// Stand-in for the ETABS API: cDesignSteel. The code in force is the one whose "Steel Frame Design Preferences - <code>" table the model holds
+// (one such table, as ETABS shows only the current code's preferences). StartDesign designs nothing: it makes results readable (see Analyze.cs).
+using System;
+using System.Linq;
+
+namespace ETABSv1
+{
+    public class cDesignSteel
+    {
+        internal const string Prefix = "Steel Frame Design Preferences - ";
+        readonly cSapModel _sap;
+        internal cDesignSteel(cSapModel sap) { _sap = sap; }
+        ModelStore M { get { return _sap.Store; } }
+
+        /// <summary>Sets the design code: the model keeps one "Steel Frame Design Preferences - <code>" table (a fresh one, with default preferences, when the code changes).</summary>
+        public int SetCode(string CodeName)
+        {
+            if (string.IsNullOrWhiteSpace(CodeName)) return 1;
+            CodeName = CodeName.Trim();
+            if (M.Table(Prefix + CodeName) != null) return 0;
+            foreach (var t in M.TablesStartingWith(Prefix).ToList()) M.RemoveTable(t.Name);
+            string[] d = { "Multi-Response Case Design", "Step-by-Step - All", "Framing Type", "SMF", "Seismic Design Category", "D", "Design System Omega0", "3", "Design System Rho", "1", "Design System Sds", "0.5", "Design System Cd", "5.5" };
+            var p = M.Table(Prefix + CodeName, true);
+            var r = p.NewRow();
+            for (int i = 0; i + 1 < d.Length; i += 2) p.Set(r, d[i], d[i + 1]);
+            M.Touch();
+            return 0;
+        }
+
+        public int GetCode(ref string CodeName)
+        {
+            var t = M.TablesStartingWith(Prefix).FirstOrDefault();
+            CodeName = t == null ? "" : t.Name.Substring(Prefix.Length);
+            return t == null ? 1 : 0;
+        }
+
+        /// <summary>Nothing is designed: like Analyze.RunAnalysis, the result tables the model file carries become readable.</summary>
+        public int StartDesign()
+        {
+            return _sap.Analyze.RunAnalysis();
+        }
+
+        /// <summary>
+        /// Design summary of a frame from the carried "Steel Design 1 - Summary Data - <code>" table (UniqueName, Design Section,
+        /// PMM Combo, PMM Ratio or Ratio, Error Summary, Warning Summary); rows of another section than the frame's present one are stale.
+        /// </summary>
+        public int GetSummaryResults(string Name, ref int NumberItems, ref string[] FrameName, ref double[] Ratio, ref int[] RatioType,
+            ref double[] Location, ref string[] ComboName, ref string[] ErrorSummary, ref string[] WarningSummary, eItemType ItemType = eItemType.Objects)
+        {
+            // one frame, or every frame of the group "All"
+            bool all = ItemType == eItemType.Group && string.Equals(Name, "All", StringComparison.OrdinalIgnoreCase);
+            var fs = all ? _sap.FrameObj.All().ToList() : new[] { _sap.FrameObj.Get(Name) }.Where(x => x != null).ToList();
+            if (fs.Count == 0 || !M.Analyzed) return 1;
+            var t = M.ResultNames.Where(n => n.StartsWith("Steel Design 1 - Summary Data", StringComparison.OrdinalIgnoreCase)).Select(n => M.ResultTable(n)).FirstOrDefault();
+            Func<System.Collections.Generic.List<string>, cFrameObj.Frame> of = r =>
+            {
+                var f = fs.FirstOrDefault(x => string.Equals(t.Get(r, "UniqueName", "Unique Name"), x.Name, StringComparison.OrdinalIgnoreCase));
+                string sec = "", auto = "";
+                if (f != null) _sap.FrameObj.GetSection(f.Name, ref sec, ref auto);
+                return f != null && (!t.Has(r, "Design Section") || string.Equals(t.Get(r, "Design Section"), sec, StringComparison.OrdinalIgnoreCase)) ? f : null;
+            };
+            var rows = t == null ? new System.Collections.Generic.List<System.Collections.Generic.List<string>>() : t.Rows.Where(r => of(r) != null).ToList();
+            NumberItems = rows.Count;
+            FrameName = rows.Select(r => of(r).Name).ToArray();
+            Ratio = rows.Select(r => t.Num(r, "PMM Ratio", "Ratio")).ToArray();
+            RatioType = rows.Select(r => 1).ToArray();
+            Location = rows.Select(r => M.Out(t.Num(r, "Location"), 1)).ToArray();
+            ComboName = rows.Select(r => t.Get(r, "PMM Combo", "Combo")).ToArray();
+            ErrorSummary = rows.Select(r => t.Get(r, "Error Summary")).ToArray();
+            WarningSummary = rows.Select(r => t.Get(r, "Warning Summary")).ToArray();
+            return 0;
+        }
+
+        // design combinations: rows (Combo Type, Combo Name) of "Steel Design Load Combinations"
+        int SetCombo(string type, string Name, bool Selected)
+        {
+            int n = 0; string[] names = null;
+            _sap.RespCombo.GetNameList(ref n, ref names);
+            if (names == null || !names.Contains(Name, StringComparer.OrdinalIgnoreCase)) return 1;
+            var t = M.Table("Steel Design Load Combinations", true);
+            t.RemoveWhere(new[] { "Combo Type", "Combo Name" }, new[] { type, Name });
+            if (Selected) { var r = t.NewRow(); t.Set(r, "Combo Type", type); t.Set(r, "Combo Name", Name); }
+            M.Touch();
+            return 0;
+        }
+
+        public int SetComboStrength(string Name, bool Selected) { return SetCombo("Strength", Name, Selected); }
+
+        public int SetComboDeflection(string Name, bool Selected) { return SetCombo("Deflection", Name, Selected); }
+
+        cDStAISC360_16 _aisc360_16;
+        public cDStAISC360_16 AISC360_16 { get { return _aisc360_16 ?? (_aisc360_16 = new cDStAISC360_16(_sap)); } }
+    }
+
+    /// <summary>AISC 360-16 preferences: the row of "Steel Frame Design Preferences - AISC 360-16" (read only while that code is in force).</summary>
+    public class cDStAISC360_16
+    {
+        const string Table = cDesignSteel.Prefix + "AISC 360-16";
+        readonly cSapModel _sap;
+        internal cDStAISC360_16(cSapModel sap) { _sap = sap; }
+        ModelStore M { get { return _sap.Store; } }
+
+        // preference items the callers use: item -> field, and the field's texts for values 1, 2, ...
+        static readonly System.Collections.Generic.Dictionary<int, string[]> Items = new System.Collections.Generic.Dictionary<int, string[]>
+        {
+            { 27, new[] { "Analysis Method", "Direct Analysis", "Effective Length", "Limited First Order" } },
+        };
+
+        public int GetPreference(int Item, ref double Value)
+        {
+            var t = M.Table(Table);
+            string[] it;
+            if (t == null || t.Rows.Count == 0 || !Items.TryGetValue(Item, out it)) return 1;
+            string v = t.Get(t.Rows[0], it[0]);
+            if (v == "") return 1;
+            int k = Array.FindIndex(it, 1, x => string.Equals(x, v, StringComparison.OrdinalIgnoreCase));
+            Value = k > 0 ? k : ModelStore.ParseNum(v);
+            return 0;
+        }
+
+        public int SetPreference(int Item, double Value)
+        {
+            var t = M.Table(Table);
+            string[] it;
+            if (t == null || !Items.TryGetValue(Item, out it)) return 1;
+            int k = (int)Math.Round(Value);
+            if (it.Length > 1 && (k < 1 || k >= it.Length)) return 1;
+            var r = t.Rows.Count > 0 ? t.Rows[0] : t.NewRow();
+            t.Set(r, it[0], it.Length > 1 ? it[k] : ModelStore.Fmt(Value));
+            M.Touch();
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,5 @@
+using Etabs.Sdk;
+public class BrokenControl : IControl
+{
+    public ControlResult Run(ControlContext ctx) { return ControlResult.Ok(undefinedName); }
+}
