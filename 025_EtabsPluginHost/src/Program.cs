@@ -37,8 +37,10 @@ namespace Etabs.PluginHost
         static int Main(string[] args)
         {
             Console.OutputEncoding = new UTF8Encoding(false);
+#if !CA_HOST
             if (args.Length >= 2 && args[0] == "--spare-etabs")
                 return EtabsAccess.LaunchSpare(args[1], args.Length > 2 ? args[2] : null);
+#endif
             if (args.Length < 1)
             {
                 Console.Error.WriteLine("usage: ETABS.PluginHost.exe \"<job.json>\"");
@@ -120,22 +122,31 @@ namespace Etabs.PluginHost
             string ext = ((string)job["hostExtension"] ?? "").ToLowerInvariant();
             bool cadModel = ext == ".dwg" || ext == ".dxf" || host.IndexOf("cad", StringComparison.OrdinalIgnoreCase) >= 0;
 
-            var etabs = new EtabsAccess(cadModel ? null : modelCopy, jobDir, Log)
-            {
-                Visible = ctx.GetBool("showEtabs", true) && !ctx.GetBool("hideEtabs", false),
-                KeepOpen = ctx.GetBool("keepEtabsOpen", false),
-                Fast = ctx.GetBool("fastMode", false),
-                AttachPid = (int)ctx.GetNumber("etabsAttachPid", 0),
-                ExePath = ctx.GetText("etabsPath", null),
-            };
-            var cad = new AutoCadAccess(cadModel ? modelCopy : null, outputFolder, Log)
+            EtabsAccess etabs = null;
+            AutoCadAccess cad = null;
+            if (!cadModel)
+                ctx.Etabs = etabs = new EtabsAccess(modelCopy, jobDir, Log)
+                {
+                    Visible = ctx.GetBool("showEtabs", true) && !ctx.GetBool("hideEtabs", false),
+                    KeepOpen = ctx.GetBool("keepEtabsOpen", false),
+#if !CA_HOST
+                    Fast = ctx.GetBool("fastMode", false),
+                    AttachPid = (int)ctx.GetNumber("etabsAttachPid", 0),
+#endif
+                    ExePath = ctx.GetText("etabsPath", null),
+                };
+#if CA_HOST
+            // میزبانِ کانادا: برنامه‌ای که با host جور نیست، با پیامِ ناهمخوانی جواب می‌دهد.
+            if (!cadModel) ctx.Cad = new MissingCad(host);
+            else ctx.Etabs = new MissingEtabs(host);
+            if (cadModel)
+#endif
+            ctx.Cad = cad = new AutoCadAccess(cadModel ? modelCopy : null, outputFolder, Log)
             {
                 KeepOpen = ctx.GetBool("keepCadOpen", false),
                 TemplatePath = ctx.GetText("cadTemplate", null),
                 Owner = Path.GetFileName(scriptFolder),
             };
-            ctx.Etabs = etabs;
-            ctx.Cad = cad;
 
             // ۴) اجرا روی رشتهٔ STA
             ControlResult cr = null;
@@ -150,12 +161,12 @@ namespace Etabs.PluginHost
             thread.Join();
 
             // تغییراتِ کنترل در کپیِ مدل می‌ماند تا گامِ بعدی همان را باز کند.
-            if (cr != null && etabs.IsOpen)
+            if (cr != null && etabs != null && etabs.IsOpen)
             {
                 try { etabs.Save(); } catch (Exception ex) { Log("ذخیرهٔ مدل: " + ex.Message); }
             }
-            try { cad.Dispose(); } catch (Exception ex) { Log("بستنِ اتوکد: " + ex.Message); }
-            try { etabs.Dispose(); } catch (Exception ex) { Log("بستنِ ایتبس: " + ex.Message); }
+            try { if (cad != null) cad.Dispose(); } catch (Exception ex) { Log("بستنِ اتوکد: " + ex.Message); }
+            try { if (etabs != null) etabs.Dispose(); } catch (Exception ex) { Log("بستنِ ایتبس: " + ex.Message); }
 
             if (failure != null) throw failure;
             if (cr == null) return ErrorResult("run", "Control returned no result.");

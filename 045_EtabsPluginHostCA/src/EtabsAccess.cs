@@ -36,6 +36,7 @@ namespace Etabs.PluginHost.CA
         }
 
         public string ModelPath { get { return _modelCopyPath; } }
+        internal bool IsOpen { get { return _opened; } }
         public bool Visible { get; set; }
 
         // A specific ETABS.exe to open instead of the newest one registered on this

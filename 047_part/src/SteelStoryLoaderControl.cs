@@ -8,7 +8,7 @@ public class SteelStoryLoaderControl : Etabs.Sdk.IControl
     {
         try
         {
-            var sap = ctx.Etabs.SapModel;
+            var sap = (ETABSv1.cSapModel)ctx.Etabs.SapModel;
             // The model is unlocked because ETABS rejects load assignments while a model is
             // locked.
             sap.SetModelIsLocked(false);

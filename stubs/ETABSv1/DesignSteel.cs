@@ -88,6 +88,37 @@ namespace ETABSv1
 
         public int SetComboDeflection(string Name, bool Selected) { return SetCombo("Deflection", Name, Selected); }
 
+        /// <summary>Strength design combinations: the "Strength" rows of "Steel Design Load Combinations".</summary>
+        public int GetComboStrength(ref int NumberItems, ref string[] MyName)
+        {
+            var t = M.Table("Steel Design Load Combinations");
+            MyName = t == null ? new string[0] : t.Rows.Where(r => string.Equals(t.Get(r, "Combo Type"), "Strength", StringComparison.OrdinalIgnoreCase)).Select(r => t.Get(r, "Combo Name")).ToArray();
+            NumberItems = MyName.Length;
+            return 0;
+        }
+
+        /// <summary>Summary of each frame (as GetSummaryResults: the carried summary table, rows of the present section only) with its ratios split.</summary>
+        public int GetSummaryResults_3(string Name, ref int NumberItems, ref string[] FrameName, ref eFrameDesignOrientation[] FrameType, ref string[] DesignSect,
+            ref string[] Status, ref string[] PMMCombo, ref double[] PMMRatio, ref double[] PRatio, ref double[] MMajRatio, ref double[] MMinRatio,
+            ref string[] VMajCombo, ref double[] VMajRatio, ref string[] VMinCombo, ref double[] VMinRatio, eItemType ItemType = eItemType.Objects)
+        {
+            int n = 0; string[] names = null, combos = null, err = null, warn = null; double[] ratio = null, loc = null; int[] rt = null;
+            int ret = GetSummaryResults(Name, ref n, ref names, ref ratio, ref rt, ref loc, ref combos, ref err, ref warn, ItemType);
+            if (ret != 0) return ret;
+            var t = M.ResultNames.Where(x => x.StartsWith("Steel Design 1 - Summary Data", StringComparison.OrdinalIgnoreCase)).Select(x => M.ResultTable(x)).First();
+            var rows = names.Select(f => t.Find("UniqueName", f) ?? t.Find("Unique Name", f)).ToArray();
+            Func<string[], double[]> num = fields => rows.Select(r => t.Num(r, fields)).ToArray();
+            var types = new eFrameDesignOrientation[n];
+            for (int i = 0; i < n; i++) _sap.FrameObj.GetDesignOrientation(names[i], ref types[i]);
+            NumberItems = n; FrameName = names; FrameType = types; PMMCombo = combos; PMMRatio = ratio;
+            DesignSect = rows.Select(r => t.Get(r, "Design Section")).ToArray();
+            Status = rows.Select(r => t.Get(r, "Status")).ToArray();
+            PRatio = num(new[] { "P Ratio" }); MMajRatio = num(new[] { "M Major Ratio", "MMaj Ratio" }); MMinRatio = num(new[] { "M Minor Ratio", "MMin Ratio" });
+            VMajCombo = rows.Select(r => t.Get(r, "V Major Combo")).ToArray(); VMajRatio = num(new[] { "V Major Ratio", "VMaj Ratio" });
+            VMinCombo = rows.Select(r => t.Get(r, "V Minor Combo")).ToArray(); VMinRatio = num(new[] { "V Minor Ratio", "VMin Ratio" });
+            return 0;
+        }
+
         cDStAISC360_16 _aisc360_16;
         public cDStAISC360_16 AISC360_16 { get { return _aisc360_16 ?? (_aisc360_16 = new cDStAISC360_16(_sap)); } }
     }

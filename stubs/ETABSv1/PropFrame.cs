@@ -282,7 +282,85 @@ namespace ETABSv1
             return GetShape(Name, "Frame Section Property Definitions - Steel Double Channel", ref FileName, ref MatProp, ref T3, ref T2, ref Tf, ref Tw, ref Dis, ref Color, ref Notes, ref GUID);
         }
 
+        /// <summary>Every section with its type, dimensions (t3, t2, tf, tw, t2b, tfb) and area, present units.</summary>
+        public int GetAllFrameProperties_2(ref int NumberNames, ref string[] MyName, ref eFramePropType[] PropType, ref double[] t3, ref double[] t2,
+            ref double[] tf, ref double[] tw, ref double[] t2b, ref double[] tfb, ref double[] Area)
+        {
+            var n = new List<string>(); var k = new List<eFramePropType>(); var d = new List<double[]>();
+            foreach (var t in M.TablesStartingWith(Schema.FrameSecPrefix))
+            {
+                if (!IsSectionTable(t.Name)) continue;
+                Tuple<eFramePropType, string> s;
+                var kind = Shapes.TryGetValue(t.Name, out s) ? s.Item1 : eFramePropType.General;
+                foreach (var r in t.Rows)
+                {
+                    string nm = t.Get(r, "Name");
+                    if (nm == "" || n.Contains(nm, StringComparer.OrdinalIgnoreCase)) continue;
+                    double a = t.Num(r, "t3", "Depth", "Diameter", "Outer Diameter"), b = t.Num(r, "t2", "Width"), f = t.Num(r, "tf"), w = t.Num(r, "tw");
+                    n.Add(nm); k.Add(kind);
+                    d.Add(new[] { M.Out(a, 1), M.Out(b, 1), M.Out(f, 1), M.Out(w, 1), M.Out(t.Has(r, "t2b") ? t.Num(r, "t2b") : b, 1),
+                        M.Out(t.Has(r, "tfb") ? t.Num(r, "tfb") : f, 1), M.Out(Props(t, r)[0], 2) });
+                }
+            }
+            NumberNames = n.Count; MyName = n.ToArray(); PropType = k.ToArray();
+            t3 = d.Select(x => x[0]).ToArray(); t2 = d.Select(x => x[1]).ToArray(); tf = d.Select(x => x[2]).ToArray(); tw = d.Select(x => x[3]).ToArray();
+            t2b = d.Select(x => x[4]).ToArray(); tfb = d.Select(x => x[5]).ToArray(); Area = d.Select(x => x[6]).ToArray();
+            return 0;
+        }
+
+        public int GetISection_1(string Name, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref double Tf, ref double Tw,
+            ref double T2b, ref double Tfb, ref double FilletRadius, ref int Color, ref string Notes, ref string GUID)
+        {
+            int ret = GetISection(Name, ref FileName, ref MatProp, ref T3, ref T2, ref Tf, ref Tw, ref T2b, ref Tfb, ref Color, ref Notes, ref GUID);
+            TableData t; List<string> r;
+            if (ret == 0 && Find(Name, out t, out r)) FilletRadius = M.Out(t.Num(r, "FilletRadius"), 1);
+            return ret;
+        }
+
+        public int GetTube_1(string Name, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref double Tf, ref double Tw,
+            ref double Radius, ref int Color, ref string Notes, ref string GUID)
+        {
+            int ret = GetTube(Name, ref FileName, ref MatProp, ref T3, ref T2, ref Tf, ref Tw, ref Color, ref Notes, ref GUID);
+            TableData t; List<string> r;
+            if (ret == 0 && Find(Name, out t, out r)) Radius = M.Out(t.Num(r, "Radius"), 1);
+            return ret;
+        }
+
+        public int GetChannel_1(string Name, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref double Tf, ref double Tw,
+            ref bool MirrorAbout3, ref int Color, ref string Notes, ref string GUID)
+        {
+            int ret = GetChannel(Name, ref FileName, ref MatProp, ref T3, ref T2, ref Tf, ref Tw, ref Color, ref Notes, ref GUID);
+            TableData t; List<string> r;
+            if (ret == 0 && Find(Name, out t, out r)) MirrorAbout3 = ModelStore.IsYes(t.Get(r, "Mirror3"));
+            return ret;
+        }
+
+        public int GetDblChannel_1(string Name, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref double Tf, ref double Tw,
+            ref double Dis, ref double FilletRadius, ref int Color, ref string Notes, ref string GUID)
+        {
+            int ret = GetDblChannel(Name, ref FileName, ref MatProp, ref T3, ref T2, ref Tf, ref Tw, ref Dis, ref Color, ref Notes, ref GUID);
+            TableData t; List<string> r;
+            if (ret == 0 && Find(Name, out t, out r)) FilletRadius = M.Out(t.Num(r, "FilletRadius"), 1);
+            return ret;
+        }
+
         // ================================================================ definitions
+
+        /// <summary>Two channels back to back (each T3 × T2, Tf, Tw) at clear distance Dis; properties from the two channels.</summary>
+        public int SetDblChannel(string Name, string MatProp, double T3, double T2, double Tf, double Tw, double Dis, int Color = -1, string Notes = "", string GUID = "")
+        {
+            if (string.IsNullOrWhiteSpace(Name) || T3 <= 0 || T2 <= 0 || Tf <= 0 || Tw <= 0 || Dis < 0 || 2 * Tf >= T3) return 1;
+            const string table = "Frame Section Property Definitions - Steel Double Channel";
+            var r = Put(table, Name, MatProp, Color, Notes, GUID);
+            var t = M.Table(table);
+            t.Set(r, "t3", M.In(T3, 1)); t.Set(r, "t2", M.In(T2, 1)); t.Set(r, "tf", M.In(Tf, 1)); t.Set(r, "tw", M.In(Tw, 1)); t.Set(r, "dis", M.In(Dis, 1));
+            // two channels: area and I33 twice those of one channel (an I of flange width 2·T2 with a 2·Tw web)
+            var p = SectionCalc.ISection(M.In(T3, 1), 2 * M.In(T2, 1), M.In(Tf, 1), 2 * M.In(Tw, 1), 2 * M.In(T2, 1), M.In(Tf, 1));
+            string[] f = { "Area", "As2", "As3", "J", "I22", "I33", "S22", "S33", "Z22", "Z33", "R22", "R33" };
+            for (int i = 0; i < 12; i++) t.Set(r, f[i], p[i]);
+            return 0;
+        }
+
 
         public int SetISection(string Name, string MatProp, double T3, double T2, double Tf, double Tw, double T2b, double Tfb,
             int Color = -1, string Notes = "", string GUID = "")
@@ -338,6 +416,39 @@ namespace ETABSv1
             var t = M.Table(table);
             t.Set(r, conc ? "Diameter" : "t3", M.In(T3, 1));
             WriteProps(t, r);
+            return 0;
+        }
+
+        public int SetISection_1(string Name, string MatProp, double T3, double T2, double Tf, double Tw, double T2b, double Tfb, double FilletRadius,
+            int Color = -1, string Notes = "", string GUID = "")
+        {
+            int ret = SetISection(Name, MatProp, T3, T2, Tf, Tw, T2b, Tfb, Color, Notes, GUID);
+            if (ret == 0) M.Table(Schema.SecI).Set(M.Table(Schema.SecI).Find("Name", Name), "FilletRadius", M.In(FilletRadius, 1));
+            return ret;
+        }
+
+        public int SetTube_1(string Name, string MatProp, double T3, double T2, double Tf, double Tw, double Radius, int Color = -1, string Notes = "", string GUID = "")
+        {
+            int ret = SetTube(Name, MatProp, T3, T2, Tf, Tw, Color, Notes, GUID);
+            if (ret == 0) M.Table(Schema.SecTube).Set(M.Table(Schema.SecTube).Find("Name", Name), "Radius", M.In(Radius, 1));
+            return ret;
+        }
+
+        /// <summary>A channel (depth T3, flange T2 × Tf, web Tw): properties from its two flanges and web.</summary>
+        public int SetChannel(string Name, string MatProp, double T3, double T2, double Tf, double Tw, int Color = -1, string Notes = "", string GUID = "")
+        {
+            if (string.IsNullOrWhiteSpace(Name) || T3 <= 0 || T2 <= 0 || Tf <= 0 || Tw <= 0 || 2 * Tf >= T3) return 1;
+            const string table = "Frame Section Property Definitions - Steel Channel";
+            var r = Put(table, Name, MatProp, Color, Notes, GUID);
+            var t = M.Table(table);
+            double h = M.In(T3, 1), b = M.In(T2, 1), f = M.In(Tf, 1), w = M.In(Tw, 1), hw = h - 2 * f;
+            t.Set(r, "t3", h); t.Set(r, "t2", b); t.Set(r, "tf", f); t.Set(r, "tw", w);
+            double a = 2 * b * f + hw * w, xc = (2 * b * f * b / 2 + hw * w * w / 2) / a;
+            double i33 = (b * Math.Pow(h, 3) - (b - w) * Math.Pow(hw, 3)) / 12;
+            double i22 = 2 * f * Math.Pow(b, 3) / 12 + 2 * b * f * Math.Pow(b / 2 - xc, 2) + hw * Math.Pow(w, 3) / 12 + hw * w * Math.Pow(xc - w / 2, 2);
+            double[] p = { a, h * w, 5.0 / 6 * 2 * b * f, (2 * b * Math.Pow(f, 3) + hw * Math.Pow(w, 3)) / 3, i22, i33,
+                i22 / Math.Max(xc, b - xc), i33 / (h / 2), 1.5 * i22 / Math.Max(xc, b - xc), b * f * (h - f) + w * hw * hw / 4, Math.Sqrt(i22 / a), Math.Sqrt(i33 / a) };
+            for (int i = 0; i < 12; i++) t.Set(r, PropFields[i], p[i]);
             return 0;
         }
 

@@ -194,6 +194,14 @@ namespace ETABSv1
             return 0;
         }
 
+        /// <summary>As GetORebar_1 without the final slope.</summary>
+        public int GetORebar(string Name, ref double Fy, ref double Fu, ref double EFy, ref double EFu, ref int SSType, ref int SSHysType,
+            ref double StrainAtHardening, ref double StrainUltimate, ref bool UseCaltransSSDefaults, double Temp = 0)
+        {
+            double slope = 0;
+            return GetORebar_1(Name, ref Fy, ref Fu, ref EFy, ref EFu, ref SSType, ref SSHysType, ref StrainAtHardening, ref StrainUltimate, ref slope, ref UseCaltransSSDefaults, Temp);
+        }
+
         public int GetORebar_1(string Name, ref double Fy, ref double Fu, ref double EFy, ref double EFu, ref int SSType, ref int SSHysType,
             ref double StrainAtHardening, ref double StrainUltimate, ref double FinalSlope, ref bool UseCaltransSSDefaults, double Temp = 0)
         {

@@ -272,7 +272,7 @@ namespace Eldafen.Steel.Brbf
                 if (string.IsNullOrEmpty(nextSec)) continue;
                 // The ETABS API returns 0 on success. Only successful changes are counted and
                 // logged.
-                if (sap.FrameObj.SetSection(r.Member.UniqueName, nextSec, eItemType.Object, 0.0, 0.0) == 0)
+                if (sap.FrameObj.SetSection(r.Member.UniqueName, nextSec, eItemType.Objects, 0.0, 0.0) == 0)
                 {
                     upgradedThisIter.Add(r.Member.UniqueName);
                     count++;
@@ -297,7 +297,7 @@ namespace Eldafen.Steel.Brbf
                 if (upgradedThisIter.Contains(r.Beam.UniqueName)) continue;
                 string nextSec = PickNextSection(sap, r.BeamSection, sections, parameters, true);
                 if (string.IsNullOrEmpty(nextSec)) continue;
-                if (sap.FrameObj.SetSection(r.Beam.UniqueName, nextSec, eItemType.Object, 0.0, 0.0) == 0)
+                if (sap.FrameObj.SetSection(r.Beam.UniqueName, nextSec, eItemType.Objects, 0.0, 0.0) == 0)
                 {
                     upgradedThisIter.Add(r.Beam.UniqueName);
                     count++;
@@ -323,7 +323,7 @@ namespace Eldafen.Steel.Brbf
                 if (upgradedThisIter.Contains(r.Column.UniqueName)) continue;
                 string nextSec = PickNextSection(sap, r.ColumnSection, sections, parameters, false);
                 if (string.IsNullOrEmpty(nextSec)) continue;
-                if (sap.FrameObj.SetSection(r.Column.UniqueName, nextSec, eItemType.Object, 0.0, 0.0) == 0)
+                if (sap.FrameObj.SetSection(r.Column.UniqueName, nextSec, eItemType.Objects, 0.0, 0.0) == 0)
                 {
                     upgradedThisIter.Add(r.Column.UniqueName);
                     // Record the new section before the cascade runs so the pair comparison uses
@@ -413,7 +413,7 @@ namespace Eldafen.Steel.Brbf
                                  && (lowerSec.Width >= upperSec.Width - 0.001);
                     if (!isLarger)
                     {
-                        if (sap.FrameObj.SetSection(lower.UniqueName, upperSec.Name, eItemType.Object, 0.0, 0.0) == 0)
+                        if (sap.FrameObj.SetSection(lower.UniqueName, upperSec.Name, eItemType.Objects, 0.0, 0.0) == 0)
                         {
                             assignedSection[lower.UniqueName] = upperSec.Name;
                             lower.SectionName = upperSec.Name;
