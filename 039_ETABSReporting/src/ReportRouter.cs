@@ -11,7 +11,7 @@ namespace ETABS.Reporting
     public class ReportRouter
     {
         /// <summary>تولید هر دو خروجی کنار هم با یک نام پایه.</summary>
-        public ReportPaths GenerateAll(StructuralReport report, string outputFolder, string fileNameWithoutExt = null, bool generatePdf = true, Action<string> logger = null)
+        public ReportPaths GenerateAll(StructuralReport report, string outputFolder, string fileNameWithoutExt = null, bool generatePdf = true, Action<string> log = null, bool embedAttachments = false)
         {
             // The generation steps never throw out of this method. Each failure is recorded in the
             // error fields and sent to the logger instead.
@@ -22,16 +22,29 @@ namespace ETABS.Reporting
             {
                 var word = new WordReportGenerator();
                 paths.WordPath = word.Generate(report, outputFolder, fileNameWithoutExt);
-                logger?.Invoke($"فایل Word تولید شد: {paths.WordPath}");
+                log?.Invoke($"فایل Word تولید شد: {paths.WordPath}");
             }
             catch (Exception ex)
             {
                 paths.WordError = ex.Message;
-                logger?.Invoke($"خطا در تولید Word: {ex.Message}");
+                log?.Invoke($"خطا در تولید Word: {ex.Message}");
                 // Without a .docx there is nothing to convert, so the PDF step is skipped and
                 // PdfPath stays null.
                 return paths;
             }
+
+            // پیوست‌ها کنار گزارش کپی می‌شوند تا فهرستِ پیوستِ گزارش در پوشهٔ خروجی درست باشد.
+            if (embedAttachments && report.Attachments != null)
+                foreach (var a in report.Attachments)
+                {
+                    var dest = Path.Combine(outputFolder, a.FileName ?? Path.GetFileName(a.FilePath ?? ""));
+                    try
+                    {
+                        if (File.Exists(a.FilePath) && !string.Equals(Path.GetFullPath(a.FilePath), Path.GetFullPath(dest), StringComparison.OrdinalIgnoreCase))
+                            File.Copy(a.FilePath, dest, true);
+                    }
+                    catch (Exception ex) { log?.Invoke($"پیوست کپی نشد: {a.FileName}: {ex.Message}"); }
+                }
 
             // 2) PDF — از همان فایل Word با کمک Microsoft Word (اگر نصب باشد).
             if (generatePdf && !string.IsNullOrEmpty(paths.WordPath))
@@ -47,15 +60,15 @@ namespace ETABS.Reporting
                     paths.PdfPath = pdfGen.TryConvertDocxToPdf(paths.WordPath, out pdfError);
                     if (paths.PdfPath != null)
                     {
-                        logger?.Invoke($"فایل PDF تولید شد: {paths.PdfPath}");
+                        log?.Invoke($"فایل PDF تولید شد: {paths.PdfPath}");
                     }
                     else
                     {
                         paths.PdfError = pdfError;
-                        logger?.Invoke($"تولید PDF ناموفق: {pdfError}");
+                        log?.Invoke($"تولید PDF ناموفق: {pdfError}");
                     }
                 }
-                catch (Exception ex) { paths.PdfError = ex.Message; logger?.Invoke($"خطا در تولید PDF: {ex.Message}"); }
+                catch (Exception ex) { paths.PdfError = ex.Message; log?.Invoke($"خطا در تولید PDF: {ex.Message}"); }
             }
 
             return paths;

@@ -13,12 +13,6 @@ namespace ETABS.Reporting
 {
     public partial class WordReportGenerator
     {
-private const string COLOR_SECONDARY = "2E75B6";
-private const string COLOR_FAIL_FG  = "9C0006";
-
-private int _figureNumber;
-private string _tablePrefix;
-
 private void RenderImage(Body body, ImageContent i)
 {
     if (!System.IO.File.Exists(i.ImagePath))

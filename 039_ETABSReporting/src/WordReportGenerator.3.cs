@@ -4,9 +4,7 @@ using System.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using ETABS.Reporting.Models;
-using ETABS.Reporting.Services;
-using TableCell = DocumentFormat.OpenXml.Wordprocessing.TableCell;
+using WP = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace ETABS.Reporting
 {
@@ -72,9 +70,9 @@ namespace ETABS.Reporting
             return table;
         }
 
-        private TableCell BuildKvCell(string text, int width, bool isKey, CellStatus status)
+        private WP.TableCell BuildKvCell(string text, int width, bool isKey, CellStatus status)
         {
-            var cell = new TableCell();
+            var cell = new WP.TableCell();
 
             // Margins are in twentieths of a point, so 80 is 4 pt and 120 is 6 pt.
             var cellProps = new TableCellProperties(
@@ -109,7 +107,7 @@ namespace ETABS.Reporting
 
             // ── Paragraph ───────────────────────────────────────────────────────
             var para = BuildPara(text,
-                                 size: 22,             // 11 pt
+                                 fontSize: 22,             // 11 pt
                                  bold: isKey,
                                  italic: false,
                                  color: textColor,
@@ -120,7 +118,7 @@ namespace ETABS.Reporting
         }
 
         // Overload without status
-        private TableCell BuildKvCell(string text, int width, bool isKey)
+        private WP.TableCell BuildKvCell(string text, int width, bool isKey)
             => BuildKvCell(text, width, isKey, CellStatus.None);
 
         // ─── Data Table ────────────────────────────────────────────────────────────

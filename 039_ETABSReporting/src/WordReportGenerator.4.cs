@@ -32,7 +32,7 @@ namespace ETABS.Reporting
         }
 
         // ── Data cell helper ──────────────────────────────────────────────────
-        private WP.TableCell BuildDataCell(Models.RptCell cell, int width, bool alternate)
+        private WP.TableCell BuildDataCell(RptCell cell, int width, bool alternate)
         {
             var tc = new WP.TableCell();
 
@@ -43,19 +43,19 @@ namespace ETABS.Reporting
             bool bold = cell.Bold;
 
             // compliance colors — override alternating
-            if (cell.Status == Models.CellStatus.Pass)
+            if (cell.Status == CellStatus.Pass)
             {
                 fillColor = COLOR_PASS_BG;
                 fontColor = COLOR_PASS_FG;
                 bold = true;
             }
-            else if (cell.Status == Models.CellStatus.Fail)
+            else if (cell.Status == CellStatus.Fail)
             {
                 fillColor = COLOR_FAIL_BG;
                 fontColor = COLOR_FAIL_FG;
                 bold = true;
             }
-            else if (cell.Status == Models.CellStatus.Warning)
+            else if (cell.Status == CellStatus.Warning)
             {
                 fillColor = COLOR_WARN_BG;
                 fontColor = COLOR_WARN_FG;
@@ -85,7 +85,7 @@ namespace ETABS.Reporting
         }
 
         // ── Note box table (colored borders, thick right border, RTL table) ───
-        private WP.Table BuildNoteBox(Models.NoteContent note)
+        private WP.Table BuildNoteBox(NoteContent note)
         {
             // colors per NoteType
             string borderColor, textColor, titleText;
@@ -93,15 +93,15 @@ namespace ETABS.Reporting
             // the default branch with its own blue colors.
             switch (note.Type)
             {
-                case Models.NoteType.Ok:
+                case NoteType.Success:
                     borderColor = COLOR_PASS_BG; textColor = COLOR_PASS_FG;
                     titleText   = note.Title ?? "وضعیت مطلوب";
                     break;
-                case Models.NoteType.Warning:
+                case NoteType.Warning:
                     borderColor = COLOR_WARN_BG; textColor = COLOR_WARN_FG;
                     titleText   = note.Title ?? "هشدار";
                     break;
-                case Models.NoteType.Error:
+                case NoteType.Danger:
                     borderColor = COLOR_FAIL_BG; textColor = COLOR_FAIL_FG;
                     titleText   = note.Title ?? "خطا";
                     break;

@@ -63,7 +63,7 @@ namespace ETABS.Reporting
             table.AppendChild(grid);
 
             var row = new TableRow();
-            var cell = new TableCell();
+            var cell = new DocumentFormat.OpenXml.Wordprocessing.TableCell();
             var cellProps = new TableCellProperties(
                 new TableCellWidth { Width = "9000", Type = TableWidthUnitValues.Dxa },
                 new Shading { Val = ShadingPatternValues.Clear, Fill = bannerBg },
@@ -92,13 +92,12 @@ namespace ETABS.Reporting
 
         private void AddSectionProperties(Body body)
         {
-            SectionProperties sectionProps = new SectionProperties
-            {
+            SectionProperties sectionProps = new SectionProperties(
                 new PageSize { Width = 11906, Height = 16838 }, // A4
                 new PageMargin { Top = 1134, Right = 1134, Bottom = 1134, Left = 1134, Header = 720, Footer = 720, Gutter = 0 },
                 new BiDi(),
                 new DocGrid { LinePitch = 360 }
-            };
+            );
 
             // Word expects the body-level SectionProperties to be the last child of the body, so
             // this must run after all content is appended.
@@ -121,14 +120,13 @@ namespace ETABS.Reporting
 
             Header hdr = new Header();
             Paragraph paragraph = new Paragraph();
-            ParagraphProperties paraProps = new ParagraphProperties
-            {
+            ParagraphProperties paraProps = new ParagraphProperties(
                 new BiDi(),
                 new Justification { Val = JustificationValues.Center },
                 new ParagraphBorders(
                     new BottomBorder { Val = BorderValues.Single, Size = 6, Color = COLOR_SECONDARY, Space = 1 }
                 )
-            };
+            );
             // pPr must precede the runs in the paragraph.
             paragraph.AppendChild(paraProps);
 
@@ -157,14 +155,13 @@ namespace ETABS.Reporting
 
             Footer ftr = new Footer();
             Paragraph paragraph = new Paragraph();
-            ParagraphProperties paraProps = new ParagraphProperties
-            {
+            ParagraphProperties paraProps = new ParagraphProperties(
                 new BiDi(),
                 new Justification { Val = JustificationValues.Center },
                 new ParagraphBorders(
                     new TopBorder { Val = BorderValues.Single, Size = 6, Color = COLOR_SECONDARY, Space = 1 }
                 )
-            };
+            );
             paragraph.AppendChild(paraProps);
 
             // Static prefix — single Run (not a hyperlink)

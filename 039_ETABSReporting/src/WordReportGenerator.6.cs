@@ -219,7 +219,6 @@ namespace ETABS.Reporting
                 AddStylesPart(mainPart);
 
                 var body = mainPart.Document.Body;
-                AddSectionProperties(body);
 
                 AddBookletCover(body, booklet);
                 AddToc(body);
@@ -228,6 +227,7 @@ namespace ETABS.Reporting
 
                 foreach (var ch in booklet.Chapters)
                     AddChapter(body, ch);
+                AddSectionProperties(body);
 
                 var meta = new StructuralReport
                 {

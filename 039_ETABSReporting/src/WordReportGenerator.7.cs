@@ -128,7 +128,7 @@ namespace ETABS.Reporting
             // The grid column matches the 9000 table and cell widths, so all three must change
             // together.
             table.AppendChild(new TableGrid(new GridColumn { Width = "9000" }));
-            var cell = new TableCell();
+            var cell = new DocumentFormat.OpenXml.Wordprocessing.TableCell();
             // Cell padding: 100 dxa is 5 pt above and below, and 200 dxa is 10 pt at the sides.
             cell.AppendChild(new TableCellProperties(
                 new TableCellWidth { Width = "9000", Type = TableWidthUnitValues.Dxa },

@@ -60,7 +60,6 @@ namespace ETABS.Reporting
                 AddNumberingPart(mainPart);
 
                 var body = mainPart.Document.Body;
-                AddSectionProperties(body);
 
                 AddCoverPage(body, report);
                 AddPageBreak(body);
@@ -77,6 +76,7 @@ namespace ETABS.Reporting
 
                 // The footer and header are attached to the main part after all body content is
                 // written.
+                AddSectionProperties(body);
                 AddFooter(mainPart, report);
                 AddHeader(mainPart, report);
 
@@ -114,7 +114,7 @@ namespace ETABS.Reporting
             // same moment.
             infoRows.Add(new KeyValueItem("تاریخ گزارش", FormatPersianDate(report.ReportDate)));
             infoRows.Add(new KeyValueItem("ساعت", report.ReportDate.ToString("HH:mm:ss")));
-            body.AppendChild(BuildKeyValueTable(infoRows, fullWidth: true, width: 6000));
+            body.AppendChild(BuildKeyValueTable(infoRows, true, 6000));
 
             for (int i = 0; i < 6; i++) body.AppendChild(new Paragraph());
             body.AppendChild(BuildPara($"تولیدشده توسط {Brand}", 18, false, true, "808080", JustificationValues.Center));
@@ -130,7 +130,7 @@ namespace ETABS.Reporting
             {
                 // بنر وضعیت — در کنترل‌های غیرلازم موضوعیت ندارد به‌جای رد
                 body.AppendChild(report.Summary.NotApplicable
-                    ? BuildBanner("وضعیت: موضوعیت ندارد — این کنترل برای این سازه لازم نیست", report.Summary.Headline)
+                    ? BuildBanner("وضعیت: موضوعیت ندارد — این کنترل برای این سازه لازم نیست", report.Summary.Headline, null)
                     : BuildStatusBanner(report.Summary.FinalStatus, report.Summary.Headline));
 
                 if (report.Summary.Paragraphs != null)
@@ -147,7 +147,7 @@ namespace ETABS.Reporting
                 {
                     body.AppendChild(new Paragraph());
                     AddHeading(body, "شاخص‌های کلیدی", 2);
-                    body.AppendChild(BuildKeyValueTable(report.Summary.KeyIndicators, fullWidth: false, width: 8000));
+                    body.AppendChild(BuildKeyValueTable(report.Summary.KeyIndicators, false, 8000));
                 }
             }
         }

@@ -34,7 +34,7 @@ namespace Host.Tests
         }
 
         /// <summary>Writes job.json in a new run folder and starts ETABS.PluginHost.exe on it.</summary>
-        public static Run Start(string scriptFolder, string model, object settings = null, object inputs = null)
+        public static Run Start(string scriptFolder, string model, object settings = null, object inputs = null, string hostExe = "ETABS.PluginHost.exe")
         {
             string work = Path.Combine(Path.GetTempPath(), "hosttests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(work);
@@ -52,7 +52,7 @@ namespace Host.Tests
             string jobPath = Path.Combine(work, "job.json");
             File.WriteAllText(jobPath, JsonConvert.SerializeObject(job), Encoding.UTF8);
 
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(HostDir, "ETABS.PluginHost.exe") + "\" \"" + jobPath + "\"")
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(HostDir, hostExe) + "\" \"" + jobPath + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

@@ -48,7 +48,7 @@ namespace ETABS.Reporting.ReportTemplates
             // "0.95".
             builder.Section(ETABS.Models.Loc.T("مبانی آیین‌نامه‌ای"), level: 1)
                 .Paragraph(
-                    ETABS.Models.Loc.T("مطابق آیین‌نامه ACI 318 و بند ۹-۲۰-۹ مبحث نهم، مقاومت برشی چشمه اتصال تیر-ستون باید با ضریب اطمینان مناسب طراحی شود. نیروی برشی طراحی Vu از تحلیل لرزه‌ای استخراج می‌شود و مقاومت برشی φVn از فرمول‌های آیین‌نامه محاسبه می‌گردد."), electronic: false)
+                    ETABS.Models.Loc.T("مطابق آیین‌نامه ACI 318 و بند ۹-۲۰-۹ مبحث نهم، مقاومت برشی چشمه اتصال تیر-ستون باید با ضریب اطمینان مناسب طراحی شود. نیروی برشی طراحی Vu از تحلیل لرزه‌ای استخراج می‌شود و مقاومت برشی φVn از فرمول‌های آیین‌نامه محاسبه می‌گردد."))
                 .Formula("φVn = φ × γ × √f'c × Aj", ETABS.Models.Loc.T("مقاومت برشی چشمه اتصال — γ به محصور بودن اتصال بستگی دارد"))
                 .Formula("Vu / φVn ≤ 1.0", ETABS.Models.Loc.T("نسبت JS باید کمتر یا مساوی ۱ باشد (یا کمتر از حد تعیین‌شده توسط کاربر)"))
                 .Reference(ETABS.Models.Loc.T("منبع: ACI 318-19 فصل ۲۱ و مبحث نهم بند ۹-۲۰-۹"))
@@ -78,8 +78,7 @@ namespace ETABS.Reporting.ReportTemplates
             else
             {
                 builder.Paragraph(
-                    $"تعداد {failedCount} اتصال همچنان نیاز به بازبینی دستی توسط مهندس محاسب دارد.",
-                    electronic: false);
+                    $"تعداد {failedCount} اتصال همچنان نیاز به بازبینی دستی توسط مهندس محاسب دارد.");
 
                 // Reasons are listed as bullets under a heading, and only when at least one
                 // exists. The warning note is added in either case.
@@ -88,7 +87,7 @@ namespace ETABS.Reporting.ReportTemplates
                     builder.Paragraph(ETABS.Models.Loc.T("دلایل اصلی ناموفق بودن:"), true);
                     foreach (var reason in result.FailedReasons)
                     {
-                        builder.Paragraph("• " + reason, electronic: false);
+                        builder.Paragraph("• " + reason);
                     }
                 }
 

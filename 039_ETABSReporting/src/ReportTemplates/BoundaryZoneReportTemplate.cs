@@ -23,8 +23,8 @@ namespace ETABS.Reporting.ReportTemplates
                   + ETABS.Models.Loc.T(" دیوار (Pier) محاسبه شد.");
 
             var b = ReportBuilder.Create(
-                    title: ETABS.Models.Loc.T("محاسبه ناحیه مرزی دیوار برشی"),
-                    kind: "BoundaryZone"
+                    controlName: ETABS.Models.Loc.T("محاسبه ناحیه مرزی دیوار برشی"),
+                    controlNameEnglish: "BoundaryZone"
                 )
                 .SetSubtitle(ETABS.Models.Loc.T("محاسبه طول ناحیه مرزی Piers — ACI 318"))
                 .SetProject(projectName)
@@ -37,14 +37,14 @@ namespace ETABS.Reporting.ReportTemplates
 
             b.Section(ETABS.Models.Loc.T("۱. مبانی آیین‌نامه‌ای"), level: 1)
              .Paragraph(
-                ETABS.Models.Loc.T("بر اساس ACI 318-19 بند 18.10.6، نیاز به اجزای مرزی ویژه (Special Boundary Elements) برای دیوارهای برشی بر اساس دو روش تعیین می‌شود:"), randomize: false)
+                ETABS.Models.Loc.T("بر اساس ACI 318-19 بند 18.10.6، نیاز به اجزای مرزی ویژه (Special Boundary Elements) برای دیوارهای برشی بر اساس دو روش تعیین می‌شود:"))
              .Paragraph(
-                ETABS.Models.Loc.T("روش اول (مبتنی بر تنش فشاری): اگر حداکثر تنش فشاری در لبهٔ دیوار از مقدار مجاز تجاوز کند، اجزای مرزی ویژه لازم است."), randomize: false)
+                ETABS.Models.Loc.T("روش اول (مبتنی بر تنش فشاری): اگر حداکثر تنش فشاری در لبهٔ دیوار از مقدار مجاز تجاوز کند، اجزای مرزی ویژه لازم است."))
              .Paragraph(
-                ETABS.Models.Loc.T("روش دوم (مبتنی بر تغییر مکان): اگر مقدار c (عمق محور خنثی) از حد محاسباتی تجاوز کند، اجزای مرزی لازم است:"), randomize: false)
+                ETABS.Models.Loc.T("روش دوم (مبتنی بر تغییر مکان): اگر مقدار c (عمق محور خنثی) از حد محاسباتی تجاوز کند، اجزای مرزی لازم است:"))
              .Formula("c ≥ l_w / (600 × (δ_u / h_w))", description: null)
              .Paragraph(
-                ETABS.Models.Loc.T("که در آن l_w طول دیوار، δ_u تغییر مکان طراحی، و h_w ارتفاع کل دیوار است. طول ناحیه مرزی، حداقل برابر با c - 0.1×l_w یا c/2 است."), randomize: false)
+                ETABS.Models.Loc.T("که در آن l_w طول دیوار، δ_u تغییر مکان طراحی، و h_w ارتفاع کل دیوار است. طول ناحیه مرزی، حداقل برابر با c - 0.1×l_w یا c/2 است."))
              .Reference(ETABS.Models.Loc.T("منبع: ACI 318-19 بند 18.10.6 و مبحث نهم مقررات ملی ساختمان."))
              .EndSection();
 
@@ -52,7 +52,7 @@ namespace ETABS.Reporting.ReportTemplates
             if (response.Results != null && response.Results.Count > 0)
             {
                 b.Section(ETABS.Models.Loc.T("۲. نتایج محاسبه ناحیه مرزی"), level: 1)
-                 .Paragraph(ETABS.Models.Loc.T("طول ناحیه مرزی برای دو لبهٔ هر Pier در جدول ۱ ارائه شده است."), randomize: false)
+                 .Paragraph(ETABS.Models.Loc.T("طول ناحیه مرزی برای دو لبهٔ هر Pier در جدول ۱ ارائه شده است."))
                  .Table(ETABS.Models.Loc.T("جدول ۱: طول ناحیه مرزی Piers"), t =>
                  {
                      // Unit suffix taken from response.LengthUnit; falls back to

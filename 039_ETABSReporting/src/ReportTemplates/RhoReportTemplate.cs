@@ -51,7 +51,7 @@ namespace ETABS.Reporting.ReportTemplates
             }
 
             builder.Section(ETABS.Models.Loc.T("مبانی آیین‌نامه‌ای"), level: 1)
-                .Paragraph(ETABS.Models.Loc.T("مطابق بند ۳-۳-۳ آیین‌نامه ۲۸۰۰ ویرایش چهارم، در ساختمان‌های با تعداد محدود عناصر باربر جانبی، باید ضریب نامعینی ρ معادل ۱٫۲ در محاسبات منظور شود. این ضریب در محاسبه نیروهای زلزله سازه اعمال می‌شود."), electronic: false)
+                .Paragraph(ETABS.Models.Loc.T("مطابق بند ۳-۳-۳ آیین‌نامه ۲۸۰۰ ویرایش چهارم، در ساختمان‌های با تعداد محدود عناصر باربر جانبی، باید ضریب نامعینی ρ معادل ۱٫۲ در محاسبات منظور شود. این ضریب در محاسبه نیروهای زلزله سازه اعمال می‌شود."))
                 .Formula("E = ρ × QE + 0.2 × SDS × D", ETABS.Models.Loc.T("اثر زلزله طراحی شامل ضریب نامعینی است"))
                 .Reference(ETABS.Models.Loc.T("منبع: آیین‌نامه ۲۸۰۰ ویرایش ۴، بند ۳-۳-۳"))
                 .EndSection();
@@ -61,12 +61,12 @@ namespace ETABS.Reporting.ReportTemplates
             if (result.Reasons != null && result.Reasons.Count > 0)
             {
                 builder.Section(ETABS.Models.Loc.T("دلایل تعیین ضریب"), level: 1)
-                    .Paragraph(ETABS.Models.Loc.T("دلایل زیر در تعیین ضریب ρ نقش داشتند:"), electronic: false);
+                    .Paragraph(ETABS.Models.Loc.T("دلایل زیر در تعیین ضریب ρ نقش داشتند:"));
 
                 int i = 1;
                 foreach (var reason in result.Reasons)
                 {
-                    builder.Paragraph($"{i++}. {reason}", electronic: false);
+                    builder.Paragraph($"{i++}. {reason}");
                 }
                 builder.EndSection();
             }
@@ -76,12 +76,12 @@ namespace ETABS.Reporting.ReportTemplates
             // ConditionMet or IsIrregular.
             if (isRho12)
             {
-                builder.Paragraph(ETABS.Models.Loc.T("بر اساس شرایط سازه و آیین‌نامه ۲۸۰۰، ضریب نامعینی ρ = ۱٫۲ تعیین شد. این ضریب در ترکیبات بارگذاری زلزله سازه اعمال می‌شود."), electronic: false)
+                builder.Paragraph(ETABS.Models.Loc.T("بر اساس شرایط سازه و آیین‌نامه ۲۸۰۰، ضریب نامعینی ρ = ۱٫۲ تعیین شد. این ضریب در ترکیبات بارگذاری زلزله سازه اعمال می‌شود."))
                     .Note(ETABS.Models.Loc.T("تمامی ترکیبات بار باید با ضریب ρ = ۱٫۲ اصلاح شوند. این تغییر در فایل ETABS اعمال شده است."), NoteType.Warning, ETABS.Models.Loc.T("اقدام لازم"));
             }
             else
             {
-                builder.Paragraph(ETABS.Models.Loc.T("سازه از نظر نامعینی مطلوب است و ضریب ρ = ۱٫۰ پذیرفته می‌شود."), electronic: false)
+                builder.Paragraph(ETABS.Models.Loc.T("سازه از نظر نامعینی مطلوب است و ضریب ρ = ۱٫۰ پذیرفته می‌شود."))
                     .Note(ETABS.Models.Loc.T("کنترل ضریب نامعینی با موفقیت انجام شد."), NoteType.Success);
             }
             builder.EndSection();

@@ -48,7 +48,7 @@ namespace ETABS.Reporting.ReportTemplates
             builder.Section("مبانی آیین‌نامه‌ای", level: 1)
                 .Paragraph(
                     "مطابق بند ۲۱-۶-۲ ACI 318 و بند ۹-۲۰-۴ مبحث نهم، در قاب‌های خمشی ویژه، مجموع لنگرهای مقاوم " +
-                    "ستون‌ها در یک اتصال باید حداقل ۱٫۲ برابر مجموع لنگرهای مقاوم تیرها باشد:", electronic: false)
+                    "ستون‌ها در یک اتصال باید حداقل ۱٫۲ برابر مجموع لنگرهای مقاوم تیرها باشد:")
                 .Formula("ΣMnc ≥ 1.2 × ΣMnb",
                          "مجموع لنگرهای ستون‌ها ≥ ۱٫۲ × مجموع لنگرهای تیرها")
                 .Formula("BC Ratio = ΣMnb / ΣMnc ≤ " + settings.BCRatioLimit.ToString("F2"),
@@ -79,7 +79,7 @@ namespace ETABS.Reporting.ReportTemplates
             {
                 builder.Section("ستون‌های ارتقا یافته", level: 1)
                     .Paragraph("جدول زیر ستون‌هایی را نشان می‌دهد که در طی فرآیند ارتقا، " +
-                               "سکشن آن‌ها تغییر کرده است.", electronic: false)
+                               "سکشن آن‌ها تغییر کرده است.")
                     .Table("ستون‌های ارتقا یافته", t =>
                     {
                         t.Headers("ردیف", "ستون", "طبقه", "سکشن قدیم", "سکشن جدید",
@@ -107,7 +107,7 @@ namespace ETABS.Reporting.ReportTemplates
             if (result.IgnoredColumns != null && result.IgnoredColumns.Count > 0)
             {
                 builder.Section("ستون‌های نادیده‌گرفته‌شده", level: 1)
-                    .Paragraph("ستون‌های زیر در فرآیند کنترل نادیده گرفته شدند:", electronic: false)
+                    .Paragraph("ستون‌های زیر در فرآیند کنترل نادیده گرفته شدند:")
                     .Table("ستون‌های Ignore شده", t =>
                     {
                         t.Headers("ردیف", "ستون", "طبقه", "دلیل")
@@ -137,8 +137,7 @@ namespace ETABS.Reporting.ReportTemplates
             {
                 builder.Paragraph(
                     $"تعداد {criticalCount} اتصال همچنان نیاز به اصلاح دارد. " +
-                    "توصیه می‌شود سکشن این ستون‌ها به‌صورت دستی بازنگری شود.",
-                    electronic: false)
+                    "توصیه می‌شود سکشن این ستون‌ها به‌صورت دستی بازنگری شود.")
                     .Note("بازبینی دستی توسط مهندس محاسب لازم است.", NoteType.Warning);
             }
             builder.EndSection();

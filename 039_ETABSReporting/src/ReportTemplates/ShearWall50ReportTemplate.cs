@@ -23,8 +23,8 @@ namespace ETABS.Reporting.ReportTemplates
                   + response.WallColumnsCount + " ستون دیوار.";
 
             var b = ReportBuilder.Create(
-                    title: "کنترل ۵۰٪ دیوار برشی — فاز ۱",
-                    kind: "ShearWall50_Phase1"
+                    controlName: "کنترل ۵۰٪ دیوار برشی — فاز ۱",
+                    controlNameEnglish: "ShearWall50_Phase1"
                 )
                 .SetSubtitle("ذخیره وضعیت ترک‌خوردگی دیوارها")
                 .SetProject(projectName)
@@ -43,7 +43,7 @@ namespace ETABS.Reporting.ReportTemplates
                 "ضریب ترک‌خوردگی دیوارهای برشی بتنی متناسب با وضعیت ترک‌خوردگی، در سختی "
                 + "خمشی I و سختی برشی Ag اعمال می‌شود. در حالت ترک‌خورده، ضرایب کوچک‌تری "
                 + "برای I و Ag اعمال می‌گردد که توزیع نیروهای جانبی بین قاب و دیوار را تحت "
-                + "تأثیر قرار می‌دهد.", randomize: false)
+                + "تأثیر قرار می‌دهد.")
              .Reference(
                 "منبع: ACI 318 جدول 6.6.3.1.1(a) و آیین‌نامه ۲۸۰۰ ویرایش ۴.")
              .EndSection();
@@ -81,8 +81,8 @@ namespace ETABS.Reporting.ReportTemplates
                 foreach (var d in response.DCRatioResults) if (!d.IsOK) failed++;
 
             var b = ReportBuilder.Create(
-                    title: "کنترل ۵۰٪ دیوار برشی — فاز ۲",
-                    kind: "ShearWall50_Phase2"
+                    controlName: "کنترل ۵۰٪ دیوار برشی — فاز ۲",
+                    controlNameEnglish: "ShearWall50_Phase2"
                 )
                 .SetSubtitle("کنترل نسبت D/C دیوارهای برشی")
                 .SetProject(projectName)
@@ -100,11 +100,10 @@ namespace ETABS.Reporting.ReportTemplates
             b.Section("۱. مبانی آیین‌نامه‌ای", level: 1)
              .Paragraph(
                 "نسبت D/C (Demand to Capacity) برای دیوارهای برشی بیانگر نسبت نیروی برشی طراحی "
-                + "به ظرفیت برشی دیوار است:", randomize: false)
+                + "به ظرفیت برشی دیوار است:")
              .Formula("D/C = V_u / (φ × V_n) ≤ " + settings.Wall50Percent.ToString("F2"), description: null)
              .Paragraph(
-                "که در آن V_u نیروی برشی طراحی، V_n ظرفیت برشی اسمی، و φ ضریب کاهش مقاومت است.",
-                randomize: false)
+                "که در آن V_u نیروی برشی طراحی، V_n ظرفیت برشی اسمی، و φ ضریب کاهش مقاومت است.")
              .Reference("منبع: ACI 318-19 بند 18.10 و آیین‌نامه ۲۸۰۰ ویرایش ۴.")
              .EndSection();
 
@@ -112,7 +111,7 @@ namespace ETABS.Reporting.ReportTemplates
             if (response.DCRatioResults != null && response.DCRatioResults.Count > 0)
             {
                 b.Section("۲. نتایج محاسبه نسبت D/C", level: 1)
-                 .Paragraph("نتایج تفصیلی نسبت D/C برای تمام دیوارها در جدول ۱ ارائه شده است.", randomize: false)
+                 .Paragraph("نتایج تفصیلی نسبت D/C برای تمام دیوارها در جدول ۱ ارائه شده است.")
                  .Table("جدول ۱: نسبت D/C دیوارهای برشی", t =>
                  {
                      t.Headers("ردیف", "طبقه", "Pier Label", "D/C", "وضعیت");
@@ -138,7 +137,7 @@ namespace ETABS.Reporting.ReportTemplates
             if (response.DesignErrors != null && response.DesignErrors.Count > 0)
             {
                 b.Section("۳. خطاهای طراحی", level: 1)
-                 .Paragraph("خطاهای رخ‌داده در طراحی دیوارها در جدول ۲ ثبت شده‌اند.", randomize: false)
+                 .Paragraph("خطاهای رخ‌داده در طراحی دیوارها در جدول ۲ ثبت شده‌اند.")
                  .Table("جدول ۲: خطاهای طراحی دیوار", t =>
                  {
                      t.Headers("ردیف", "طبقه", "Pier Label", "شرح خطا");
@@ -155,7 +154,7 @@ namespace ETABS.Reporting.ReportTemplates
             // نتیجه‌گیری
             b.Section("۴. نتیجه‌گیری", level: 1)
              .Paragraph(claim, false)
-             .Note(status == ReportStatus.Pass ? NoteType.Success : NoteType.Error,
+             .Note(status == ReportStatus.Pass ? NoteType.Success : NoteType.Danger,
                 response.AllWallsOK
                     ? "سیستم دوگانه قاب + دیوار از منظر کنترل ۵۰٪ مطلوب است."
                     : "بازنگری در طراحی دیوارهای ناکفایت ضروری است.")

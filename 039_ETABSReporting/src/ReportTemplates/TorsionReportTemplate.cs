@@ -60,7 +60,7 @@ namespace ETABS.Reporting.ReportTemplates
                 .Paragraph(
                     "مطابق آیین‌نامه ACI 318 و مبحث نهم مقررات ملی، اگر پیچش طراحی Tu بزرگ‌تر از " +
                     "φT_cr / 4 باشد، نیاز به طراحی پیچشی است. در غیر این صورت، می‌توان از اثر پیچش " +
-                    "صرف‌نظر کرد.", electronic: false)
+                    "صرف‌نظر کرد.")
                 .Formula("Tu ≤ φ × T_cr / 4", "اگر این شرط برقرار باشد، نیازی به طراحی پیچشی نیست")
                 .Formula("T_cr = (1/3) × λ × √f'c × (Acp² / pcp)", "گشتاور پیچشی ترک‌خوردگی مقطع")
                 .Reference("منبع: ACI 318-19، فصل ۹ و مبحث نهم مقررات ملی، بند ۹-۲۰-۸")
@@ -87,16 +87,14 @@ namespace ETABS.Reporting.ReportTemplates
             if (it2 == 0)
             {
                 builder.Paragraph(
-                    "پس از اعمال اصلاحات، تمامی تیرهای سازه از نظر کنترل پیچش در محدوده مجاز قرار دارند.",
-                    electronic: false)
+                    "پس از اعمال اصلاحات، تمامی تیرهای سازه از نظر کنترل پیچش در محدوده مجاز قرار دارند.")
                     .Note("کنترل پیچش با موفقیت انجام شد.",
                           NoteType.Success);
             }
             else
             {
                 builder.Paragraph(
-                    $"{it2} تیر همچنان نیاز به بازبینی دستی توسط مهندس محاسب دارد.",
-                    electronic: false)
+                    $"{it2} تیر همچنان نیاز به بازبینی دستی توسط مهندس محاسب دارد.")
                     .Note("موارد زیر را بررسی کنید:\n• افزایش ابعاد سکشن تیر\n• بازبینی میلگردگذاری عرضی (خاموت\u200Cها)\n• کاهش بار جانبی روی تیر در صورت امکان",
                           NoteType.Warning,
                           "اقدامات توصیه\u200Cشده");
@@ -111,7 +109,7 @@ namespace ETABS.Reporting.ReportTemplates
                                                    string iterationName, string intro)
         {
             builder.Section($"نتایج تکرار {iterationName}", level: 1)
-                .Paragraph(intro, electronic: false)
+                .Paragraph(intro)
                 .Table($"تیرهای مشکل‌دار — تکرار {iterationName}", t =>
                 {
                     t.DescribeAbove(

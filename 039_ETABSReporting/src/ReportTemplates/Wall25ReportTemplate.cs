@@ -34,8 +34,8 @@ namespace ETABS.Reporting.ReportTemplates
                     : "قاب خمشی به‌تنهایی قادر به تحمل ۲۵٪ بار جانبی است — سیستم دوگانه برقرار.";
 
             var b = ReportBuilder.Create(
-                    title: "کنترل ۲۵٪ قاب خمشی",
-                    kind: "Wall25Check"
+                    controlName: "کنترل ۲۵٪ قاب خمشی",
+                    controlNameEnglish: "Wall25Check"
                 )
                 .SetSubtitle("کنترل سیستم دوگانه — قاب خمشی قادر به تحمل حداقل ۲۵٪ بار جانبی")
                 .SetProject(projectName)
@@ -63,9 +63,9 @@ namespace ETABS.Reporting.ReportTemplates
                 "بر اساس بند ۳-۳-۱-۴ آیین‌نامه ۲۸۰۰ ویرایش ۴، در سیستم دوگانه، قاب خمشی "
                 + "باید بتواند مستقل از دیوارهای برشی، حداقل ۲۵٪ نیروی برشی پایه را تحمل کند. "
                 + "این الزام تضمین می‌کند که در صورت تخریب جزئی دیوارها، قاب به‌عنوان خط "
-                + "دفاعی دوم عمل کند.", randomize: false)
+                + "دفاعی دوم عمل کند.")
              .Formula("V_frame ≥ 0.25 × V_total", description: null)
-             .Paragraph("معیارهای پذیرش در این کنترل عبارتند از:", randomize: false)
+             .Paragraph("معیارهای پذیرش در این کنترل عبارتند از:")
              .Table("جدول ۱: معیارهای پذیرش مقاطع قاب", t => t
                 .Headers("معیار", "حد مجاز")
                 .Row("درصد آرماتور تیر",               (settings.RebarPercentageLimit * 100).ToString("F2") + " ٪")
@@ -84,7 +84,7 @@ namespace ETABS.Reporting.ReportTemplates
                 b.Section("۲. ستون‌های ارتقاءیافته قاب", level: 1)
                  .Paragraph(
                     "جزئیات ستون‌هایی که به‌دلیل ناکفایت بودن نسبت PMM ارتقاء یافتند در "
-                    + "جدول ۲ ارائه شده است.", randomize: false)
+                    + "جدول ۲ ارائه شده است.")
                  .Table("جدول ۲: ستون‌های قاب — ارتقاء مقاطع", t =>
                  {
                      t.Headers("ردیف", "ستون", "Label", "طبقه", "مقطع قدیم", "مقطع جدید", "PMM", "تکرار");
@@ -114,7 +114,7 @@ namespace ETABS.Reporting.ReportTemplates
                 b.Section("۳. تیرهای ارتقاءیافته قاب", level: 1)
                  .Paragraph(
                     "جزئیات تیرهایی که به‌دلیل تجاوز از حدود درصد آرماتور یا نسبت پیچشی "
-                    + "ارتقاء یافتند در جدول ۳ ارائه شده است.", randomize: false)
+                    + "ارتقاء یافتند در جدول ۳ ارائه شده است.")
                  .Table("جدول ۳: تیرهای قاب — ارتقاء مقاطع", t =>
                  {
                      t.Headers(
@@ -147,8 +147,7 @@ namespace ETABS.Reporting.ReportTemplates
             {
                 b.Section("۴. تیرهای نادیده‌گرفته‌شده", level: 1)
                  .Paragraph(
-                    "Labelهای زیر طبق تنظیمات کاربر یا به‌علت بودن L-Beam، از کنترل خارج شدند:",
-                    randomize: false)
+                    "Labelهای زیر طبق تنظیمات کاربر یا به‌علت بودن L-Beam، از کنترل خارج شدند:")
                  .Table("جدول ۴: تیرهای نادیده‌گرفته‌شده", t =>
                  {
                      t.Headers("ردیف", "Label");
