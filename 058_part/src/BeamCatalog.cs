@@ -214,12 +214,12 @@ public static class BeamCatalog
         int n = 0;
         string[] names = null, preferred = null, story = null, p1 = null, p2 = null;
         double[] x1 = null, y1 = null, z1 = null, x2 = null, y2 = null, z2 = null;
-        double[] t1 = null, t2 = null, t3 = null, t4 = null, t5 = null, t6 = null;
+        double[] t1 = null, t2 = null, t3 = null, t4 = null, t5 = null, t6 = null, t7 = null;
         int[] newObj = null;
 
         if (sap.FrameObj.GetAllFrames(ref n, ref names, ref preferred, ref story, ref p1, ref p2,
                 ref x1, ref y1, ref z1, ref x2, ref y2, ref z2,
-                ref t1, ref t2, ref t3, ref t4, ref t5, ref t6, ref newObj, "Global") != 0 || names == null)
+                ref t1, ref t2, ref t3, ref t4, ref t5, ref t6, ref t7, ref newObj, "Global") != 0 || names == null)
             return beams;
 
         for (int i = 0; i < n; i++)

@@ -1,3 +1,4 @@
+global using Plugin_76ce203c199d40f1bf8771bfa90602cf; // گزارش و نتایج طراحی در این فضای نام‌اند
 using System;
 using System.Collections.Generic;
 using System.Globalization;

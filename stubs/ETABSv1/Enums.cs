@@ -7,7 +7,7 @@ namespace ETABSv1
         N_mm_C = 9, N_m_C = 10, Ton_mm_C = 11, Ton_m_C = 12, kN_cm_C = 13, kgf_cm_C = 14, N_cm_C = 15, Ton_cm_C = 16
     }
 
-    public enum eItemType { Objects = 0, Group = 1, SelectedObjects = 2 }
+    public enum eItemType { Objects = 0, Group = 1, SelectedObjects = 2, Objectwise = Objects }
 
     public enum eItemTypeElm { ObjectElm = 0, Element = 1, GroupElm = 2, SelectionElm = 3 }
 

@@ -167,6 +167,13 @@ namespace ETABSv1
             return 0;
         }
 
+        /// <summary>As SetOConcrete_1 without the final slope.</summary>
+        public int SetOConcrete(string Name, double Fc, bool IsLightweight, double FcsFactor, int SSType, int SSHysType, double StrainAtFc,
+            double StrainUltimate, double FrictionAngle = 0, double DilatationalAngle = 0, double Temp = 0)
+        {
+            return SetOConcrete_1(Name, Fc, IsLightweight, FcsFactor, SSType, SSHysType, StrainAtFc, StrainUltimate, 0, FrictionAngle, DilatationalAngle, Temp);
+        }
+
         public int GetOConcrete_1(string Name, ref double Fc, ref bool IsLightweight, ref double FcsFactor, ref int SSType, ref int SSHysType,
             ref double StrainAtFc, ref double StrainUltimate, ref double FinalSlope, ref double FrictionAngle, ref double DilatationalAngle, double Temp = 0)
         {
@@ -178,6 +185,14 @@ namespace ETABSv1
             StrainAtFc = t.Num(r, "SFc"); StrainUltimate = t.Num(r, "SCap"); FinalSlope = t.Num(r, "FinalSlope");
             FrictionAngle = t.Num(r, "FAngle"); DilatationalAngle = t.Num(r, "DAngle");
             return 0;
+        }
+
+        /// <summary>As GetOConcrete_1 without the final slope.</summary>
+        public int GetOConcrete(string Name, ref double Fc, ref bool IsLightweight, ref double FcsFactor, ref int SSType, ref int SSHysType,
+            ref double StrainAtFc, ref double StrainUltimate, ref double FrictionAngle, ref double DilatationalAngle, double Temp = 0)
+        {
+            double slope = 0;
+            return GetOConcrete_1(Name, ref Fc, ref IsLightweight, ref FcsFactor, ref SSType, ref SSHysType, ref StrainAtFc, ref StrainUltimate, ref slope, ref FrictionAngle, ref DilatationalAngle, Temp);
         }
 
         public int SetORebar_1(string Name, double Fy, double Fu, double EFy, double EFu, int SSType, int SSHysType, double StrainAtHardening,
@@ -192,6 +207,13 @@ namespace ETABSv1
             t.Set(r, "UseCTDef", ModelStore.YesNo(UseCaltransSSDefaults));
             M.Touch();
             return 0;
+        }
+
+        /// <summary>As SetORebar_1 without the final slope.</summary>
+        public int SetORebar(string Name, double Fy, double Fu, double EFy, double EFu, int SSType, int SSHysType, double StrainAtHardening,
+            double StrainUltimate, bool UseCaltransSSDefaults, double Temp = 0)
+        {
+            return SetORebar_1(Name, Fy, Fu, EFy, EFu, SSType, SSHysType, StrainAtHardening, StrainUltimate, 0, UseCaltransSSDefaults, Temp);
         }
 
         /// <summary>As GetORebar_1 without the final slope.</summary>

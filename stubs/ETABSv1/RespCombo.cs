@@ -47,6 +47,15 @@ namespace ETABSv1
             return 0;
         }
 
+        /// <summary>Removes a combination (all its term rows); nonzero when it does not exist.</summary>
+        public int Delete(string Name)
+        {
+            var t = M.Table(Schema.Combos);
+            if (t == null || string.IsNullOrWhiteSpace(Name) || t.RemoveWhere(new[] { "Name" }, new[] { Name }) == 0) return 1;
+            M.Touch();
+            return 0;
+        }
+
         public int SetCaseList(string Name, ref eCNameType CNameType, string CName, double SF)
         {
             return SetCaseList_1(Name, ref CNameType, CName, 0, SF);

@@ -166,5 +166,33 @@ namespace ETABSv1
             MAngle = col("MAngle", 0, 0); V13 = col("V13", -1, 1); V23 = col("V23", -1, 1); VMax = col("VMax", -1, 1); VAngle = col("VAngle", 0, 0);
             return 0;
         }
+
+        /// <summary>Shell stresses from "Shell Stresses - Stresses" rows of the area (UniqueName / Area), selected cases only; force/length².</summary>
+        public int AreaStressShell(string Name, eItemTypeElm ItemTypeElm, ref int NumberResults, ref string[] Obj, ref string[] Elm, ref string[] PointElm,
+            ref string[] LoadCase, ref string[] StepType, ref double[] StepNum, ref double[] S11Top, ref double[] S22Top, ref double[] S12Top,
+            ref double[] SMaxTop, ref double[] SMinTop, ref double[] SAngleTop, ref double[] SVMTop, ref double[] S11Bot, ref double[] S22Bot,
+            ref double[] S12Bot, ref double[] SMaxBot, ref double[] SMinBot, ref double[] SAngleBot, ref double[] SVMBot, ref double[] S13Avg,
+            ref double[] S23Avg, ref double[] SMaxAvg, ref double[] SAngleAvg)
+        {
+            _sap.Alive();
+            if (!M.Analyzed) return 1;
+            var t = M.ResultTable("Shell Stresses - Stresses");
+            bool all = ItemTypeElm != eItemTypeElm.ObjectElm;
+            var rows = Selected(t).Where(r => all || string.Equals(t.Get(r, "Unique Name", "UniqueName", "Area"), Name ?? "", StringComparison.OrdinalIgnoreCase)).ToList();
+            Func<string, int, double[]> col = (f, l) => rows.Select(r => M.Out(t.Num(r, f), l, l == 0 ? 0 : 1)).ToArray();
+            NumberResults = rows.Count;
+            Obj = rows.Select(r => t.Get(r, "Unique Name", "UniqueName", "Area")).ToArray();
+            Elm = rows.Select(r => t.Get(r, "Element", "AreaElem")).ToArray();
+            PointElm = rows.Select(r => t.Get(r, "Point", "PointElem")).ToArray();
+            LoadCase = rows.Select(r => t.Get(r, "Output Case", "OutputCase", "Case")).ToArray();
+            StepType = rows.Select(r => t.Get(r, "Step Type", "StepType")).ToArray();
+            StepNum = rows.Select(r => t.Num(r, "Step Number", "StepNum")).ToArray();
+            S11Top = col("S11Top", -2); S22Top = col("S22Top", -2); S12Top = col("S12Top", -2); SMaxTop = col("SMaxTop", -2); SMinTop = col("SMinTop", -2);
+            SAngleTop = col("SAngleTop", 0); SVMTop = col("SVMTop", -2);
+            S11Bot = col("S11Bot", -2); S22Bot = col("S22Bot", -2); S12Bot = col("S12Bot", -2); SMaxBot = col("SMaxBot", -2); SMinBot = col("SMinBot", -2);
+            SAngleBot = col("SAngleBot", 0); SVMBot = col("SVMBot", -2);
+            S13Avg = col("S13Avg", -2); S23Avg = col("S23Avg", -2); SMaxAvg = col("SMaxAvg", -2); SAngleAvg = col("SAngleAvg", 0);
+            return 0;
+        }
     }
 }

@@ -9,6 +9,7 @@ using Etabs.Sdk;
 
 namespace Eldafen.Steel.Ebf
 {
+#if EBF_MODELS_COPY // این انواع در EbfModel.cs، EbfCheck.cs و EbfParameters.cs ساخته می‌شوند
     /// <summary>نقش عضو فولادی در قاب EBF</summary>
     public enum EbfFrameRole
     {
@@ -166,6 +167,7 @@ namespace Eldafen.Steel.Ebf
         public List<LinkCheckResult> LinkChecks { get; set; } = new List<LinkCheckResult>();
         public List<CapacityDesignCheckResult> CapacityChecks { get; set; } = new List<CapacityDesignCheckResult>();
     }
+#endif
 
     /// <summary>موتور اصلی استخراج و محاسبات طراحی و ارزیابی EBF</summary>
     public static class EbfEngine
