@@ -65,22 +65,25 @@ public static class BeamScan
 
         // Read sections from CSV
         Dictionary<string, string> beamSections = new Dictionary<string, string>();
-        // The first line is a header and is skipped unread. Fields are split on plain commas.
-        // Column 0 is the unique name and column 2 the section. Rows with fewer than three fields
-        // are ignored.
+        // The first line is the header: it names the UniqueName and Section Property columns
+        // (0 and 2 when it does not). Fields are split on plain commas. Rows with fewer than
+        // three fields are ignored.
         using (StreamReader sectionReader = new StreamReader(csvSectionPath))
         {
-            string sectionHeader = sectionReader.ReadLine();
+            string[] sectionHeader = (sectionReader.ReadLine() ?? "").Split(',').Select(h => h.Trim().Trim('"')).ToArray();
+            int nameAt = Array.IndexOf(sectionHeader, "UniqueName"), sectionAt = Array.IndexOf(sectionHeader, "Section Property");
+            if (nameAt < 0) nameAt = 0;
+            if (sectionAt < 0) sectionAt = 2;
             string sectionLine;
             while ((sectionLine = sectionReader.ReadLine()) != null)
             {
                 if (!string.IsNullOrWhiteSpace(sectionLine))
                 {
                     string[] sectionValues = sectionLine.Split(',');
-                    if (sectionValues.Length >= 3)
+                    if (sectionValues.Length >= 3 && sectionValues.Length > Math.Max(nameAt, sectionAt))
                     {
-                        string uniqueName = sectionValues[0].Trim();
-                        string sectionName = sectionValues[2].Trim();
+                        string uniqueName = sectionValues[nameAt].Trim();
+                        string sectionName = sectionValues[sectionAt].Trim();
                         // For a repeated name the first row wins. Beam names are matched
                         // case-sensitively here, unlike section names in the height cache.
                         if (!beamSections.ContainsKey(uniqueName))
