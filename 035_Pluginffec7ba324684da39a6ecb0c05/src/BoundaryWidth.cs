@@ -293,7 +293,7 @@ public static class BoundaryWidth
     private static Dictionary<string, List<string>> PierAreas(cSapModel sap)
     {
         var map = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-        string[] names = ShearWalls.Areas(sap);
+        string[] names = ShearWalls.Areas(sap).ToArray();
         for (int i = 0; i < names.Length; i++)
         {
             string pier = "", label = "", story = "";

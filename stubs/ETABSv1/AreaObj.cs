@@ -253,5 +253,19 @@ namespace ETABSv1
             PierName = r == null || t.Get(r, "Pier Name") == "" ? "None" : t.Get(r, "Pier Name");
             return 0;
         }
-    }
+    
+        /// <summary>Uniform loads (present units) of one area, or of all areas for a group/selection.</summary>
+        public int GetLoadUniform(string Name, ref int NumberItems, ref string[] AreaName, ref string[] LoadPat, ref string[] CSys, ref int[] Dir, ref double[] Value, eItemType ItemType = eItemType.Objects)
+        {
+            var t = M.Table(Schema.AreaLoadsUniform);
+            var rows = t == null ? new List<List<string>>() : t.Rows.Where(r => ItemType != eItemType.Objects || string.Equals(t.Get(r, "UniqueName"), Name, StringComparison.OrdinalIgnoreCase)).ToList();
+            AreaName = rows.Select(r => t.Get(r, "UniqueName")).ToArray();
+            LoadPat = rows.Select(r => t.Get(r, "Load Pattern")).ToArray();
+            CSys = rows.Select(r => t.Get(r, "CoordSys")).ToArray();
+            Dir = rows.Select(r => Enumerable.Range(1, 11).FirstOrDefault(d => cFrameObj.DirText(d) == t.Get(r, "Direction"))).ToArray();
+            Value = rows.Select(r => M.Out(t.Num(r, "Load"), -2, 1)).ToArray();
+            NumberItems = rows.Count;
+            return 0;
+        }
+}
 }

@@ -109,5 +109,18 @@ namespace ETABSv1
             DesignTypeOption = 0; Auto = 0;
             return 0;
         }
-    }
+    
+        /// <summary>Removes a case from the summary and the per-type tables; nonzero when there is no such case.</summary>
+        public int Delete(string Name)
+        {
+            int n = 0;
+            foreach (var name in new[] { Schema.CasesSummary, Schema.CasesStatic, Schema.CasesModal, Schema.CasesRS })
+            {
+                var t = M.Table(name);
+                if (t != null) n += t.RemoveWhere(new[] { "Name" }, new[] { Name });
+            }
+            if (n > 0) M.Touch();
+            return n > 0 ? 0 : 1;
+        }
+}
 }

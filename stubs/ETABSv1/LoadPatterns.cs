@@ -89,5 +89,15 @@ namespace ETABSv1
             SelfWTMultiplier = t.Num(r, "Self Weight Multiplier", "SelfWtMult");
             return 0;
         }
-    }
+    
+        /// <summary>Removes a pattern (and its auto-seismic rows); nonzero when there is no such pattern.</summary>
+        public int Delete(string Name)
+        {
+            var t = M.Table(Schema.LoadPatterns);
+            if (t == null || t.RemoveWhere(new[] { "Name" }, new[] { Name }) == 0) return 1;
+            foreach (var a in M.TablesStartingWith("Load Pattern Definitions - Auto").ToList()) a.RemoveWhere(new[] { "Name" }, new[] { Name });
+            M.Touch();
+            return 0;
+        }
+}
 }

@@ -179,5 +179,42 @@ namespace ETABSv1
             M.Touch();
             return 0;
         }
-    }
+    
+        /// <summary>Objects meeting at a point: 2 frame, 5 area; PointNumber is the object's point index (1-based).</summary>
+        public int GetConnectivity(string Name, ref int NumberItems, ref int[] ObjectType, ref string[] ObjectName, ref int[] PointNumber)
+        {
+            if (Row(Name) == null) return 1;
+            var types = new List<int>(); var names = new List<string>(); var nums = new List<int>();
+            int n = 0; string[] fr = null;
+            _sap.FrameObj.GetNameList(ref n, ref fr);
+            foreach (var f in fr ?? new string[0])
+            {
+                string p1 = "", p2 = "";
+                if (_sap.FrameObj.GetPoints(f, ref p1, ref p2) != 0) continue;
+                if (string.Equals(p1, Name, StringComparison.OrdinalIgnoreCase)) { types.Add(2); names.Add(f); nums.Add(1); }
+                if (string.Equals(p2, Name, StringComparison.OrdinalIgnoreCase)) { types.Add(2); names.Add(f); nums.Add(2); }
+            }
+            string[] ar = null;
+            _sap.AreaObj.GetNameList(ref n, ref ar);
+            foreach (var a in ar ?? new string[0])
+            {
+                int np = 0; string[] pts = null;
+                if (_sap.AreaObj.GetPoints(a, ref np, ref pts) != 0 || pts == null) continue;
+                for (int i = 0; i < pts.Length; i++)
+                    if (string.Equals(pts[i], Name, StringComparison.OrdinalIgnoreCase)) { types.Add(5); names.Add(a); nums.Add(i + 1); }
+            }
+            ObjectType = types.ToArray(); ObjectName = names.ToArray(); PointNumber = nums.ToArray();
+            NumberItems = ObjectType.Length;
+            return 0;
+        }
+
+        public int GetNameListOnStory(string StoryName, ref int NumberNames, ref string[] MyName)
+        {
+            var t = T;
+            MyName = t == null ? new string[0] : t.Rows.Where(r => string.Equals(t.Get(r, "Story"), StoryName, StringComparison.OrdinalIgnoreCase))
+                .Select(r => t.Get(r, "UniqueName")).Where(n => n != "").ToArray();
+            NumberNames = MyName.Length;
+            return 0;
+        }
+}
 }

@@ -1,3 +1,4 @@
+global using Plugin_ffec7ba324684da39a6ecb0c0559a2cf; // ShearWalls، PierSections و BoundaryZoneReport در این فضای نام‌اند
 namespace Plugin_ffec7ba324684da39a6ecb0c0559a2cf
 {
 	using System;
