@@ -87,7 +87,7 @@ public class CaFoundationDesign : IControl
                 ie = ctx.InputNumber("caIE", ie);
 
             double s02 = ctx.GetNumber("S02", PhiGCohesion);
-            if (s02 <= 0.0) s02 = ctx.InputNumber("caS02", PhiGCohesion);
+            if (s02 <= 0.0) s02 = ctx.InputNumber("caSa02", PhiGCohesion);
             if (s02 <= 0.0) s02 = PhiGCohesion;
 
             // Zero or negative Rd falls back to caRdX. If that is also non-positive, Rd*Ro is

@@ -322,6 +322,8 @@ public class CaAutoModel : IControl
             result.Set("caAlphaC", Math.Round(alphaC, 3));
             result.Set("caAlphaW", Math.Round(alphaW, 3));
             result.Set("caAnalysisProcedure", esfpPermitted ? "ESFP" : "RSA");
+            result.Set("caAutoModelOk", heightOk);
+            result.Set("caAutoModelStories", ctx.Etabs.GetStories().Count);
             result.Set("lang", fr ? "fr" : "en");
 
             // Save model

@@ -125,7 +125,7 @@ namespace Etabs.Plugins.Ca
                 double fcMpa = Math.Max(20.0, Math.Min(80.0, ctx.GetNumber("FcMpa", 35.0)));
                 double fyMpa = Math.Max(300.0, Math.Min(500.0, ctx.GetNumber("FyMpa", 400.0)));
 
-                CaRebar maxLongitudinal = CaRebar.Get(ctx.GetText("MaxBoundaryBarSize", "20M")) ?? CaRebar.Bar20M;
+                CaRebarSpec maxLongitudinal = CaRebar.Get(ctx.GetText("MaxBoundaryBarSize", "20M")) ?? CaRebar.Bar20M;
                 double dbLong = maxLongitudinal.NominalDiameterMm;
                 double dbTie  = CaRebar.Bar10M.NominalDiameterMm;
 

@@ -35,7 +35,7 @@ public class CaGravityFrames : IControl
                 ie = ctx.InputNumber("caIE", ie);
 
             double S02 = ctx.GetNumber("S02", 0.0);
-            if (S02 <= 0.0) S02 = ctx.InputNumber("caS02", 0.0);
+            if (S02 <= 0.0) S02 = ctx.InputNumber("caSa02", 0.0);
             // When S02 is available, the hazard is IE*S02. Otherwise the stored product caIES02 is
             // used as is, and it is not multiplied by ie again.
             double hazard = S02 > 0 ? ie * S02 : ctx.InputNumber("caIES02", 0.0);

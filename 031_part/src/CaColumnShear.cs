@@ -118,8 +118,8 @@ public class CaColumnShear : IControl
             // The input replaces IeS02 only when the setting still equals its 0.5 default. A
             // setting that was deliberately given as exactly 0.5 is therefore also overridden by
             // the input.
-            if (ctx.HasInput("caIeS02") && Math.Abs(ieS02 - 0.5) < 1e-6)
-                ieS02 = ctx.InputNumber("caIeS02", ieS02);
+            if (ctx.HasInput("caSa02") && Math.Abs(ieS02 - 0.5) < 1e-6)
+                ieS02 = ctx.InputNumber("caIE", 1.0) * ctx.InputNumber("caSa02", ieS02);
 
             // Clamps: f'c at least 20 MPa, fyh between 300 and 500 MPa, cover at least 20 mm,
             // spacing at least 40 mm, and at least 2 legs.

@@ -50,7 +50,7 @@ public class CaDrift : IControl
 
             // NBC 2020 parameters
             string province = (ctx.GetText("Province", "") ?? "").Trim();
-            if (province.Length == 0) province = (ctx.InputText("Province", "NBC") ?? "NBC").Trim();
+            if (province.Length == 0) province = (ctx.InputText("caProvince", "NBC") ?? "NBC").Trim();
 
             string seismicCategory = (ctx.GetText("SeismicCategory", "") ?? "").Trim();
             // The second default covers an input that returns blank.

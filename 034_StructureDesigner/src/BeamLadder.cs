@@ -42,7 +42,7 @@ public static class BeamLadder
             ctx.Log("   ⚠️ لیستِ تیرهای پیرامونی خالی است؛ مراحل ۱..۴ کاری نمی‌کنند. مرحله ۵ (همه‌ی تیرها) همچنان اجرا می‌شود.");
 
         // طبقاتِ مشکل‌دار از آخرین نتایجِ دریفت
-        var ws0 = DriftVerdict.Take(ctx, sap, state, floorCount, "FinalStoryDrifts.csv", refresh: true);
+        var ws0 = DriftVerdict.Take(ctx, sap, state, floorCount, "FinalStoryDrifts.csv");
         var failingStories = ws0.FailingStories();
         if (failingStories.Count == 0) { ctx.Log("✅ هیچ طبقه‌ی مشکل‌داری برای ارتقا نیست."); return; }
         ctx.Log("   طبقاتِ مشکل‌دار: " + string.Join(", ", failingStories));
@@ -64,7 +64,7 @@ public static class BeamLadder
             // upgrading one storey can push another over the limit. Stories already given up on
             // are left out.
             var todo = pass == 1 ? failingStories
-                : DriftVerdict.Take(ctx, sap, state, floorCount, "FinalStoryDrifts.csv", refresh: true).FailingStories().Where(s2 => !exhausted.Contains(s2)).ToList();
+                : DriftVerdict.Take(ctx, sap, state, floorCount, "FinalStoryDrifts.csv").FailingStories().Where(s2 => !exhausted.Contains(s2)).ToList();
             if (todo.Count == 0) break;
             if (pass > 1) ctx.Log("   ↻ دورِ " + pass + " ِ نردبان — طبقه‌های تازه‌رد یا دوباره‌رد: " + string.Join(", ", todo.ToArray()));
 
@@ -106,7 +106,7 @@ public static class BeamLadder
         for (int stage = 1; stage <= 5; stage++)
         {
             // بازرسیِ آغازِ مرحله
-            var wsStage = DriftVerdict.Take(ctx, sap, state, floorCount, "FinalStoryDrifts.csv", refresh: true);
+            var wsStage = DriftVerdict.Take(ctx, sap, state, floorCount, "FinalStoryDrifts.csv");
             // At stage 1 a passing story was fixed by upgrades made to other storeys.
             if (!wsStage.IsFailing(story, null)) return Fixed(ctx, log, story, stage == 1 ? "پیش از ارتقا (با ارتقای طبقه‌های دیگر)" : "تا مرحله " + (stage - 1) + " (تیر)", 0);
 
@@ -163,7 +163,7 @@ public static class BeamLadder
             {
                 // The failing directions are re-read every step, since one direction may clear
                 // before the other.
-                var probDirs = DriftVerdict.Take(ctx, sap, state, floorCount, "FinalStoryDrifts.csv", refresh: true).FailingDirs(story);
+                var probDirs = DriftVerdict.Take(ctx, sap, state, floorCount, "FinalStoryDrifts.csv").FailingDirs(story);
                 int n = ColumnUpgrade.UpgradeAll(ctx, sap, state, story, log.UpgradeLog, probDirs);
                 if (n == 0) { ctx.Log("      مرحله ۵.۵: ستونی برای ارتقا نماند."); break; }
                 step++;

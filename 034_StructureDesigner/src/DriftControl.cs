@@ -74,7 +74,7 @@ public class DriftControl : IControl
             pdelta = PDeltaCheck.Run(ctx, SapModel, ctx.OutputFolder);
 
             if (settings.UpdateDriftPatterns2800 && !softOnly)
-                DriftPatterns.UpdateFrom2800(ctx, SapModel, state, applyNow: true);
+                DriftPatterns.UpdateFrom2800(ctx, SapModel, state, analyze: true);
             else
                 ctx.Log("ℹ️ به‌روزرسانی Pattern های دریفت طبق ۲۸۰۰ در فرم خاموش است — رد می‌شود");
 
@@ -189,7 +189,7 @@ public class DriftControl : IControl
                 ctx.Log("⚠️ حالت‌های زلزله از مدل خوانده نشد — Aj و همپایه‌سازی انجام نشد.");
 
             // ۳) نامنظمی پیچشی — بعد از همپایه‌سازی
-            state.PlanIrregularity = PlanIrregularity.Run(ctx, SapModel, ctx.OutputFolder, settings.LoadCases, applyToModel: false);
+            state.PlanIrregularity = PlanIrregularity.Run(ctx, SapModel, ctx.OutputFolder, settings.LoadCases);
             ctx.Log("✅ TIR = " + (state.PlanIrregularity != null && state.PlanIrregularity.Read
                 ? state.PlanIrregularity.MaxTIR.ToString("0.000") + " ← " + state.PlanIrregularity.LevelText
                 : "سنجیده نشد"));
@@ -397,7 +397,7 @@ public class DriftControl : IControl
             // Captured before the reports are replaced, so the ladder's upgrade log and
             // suggestions can be carried over.
             DriftReport driftedOn = dynamicReport ?? staticReport;
-            DriftSnapshot final = DriftVerdict.Take(ctx, sap, state, floorCount, "FinalStoryDrifts.csv", includeBase: false);
+            DriftSnapshot final = DriftVerdict.Take(ctx, sap, state, floorCount, "FinalStoryDrifts.csv");
 
             if (final.NoData)
             {

@@ -99,7 +99,7 @@ public static class SoftStoryAnalysis
 
         // Rows are added in this order, and Judge relies on it running from the bottom story to
         // the top one.
-        var stories = StoryList.AllSorted(ctx, sap, exclude: ignoreStory).Where(s => !StoryDrifts.Skipped(state, s)).ToList();
+        var stories = StoryList.AllSorted(ctx, sap, ignoreStory: ignoreStory).Where(s => !StoryDrifts.Skipped(state, s)).ToList();
 
         // ---- بند ۱-۳-۴-ث: خرپشته ----
         var roofO = RoofStories.Last;
@@ -176,7 +176,7 @@ public static class SoftStoryAnalysis
                     ctx.Log("🔄 طبقه " + story);
                     // In edition 4 every floor below is fixed as well, not just this story's
                     // floor.
-                    var saved = ColumnRestraints.FixFloorOfStory(ctx, sap, state, story, pointElev, allBelow: ed4);
+                    var saved = ColumnRestraints.FixFloorOfStory(ctx, sap, state, story, pointElev, andBelow: ed4);
                     ctx.Log("🔒 نقطه\u200Cهای کفِ بسته\u200Cشده: " + saved.Count);
 
                     UserLoads.ApplyLateralForStiffness(ctx, sap, state, story, UnitLateralLoad);

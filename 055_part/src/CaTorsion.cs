@@ -56,8 +56,8 @@ public class CaTorsion : IControl
                     ctx.Etabs.RunAnalysis();
                 }
 
-                // Section dimensions are read in mm, as ComputeTcrKnM expects.
-                model.SetPresentUnits(ETABSv1.eUnits.kN_mm_C);
+                // Section dimensions are read in mm and f'c in MPa (N/mm2), as ComputeTcrKnM expects.
+                model.SetPresentUnits(ETABSv1.eUnits.N_mm_C);
                 sections = ReadConcreteSectionsMm(model, defaultFc);
                 beamMeta = ReadBeamMetadata(model);
 

@@ -887,9 +887,9 @@ public class CaReport : IControl
         else d.Compliance.Add(PendingItem("ca.foundationdesign", "Foundations (ULS/SLS & Capacity Protection)", "Fondations (ELU/ELS et protection en capacite)", "NBC 4.2 / CSA A23.3 Cl. 21.10", pending));
 
         // 18. ca.retainingwall
-        if (ctx.HasInput("caRetainingWallOk") || ctx.HasInput("caRetainingWallFailCount") || ctx.HasInput("caRetainingWallSlidingFos"))
+        if (ctx.HasInput("caRetWallPass") || ctx.HasInput("caRetainingWallFailCount") || ctx.HasInput("caRetainingWallSlidingFos"))
         {
-            bool ok = ParseBoolObj(ctx.Input("caRetainingWallOk"), true);
+            bool ok = ParseBoolObj(ctx.Input("caRetWallPass"), true);
             int fail = (int)Math.Round(ctx.InputNumber("caRetainingWallFailCount", 0));
             double fos = ctx.InputNumber("caRetainingWallSlidingFos", 0);
 

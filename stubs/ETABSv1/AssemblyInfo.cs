@@ -4,5 +4,5 @@ using System.Reflection;
 [assembly: AssemblyTitle("ETABSv1 (stand-in)")]
 [assembly: AssemblyProduct("ETABS API stand-in")]
 [assembly: AssemblyVersion("1.0.0.0")]
-[assembly: AssemblyFileVersion("21.0.0.0")]
-[assembly: AssemblyInformationalVersion("21.0.0")]
+[assembly: AssemblyFileVersion("22.0.0.0")]
+[assembly: AssemblyInformationalVersion("22.0.0")]

@@ -9,7 +9,9 @@ namespace ETABSv1
     {
         internal const string Prefix = "Concrete Frame Design Preferences - ";
         readonly cSapModel _sap;
-        internal cDesignConcrete(cSapModel sap) { _sap = sap; }
+        internal cDesignConcrete(cSapModel sap) { _sap = sap; ACI318_14 = new cDCoACI318(sap, "ACI 318-14"); ACI318_19 = new cDCoACI318(sap, "ACI 318-19"); }
+        public cDCoACI318 ACI318_14 { get; }
+        public cDCoACI318 ACI318_19 { get; }
         ModelStore M { get { return _sap.Store; } }
 
         /// <summary>Sets the design code: the model keeps one "Concrete Frame Design Preferences - <code>" table (a fresh one, with default preferences, when the code changes).</summary>

@@ -74,11 +74,11 @@ namespace Etabs.Plugins.Ca
             // two named takes the last branch.
             if (memberType == CaCoverMemberType.CastAgainstEarth)
                 baseMm = 75.0;
-            else if (memberType == CaCoverMemberType.Formwork)
+            else if (memberType == CaCoverMemberType.BeamOrColumn)
             {
                 switch (exposure)
                 {
-                    case CaExposureClass.C1: baseMm = 30.0; break;
+                    case CaExposureClass.N: baseMm = 30.0; break;
                     case CaExposureClass.F_S: baseMm = 40.0; break;
                     default: baseMm = 60.0; break;
                 }
@@ -87,7 +87,7 @@ namespace Etabs.Plugins.Ca
             {
                 switch (exposure)
                 {
-                    case CaExposureClass.C1: baseMm = 20.0; break;
+                    case CaExposureClass.N: baseMm = 20.0; break;
                     case CaExposureClass.F_S: baseMm = 40.0; break;
                     default: baseMm = 60.0; break;
                 }
@@ -97,10 +97,10 @@ namespace Etabs.Plugins.Ca
             // bar diameter, and should also be at least the max aggregate size (with multipliers).
             double dimFactor;
             // The same multiplier scales both the bar diameter and the aggregate size. Exposures
-            // other than C1 and F_S take 2.0.
+            // other than N and F_S take 2.0.
             switch (exposure)
             {
-                case CaExposureClass.C1: dimFactor = 1.0; break;
+                case CaExposureClass.N: dimFactor = 1.0; break;
                 case CaExposureClass.F_S: dimFactor = 1.5; break;
                 default: dimFactor = 2.0; break;
             }

@@ -1,0 +1,2 @@
+// پنج فایلِ namespace StructureDesigner را به فایل‌های سراسری می‌رساند.
+global using StructureDesigner;
