@@ -839,7 +839,7 @@ public static class ColumnSizing
 	/// turn into a support for the chain above it; null when the whole chain can follow.
 	/// </summary>
 	public static string ChainBlocker(string frame, SizingSection candidate, Dictionary<string, string> sectionOf,
-		Dictionary<string, string> lower, Dictionary<string, SizingSection> catalog, Func<string, SizingSection, bool> capOk)
+		Dictionary<string, string> lower, Dictionary<string, SizingSection> catalog, Func<string, SizingSection, bool> capOk = null)
 	{
 		SizingSection current = candidate;
 		// Nothing is assigned here. Each lower frame is assumed to take its MinCover, which the

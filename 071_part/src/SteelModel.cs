@@ -328,8 +328,8 @@ public static class ConnectionsJsonReader
       string section = stack.BaseColumn != null ? stack.BaseColumn.SectionName : "BOX300x300x15";
       BasePlateSpec bp;
       // Lookup order is column tag, then the base column's unique name, then its section name;
-      // only when all three miss is a plate sized here, and that new plate is stored under the tag
-      // alone.
+      // only when all three miss is a plate sized here. The plate found is stored under the tag,
+      // where the plan sheet looks it up.
       if (!bundle.BasePlatesByCol.TryGetValue(stack.Tag, out bp))
       {
         if (stack.BaseColumn == null || !bundle.BasePlatesByCol.TryGetValue(stack.BaseColumn.UniqueName, out bp))
@@ -366,11 +366,11 @@ public static class ConnectionsJsonReader
               StiffenerCount = 4,
               StiffenerThkMm = Math.Max(10.0, Math.Round(tp * 0.5))
             };
-            bundle.BasePlatesByCol[stack.Tag] = bp;
             bundle.AllBasePlates.Add(bp);
           }
         }
       }
+      bundle.BasePlatesByCol[stack.Tag] = bp;
       // mm³ times 1e-9 gives m³, times density in kg/m³ gives kg. Example: 400*500*25 mm at 7850
       // gives 39.25 kg, then 46.3 kg after the 1.18 factor.
       double wPlate = bp.BMm * bp.NMm * bp.TpMm * 1e-9 * density;
