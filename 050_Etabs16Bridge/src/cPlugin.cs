@@ -34,6 +34,9 @@ namespace Etabs16Bridge
         private static string PickPackageFile(string initDir)
         {
             string selected = null;
+            // ETABS16_PACKAGE, when it names an existing file, is taken without the dialog.
+            string preset = Environment.GetEnvironmentVariable("ETABS16_PACKAGE");
+            if (!string.IsNullOrEmpty(preset) && File.Exists(preset)) return preset;
             Func<string> show = () =>
             {
                 using (var dlg = new OpenFileDialog())
@@ -82,7 +85,7 @@ namespace Etabs16Bridge
                 using (SHA256 sha = SHA256.Create())
                 {
                     // SHA-256 always gives 32 bytes, which matches the 256-bit key size set below.
-                    key = sha.ComputeHash(Encoding.UTF8.GetBytes("<PACKAGE_KEY_PASSPHRASE>"));
+                    key = sha.ComputeHash(Encoding.UTF8.GetBytes("PACKAGE_KEY_PLACEHOLDER"));
                 }
 
                 using (Aes aes = Aes.Create())
