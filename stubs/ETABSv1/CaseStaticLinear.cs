@@ -25,17 +25,10 @@ namespace ETABSv1
         {
             var t = M.Table(Schema.CasesStatic);
             if (t == null || t.Find("Name", Name) == null) return 1;
-            var first = t.Find("Name", Name);
-            int at = t.Rows.IndexOf(first);
-            var keep = t.Fields.Select((f, i) => first[i]).ToList();
-            t.RemoveWhere(new[] { "Name" }, new[] { Name });
-            int n = Math.Max(1, NumberLoads);
-            for (int i = 0; i < n; i++)
+            var rows = t.ReplaceRows("Name", Name, Math.Max(1, NumberLoads));
+            for (int i = 0; i < rows.Count; i++)
             {
-                var r = t.Fields.Select(f => "").ToList();
-                if (i == 0) for (int c = 0; c < r.Count && c < keep.Count; c++) r[c] = keep[c];
-                t.Rows.Insert(Math.Min(at + i, t.Rows.Count), r);
-                t.Set(r, "Name", Name);
+                var r = rows[i];
                 if (i < NumberLoads)
                 {
                     string lt = LoadType != null && i < LoadType.Length ? LoadType[i] : "Load";

@@ -15,23 +15,12 @@ namespace ETABSv1
         /// <summary>Sets the design code: the model keeps one "Steel Frame Design Preferences - <code>" table (a fresh one, with default preferences, when the code changes).</summary>
         public int SetCode(string CodeName)
         {
-            if (string.IsNullOrWhiteSpace(CodeName)) return 1;
-            CodeName = CodeName.Trim();
-            if (M.Table(Prefix + CodeName) != null) return 0;
-            foreach (var t in M.TablesStartingWith(Prefix).ToList()) M.RemoveTable(t.Name);
-            string[] d = { "Multi-Response Case Design", "Step-by-Step - All", "Framing Type", "SMF", "Seismic Design Category", "D", "Design System Omega0", "3", "Design System Rho", "1", "Design System Sds", "0.5", "Design System Cd", "5.5" };
-            var p = M.Table(Prefix + CodeName, true);
-            var r = p.NewRow();
-            for (int i = 0; i + 1 < d.Length; i += 2) p.Set(r, d[i], d[i + 1]);
-            M.Touch();
-            return 0;
+            return M.SetCodeTable(Prefix, CodeName, new[] { "Multi-Response Case Design", "Step-by-Step - All", "Framing Type", "SMF", "Seismic Design Category", "D", "Design System Omega0", "3", "Design System Rho", "1", "Design System Sds", "0.5", "Design System Cd", "5.5" });
         }
 
         public int GetCode(ref string CodeName)
         {
-            var t = M.TablesStartingWith(Prefix).FirstOrDefault();
-            CodeName = t == null ? "" : t.Name.Substring(Prefix.Length);
-            return t == null ? 1 : 0;
+            return M.CodeTable(Prefix, ref CodeName);
         }
 
         /// <summary>Nothing is designed: like Analyze.RunAnalysis, the result tables the model file carries become readable.</summary>

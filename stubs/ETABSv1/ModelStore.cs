@@ -119,6 +119,25 @@ namespace ETABSv1
 
         public List<string> Upsert(string keyField, string key) { return Upsert(new[] { keyField }, new[] { key }); }
 
+        /// <summary>Replaces the key's rows by n rows in the same place; the first keeps the old first row's other cells.</summary>
+        public List<List<string>> ReplaceRows(string keyField, string key, int n)
+        {
+            var first = Find(keyField, key);
+            int at = Rows.IndexOf(first);
+            var keep = new List<string>(first);
+            RemoveWhere(new[] { keyField }, new[] { key });
+            var made = new List<List<string>>();
+            for (int i = 0; i < n; i++)
+            {
+                var r = Fields.Select(f => "").ToList();
+                if (i == 0) for (int c = 0; c < r.Count && c < keep.Count; c++) r[c] = keep[c];
+                Rows.Insert(Math.Min(at + i, Rows.Count), r);
+                Set(r, keyField, key);
+                made.Add(r);
+            }
+            return made;
+        }
+
         public int RemoveWhere(string[] keyFields, string[] keys)
         {
             var del = Where(keyFields, keys).ToList();
@@ -167,6 +186,28 @@ namespace ETABSv1
         public IEnumerable<string> ResultNames { get { return _resultOrder; } }
 
         /// <summary>A definition table; created (with its known ETABS fields) when create is true.</summary>
+        /// <summary>Keeps one "<prefix><code>" table: an existing one stays, another code's is replaced by a fresh one with the defaults (field, value pairs).</summary>
+        public int SetCodeTable(string prefix, string code, string[] defaults)
+        {
+            if (string.IsNullOrWhiteSpace(code)) return 1;
+            code = code.Trim();
+            if (Table(prefix + code) != null) return 0;
+            foreach (var t in TablesStartingWith(prefix).ToList()) RemoveTable(t.Name);
+            var p = Table(prefix + code, true);
+            var r = p.NewRow();
+            for (int i = 0; i + 1 < defaults.Length; i += 2) p.Set(r, defaults[i], defaults[i + 1]);
+            Touch();
+            return 0;
+        }
+
+        /// <summary>The code of the "<prefix><code>" table the model holds; 1 when none.</summary>
+        public int CodeTable(string prefix, ref string code)
+        {
+            var t = TablesStartingWith(prefix).FirstOrDefault();
+            code = t == null ? "" : t.Name.Substring(prefix.Length);
+            return t == null ? 1 : 0;
+        }
+
         public TableData Table(string name, bool create = false)
         {
             TableData t;

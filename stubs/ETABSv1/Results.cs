@@ -54,13 +54,18 @@ namespace ETABSv1
         }
 
         /// <summary>Rows of a joint result table for one point, or every point of the group "All" (selected cases only).</summary>
-        int JointRows(string table, string Name, eItemTypeElm ItemTypeElm, out TableData t, out List<List<string>> rows)
+        int JointRows(string table, string Name, eItemTypeElm ItemTypeElm, out TableData t, out List<List<string>> rows,
+            ref int NumberResults, ref string[] Obj, ref string[] Elm, ref string[] LoadCase, ref string[] StepType, ref double[] StepNum)
         {
             t = M.ResultTable(table); rows = null;
             bool all = ItemTypeElm == eItemTypeElm.GroupElm && string.Equals(Name, "All", StringComparison.OrdinalIgnoreCase);
             if (!M.Analyzed || (!all && _sap.PointObj.Row(Name) == null)) return 1;
             var tt = t;
             rows = Selected(t).Where(r => all || string.Equals(tt.Get(r, "Unique Name", "UniqueName"), Name, StringComparison.OrdinalIgnoreCase)).ToList();
+            NumberResults = rows.Count;
+            Obj = rows.Select(r => tt.Get(r, "Unique Name", "UniqueName")).ToArray(); Elm = Obj.ToArray();
+            LoadCase = rows.Select(r => tt.Get(r, "Output Case", "OutputCase", "Case")).ToArray();
+            StepType = rows.Select(r => tt.Get(r, "Step Type", "StepType")).ToArray(); StepNum = rows.Select(r => tt.Num(r, "Step Number", "StepNum")).ToArray();
             return 0;
         }
 
@@ -69,11 +74,7 @@ namespace ETABSv1
             ref string[] StepType, ref double[] StepNum, ref double[] U1, ref double[] U2, ref double[] U3, ref double[] R1, ref double[] R2, ref double[] R3)
         {
             TableData t; List<List<string>> rows;
-            if (JointRows("Joint Displacements", Name, ItemTypeElm, out t, out rows) != 0) return 1;
-            NumberResults = rows.Count;
-            Obj = rows.Select(r => t.Get(r, "Unique Name", "UniqueName")).ToArray(); Elm = Obj.ToArray();
-            LoadCase = rows.Select(r => t.Get(r, "Output Case", "OutputCase", "Case")).ToArray();
-            StepType = rows.Select(r => t.Get(r, "Step Type", "StepType")).ToArray(); StepNum = rows.Select(r => t.Num(r, "Step Number", "StepNum")).ToArray();
+            if (JointRows("Joint Displacements", Name, ItemTypeElm, out t, out rows, ref NumberResults, ref Obj, ref Elm, ref LoadCase, ref StepType, ref StepNum) != 0) return 1;
             U1 = rows.Select(r => M.Out(t.Num(r, "Ux", "U1"), 1)).ToArray(); U2 = rows.Select(r => M.Out(t.Num(r, "Uy", "U2"), 1)).ToArray();
             U3 = rows.Select(r => M.Out(t.Num(r, "Uz", "U3"), 1)).ToArray();
             R1 = rows.Select(r => t.Num(r, "Rx", "R1")).ToArray(); R2 = rows.Select(r => t.Num(r, "Ry", "R2")).ToArray(); R3 = rows.Select(r => t.Num(r, "Rz", "R3")).ToArray();
@@ -85,11 +86,7 @@ namespace ETABSv1
             ref string[] StepType, ref double[] StepNum, ref double[] F1, ref double[] F2, ref double[] F3, ref double[] M1, ref double[] M2, ref double[] M3)
         {
             TableData t; List<List<string>> rows;
-            if (JointRows("Joint Reactions", Name, ItemTypeElm, out t, out rows) != 0) return 1;
-            NumberResults = rows.Count;
-            Obj = rows.Select(r => t.Get(r, "Unique Name", "UniqueName")).ToArray(); Elm = Obj.ToArray();
-            LoadCase = rows.Select(r => t.Get(r, "Output Case", "OutputCase", "Case")).ToArray();
-            StepType = rows.Select(r => t.Get(r, "Step Type", "StepType")).ToArray(); StepNum = rows.Select(r => t.Num(r, "Step Number", "StepNum")).ToArray();
+            if (JointRows("Joint Reactions", Name, ItemTypeElm, out t, out rows, ref NumberResults, ref Obj, ref Elm, ref LoadCase, ref StepType, ref StepNum) != 0) return 1;
             F1 = rows.Select(r => M.Out(t.Num(r, "FX", "F1"), 0, 1)).ToArray(); F2 = rows.Select(r => M.Out(t.Num(r, "FY", "F2"), 0, 1)).ToArray();
             F3 = rows.Select(r => M.Out(t.Num(r, "FZ", "F3"), 0, 1)).ToArray();
             M1 = rows.Select(r => M.Out(t.Num(r, "MX", "M1"), 1, 1)).ToArray(); M2 = rows.Select(r => M.Out(t.Num(r, "MY", "M2"), 1, 1)).ToArray();
