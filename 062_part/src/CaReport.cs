@@ -345,7 +345,7 @@ public class CaReport : IControl
 
         // Province comes from project text first, then from upstream input, then "National".
         // ProvincialProfile.Parse turns it into the jurisdiction used for every provincial branch.
-        string provInput = NonEmpty(ctx.GetText("Province", ""), ctx.InputText("Province", "National"));
+        string provInput = NonEmpty(ctx.GetText("Province", ""), ctx.InputText("caProvince", "National"));
         d.Jurisdiction = ProvincialProfile.Parse(provInput);
         d.Profile = ProvincialProfile.Get(d.Jurisdiction);
 
@@ -867,11 +867,11 @@ public class CaReport : IControl
         else d.Compliance.Add(PendingItem("ca.boundaryzone", "Shear Wall Boundary Zone Ductility", "Ductilite des zones d'extremite des murs", "CSA A23.3 Cl. 21.5.7", pending));
 
         // 17. ca.foundationdesign
-        if (ctx.HasInput("caFoundationOk") || ctx.HasInput("caFoundationMaxBearingRatio") || ctx.HasInput("caFoundationFailCount"))
+        if (ctx.HasInput("caFndPass") || ctx.HasInput("caFndMaxUlsRatio") || ctx.HasInput("caFoundationFailCount"))
         {
-            bool ok = ParseBoolObj(ctx.Input("caFoundationOk"), true);
+            bool ok = ParseBoolObj(ctx.Input("caFndPass"), true);
             int fail = (int)Math.Round(ctx.InputNumber("caFoundationFailCount", 0));
-            double maxRatio = ctx.InputNumber("caFoundationMaxBearingRatio", 0);
+            double maxRatio = ctx.InputNumber("caFndMaxUlsRatio", 0);
 
             d.Compliance.Add(new ComplianceItem {
                 CheckId = "ca.foundationdesign",

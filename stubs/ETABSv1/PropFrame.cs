@@ -237,6 +237,19 @@ namespace ETABSv1
             return 0;
         }
 
+        /// <summary>Concrete tee: depth t3, flange width t2, web width at its narrow and wide end, flange thickness tf.</summary>
+        public int GetConcreteTee(string Name, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref double TwMin, ref double TwMax,
+            ref double Tf, ref bool Cast, ref int Color, ref string Notes, ref string GUID)
+        {
+            TableData t; List<string> r;
+            if (!Of(Name, "Frame Section Property Definitions - Concrete Tee", out t, out r)) return 1;
+            Common(t, r, ref FileName, ref MatProp, ref Color, ref Notes, ref GUID);
+            T3 = M.Out(t.Num(r, "Depth", "t3"), 1); T2 = M.Out(t.Num(r, "Width", "t2"), 1); Tf = M.Out(t.Num(r, "tf"), 1);
+            TwMin = M.Out(t.Num(r, "twMin", "tw"), 1); TwMax = M.Out(t.Num(r, "twMax", "tw"), 1);
+            Cast = ModelStore.IsYes(t.Get(r, "Cast"));
+            return 0;
+        }
+
         // channel, angle, tee and their doubles: depth t3, width t2, flange tf, web tw (and the gap dis of a double)
         int GetShape(string Name, string table, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref double Tf, ref double Tw,
             ref double Dis, ref int Color, ref string Notes, ref string GUID)
