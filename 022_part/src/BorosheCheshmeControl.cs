@@ -59,6 +59,8 @@ public class BorosheCheshmeControl : IControl
                 try
                 {
                     int n = 0; string[] names = null;
+                    string code = "";
+                    sap.DesignConcrete.GetCode(ref code);
                     sap.FrameObj.GetNameList(ref n, ref names);
                     foreach (var nm in names ?? new string[0])
                     {
@@ -74,8 +76,11 @@ public class BorosheCheshmeControl : IControl
                             // of its height. With a height of 3000, an offset over 3 skips it.
                             if (Math.Abs(xi - xj) > 1e-3*Math.Abs(zi-zj) || Math.Abs(yi - yj) > 1e-3*Math.Abs(zi-zj)) continue;
 
-                            // نوع قاب = Sway Intermediate
-                            sap.DesignConcrete.ACI318_14.SetOverwrite(nm, 1, 2.0, eItemType.Objects);
+                            // نوع قاب = Sway Intermediate، در آیین‌نامهٔ فعال
+                            if (code == DesignPreferences.Code19)
+                                sap.DesignConcrete.ACI318_19.SetOverwrite(nm, 1, 2.0, eItemType.Objects);
+                            else
+                                sap.DesignConcrete.ACI318_14.SetOverwrite(nm, 1, 2.0, eItemType.Objects);
                         }
                     }
                     ctx.Log("↩ نوع قاب ستون‌ها پس از کنترل برش چشمه به Sway Intermediate برگردانده شد.");

@@ -118,7 +118,8 @@ namespace ETABS.Reporting
         public string TryUpdateAndExportBooklet(string docxPath, out string errorMessage)
         {
             errorMessage = null;
-            Type wordType = Type.GetTypeFromProgID("Word.Application");
+            Type wordType;
+            try { wordType = Type.GetTypeFromProgID("Word.Application"); } catch (Exception) { wordType = null; }
             // In this case no Word process is started and the .docx is left as it is.
             if (wordType == null)
             {

@@ -35,6 +35,8 @@ public static class Fifty
         if (File.Exists(vals))
             foreach (var kv in PackValues(File.ReadAllText(vals)))
                 ctx.Settings[kv.Key] = kv.Value;
+        // The form's edition, as the host hands it to the control (Main skips this bundle under edition 5).
+        ctx.Code2800Edition = (int)ctx.GetNumber("Code2800Edition", 4);
 
         // The wall's crack, chosen for THIS run by --fifty-crack:
         // "cracked", "sound", anything else means automatic.

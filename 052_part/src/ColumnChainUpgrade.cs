@@ -20,9 +20,6 @@ public static class ColumnChainUpgrade
         eUnits oldUnits = sap.GetPresentUnits();
         try
         {
-            // The model is unlocked so sections can be changed. The finally block always re-locks
-            // it, whatever its lock state on entry.
-            sap.SetModelIsLocked(false);
             sap.SetPresentUnits(eUnits.N_mm_C);
             // The steel ratio cap is the lower of the class limit and the context limit.
             var rhoMax = Math.Min(RhoMax, ColumnSizing.RhoCap(ctx));
@@ -31,6 +28,9 @@ public static class ColumnChainUpgrade
             var columns = ColumnSizing.Columns(sap, catalog);
             var demands = ColumnSizing.ReadDemands(sap, ctx.OutputFolder, catalog,
                 uq => columns.TryGetValue(uq, out var c) ? c.Section : null);
+            // Unlocked only after the demands are read (unlocking discards the results) so sections
+            // can be changed. The finally block always re-locks it, whatever its lock state on entry.
+            sap.SetModelIsLocked(false);
 
             // Only wall-tied columns with read demands are judged. The 1.000001 tolerance lets a
             // level at 1.0 plus rounding noise pass.

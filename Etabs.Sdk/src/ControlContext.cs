@@ -7,7 +7,7 @@ namespace Etabs.Sdk
     /// <summary>آنچه کنترل هنگامِ اجرا دارد: فرم (Settings)، مقادیرِ گام‌های پیشین (Inputs)، ایتبس، اتوکد و لاگ.</summary>
     public class ControlContext
     {
-        readonly Action<string> _log;
+        Action<string> _log;
 
         public ControlContext(Action<string> log)
         {
@@ -15,6 +15,11 @@ namespace Etabs.Sdk
             Settings = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             Inputs = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         }
+
+        /// <summary>زمینه‌ای که لاگش با Logger داده می‌شود (deltaexport).</summary>
+        public ControlContext() : this(null) { }
+
+        public Action<string> Logger { get { return _log; } set { _log = value ?? delegate(string s) { }; } }
 
         public string ModelPath { get; set; }
         public string OutputFolder { get; set; }

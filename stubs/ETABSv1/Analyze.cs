@@ -26,6 +26,25 @@ namespace ETABSv1
 
         public int CreateAnalysisModel() { return M.IsOpen ? 0 : 1; }
 
+        /// <summary>Solver options (kept with the open model, not saved); only the stiffness case means anything here.</summary>
+        public int GetSolverOption_3(ref int SolverType, ref int SolverProcessType, ref int NumberParallelRuns, ref int ResponseFileSizeMaxMB,
+            ref int NumberAnalysisThreads, ref string StiffCase)
+        {
+            object v;
+            int[] o = M.Options.TryGetValue("SolverOption", out v) ? (int[])v : new int[5];
+            SolverType = o[0]; SolverProcessType = o[1]; NumberParallelRuns = o[2]; ResponseFileSizeMaxMB = o[3]; NumberAnalysisThreads = o[4];
+            StiffCase = M.Options.TryGetValue("StiffCase", out v) ? (string)v : "";
+            return 0;
+        }
+
+        public int SetSolverOption_3(int SolverType, int SolverProcessType, int NumberParallelRuns, int ResponseFileSizeMaxMB,
+            int NumberAnalysisThreads, string StiffCase = "")
+        {
+            M.Options["SolverOption"] = new[] { SolverType, SolverProcessType, NumberParallelRuns, ResponseFileSizeMaxMB, NumberAnalysisThreads };
+            M.Options["StiffCase"] = StiffCase ?? "";
+            return 0;
+        }
+
         public int DeleteResults(string Name, bool All = false) { M.Analyzed = false; M.Locked = false; return 0; }
 
         public int SetRunCaseFlag(string Name, bool Run, bool All = false)

@@ -95,6 +95,29 @@ namespace ETABSv1
             return 0;
         }
 
+        /// <summary>Removes the area with its assignments and loads (its points stay).</summary>
+        public int Delete(string Name, eItemType ItemType = eItemType.Objects)
+        {
+            var a = ItemType == eItemType.Objects ? Get(Name) : null;
+            if (a == null) return 1;
+            var t0 = M.Table(a.Wall ? Schema.Walls : Schema.Floors);
+            t0.RemoveWhere(new[] { "UniqueName" }, new[] { a.Name });
+            foreach (var t in M.TablesStartingWith("Area Assignments - ").Concat(M.TablesStartingWith("Area Load Assignments - ")).ToList())
+                t.RemoveWhere(new[] { "UniqueName" }, new[] { a.Name });
+            M.Touch();
+            return 0;
+        }
+
+        public int GetDiaphragm(string Name, ref string DiaphragmName)
+        {
+            var a = Get(Name);
+            if (a == null) return 1;
+            var t = M.Table(Schema.AreaDiaphragms);
+            var r = t == null ? null : t.Find("UniqueName", a.Name);
+            DiaphragmName = r == null || t.Get(r, "Diaphragm") == "" ? "None" : t.Get(r, "Diaphragm");
+            return 0;
+        }
+
         public int GetNameList(ref int NumberNames, ref string[] MyName)
         {
             MyName = All().Select(a => a.Name).ToArray();

@@ -44,6 +44,14 @@ namespace ETABSv1
             return 0;
         }
 
+        public int GetEccentricity(string Name, ref double Eccen)
+        {
+            var t = T; var r = t == null ? null : t.Find("Name", Name);
+            if (r == null) return 1;
+            Eccen = t.Num(r, "EccenRatio");
+            return 0;
+        }
+
         /// <summary>Replaces the applied accelerations: direction (U1/U2/U3), function, scale factor (present units: length/s²), coordinate system, angle.</summary>
         public int SetLoads(string Name, int NumberLoads, ref string[] LoadName, ref string[] Func, ref double[] SF, ref string[] CSys, ref double[] Ang)
         {

@@ -3,6 +3,7 @@
 // "Concrete Frame Design Preferences - <code>" table. Only the called members.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ETABSv1
 {
@@ -16,7 +17,7 @@ namespace ETABSv1
         static readonly Dictionary<int, string> OverwriteItems = new Dictionary<int, string> { { 1, "Framing Type" } };
         static readonly string[] FramingTypes = { "", "Sway Special", "Sway Intermediate", "Sway Ordinary", "Non-Sway" };
         static readonly Dictionary<int, string> PreferenceItems = new Dictionary<int, string>
-        { { 1, "Multi-Response Case Design" }, { 5, "Seismic Design Category" }, { 6, "Design System Omega0" }, { 7, "Design System Rho" }, { 8, "Design System Sds" } };
+        { { 1, "Multi-Response Case Design" }, { 5, "Seismic Design Category" }, { 6, "Design System Omega0" }, { 7, "Design System Rho" }, { 8, "Design System Sds" }, { 15, "Phi (Joint Shear)" } };
 
         /// <summary>Item 1 = Framing Type (1 Sway Special … 4 Non-Sway); applies to the named frame (Objects).</summary>
         public int SetOverwrite(string Name, int Item, double Value, eItemType ItemType = eItemType.Objects)
@@ -44,6 +45,17 @@ namespace ETABSv1
             else t.Set(t.Rows.Count == 0 ? t.NewRow() : t.Rows[0], field, Value);
             M.Touch();
             return 0;
+        }
+
+        /// <summary>The preference's value in the code's table; 1 when the table or the field has none.</summary>
+        public int GetPreference(int Item, ref double Value)
+        {
+            string field;
+            var t = M.Table(cDesignConcrete.Prefix + _code);
+            if (t == null || !PreferenceItems.TryGetValue(Item, out field)) return 1;
+            string text = t.Col("Item") >= 0 ? t.Rows.Where(r => t.Get(r, "Item") == field).Select(r => t.Get(r, "Value")).FirstOrDefault()
+                : t.Rows.Count > 0 ? t.Get(t.Rows[0], field) : null;
+            return double.TryParse(text, System.Globalization.NumberStyles.Float, ModelStore.CI, out Value) ? 0 : 1;
         }
     }
 }

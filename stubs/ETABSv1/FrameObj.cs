@@ -188,6 +188,79 @@ namespace ETABSv1
             return 0;
         }
 
+        /// <summary>Removes the frame with its assignments and loads (its points stay).</summary>
+        public int Delete(string Name, eItemType ItemType = eItemType.Objects)
+        {
+            var fs = Targets(Name, ItemType);
+            if (fs.Count == 0) return 1;
+            foreach (var f in fs)
+            {
+                f.Table.Rows.Remove(f.Row);
+                foreach (var t in M.TablesStartingWith("Frame Assignments - ").Concat(M.TablesStartingWith("Frame Loads - ")).ToList())
+                    t.RemoveWhere(new[] { "UniqueName" }, new[] { f.Name });
+            }
+            M.Touch();
+            return 0;
+        }
+
+        /// <summary>Cardinal point (1-11) and end offsets (present units) in "Frame Assignments - Insertion Point".</summary>
+        public int SetInsertionPoint(string Name, int CardinalPoint, bool Mirror2, bool StiffTransform, ref double[] Offset1, ref double[] Offset2,
+            string CSys = "Local", eItemType ItemType = eItemType.Objects)
+        {
+            if (CardinalPoint < 1 || CardinalPoint > 11 || Offset1 == null || Offset2 == null || Offset1.Length < 3 || Offset2.Length < 3) return 1;
+            double[] o1 = Offset1, o2 = Offset2;
+            return AssignEach(Name, ItemType, "Frame Assignments - Insertion Point", (t, r, f) =>
+            {
+                t.Set(r, "Cardinal Point", CardinalPoint.ToString(ModelStore.CI)); t.Set(r, "Mirror2", Mirror2 ? "Yes" : "No");
+                t.Set(r, "StiffTransform", StiffTransform ? "Yes" : "No"); t.Set(r, "CoordSys", CSys ?? "Local");
+                string[] ax = { "X", "Y", "Z" };
+                for (int i = 0; i < 3; i++) { t.Set(r, "Offset" + ax[i] + "I", M.In(o1[i], 1)); t.Set(r, "Offset" + ax[i] + "J", M.In(o2[i], 1)); }
+            });
+        }
+
+        /// <summary>Reads "Frame Assignments - Insertion Point"; a frame without a row sits at its centroid (10) with no offsets.</summary>
+        public int GetInsertionPoint(string Name, ref int CardinalPoint, ref bool Mirror2, ref bool StiffTransform, ref double[] Offset1, ref double[] Offset2,
+            ref string CSys)
+        {
+            var f = Get(Name);
+            if (f == null) return 1;
+            var t = M.Table("Frame Assignments - Insertion Point");
+            var r = t == null ? null : t.Find("UniqueName", f.Name);
+            CardinalPoint = r == null || t.Get(r, "Cardinal Point") == "" ? 10 : (int)t.Num(r, "Cardinal Point");
+            Mirror2 = r != null && ModelStore.IsYes(t.Get(r, "Mirror2"));
+            StiffTransform = r != null && ModelStore.IsYes(t.Get(r, "StiffTransform"));
+            CSys = r == null || t.Get(r, "CoordSys") == "" ? "Local" : t.Get(r, "CoordSys");
+            Offset1 = new double[3]; Offset2 = new double[3];
+            string[] ax = { "X", "Y", "Z" };
+            for (int i = 0; i < 3 && r != null; i++) { Offset1[i] = M.Out(t.Num(r, "Offset" + ax[i] + "I"), 1); Offset2[i] = M.Out(t.Num(r, "Offset" + ax[i] + "J"), 1); }
+            return 0;
+        }
+
+        /// <summary>
+        /// Local to global direction cosines, row by row (global = M × local): axis 1 from I to J; axis 2 upward
+        /// in the vertical plane of axis 1 (global X for a vertical frame); axis 3 = 1 × 2; 2 and 3 turned by the local axis angle.
+        /// </summary>
+        public int GetTransformationMatrix(string Name, ref double[] Value, bool IsGlobal = true)
+        {
+            var f = Get(Name);
+            double x1, y1, z1, x2, y2, z2;
+            if (f == null || !_sap.PointObj.Coord(f.PtI, out x1, out y1, out z1) || !_sap.PointObj.Coord(f.PtJ, out x2, out y2, out z2)) return 1;
+            double len = Math.Sqrt((x2 - x1) * (x2 - x1) + (y2 - y1) * (y2 - y1) + (z2 - z1) * (z2 - z1));
+            if (len <= 0) return 1;
+            double[] a1 = { (x2 - x1) / len, (y2 - y1) / len, (z2 - z1) / len }, a2;
+            double plan = Math.Sqrt(a1[0] * a1[0] + a1[1] * a1[1]);
+            if (plan < 1e-3) a2 = new[] { 1.0, 0, 0 };
+            else a2 = new[] { -a1[0] * a1[2] / plan, -a1[1] * a1[2] / plan, plan };
+            double[] a3 = { a1[1] * a2[2] - a1[2] * a2[1], a1[2] * a2[0] - a1[0] * a2[2], a1[0] * a2[1] - a1[1] * a2[0] };
+            double ang = 0; bool adv = false;
+            GetLocalAxes(Name, ref ang, ref adv);
+            double c = Math.Cos(ang * Math.PI / 180), s = Math.Sin(ang * Math.PI / 180);
+            var b2 = new double[3]; var b3 = new double[3];
+            for (int i = 0; i < 3; i++) { b2[i] = c * a2[i] + s * a3[i]; b3[i] = -s * a2[i] + c * a3[i]; }
+            Value = new[] { a1[0], b2[0], b3[0], a1[1], b2[1], b3[1], a1[2], b2[2], b3[2] };
+            return 0;
+        }
+
         public int GetNameList(ref int NumberNames, ref string[] MyName)
         {
             MyName = All().Select(f => f.Name).ToArray();
@@ -234,7 +307,8 @@ namespace ETABSv1
         /// <summary>Assigns a section: the frame's row in "Frame Assignments - Section Properties" (and the summary's analysis/design section).</summary>
         public int SetSection(string Name, string PropName, eItemType ItemType = eItemType.Objects, double SVarRelStartLoc = 0, double SVarTotalLength = 0)
         {
-            if (!_sap.PropFrame.Exists(PropName)) return 1;
+            // "None" is ETABS's null section (a frame that carries nothing)
+            if (!_sap.PropFrame.Exists(PropName) && !string.Equals(PropName, "None", StringComparison.OrdinalIgnoreCase)) return 1;
             int ret = AssignEach(Name, ItemType, Schema.FrameSections, (t, r, f) =>
             {
                 t.Set(r, "Shape", _sap.PropFrame.ShapeOf(PropName));
@@ -302,7 +376,7 @@ namespace ETABSv1
                 t.Set(r, "OffsetOption", AutoOffset ? "Auto" : "User");
                 t.Set(r, "OffsetI", AutoOffset ? 0 : M.In(Length1, 1));
                 t.Set(r, "OffsetJ", AutoOffset ? 0 : M.In(Length2, 1));
-                t.Set(r, "RigidFact", RZ);
+                t.Set(r, "Rigid Factor", RZ);
             });
         }
 
@@ -315,7 +389,7 @@ namespace ETABSv1
             AutoOffset = r == null || !string.Equals(t.Get(r, "OffsetOption"), "User", StringComparison.OrdinalIgnoreCase);
             Length1 = r == null ? 0 : M.Out(t.Num(r, "OffsetI"), 1);
             Length2 = r == null ? 0 : M.Out(t.Num(r, "OffsetJ"), 1);
-            RZ = r == null ? 0 : t.Num(r, "RigidFact");
+            RZ = r == null ? 0 : t.Num(r, "Rigid Factor");
             return 0;
         }
 
@@ -455,6 +529,17 @@ namespace ETABSv1
             var f = Get(Name);
             if (f == null) return 1;
             DesignOrientation = f.Kind == "Column" ? eFrameDesignOrientation.Column : f.Kind == "Beam" ? eFrameDesignOrientation.Beam : eFrameDesignOrientation.Brace;
+            return 0;
+        }
+
+        /// <summary>By the section's material: 1 steel frame design, 2 concrete frame design, 7 no design.</summary>
+        public int GetDesignProcedure(string Name, ref int MyType)
+        {
+            var f = Get(Name);
+            if (f == null) return 1;
+            string mat = ""; eMatType type = eMatType.NoDesign; int color = 0; string notes = "", guid = "";
+            if (_sap.PropFrame.GetMaterial(SectionOf(f), ref mat) != 0 || _sap.PropMaterial.GetMaterial(mat, ref type, ref color, ref notes, ref guid) != 0) type = eMatType.NoDesign;
+            MyType = type == eMatType.Steel ? 1 : type == eMatType.Concrete ? 2 : 7;
             return 0;
         }
     }

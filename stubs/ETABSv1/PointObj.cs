@@ -130,6 +130,40 @@ namespace ETABSv1
             return 0;
         }
 
+        /// <summary>Uncoupled point spring (U1..R3, present units) from "Joint Assignments - Springs" (UniqueName, Spring Property) and
+        /// "Spring Property Definitions - Point Springs" (Name, UX..RZ); all zero for a point without a spring.</summary>
+        public int GetSpring(string Name, ref double[] k)
+        {
+            if (Row(Name) == null) return 1;
+            k = new double[6];
+            var a = M.Table("Joint Assignments - Springs");
+            var r = a == null ? null : a.Find("UniqueName", Name);
+            var p = M.Table("Spring Property Definitions - Point Springs");
+            var pr = r == null || p == null ? null : p.Find("Name", a.Get(r, "Spring Property", "SpringProp"));
+            string[] dof = { "UX", "UY", "UZ", "RX", "RY", "RZ" };
+            if (pr != null) for (int i = 0; i < 6; i++) k[i] = M.Out(p.Num(pr, dof[i]), i < 3 ? -1 : 1, 1);
+            return 0;
+        }
+
+        /// <summary>The stand-in keeps uncoupled springs only.</summary>
+        public int IsSpringCoupled(string Name, ref bool IsCoupled)
+        {
+            if (Row(Name) == null) return 1;
+            IsCoupled = false;
+            return 0;
+        }
+
+        /// <summary>The 21-term upper triangle of the spring matrix: the uncoupled values on its diagonal.</summary>
+        public int GetSpringCoupled(string Name, ref double[] k)
+        {
+            double[] u = null;
+            if (GetSpring(Name, ref u) != 0) return 1;
+            k = new double[21];
+            int[] diag = { 0, 6, 11, 15, 18, 20 };
+            for (int i = 0; i < 6; i++) k[diag[i]] = u[i];
+            return 0;
+        }
+
         public int GetRestraint(string Name, ref bool[] Value)
         {
             if (Row(Name) == null) return 1;

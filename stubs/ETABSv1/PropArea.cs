@@ -92,6 +92,54 @@ namespace ETABSv1
             return 0;
         }
 
+        public int GetSlabRibbed(string Name, ref double OverallDepth, ref double SlabThickness, ref double StemWidthTop, ref double StemWidthBot, ref double RibSpacing, ref int RibsParallelTo)
+        {
+            var r = Row(Schema.SlabProps, Name);
+            var t = M.Table(Schema.SlabProps);
+            if (r == null || t.Get(r, "SlabType") != eSlabType.Ribbed.ToString()) return 1;
+            OverallDepth = M.Out(t.Num(r, "OverallDepth"), 1); SlabThickness = M.Out(t.Num(r, "Thickness"), 1);
+            StemWidthTop = M.Out(t.Num(r, "StemWidthTop"), 1); StemWidthBot = M.Out(t.Num(r, "StemWidthBot"), 1);
+            RibSpacing = M.Out(t.Num(r, "RibSpacing"), 1); RibsParallelTo = t.Get(r, "RibsParallelTo") == "Local 2" ? 2 : 1;
+            return 0;
+        }
+
+        public int GetSlabWaffle(string Name, ref double OverallDepth, ref double SlabThickness, ref double StemWidthTop, ref double StemWidthBot, ref double RibSpacingDir1, ref double RibSpacingDir2)
+        {
+            var r = Row(Schema.SlabProps, Name);
+            var t = M.Table(Schema.SlabProps);
+            if (r == null || t.Get(r, "SlabType") != eSlabType.Waffle.ToString()) return 1;
+            OverallDepth = M.Out(t.Num(r, "OverallDepth"), 1); SlabThickness = M.Out(t.Num(r, "Thickness"), 1);
+            StemWidthTop = M.Out(t.Num(r, "StemWidthTop"), 1); StemWidthBot = M.Out(t.Num(r, "StemWidthBot"), 1);
+            RibSpacingDir1 = M.Out(t.Num(r, "RibSpacing"), 1); RibSpacingDir2 = M.Out(t.Num(r, "RibSpacing2"), 1);
+            return 0;
+        }
+
+        public int GetDeck(string Name, ref eDeckType DeckType, ref eShellType ShellType, ref string DeckMatProp, ref double Thickness, ref int Color, ref string Notes, ref string GUID)
+        {
+            var r = Row(Schema.DeckProps, Name);
+            if (r == null) return 1;
+            var t = M.Table(Schema.DeckProps);
+            eDeckType dt; eShellType sh;
+            DeckType = Enum.TryParse(t.Get(r, "DeckType"), true, out dt) ? dt : eDeckType.Filled;
+            ShellType = Enum.TryParse(t.Get(r, "ModelingType").Replace(" ", ""), true, out sh) ? sh : eShellType.ShellThin;
+            DeckMatProp = t.Get(r, "Material"); Thickness = M.Out(t.Num(r, "Thickness"), 1);
+            Color = (int)t.Num(r, "Color"); Notes = t.Get(r, "Notes"); GUID = t.Get(r, "GUID");
+            return 0;
+        }
+
+        public int GetDeckFilled(string Name, ref double SlabDepth, ref double RibDepth, ref double RibWidthTop, ref double RibWidthBot, ref double RibSpacing,
+            ref double ShearThickness, ref double UnitWeight, ref double ShearStudDia, ref double ShearStudHt, ref double ShearStudFu)
+        {
+            var r = Row(Schema.DeckProps, Name);
+            var t = M.Table(Schema.DeckProps);
+            if (r == null || t.Get(r, "DeckType") != eDeckType.Filled.ToString()) return 1;
+            SlabDepth = M.Out(t.Num(r, "SlabDepth"), 1); RibDepth = M.Out(t.Num(r, "RibDepth"), 1);
+            RibWidthTop = M.Out(t.Num(r, "RibWidthTop"), 1); RibWidthBot = M.Out(t.Num(r, "RibWidthBot"), 1); RibSpacing = M.Out(t.Num(r, "RibSpacing"), 1);
+            ShearThickness = M.Out(t.Num(r, "ShearThickness"), 1); UnitWeight = M.Out(t.Num(r, "UnitWeight"), -2, 1);
+            ShearStudDia = M.Out(t.Num(r, "StudDia"), 1); ShearStudHt = M.Out(t.Num(r, "StudHeight"), 1); ShearStudFu = M.Out(t.Num(r, "StudFu"), -2, 1);
+            return 0;
+        }
+
         public int SetDeck(string Name, eDeckType DeckType, eShellType ShellType, string DeckMatProp, double Thickness, int Color = -1, string Notes = "", string GUID = "")
         {
             if (string.IsNullOrWhiteSpace(Name) || Thickness <= 0) return 1;

@@ -94,6 +94,25 @@ namespace ETABSv1
             return 0;
         }
 
+        /// <summary>Modal periods from "Modal Periods And Frequencies" (Case, Mode, Period, Frequency, CircFreq, Eigenvalue), selected cases only.</summary>
+        public int ModalPeriod(ref int NumberResults, ref string[] LoadCase, ref string[] StepType, ref double[] StepNum, ref double[] Period,
+            ref double[] Frequency, ref double[] CircFreq, ref double[] EigenValue)
+        {
+            _sap.Alive();
+            if (!M.Analyzed) return 1;
+            var t = M.ResultTable("Modal Periods And Frequencies");
+            var rows = Selected(t, "Case");
+            NumberResults = rows.Count;
+            LoadCase = rows.Select(r => t.Get(r, "Case", "Output Case")).ToArray();
+            StepType = rows.Select(r => "Mode").ToArray();
+            StepNum = rows.Select(r => t.Num(r, "Mode", "Step Number")).ToArray();
+            Period = rows.Select(r => t.Num(r, "Period")).ToArray();
+            Frequency = rows.Select(r => t.Num(r, "Frequency")).ToArray();
+            CircFreq = rows.Select(r => t.Num(r, "CircFreq")).ToArray();
+            EigenValue = rows.Select(r => t.Num(r, "Eigenvalue")).ToArray();
+            return 0;
+        }
+
         /// <summary>Story drifts from "Story Drifts" (Story, Output Case, Direction, Drift, Label, X, Y, Z), selected cases only.</summary>
         public int StoryDrifts(ref int NumberResults, ref string[] Story, ref string[] LoadCase, ref string[] StepType, ref double[] StepNum,
             ref string[] Direction, ref double[] Drift, ref string[] Label, ref double[] X, ref double[] Y, ref double[] Z)

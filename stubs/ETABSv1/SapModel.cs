@@ -18,6 +18,7 @@ namespace ETABSv1
             Story = new cStory(this);
             FrameObj = new cFrameObj(this);
             PointObj = new cPointObj(this);
+            PointElm = new cPointElm(this);
             AreaObj = new cAreaObj(this);
             PropFrame = new cPropFrame(this);
             PropMaterial = new cPropMaterial(this);
@@ -34,6 +35,7 @@ namespace ETABSv1
             SelectObj = new cSelect(this);
             View = new cView(this);
             GroupDef = new cGroup(this);
+            GridSys = new cGridSys(this);
             PropRebar = new cPropRebar(this);
         }
 
@@ -43,6 +45,7 @@ namespace ETABSv1
         public cStory Story { get; private set; }
         public cFrameObj FrameObj { get; private set; }
         public cPointObj PointObj { get; private set; }
+        public cPointElm PointElm { get; private set; }
         public cAreaObj AreaObj { get; private set; }
         public cPropFrame PropFrame { get; private set; }
         public cPropMaterial PropMaterial { get; private set; }
@@ -59,6 +62,7 @@ namespace ETABSv1
         public cSelect SelectObj { get; private set; }
         public cView View { get; private set; }
         public cGroup GroupDef { get; private set; }
+        public cGridSys GridSys { get; private set; }
         public cPropRebar PropRebar { get; private set; }
 
         /// <summary>Throws like a dead COM object once ETABS has exited.</summary>

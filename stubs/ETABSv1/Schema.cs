@@ -102,7 +102,7 @@ namespace ETABSv1
             { FrameSummary, new[] { "Story", "Label", "UniqueName", "Design Type", "Length", "Analysis Section", "Design Section", "AxisAngle" } },
             { FrameLocalAxes, new[] { "Story", "Label", "UniqueName", "Angle" } },
             { FrameReleases, new[] { "Story", "Label", "UniqueName", "PI", "V2I", "V3I", "TI", "M2I", "M3I", "PJ", "V2J", "V3J", "TJ", "M2J", "M3J" } },
-            { FrameOffsets, new[] { "Story", "Label", "UniqueName", "OffsetOption", "OffsetI", "OffsetJ", "RigidFact" } },
+            { FrameOffsets, new[] { "Story", "Label", "UniqueName", "OffsetOption", "OffsetI", "OffsetJ", "Rigid Factor" } },
             { FrameModifiers, new[] { "Story", "Label", "UniqueName", "AMod", "A2Mod", "A3Mod", "JMod", "I2Mod", "I3Mod", "MMod", "WMod" } },
             { FramePiers, new[] { "Story", "Label", "UniqueName", "Pier Name" } },
             { FrameSpandrels, new[] { "Story", "Label", "UniqueName", "Spandrel Name" } },
