@@ -217,7 +217,7 @@ namespace Etabs.PluginHost
             var anyInstalled = false;
             foreach (var candidate in candidates)
             {
-                var type = Type.GetTypeFromProgID(candidate);
+                var type = TypeOfProgId(candidate);
                 if (type == null) continue;
                 anyInstalled = true;
 
@@ -248,6 +248,16 @@ namespace Etabs.PluginHost
             throw new InvalidOperationException(
                 "اتوکد روی این سیستم پیدا نشد. شناسه‌های بررسی‌شده: " + string.Join(" ، ", candidates) +
                 ". اگر اتوکد نصب است، یک بار آن را دستی اجرا کنید تا COM ثبت شود.");
+        }
+
+        /// <summary>
+        /// Mono has no COM activation: there the id names a .NET type, by default the one of the same
+        /// name in the AutoCAD stand-in (stubs/AutoCAD) beside the host.
+        /// </summary>
+        private static Type TypeOfProgId(string progId)
+        {
+            try { return Type.GetTypeFromProgID(progId); }
+            catch (NotImplementedException) { return Type.GetType(progId.Contains(",") ? progId : progId + ", AutoCAD"); }
         }
 
         ////////////////////////////////////////////////////////////

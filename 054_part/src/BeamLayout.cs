@@ -204,12 +204,12 @@ public static class BeamLayout
             double ny = (beam.X2 - beam.X1) / len;
             double hw = beam.T2 / 2.0;
             double hh = beam.T3 / 2.0;
-            // m[3], m[4] are used as the plan components of the width axis and m[6], m[7] as those
-            // of the depth axis. Each half side is scaled by how far its axis points along the
-            // plan normal. For example, with a 300 by 500 section, factors 0.866 and 0.5 give 2 ×
-            // (150 × 0.866 + 250 × 0.5) ≈ 510.
-            double projectedHalf = Math.Abs(m[3] * nx + m[4] * ny) * hw
-                                 + Math.Abs(m[6] * nx + m[7] * ny) * hh;
+            // The matrix is read by rows (global = M × local), so m[2], m[5] are the plan
+            // components of the width axis 3 and m[1], m[4] those of the depth axis 2. Each half
+            // side is scaled by how far its axis points along the plan normal. For example, with a
+            // 300 by 500 section, factors 0.866 and 0.5 give 2 × (150 × 0.866 + 250 × 0.5) ≈ 510.
+            double projectedHalf = Math.Abs(m[2] * nx + m[5] * ny) * hw
+                                 + Math.Abs(m[1] * nx + m[4] * ny) * hh;
             double width = 2.0 * projectedHalf;
             // عرض ناچیز: همان عرض مقطع
             return width > 1.0 ? width : beam.T2;

@@ -6,6 +6,9 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
+// Mono crashes (SIGSEGV) when several test threads start host processes at once: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Host.Tests
 {
     /// <summary>Runs the built plug-in host on a job.json, as the desktop program does.</summary>

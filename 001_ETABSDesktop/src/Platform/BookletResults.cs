@@ -43,18 +43,18 @@ namespace ETABS.Desktop.Platform
                     var file = string.Format("{0:00}-{1}.json", i + 1, Safe(s.ControlId));
                     steps.Add(new
                     {
-                        index = i + 1,
-                        controlId = s.ControlId,
-                        title = s.Title,
-                        ran = s.Ran,
-                        passed = s.Passed,
-                        summary = s.Summary,
-                        file = file,
+                        Index = i + 1,
+                        ControlId = s.ControlId,
+                        Title = s.Title,
+                        Ran = s.Ran,
+                        Passed = s.Passed,
+                        Summary = s.Summary,
+                        File = file,
                     });
 
                     if (s.Result == null) continue;
                     var json = JsonConvert.SerializeObject(
-                        new { index = i + 1, controlId = s.ControlId, title = s.Title, ran = s.Ran, result = s.Result },
+                        new { Index = i + 1, ControlId = s.ControlId, Title = s.Title, Ran = s.Ran, Result = s.Result },
                         Formatting.Indented);
                     json = Relocate(json, sharedFolder, outcome.OutputFolder);
                     // A control may report into its own folder rather than the shared pack folder.
@@ -71,27 +71,27 @@ namespace ETABS.Desktop.Platform
                         object v;
                         if (f != null && !string.IsNullOrWhiteSpace(f.Key)
                             && formValues.TryGetValue(f.Key, out v))
-                            vars.Add(new { key = f.Key, title = f.Title, unit = f.Unit, group = f.Group, type = f.Type, value = v });
+                            vars.Add(new { Key = f.Key, Title = f.Title, Unit = f.Unit, Group = f.Group, Type = f.Type, Value = v });
                     }
                 }
                 else if (formValues != null)
                 {
                     foreach (var kv in formValues)
-                        vars.Add(new { key = kv.Key, title = kv.Key, value = kv.Value });
+                        vars.Add(new { Key = kv.Key, Title = kv.Key, Value = kv.Value });
                 }
 
                 var packJson = JsonConvert.SerializeObject(new
                 {
-                    pack = pack == null ? null : pack.Id,
-                    title = pack == null ? null : pack.Title,
-                    version = pack == null ? null : pack.Version,
-                    savedAt = DateTime.Now,
-                    ok = outcome.Ok,
-                    stopped = outcome.Stopped,
-                    summary = outcome.Summary,
-                    variables = vars,
-                    values = outcome.Values,
-                    steps = steps,
+                    Pack = pack == null ? null : pack.Id,
+                    PackTitle = pack == null ? null : pack.Title,
+                    PackVersion = pack == null ? null : pack.Version,
+                    SavedAt = DateTime.Now,
+                    Ok = outcome.Ok,
+                    Stopped = outcome.Stopped,
+                    Summary = outcome.Summary,
+                    Form = vars,
+                    Values = outcome.Values,
+                    Steps = steps,
                 }, Formatting.Indented);
                 packJson = Relocate(packJson, sharedFolder, outcome.OutputFolder);
 

@@ -63,7 +63,7 @@ namespace ETABS.Desktop.Platform
             Ensure(1);
         }
 
-        public async Task<bool> Prepare(Desktop.Hosting.ControlManifest manifest,
+        public async Task<bool> Prepare(ControlManifest manifest,
                                         Dictionary<string, object> settings,
                                         bool attach, bool fast, bool hidden)
         {

@@ -1619,6 +1619,17 @@ namespace ETABS.Desktop.Platform
                 return;
 
             var path = result.ModelPath;
+            // Without WPF in the process (Mono) there is no UI thread to hand over to.
+            if (!AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "PresentationFramework"))
+            {
+                ProjectSession.AdvanceModel(title, path);
+                return;
+            }
+            AdvanceOnUi(title, path);
+        }
+
+        private static void AdvanceOnUi(string title, string path)
+        {
             var ui = Application.Current == null ? null : Application.Current.Dispatcher;
             if (ui == null || ui.CheckAccess())
                 ProjectSession.AdvanceModel(title, path);

@@ -218,8 +218,8 @@ namespace ETABS.Desktop.Views
 
                 // پشتیبانی از مدل‌های چندتایی
                 var result = Etabs16ExportService.ExportPackOrSingleForEtabs16(
-                    originalV16Path: orig,
-                    finalV21Path: finalModel);
+                    originalEdbOrTextPath: orig,
+                    finalV21EdbOrTextPath: finalModel);
 
                 // The plural wording is used only for two or more packages; zero or one uses the
                 // single-model text. For example, three paths give a banner naming 3 models.

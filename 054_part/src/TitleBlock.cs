@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using Etabs.Sdk;
+
+/// <summary>
+/// What every drawing plug-in writes in its title block - brand, project, designer - and
+/// where the finished drawing is saved.
+/// </summary>
+public static class TitleBlock
+{
+    /// <summary>Titles of the sheets drawn in this run; the first one names the saved file.</summary>
+    public static readonly List<string> Drawn = new List<string>();
+
+    /// <summary>The brand name, from the environment; without it Eldafen.</summary>
+    public static string Brand { get { return BrandEnv("APP_BRAND_NAME", "Eldafen"); } }
+
+    /// <summary>The brand as written on the sheet.</summary>
+    public static string Logo { get { return BrandEnv("APP_BRAND_LOGO", "ELDAFEN"); } }
+
+    static string BrandEnv(string name, string fallback)
+    {
+        // If the variable cannot be read, the default brand is used.
+        try { string v = Environment.GetEnvironmentVariable(name); return string.IsNullOrWhiteSpace(v) ? fallback : v.Trim(); }
+        catch { return fallback; }
+    }
+
+    /// <summary>The project name from the form, else the model file's name.</summary>
+    public static string ProjectOf(ControlContext ctx)
+    {
+        string name = (ctx.GetText("ProjectName", "") ?? "").Trim();
+        if (name.Length > 0) return name;
+        return string.IsNullOrEmpty(ctx.ModelPath) ? "" : Path.GetFileNameWithoutExtension(ctx.ModelPath);
+    }
+
+    /// <summary>The designer from the form, else the engineer the program was set up with.</summary>
+    public static string DesignerOf(ControlContext ctx)
+    {
+        string name = (ctx.GetText("Designer", "") ?? "").Trim();
+        return name.Length > 0 ? name : (ctx.GetText("EngineerName", "") ?? "").Trim();
+    }
+
+    /// <summary>The sheet date from the form, else today.</summary>
+    public static string DateOf(ControlContext ctx)
+    {
+        string date = (ctx.GetText("SheetDate", "") ?? "").Trim();
+        return date.Length > 0 ? date : DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// Saves the drawing as Drawings\&lt;model&gt; - &lt;first sheet&gt;.dwg in the output folder and
+    /// returns its path; without saving it returns the path the drawing already has.
+    /// </summary>
+    public static string Finish(ControlContext ctx, bool save)
+    {
+        if (!save) return ctx.Cad.DrawingPath;
+        string folder = Path.Combine(ctx.OutputFolder, "Drawings");
+        Directory.CreateDirectory(folder);
+        string name = ProjectOf(ctx) + " - " + (Drawn.Count > 0 ? Drawn[0] : "DRAWING");
+        foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
+        string path = Path.Combine(folder, name + ".dwg");
+        ctx.Cad.SaveAs(path);
+        ctx.Log("نقشه ذخیره شد: " + path);
+        return path;
+    }
+}
