@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using ETABS.Core.Geo;
-using ETABS.Core.Io;
 
 /// <summary>
 /// Reads a layered structural DXF drawing — one drawing that holds the whole project: several

@@ -57,6 +57,7 @@ public class Control : IControl
         ctx.Log("تکیه‌گاه‌ها: " + d.Supports.Count + " (ستون " + d.Supports.Count(s => s.IsColumn) + "، دیوار " + d.WallList.Count + ")، کلیدهای بار: " + d.Keys.Count
             + " (مقاومت " + d.Keys.Count(k => k.Strength) + "، تنشِ مجاز " + d.Keys.Count(k => k.Service)
             + ")؛ ستونِ با مرکزِ جابه‌جا: " + d.ShiftedColumns);
+        foreach (string n in d.Notes) ctx.Log("⚠ " + n);
         // Soil pressure needs service combinations, and design needs strength combinations. A run
         // without either stops here.
         if (!d.Keys.Any(k => k.Service)) return ControlResult.Failed("ترکیبِ بارِ سرویس (تنشِ مجاز) در مدل نیست — فشارِ خاک بی آن کنترل نمی‌شود.");

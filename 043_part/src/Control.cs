@@ -144,7 +144,7 @@ public class Control : IControl
         }
         // ذخیرهٔ اختیاری (پیش‌فرض خاموش)
         string drawing = TitleBlock.Finish(ctx, ctx.GetBool("SaveDrawing", false));
-        bool inSet = TitleBlock.InSet(ctx);
+        bool inSet = TitleBlock.InSet(ctx) || ctx.GetBool("SaveDrawing", false);
         ControlResult r = ControlResult.Ok("نقشهٔ دیوار برشی کشیده شد — " + model.Piers.Count + " Pier، " + sheets.Elevations +
                      " نمای قائم، " + sheets.Sections + " مقطع، " + sheets.Sheets + " برگه (پلان، نما، مقطع، جدول). نقشه: " + drawing +
                      (inSet ? "" : " — ⚠ ذخیره نشده؛ در اتوکد Save بزنید (تا Save نزنید فایلِ روی دیسک خالی است)."));

@@ -33,7 +33,7 @@ public static class PlanWalls
             for (int q = ss.RowCount - 1; q >= 0; q--)
             {
                 double h = N(ss, q, "Height");
-                m.Stories.Add(new PlanStory { Name = S(ss, q, "Name"), Bottom = bottom, Top = bottom + h });
+                m.Stories.Add(new PlanStory { Name = S(ss, q, "Story"), Bottom = bottom, Top = bottom + h });
                 bottom += h;
             }
 

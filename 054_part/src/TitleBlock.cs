@@ -48,6 +48,13 @@ public static class TitleBlock
         return date.Length > 0 ? date : DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     }
 
+    /// <summary>The run is a step of a project chain, which keeps its values beside the model.</summary>
+    public static bool InSet(ControlContext ctx)
+    {
+        string model = ctx.ModelPath ?? "";
+        return model.Length > 0 && File.Exists(Path.Combine(Path.GetDirectoryName(model) ?? "", "_pack_values.json"));
+    }
+
     /// <summary>
     /// Saves the drawing as Drawings\&lt;model&gt; - &lt;first sheet&gt;.dwg in the output folder and
     /// returns its path; without saving it returns the path the drawing already has.

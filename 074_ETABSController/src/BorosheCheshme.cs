@@ -7,12 +7,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using ETABSv1;
 using ETABS.Core.Services;
-using ETABS.Core.Models;
-using InitialModel;
-using ETABS.Core.Calculation;
 using Newtonsoft.Json.Linq;
 using NLog;
-using ETABS.Reporting.Services;
 using ETABS.Core;
 namespace ETABS.Controller
 {

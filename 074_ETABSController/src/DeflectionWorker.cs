@@ -132,7 +132,7 @@ namespace ETABS.Controller
                             result2, settings,
                             System.IO.Path.GetFileNameWithoutExtension(filePath),
                             System.IO.Path.GetFileName(filePath));
-                        reports = new ReportRouter().GenerateAll(report, outputFolder, trySavePdf: true);
+                        reports = new ReportRouter().GenerateAll(report, outputFolder, generatePdf: true);
                         logger.LogInfo($"📄 Word: {reports.WordPath}");
                     }
                     catch (Exception reEx)

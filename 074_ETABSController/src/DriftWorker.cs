@@ -149,7 +149,7 @@ namespace ETABS.Controller
                         analysisResult, parameters,
                         System.IO.Path.GetFileNameWithoutExtension(filePath),
                         System.IO.Path.GetFileName(filePath));
-                    drReports = new ReportRouter().GenerateAll(report, reportDir, trySavePdf: true);
+                    drReports = new ReportRouter().GenerateAll(report, reportDir, generatePdf: true);
                 }
                 catch (Exception reEx)
                 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using ETABS.Controller;
-using BorosheCheshme;
+using SectionInfo = ETABS.Controller.BorosheCheshme.SectionInfo;
 
 namespace ETABS.Controller
 {

@@ -171,7 +171,7 @@ namespace ETABS.Controller
                         Path.GetFileName(filePath), _cappedLockedProblematic,
                         _upgradedDetails);
                     var router = new ETABS.Reporting.ReportRouter();
-                    reportPaths = router.GenerateAll(model, workingDirectory, progress: null, autoOpen: true);
+                    reportPaths = router.GenerateAll(model, workingDirectory);
                 }
                 catch (Exception reportEx)
                 {

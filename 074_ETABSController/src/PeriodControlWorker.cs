@@ -1,7 +1,6 @@
 using ETABS.Core.Logging;
 using ETABS.Core.Services;
 using ETABS.Models;
-using ETABS.Models.Standard2800;
 using ETABS.Reporting;
 using ETABS.Reporting.ReportTemplates;
 using Newtonsoft.Json;

@@ -169,7 +169,7 @@ namespace ETABS.Controller
                 {
                     string fileDisplayName = Path.GetFileNameWithoutExtension(filePath);
                     string fileName = Path.GetFileName(filePath);
-                    var report = ReportTemplates.RhoReportTemplate.Build(result, parameters, fileDisplayName, fileName);
+                    var report = Reporting.ReportTemplates.RhoReportTemplate.Build(result, parameters, fileDisplayName, fileName);
                     var router = new ReportRouter();
                     reportPaths = router.GenerateAll(report, folderPath);
                 }

@@ -1,4 +1,3 @@
-using ETABS.Core.Extensions;
 using ETABS.Core.Interfaces;
 using ETABS.Core.Logging;
 using ETABS.Core.Services;
@@ -157,7 +156,7 @@ namespace ETABS.Controller
                     ReportPaths reportPaths = null;
                     try
                     {
-                        var report = ReportTemplates.SCWBReportTemplate.Build(
+                        var report = Reporting.ReportTemplates.SCWBReportTemplate.Build(
                             result, settings,
                             Path.GetFileNameWithoutExtension(filePath),
                             Path.GetFileName(filePath));

@@ -86,6 +86,9 @@ namespace AutoCAD
             Name = Path.GetFileName(full);
         }
 
+        /// <summary>SaveAs with a file-format code: the stand-in writes DXF whatever the code.</summary>
+        public void SaveAs(string path, int format) { SaveAs(path); }
+
         public void Close(bool save)
         {
             if (save) Save();

@@ -413,6 +413,12 @@ namespace ETABSv1
             return 0;
         }
 
+        /// <summary>Selects the frame(s); nothing in the stand-in reads the selection, so only the name is checked.</summary>
+        public int SetSelected(string Name, bool Selected, eItemType ItemType = eItemType.Objects)
+        {
+            return Targets(Name, ItemType).Count > 0 ? 0 : 1;
+        }
+
         static readonly string[] Mods = { "AMod", "A2Mod", "A3Mod", "JMod", "I2Mod", "I3Mod", "MMod", "WMod" };
 
         /// <summary>Property modifiers: area, As2, As3, torsion, I22, I33, mass, weight.</summary>

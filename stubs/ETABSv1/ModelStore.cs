@@ -232,6 +232,13 @@ namespace ETABSv1
             return Analyzed ? ResultTable(name) : null;
         }
 
+        /// <summary>Puts an output table (served while the model is analysed).</summary>
+        public void PutResult(TableData t)
+        {
+            if (!_results.ContainsKey(t.Name)) _resultOrder.Add(t.Name);
+            _results[t.Name] = t;
+        }
+
         public void PutTable(TableData t)
         {
             if (!_tables.ContainsKey(t.Name)) _order.Add(t.Name);

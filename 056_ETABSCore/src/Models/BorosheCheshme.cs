@@ -5,6 +5,9 @@ namespace ETABS.Models
     /// <summary>نتیجهٔ کنترل برش چشمهٔ اتصال.</summary>
     public class BorosheCheshmeResult
     {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+        public string WorkingDirectory { get; set; }
         public int TotalColumns { get; set; }
         public int UpgradedColumns { get; set; }
         public int FailedColumns { get; set; }
@@ -15,6 +18,8 @@ namespace ETABS.Models
 
     public class BorosheCheshmeParameters
     {
+        public int MaxIterations { get; set; }
+        public string OutputFolder { get; set; }
         /// <summary>"2" قاب خمشی ویژه؛ هر مقدار دیگر متوسط.</summary>
         public string FramingType { get; set; }
         public double PhiJointShear { get; set; }

@@ -5,6 +5,7 @@ namespace ETABS.Models
     /// <summary>نتیجهٔ محاسبهٔ ناحیهٔ مرزی دیوارها.</summary>
     public class BoundaryZoneResponse
     {
+        public string ReportUrl { get; set; }
         public bool Success { get; set; }
         public string Message { get; set; }
         public int TotalPiers { get; set; }

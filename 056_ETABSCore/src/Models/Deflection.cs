@@ -5,6 +5,9 @@ namespace ETABS.Models
     /// <summary>نتیجهٔ کنترل حداقل ارتفاع تیرها (خیز).</summary>
     public class DeflectionCheckResponse
     {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+        public string ReportUrl { get; set; }
         public int ProcessedBeams { get; set; }
         public int CheckedBeams { get; set; }
         public int FailedBeams { get; set; }

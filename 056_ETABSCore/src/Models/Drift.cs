@@ -5,6 +5,10 @@ namespace ETABS.Models
     /// <summary>نتیجهٔ کنترل دریفت: گزارش تحلیل استاتیکی و دینامیکی (هرکدام ممکن است null باشد).</summary>
     public class DriftAnalysisResult
     {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+        public string ReportFilePath { get; set; }
+        public string WorkingDirectory { get; set; }
         public DriftReport StaticReport { get; set; }
         public DriftReport DynamicReport { get; set; }
     }
@@ -30,6 +34,7 @@ namespace ETABS.Models
 
     public class DriftAnalysisParameters
     {
+        public string OutputFolder { get; set; }
         public int FloorCount { get; set; }
         /// <summary>1 دینامیکی، 2 استاتیکی، غیر از آن هر دو.</summary>
         public int AnalysisType { get; set; }

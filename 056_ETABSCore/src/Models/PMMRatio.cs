@@ -15,6 +15,7 @@ namespace ETABS.Models
 
     public class PMMRatioParameters
     {
+        public string ColumnDimensionCaps { get; set; }
         public double PMMRatioLimit { get; set; }
         public int MaxIterations { get; set; }
     }

@@ -5,6 +5,10 @@ namespace ETABS.Models
     /// <summary>نتیجهٔ کنترل دورهٔ تناوب (کلیدهای مقایسه: "X" و "Y").</summary>
     public class PeriodControlResult
     {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+        public string ReportFilePath { get; set; }
+        public string WorkingDirectory { get; set; }
         public double BuildingHeight { get; set; }
         public PeriodData Periods { get; set; }
         public PeriodData LimitPeriods { get; set; }
@@ -32,6 +36,7 @@ namespace ETABS.Models
 
     public class PeriodControlParameters
     {
+        public string OutputFolder { get; set; }
         public double BuildingHeightMeters { get; set; }
         public BuildingParameters BuildingParameters { get; set; }
     }
@@ -59,6 +64,8 @@ namespace ETABS.Models
         SteelOrdinaryMomentFrame = 12,
         SteelConcentricBraced = 20,
         SteelEccentricBraced = 22,
+        /// <summary>سیستم دوگانهٔ فولادی (قاب خمشی با مهاربند).</summary>
+        StructuralSteelDual = 52,
         ConcreteSpecialShearWall = 30,
         ConcreteIntermediateShearWall = 32,
         Other = 99

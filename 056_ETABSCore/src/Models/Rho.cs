@@ -5,6 +5,10 @@ namespace ETABS.Models
     /// <summary>نتیجهٔ کنترل ضریب نامعینی ρ.</summary>
     public class RhoResult
     {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+        public string ReportFilePath { get; set; }
+        public string WorkingDirectory { get; set; }
         public double RhoCoefficient { get; set; }
         public bool IsIrregular { get; set; }
         public bool ConditionMet { get; set; }
@@ -16,5 +20,10 @@ namespace ETABS.Models
 
     public class RhoParameters
     {
+        public bool IsIrregular { get; set; }
+        public string TrussFloorName { get; set; }
+        public bool NeedCheck { get; set; }
+        public LoadCaseSettings LoadCaseSettings { get; set; }
+        public string OutputFolder { get; set; }
     }
 }

@@ -5,6 +5,9 @@ namespace ETABS.Models
     /// <summary>نتیجهٔ کنترل ستون قوی - تیر ضعیف.</summary>
     public class SCWBCheckResponse
     {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+        public string ReportFilePath { get; set; }
         public int TotalProblematic { get; set; }
         public int TotalUpgraded { get; set; }
         public int TotalIgnored { get; set; }

@@ -5,6 +5,8 @@ namespace ETABS.Models
     /// <summary>نتیجهٔ فاز اول کنترل ۵۰٪ دیوار برشی.</summary>
     public class ShearWall50Phase1Response
     {
+        public string ReportUrl { get; set; }
+        public string SavedFilePath { get; set; }
         public bool Success { get; set; }
         public string Message { get; set; }
         public bool IsWallCracked { get; set; }
@@ -14,6 +16,7 @@ namespace ETABS.Models
     /// <summary>نتیجهٔ فاز دوم: نسبت D/C هر دیوار.</summary>
     public class ShearWall50Phase2Response
     {
+        public string ReportUrl { get; set; }
         public bool Success { get; set; }
         public string Message { get; set; }
         public bool AllWallsOK { get; set; }

@@ -3,6 +3,9 @@ namespace ETABS.Models
     /// <summary>نتیجهٔ کنترل پیچش تیرها در دو تکرار.</summary>
     public class TorsionResult
     {
+        public string Message { get; set; }
+        public System.DateTime CompletedAt { get; set; }
+        public string ReportFolderPath { get; set; }
         public int Iteration1ProblematicBeamsCount { get; set; }
         public int Iteration2ProblematicBeamsCount { get; set; }
     }

@@ -5,6 +5,7 @@ namespace ETABS.Models
     /// <summary>نتیجهٔ کنترل ۲۵٪ قاب خمشی.</summary>
     public class Wall25CheckResponse
     {
+        public string ReportUrl { get; set; }
         public bool Success { get; set; }
         public string Message { get; set; }
         public int TotalIterations { get; set; }
