@@ -48,6 +48,20 @@ public static class TitleBlock
         return date.Length > 0 ? date : DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     }
 
+    /// <summary>The code of sheet no: the prefix and two digits, "F-" and 2 give "F-02".</summary>
+    public static string Code(ControlContext ctx, string prefix, int no)
+    {
+        return (prefix ?? "") + no.ToString("00", CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>The stamp of one sheet with the form's project, designer and date; the sheet counts as drawn.</summary>
+    public static SheetStamp From(ControlContext ctx, string title, string code, string scale, string plugin, string version)
+    {
+        if (!Drawn.Contains(title)) Drawn.Add(title);
+        return new SheetStamp { Title = title, Code = code, Scale = scale, Plugin = plugin, Version = version,
+            Project = ProjectOf(ctx), Designer = DesignerOf(ctx), Date = DateOf(ctx) };
+    }
+
     /// <summary>The run is a step of a project chain, which keeps its values beside the model.</summary>
     public static bool InSet(ControlContext ctx)
     {
@@ -71,4 +85,10 @@ public static class TitleBlock
         ctx.Log("نقشه ذخیره شد: " + path);
         return path;
     }
+}
+
+/// <summary>The title data of one sheet.</summary>
+public class SheetStamp
+{
+    public string Title = "", Code = "", Scale = "", Plugin = "", Version = "", Project = "", Designer = "", Date = "";
 }

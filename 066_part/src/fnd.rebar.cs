@@ -408,7 +408,7 @@ public static class FndRebar
     }
     static WStrip Rot(WStrip s, double a)
     {
-        var p = RotP(s.X1, s.Y1, a), q = RotP(s.X2, s.Y2, a);
+        double[] p = RotP(s.X1, s.Y1, a), q = RotP(s.X2, s.Y2, a);
         return new WStrip { Name = s.Name, Layer = s.Layer, X1 = p[0], Y1 = p[1], X2 = q[0], Y2 = q[1],
             WidthLeft = s.WidthLeft, WidthRight = s.WidthRight, Segment = s.Segment, Segments = s.Segments };
     }
@@ -417,7 +417,7 @@ public static class FndRebar
     /// </summary>
     static WSpan Rot(WSpan s, double a)
     {
-        var p = RotP(s.X1, s.Y1, a), q = RotP(s.X2, s.Y2, a);
+        double[] p = RotP(s.X1, s.Y1, a), q = RotP(s.X2, s.Y2, a);
         return new WSpan { Strip = s.Strip, SpanId = s.SpanId, Length = s.Length, X1 = p[0], Y1 = p[1], X2 = q[0], Y2 = q[1],
             TopStart = s.TopStart, TopMiddle = s.TopMiddle, TopEnd = s.TopEnd, BotStart = s.BotStart,
             BotMiddle = s.BotMiddle, BotEnd = s.BotEnd, TopMin = s.TopMin, BotMin = s.BotMin,
