@@ -62,6 +62,27 @@ public static class TitleBlock
             Project = ProjectOf(ctx), Designer = DesignerOf(ctx), Date = DateOf(ctx) };
     }
 
+    /// <summary>
+    /// Draws a sheet's frame from (x0, y0) to (x1, y1) and its title stamp in the lower right
+    /// corner; sizes are paper millimetres times the scale.
+    /// </summary>
+    public static void Sheet(ICad cad, double x0, double y0, double x1, double y1, double scale, SheetStamp s)
+    {
+        double m = 10 * scale, h = 2.5 * scale, row = 6 * scale, w = Math.Min(120 * scale, x1 - x0 - 2 * m);
+        cad.Layer("FORG_SHEET", 7);
+        cad.Polyline(new[] { x0, y0, x1, y0, x1, y1, x0, y1 }, true);
+        cad.Polyline(new[] { x0 + m, y0 + m, x1 - m, y0 + m, x1 - m, y1 - m, x0 + m, y1 - m }, true);
+        string[] lines = { s.Title, "SCALE: " + s.Scale + "    SHEET: " + s.Code, "DATE: " + s.Date, "DESIGNER: " + s.Designer,
+            "PROJECT: " + s.Project, Logo + "  " + s.Plugin + " v" + s.Version };
+        double sx = x1 - m - w, sy = y0 + m;
+        cad.Polyline(new[] { sx, sy, x1 - m, sy, x1 - m, sy + row * lines.Length, sx, sy + row * lines.Length }, true);
+        for (int i = 0; i < lines.Length; i++)
+        {
+            if (i > 0) cad.Line(sx, sy + row * i, x1 - m, sy + row * i);
+            cad.Text(lines[i], sx + h, sy + row * i + (row - h) / 2, h);
+        }
+    }
+
     /// <summary>The run is a step of a project chain, which keeps its values beside the model.</summary>
     public static bool InSet(ControlContext ctx)
     {

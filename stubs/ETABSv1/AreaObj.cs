@@ -133,6 +133,15 @@ namespace ETABSv1
             return 0;
         }
 
+        /// <summary>The analysis elements of an area: the stand-in does not mesh, so once analysed the one element is the object itself; none before.</summary>
+        public int GetElm(string Name, ref int nelm, ref string[] Elm)
+        {
+            var a = Get(Name);
+            if (a == null) return 1;
+            Elm = M.Analyzed ? new[] { a.Name } : new string[0]; nelm = Elm.Length;
+            return 0;
+        }
+
         public int GetLabelFromName(string Name, ref string Label, ref string Story)
         {
             var a = Get(Name);

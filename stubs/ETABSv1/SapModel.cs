@@ -37,6 +37,8 @@ namespace ETABSv1
             GroupDef = new cGroup(this);
             GridSys = new cGridSys(this);
             PropRebar = new cPropRebar(this);
+            AreaElm = new cAreaElm(this);
+            DesignConcreteSlab = new cDesignConcreteSlab(this);
         }
 
         public cFile File { get; private set; }
@@ -64,6 +66,8 @@ namespace ETABSv1
         public cGroup GroupDef { get; private set; }
         public cGridSys GridSys { get; private set; }
         public cPropRebar PropRebar { get; private set; }
+        public cAreaElm AreaElm { get; private set; }
+        public cDesignConcreteSlab DesignConcreteSlab { get; private set; }
 
         /// <summary>Throws like a dead COM object once ETABS has exited.</summary>
         internal void Alive()

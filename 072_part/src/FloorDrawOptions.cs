@@ -1,7 +1,7 @@
 /// <summary>
 /// Settings for one sheet; no field starts out null.
 /// </summary>
-public class WaffleDrawOptions
+public class FloorDrawOptions
 {
     public string ProjectName = "";
     public string Designer = "";
@@ -12,4 +12,8 @@ public class WaffleDrawOptions
     /// Not range-checked here.
     /// </summary>
     public double Clearance = 200.0;
+    /// <summary>"ETABS" or "SAFE".</summary>
+    public string Source = "";
+    /// <summary>Joist heel (precast bottom) thickness, mm.</summary>
+    public double HeelThickness = 50;
 }
