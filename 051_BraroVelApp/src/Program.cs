@@ -28,7 +28,7 @@ public static class Program
         FileAssociation.EnsureRegistered();
 
         var application = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
-        Theme.Install(application);
+        Views.Theme.Install(application);
         Tr.Install(application);
         application.DispatcherUnhandledException += OnUiError;
 

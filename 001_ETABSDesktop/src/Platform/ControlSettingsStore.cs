@@ -9,11 +9,11 @@ namespace ETABS.Desktop.Platform
 {
     /// <summary>
     /// The values last entered in a control's form, kept in PluginSettings\&lt;id&gt;.json under the data
-    /// folder together with the model they were entered for (key "__model").
+    /// folder together with the model they were entered for (key "_ModelKey").
     /// </summary>
     public static class ControlSettingsStore
     {
-        public const string ModelKeyName = "__model";
+        public const string ModelKeyName = "_ModelKey";
 
         public static string PathFor(string id)
         {
@@ -26,16 +26,27 @@ namespace ETABS.Desktop.Platform
         /// <summary>Keys the store and the pack runner keep for themselves, never form values.</summary>
         public static bool IsInternal(string key)
         {
-            return key != null && key.StartsWith("__", StringComparison.Ordinal);
+            return key != null && (key == ModelKeyName || key.StartsWith("__", StringComparison.Ordinal));
         }
 
-        /// <summary>Which model a set of values belongs to: the model file's name and the drawing, or null for neither.</summary>
-        public static string ModelKey(string modelPath, string drawing)
+        /// <summary>Which model a set of values belongs to: "model:" the model file's name (and the second value),
+        /// else "dwg:" the drawing's name, or null for neither.</summary>
+        public static string ModelKey(string modelPath, string drawing = null)
         {
             var model = string.IsNullOrWhiteSpace(modelPath) ? "" : Path.GetFileNameWithoutExtension(modelPath.Trim());
             var draw = (drawing ?? "").Trim();
             if (model.Length == 0 && draw.Length == 0) return null;
-            return (model + "|" + draw).ToLowerInvariant();
+            return (model.Length > 0 ? "model:" + model + (draw.Length > 0 ? "|" + draw : "") : "dwg:" + Path.GetFileName(draw)).ToLowerInvariant();
+        }
+
+        /// <summary>A field whose value names parts of one model (member labels, stories), so it belongs to that model only.</summary>
+        public static bool IsModelSpecific(ControlFormField field)
+        {
+            var key = field == null ? null : field.Key;
+            if (string.IsNullOrWhiteSpace(key) || field.Type != "text") return false;
+            foreach (var end in new[] { "Labels", "Beams", "Columns", "Piers", "Stories" })
+                if (key.EndsWith(end, StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
         }
 
         public static Dictionary<string, object> Load(string id)
@@ -50,7 +61,7 @@ namespace ETABS.Desktop.Platform
                 }
             }
             catch { }
-            return null;
+            return new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>Writes the values over the saved ones and records the model they were entered for.</summary>

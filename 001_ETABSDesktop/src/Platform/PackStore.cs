@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ETABS.Desktop.Platform
 {
@@ -26,5 +27,28 @@ namespace ETABS.Desktop.Platform
             "SDC", "SDS", "SD1", "Rho", "RhoX", "RhoY", "BaseStoryName", "SoftStoryLevel", "AjX", "AjY",
             "ColumnDimensionCaps", "OriginalPhiJointShear", "OriginalPhiJointShearCode", "LateralSystem",
         };
+
+        /// <summary>A control's id without its maker's prefix: "eldafen.concrete.scwb" → "concrete.scwb".</summary>
+        public static string Short(string id)
+        {
+            var dot = (id ?? "").IndexOf('.');
+            return dot < 0 ? id ?? "" : id.Substring(dot + 1);
+        }
+
+        /// <summary>One group of control settings for each installed pack, in the packs' order: the pack's title and its steps' short ids.</summary>
+        public static List<Category> Categories
+        {
+            get
+            {
+                return ControlRegistry.All.Where(m => m.IsPack).OrderBy(m => m.Order ?? int.MaxValue)
+                    .Select(m => new Category { Title = m.Title, Ids = m.Pack.Steps.Select(s => Short(s.ControlId)).ToList() }).ToList();
+            }
+        }
+
+        public class Category
+        {
+            public string Title;
+            public List<string> Ids;
+        }
     }
 }

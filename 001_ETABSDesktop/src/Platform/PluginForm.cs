@@ -72,7 +72,17 @@ namespace ETABS.Desktop.Platform
                 row.Input = new ComboBox { ItemsSource = f.Options ?? new List<string>(), IsEditable = f.Multi };
             else
                 row.Input = new TextBox { Padding = new Thickness(6, 4, 6, 4) };
-            panel.Children.Add(row.Input);
+            var pick = PickOf == null || MapPicker == null || !(row.Input is TextBox) ? null : PickOf(f);
+            if (pick != null)
+            {
+                // The map button hands the field's text to the picker and takes back what is picked.
+                var input = (TextBox)row.Input;
+                var map = new Button { Content = "🗺", Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+                map.Click += (s, e) => MapPicker(map, pick, input.Text, v => input.Text = v ?? "");
+                panel.Children.Add(input);
+                panel.Children.Add(map);
+            }
+            else panel.Children.Add(row.Input);
             if (!string.IsNullOrWhiteSpace(f.Hint))
                 panel.Children.Add(new TextBlock { Text = f.Hint, FontSize = 11, Opacity = 0.7, TextWrapping = TextWrapping.Wrap });
             var image = string.IsNullOrWhiteSpace(f.Image) || string.IsNullOrWhiteSpace(_folder) ? null : Path.Combine(_folder, f.Image);
@@ -107,7 +117,7 @@ namespace ETABS.Desktop.Platform
         {
             if (string.IsNullOrWhiteSpace(f.ShowIf)) return true;
             var parts = f.ShowIf.Split(new[] { '=' }, 2);
-            var current = (Text(parts[0].Trim()) ?? "").Trim();
+            var current = (Text(parts[0].Trim()) ?? (OuterValue == null ? null : OuterValue(parts[0].Trim())) ?? "").Trim();
             return parts.Length < 2 ? current.Length > 0 && current != "false" : string.Equals(current, parts[1].Trim(), StringComparison.OrdinalIgnoreCase);
         }
 
@@ -117,7 +127,7 @@ namespace ETABS.Desktop.Platform
         }
 
         /// <summary>The text a field shows now (bool as true/false), or null for no such field.</summary>
-        string Text(string key)
+        public string Text(string key)
         {
             var r = Find(key);
             if (r == null) return null;
@@ -206,10 +216,10 @@ namespace ETABS.Desktop.Platform
             return zero;
         }
 
-        public void FocusField(string key)
+        public bool FocusField(string key)
         {
             var r = Find(key);
-            if (r != null) r.Input.Focus();
+            return r != null && r.Input.Focus();
         }
 
         /// <summary>The label with each {Key} replaced by that field's value.</summary>
@@ -239,5 +249,41 @@ namespace ETABS.Desktop.Platform
             }
             return sb.ToString();
         }
+
+        /// <summary>The value of a field that stands in another form; ShowIf reads it when this form lacks the key.</summary>
+        public Func<string, string> OuterValue;
+
+        /// <summary>Opens a picker for a field: (source, pick, existing value, what to do with the picked value).</summary>
+        public delegate void Picker(FrameworkElement source, string pick, string existing, Action<string> picked);
+
+        /// <summary>Kept as a named delegate: a generic one over a WPF type would stop the class from loading where WPF is absent.</summary>
+        public static Picker MapPicker;
+
+        /// <summary>What a field picks on the map, or null for a field without a map button.</summary>
+        public static Func<ControlFormField, string> PickOf;
+
+        /// <summary>The row (label, input, note) that shows a field, or null.</summary>
+        public FrameworkElement RowOf(string key)
+        {
+            var r = Find(key);
+            return r == null ? null : r.Panel;
+        }
+
+        /// <summary>Applies the ShowIf rules and notes again, as after a change.</summary>
+        public void Reevaluate() { OnChanged(); }
+
+        /// <summary>True for no value, a blank text or a number that is zero.</summary>
+        public static bool IsZeroOrEmpty(object value)
+        {
+            double number;
+            var text = value is IFormattable n ? n.ToString(null, CultureInfo.InvariantCulture) : Convert.ToString(value);
+            return string.IsNullOrWhiteSpace(text) || (TryNumber(text, out number) && number == 0);
+        }
+
+        /// <summary>The digits made ASCII and the rest of the text left as it is.</summary>
+        public static string NormalizeDigitsOnly(string text) { return NormalizeDigits(text); }
+
+        /// <summary>A field's options come from its manifest alone: there is no other source to install.</summary>
+        public static void InstallDefaultSourceProvider() { }
     }
 }

@@ -10,7 +10,7 @@ namespace ETABS.Desktop.Views
     public static class SeismicReminder
     {
         /// <summary>True when the run should stop: some seismic inputs are zero and the engineer chose to fill them.</summary>
-        public static bool Stop(Window owner, IList<string> zeroKeys, Action<string> focus)
+        public static bool Stop(Window owner, IList<string> zeroKeys, Func<string, bool> focus)
         {
             if (zeroKeys == null || zeroKeys.Count == 0) return false;
             if (NiceDialog.Confirm(owner, Lang.T("seismic.zero.title"), Lang.T("seismic.zero.body", string.Join("، ", zeroKeys))))

@@ -36,7 +36,6 @@ namespace BraroVel.App.Services
         public static readonly CodeProfile Iran = new CodeProfile
         {
             Id = "IR", Country = "ir", Language = "fa",
-            Flow = FlowDirection.RightToLeft,
             Label = "فارسی · ایران",
             Subfolder = null,
             PluginsFolderName = "Plugins",
@@ -47,7 +46,6 @@ namespace BraroVel.App.Services
         public static readonly CodeProfile Canada = new CodeProfile
         {
             Id = "CA", Country = "ca", Language = "en",
-            Flow = FlowDirection.LeftToRight,
             Label = "English · Canada",
             Subfolder = "ca",
             PluginsFolderName = "Plugins.CA",
@@ -58,7 +56,6 @@ namespace BraroVel.App.Services
         public static readonly CodeProfile CanadaFr = new CodeProfile
         {
             Id = "CA-FR", Country = "ca", Language = "fr",
-            Flow = FlowDirection.LeftToRight,
             Label = "Français · Canada",
             Subfolder = "ca",                         // پروژه/اجرا/تنظیمات کاملاً مشترک
             PluginsFolderName = "Plugins.CA",         // موتور CSA مشترک — فقط واژ‌نگاشت UI فرق دارد
@@ -69,7 +66,6 @@ namespace BraroVel.App.Services
         public static readonly CodeProfile India = new CodeProfile
         {
             Id = "IN", Country = "in", Language = "en",
-            Flow = FlowDirection.LeftToRight,
             Label = "English · India",
             Subfolder = "in",
             PluginsFolderName = "Plugins.IN",
@@ -136,7 +132,8 @@ namespace BraroVel.App.Services
         public string Id { get; private set; }
         public string Country { get; private set; }
         public string Language { get; private set; }
-        public FlowDirection Flow { get; private set; }
+        /// <summary>Right to left for Iran only; computed, so the profile loads where WPF is absent.</summary>
+        public FlowDirection Flow => IsInternational ? FlowDirection.LeftToRight : FlowDirection.RightToLeft;
         public string Label { get; private set; }
         /// <summary>زیرپوشهٔ زیر ریشهٔ brarovel؛ null یعنی خودِ ریشه (صندوق ایران).</summary>
         public string Subfolder { get; private set; }

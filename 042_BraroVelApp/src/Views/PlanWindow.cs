@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using BraroVel.App.Services;
-using BraroVel.Core.Api;
 using Microsoft.Win32;
 
 namespace BraroVel.App.Views

@@ -1,5 +1,4 @@
 using System;
-using BraroVel.Desktop.Chain;
 
 namespace BraroVel.App.Services
 {
@@ -7,6 +6,8 @@ namespace BraroVel.App.Services
     {
         public const string Version = "5.9.2.13";
         public const bool SteelPublic = false;
+        /// <summary>Whether steel controls are offered (the same switch as SteelPublic).</summary>
+        public static bool ShowSteel => SteelPublic;
 
         public static LicenseInfo CurrentLicense;
 

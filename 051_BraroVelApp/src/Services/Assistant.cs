@@ -7,7 +7,6 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using BraroVel.Desktop;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

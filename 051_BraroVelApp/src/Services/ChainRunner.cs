@@ -58,7 +58,7 @@ namespace BraroVel.App.Services
             // mark this one as stopped.
             PluginRunner.CancelRequested = false;
             // پنجرهٔ پنهانِ بازمانده از انتخاب طبقه اینجا بسته می‌شود
-            Views.PlanPickWindow.CloseHiddenEtabs();
+            try { EtabsSessionCache.CloseCurrent(); } catch (Exception ex) { AppLog.Write("pick close: " + ex.Message); }
             var watch = Stopwatch.StartNew();
             Say("");
             Say("════════ " + step.Title + " ════════");
@@ -516,7 +516,7 @@ namespace BraroVel.App.Services
 
         // -------------------------------------------------------------
 
-        public UsageEvent Event(string kind, ChainStep step, StepOutcome outcome, int seconds)
+        public UsageEvent Event(string kind, ChainStep step = null, StepOutcome outcome = null, int seconds = 0)
         {
             var e = new UsageEvent
             {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using BraroVel.Core.Design;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

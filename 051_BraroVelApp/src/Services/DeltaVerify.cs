@@ -134,7 +134,7 @@ namespace BraroVel.App.Services
             else
             {
                 var exportRes = await _c.ExportAsync(model, form,
-                    priorXlsx: null, verify: false, name: "bundle", applyChanges: false);
+                    changes: null, design: false, name: "bundle");
                 if (!exportRes.Ok) return Fail(exportRes);
                 bundleDir = exportRes.Dir;
             }
@@ -162,7 +162,7 @@ namespace BraroVel.App.Services
                 res.Rounds = 1;
                 Raise(3);
                 var applyRes = await _c.ExportAsync(model, form,
-                    priorXlsx: prior, verify: false, name: "apply-dom", applyChanges: true);
+                    changes: prior, design: false, name: "apply-dom");
                 if (applyRes.Cancelled) return Stopped(res);
                 if (!applyRes.Ok) return Fail(applyRes);
                 res.Verify = applyRes.Dir;
@@ -189,8 +189,8 @@ namespace BraroVel.App.Services
                 // Pass the server's section sizes so the engine doesn't recompute them.
                 var seismicPath = Path.Combine(design.Dir, "seismic.csv");
                 var verifyRes = await _c.ExportAsync(model, form,
-                    priorXlsx: prior, verify: true, name: "verify" + round, applyChanges: true,
-                    sizesCsvPath: File.Exists(seismicPath) ? seismicPath : null);
+                    changes: prior, design: true, name: "verify" + round,
+                    seismic: File.Exists(seismicPath) ? seismicPath : null);
                 if (verifyRes.Cancelled) return Stopped(res);
                 if (!verifyRes.Ok) return Fail(verifyRes);
                 res.Verify = verifyRes.Dir;
@@ -224,8 +224,7 @@ namespace BraroVel.App.Services
                         // prior changes. A failed export is reported but not fatal: res.Verify
                         // then stays on the earlier verify folder, and the verdict below uses it.
                         var post = await _c.ExportAsync(_c.LastModel, form,
-                            priorXlsx: null, verify: true, name: "verify-walls" + round,
-                            applyChanges: true, sizesCsvPath: null);
+                            changes: null, design: true, name: "verify-walls" + round, seismic: null);
                         if (post.Ok) res.Verify = post.Dir;
                         else _say("دلتا: خروجیِ پس از طراحیِ دیوار گرفته نشد: " + post.Reason);
                     }
@@ -343,7 +342,7 @@ namespace BraroVel.App.Services
             try
             {
                 st = await DeltaServerClient.WaitAsync(id, _say,
-                    () => PluginRunner.CancelRequested, nextCheckSeconds: 90,
+                    () => PluginRunner.CancelRequested, timeoutMinutes: 90,
                     onStatus: s => { if (s != null && s.Steps != null && s.Steps.Count > 0) StepsUpdated?.Invoke(s.Steps); });
             }
             catch (OperationCanceledException)
@@ -451,8 +450,8 @@ namespace BraroVel.App.Services
             Raise(3);
             var seismicPath = Path.Combine(outDir, "seismic.csv");
             var applyRes = await _c.ExportAsync(model, form,
-                priorXlsx: chPath, verify: false, name: "apply-resumed", applyChanges: true,
-                sizesCsvPath: File.Exists(seismicPath) ? seismicPath : null);
+                changes: chPath, design: false, name: "apply-resumed",
+                seismic: File.Exists(seismicPath) ? seismicPath : null);
             if (!applyRes.Ok) return Fail(applyRes);
             res.Verify = applyRes.Dir;
             res.Rounds = 1;
@@ -542,7 +541,7 @@ namespace BraroVel.App.Services
             {
                 // Cancel is its own outcome, not a failure.
                 st = await DeltaServerClient.WaitAsync(id, _say,
-                    () => PluginRunner.CancelRequested, nextCheckSeconds: 90,
+                    () => PluginRunner.CancelRequested, timeoutMinutes: 90,
                     onStatus: s => { if (s != null && s.Steps != null && s.Steps.Count > 0) StepsUpdated?.Invoke(s.Steps); });
             }
             catch (OperationCanceledException)
@@ -729,7 +728,7 @@ namespace BraroVel.App.Services
                     jobId: LastJobId,
                     exitCode: exitCode,
                     error: error,
-                    logs: logs);
+                    logText: logs);
             }
             catch
             {

@@ -204,7 +204,7 @@ namespace BraroVel.App.Services
                 FullName = (string)j["fullName"] ?? (current == null ? null : current.FullName),
                 Phone = current == null ? null : current.Phone,
                 Email = current == null ? null : current.Email,
-                Tier = string.Equals((string)j["tier"], "fast", StringComparison.OrdinalIgnoreCase) ? LicenseTier.Fast : LicenseTier.Normal,
+                Tier = string.Equals((string)j["tier"], "fast", StringComparison.OrdinalIgnoreCase) ? LicenseTier.Fast : LicenseTier.Free,
                 TierUntilUtc = EpServer.Utc(j["tierUntilUtc"]),
                 // زمان موضوعِ گواهیِ فعال ثابت می‌ماند؛ برای گواهیِ تازه
                 // زمانِ خودِ سرور تاریخ صدور را می‌سازد.
@@ -304,7 +304,7 @@ namespace BraroVel.App.Services
 
             // Payment and token come only from this response; when absent they become null.
             info.Payment = ParsePayment(j["payment"] as JObject);
-            Credit.CreditApi.Parse(j["credit"] as JObject);
+            CreditApi.Parse(j["credit"] as JObject);
 
             JObject token = j["token"] as JObject;
             info.TokenPayload = token == null ? null : (string)token["payload"];

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Text;
-using BraroVel.App.Support;
-using BraroVel.App.Steps;   // ChainStep
 
 namespace BraroVel.App.Services
 {
@@ -59,7 +57,7 @@ namespace BraroVel.App.Services
 
         // ---------------- همگام‌سازی: پس از هر مرحلهٔ موفق صدا بزنید ----------------
         // نه‌ تنها مدل همان لحظه: «بهترین مدل موجود تا این لحظه» در پوشهٔ اصلی تجمیع می‌شود
-        public static void Collect(ProjectState p, Action<string> log)
+        public static void Collect(ProjectState p, Action<string> log = null)
         {
             try
             {

@@ -14,7 +14,7 @@ namespace BraroVel.App.Services
             get
             {
                 // The file location depends on CodeProfile.Current.IsCanada.
-                return Path.Combine(ETABS.Core.Services.CodeProfile.Current.IsCanada ? AppPaths.Data : AppPaths.SharedData, "program-paths.json");
+                return Path.Combine(CodeProfile.Current.IsCanada ? AppPaths.Data : AppPaths.SharedData, "program-paths.json");
             }
         }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using BraroVel.App.Support;
 
 namespace BraroVel.App.Services
 {

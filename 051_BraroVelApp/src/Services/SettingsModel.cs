@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using BraroVel.IO;
 using ETABS.Core.Services;
 using ETABS.Desktop.Platform;
 using ETABS.Desktop.Services;

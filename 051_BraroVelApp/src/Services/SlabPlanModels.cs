@@ -6,5 +6,5 @@ namespace BraroVel.App.Services
     /// </summary>
     public enum SideKind { Street, Yard, Neighbor }
 
-    public enum PlanBoxKind { Stair, Elevator, Opening, Balcony, Setback, Ramp, Storage }
+    public enum PlanBoxKind { Stair, Elevator, Opening, Balcony, Setback, Ramp, Storage, Core, Gap, Residential, Annotation }
 }

@@ -128,7 +128,7 @@ namespace BraroVel.App.Services
         /// <summary>
         /// Index 5 and any other unlisted value map to "booklet".
         /// </summary>
-        public static string PackLabel(Desktop.Chain.ChainStep step)
+        public static string PackLabel(ChainStep step)
         {
             switch (step.Index)
             {

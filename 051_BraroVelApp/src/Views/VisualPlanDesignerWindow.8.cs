@@ -287,7 +287,7 @@ public partial class VisualPlanDesignerWindow : Window
     }
 
     private void DrawSegmentedSide(string sideKey, double x1, double y1, double x2, double y2,
-        string sideName, double dx, double dy, bool verticalText)
+        string sideName, double dx, double dy, bool verticalText = false)
     {
         var raw = _plan.RawSideSegments(sideKey);
         var segs = _plan.GetSideSegments(sideKey);
