@@ -18,6 +18,9 @@ namespace ETABSv1
         // tables given with SetTableForEditing*, waiting for ApplyEditedTables
         readonly Dictionary<string, TableData> _staged = new Dictionary<string, TableData>(StringComparer.OrdinalIgnoreCase);
 
+        // SAFE (stubs/SAFEv1) converts a table: stored → present units (true) or back (false); ETABS has none
+        internal Func<TableData, bool, TableData> UnitConvert;
+
         // ================================================================ which tables exist
 
         /// <summary>Tables holding data now (definition tables, and result tables while analysed). TableKey = TableName.</summary>
@@ -163,7 +166,7 @@ namespace ETABSv1
             foreach (var t in _staged.Values)
             {
                 foreach (var f in Schema.FieldsOf(t.Name)) t.EnsureCol(f);
-                M.PutTable(t);
+                M.PutTable(UnitConvert != null ? UnitConvert(t, false) : t);
                 NumInfoMsgs++;
                 log.AppendLine("Table \"" + t.Name + "\": " + t.Rows.Count + " records imported.");
             }
@@ -288,6 +291,7 @@ namespace ETABSv1
             if (string.IsNullOrWhiteSpace(key)) return false;
             var t = M.Served(key);
             if (t == null) return false;
+            if (UnitConvert != null) t = UnitConvert(t, true);
 
             var want = (fieldKeyList ?? new string[0]).Where(f => !string.IsNullOrWhiteSpace(f)).ToList();
             var idx = new List<int>();

@@ -137,7 +137,8 @@ namespace ETABSv1
         public int GetNameList(ref int NumberNames, ref string[] MyName)
         {
             var lv = Levels();
-            MyName = lv.Select(l => l.Name).ToArray();
+            // top story first, as ETABS lists the names (038 and 054 turn it bottom-up)
+            MyName = lv.Select(l => l.Name).Reverse().ToArray();
             NumberNames = MyName.Length;
             return M.Table(Schema.Stories) == null ? 1 : 0;
         }

@@ -1,6 +1,6 @@
 // Stand-in for the SAFE API: cSapModel, the model object. It keeps its model in the ETABS stand-in's ModelStore
-// (tables in SAFE's names); it stands in namespace SAFEv1.Model so that a file importing both ETABSv1 and SAFEv1
-// still sees one cSapModel.
+// (tables in SAFE's names, stored in the model's units and served in the present units: TableUnits.cs); it stands
+// in namespace SAFEv1.Model so that a file importing both ETABSv1 and SAFEv1 still sees one cSapModel.
 using System;
 using ETABSv1;
 
@@ -16,6 +16,7 @@ namespace SAFEv1.Model
             App = app;
             Analyze = new cAnalyze(this);
             DesignConcreteSlab = new cDesignConcreteSlab(this);
+            Inner.DatabaseTables.UnitConvert = (t, toPresent) => TableUnits.Convert(Store, t, toPresent);
         }
 
         internal ModelStore Store { get { return Inner.Store; } }

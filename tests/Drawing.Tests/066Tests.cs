@@ -54,19 +54,25 @@ namespace Host.Tests
             Assert.Contains("COLUMN HOOPS CONTINUED 300 mm INTO THE FOOTING (9-20-9-2-3)", texts);
         }
 
-        // The SAFE model of the foundation design (010's pad, in mm): P1 FOOTING 2500 × 2500 × 450 on the column at (0, 0),
-        // strips P1-X and P1-Y 2500 wide, bottom As 3555 mm² at mid-span; its -punching.csv gives 0.84 (from equilibrium).
+        // 010 designs the pad of pad.EDB's one column (its own model, see 010Tests): P1 2.50 × 2.50 × 0.45 m on the column at
+        // (0, 0), strips P1-X and P1-Y 2.50 wide, saved as pad-FND.FDB in kN and m beside pad-FND-punching.csv (0.84 from
+        // equilibrium); its SafeModelPath is handed on as a pack does, and 066 reads the FDB in N and mm: F1 2500 × 2500 × 450,
+        // drawn B=250 h=45 (cm). Strip design under R002: q = 1522.7/6.25 = 243.6, net up (243.6 − 1.2·11.025)·2.5·1.25 = 720 kN
+        // at 0.625 → Mu = 450 kN·m on b 2.5, d 0.45 − 0.075 − 0.01 = 0.365: bottom As 3555 mm² at mid-span.
         // As,min = 0.0018·1000·450 = 810, cap 350: Φ16 → 248 → mesh @200. The isolated pad takes the strip demand in its
         // mesh: 3555/2.5 m = 1422 mm²/m > 810; Φ16 → 141 → 100, Φ18 (254.5) → 179 → 150: bottom 16Φ18@150 each way
         // (floor(2350/150) + 1), L = 2350 + 2·12·18 = 2782 → 278 cm. Top keeps 810: 13Φ16@200 (floor(2400/200) + 1), L 278.
         [Fact]
         public void Draws_the_SAFE_foundation_handed_on_by_the_foundation_design()
         {
-            string fdb = HostRun.Model("066/model-FND.FDB");
-            foreach (string side in new[] { "-punching.csv", "-shear.csv" })
-                File.Copy(HostRun.Data("066/model-FND" + side), Path.Combine(Path.GetDirectoryName(fdb), "model-FND" + side));
-            Environment.SetEnvironmentVariable("SAFE_EXE", Path.Combine(HostRun.HostDir, "SAFEv1.dll"));
-            var run = HostRun.Start(Plugin, HostRun.Model("066/model.EDB"), new Dictionary<string, object> { { "ProjectName", "P66" } },
+            string model = HostRun.Model("066/pad.EDB");
+            string safe = Path.Combine(HostRun.HostDir, "SAFEv1.dll");
+            var design = HostRun.Start(HostRun.Plugin("eldafen.foundationdesign"), model, new Dictionary<string, object>
+                { { "AllowableBearing", 200 }, { "SubgradeModulus", 20000 }, { "safePath", safe } });
+            Assert.True(design.Result != null && (bool)design.Result["ok"], design.Log);
+            string fdb = (string)design.Result["values"]["SafeModelPath"];
+            Environment.SetEnvironmentVariable("SAFE_EXE", safe);
+            var run = HostRun.Start(Plugin, model, new Dictionary<string, object> { { "ProjectName", "P66" } },
                 new Dictionary<string, object> { { "SafeModelPath", fdb } });
             var r = run.Result;
             Assert.True(r != null, run.Log);
@@ -78,6 +84,7 @@ namespace Host.Tests
             Assert.Equal(1, (int)v["FoundationPanelCount"]);
             Assert.Equal(2, (int)v["SafeStripsDrawn"]);
             Assert.Equal(0, (int)v["ColumnsOutsideFooting"]);
+            Assert.Equal(new[] { "2500", "2500", "450", "1", "810", "350" }, Row(r, "تیپ‌های شالوده", 0).Skip(3).Take(6).ToArray());
             var bars = r["tables"].Single(t => ((string)t["title"]).StartsWith("میلگردِ شالوده"))["rows"].Select(x => (string)x[1] + (string)x[2] + " " + (string)x[3]).ToList();
             Assert.Equal(new[] { "پایینX CONT 16T18@15 L=278 HOOK", "پایینY CONT 16T18@15 L=278 HOOK",
                                  "بالاX CONT 13T16@20 L=278 HOOK", "بالاY CONT 13T16@20 L=278 HOOK" }, bars);
@@ -85,6 +92,7 @@ namespace Host.Tests
             Assert.Equal("فقط CONT", Row(r, "نوارهای طراحیِ SAFE", 0)[3]);
 
             var texts = File.ReadAllLines((string)v["DrawingPath"]);
+            Assert.Contains("F1 - FOOTING  B=250  h=45  (1 No.)  1:20", texts);
             Assert.Equal(2, texts.Count(l => l == "16%%c18@15"));
             Assert.Equal(2, texts.Count(l => l == "13%%c16@20"));
             Assert.Contains("P1-X - ISOLATED FOOTING - IN MESH", texts);
@@ -127,7 +135,7 @@ namespace Host.Tests
             string runs = Path.Combine(Path.GetDirectoryName(model), "runs");
             string fdb = Path.Combine(runs, "earlier", "model-FND.FDB");
             Directory.CreateDirectory(Path.GetDirectoryName(fdb));
-            File.Copy(HostRun.Data("066/model-FND.FDB"), fdb);
+            File.Copy(HostRun.Data("066/strip-FND.FDB"), fdb);
             File.SetLastWriteTimeUtc(fdb, File.GetLastWriteTimeUtc(model).AddHours(-1));
             Environment.SetEnvironmentVariable("SAFE_EXE", Path.Combine(HostRun.HostDir, "SAFEv1.dll"));
             Environment.SetEnvironmentVariable("APP_RUNS_ROOT", runs);
