@@ -33,13 +33,13 @@ public static class ListoferDrawer
             N(r.Diameter, "0"), N(r.Length / 10.0, "0"), r.Count.ToString(CultureInfo.InvariantCulture),
             N(r.TotalLength, "0.0"), N(r.TotalWeight, "0.0"), r.Note
         }).ToList();
-        double y = Table(cad, Heads, Widths, rows, x, top, h);
+        double y = SheetTable.Draw(cad, Heads, Widths, rows, x, top, h);
 
         // Weight of each diameter, then the total.
         double total = schedule.TotalWeight;
         var sums = schedule.WeightByDiameter().Select(kv => new[] { "%%c" + N(kv.Key, "0"), N(kv.Value, "0.0") }).ToList();
         sums.Add(new[] { "TOTAL", N(total, "0.0") });
-        y = Table(cad, new[] { "DIAMETER", "WEIGHT (kg)" }, new[] { 9.0, 10 }, sums, x, y - row, h);
+        y = SheetTable.Draw(cad, new[] { "DIAMETER", "WEIGHT (kg)" }, new[] { 9.0, 10 }, sums, x, y - row, h);
 
         cad.Layer("FORG_TEXT", 7);
         y -= row;
@@ -47,28 +47,6 @@ public static class ListoferDrawer
         foreach (string note in schedule.Unknowns) { y -= row * 0.7; cad.Text(note, x, y, h * 0.85); }
         
         return y - row;
-    }
-
-    /// <summary>A ruled table with its heading row; returns its bottom.</summary>
-    static double Table(ICad cad, string[] heads, double[] widths, List<string[]> rows, double x, double top, double h)
-    {
-        double row = h * RowHeight;
-        double[] lefts = new double[heads.Length + 1];
-        lefts[0] = x;
-        for (int c = 0; c < heads.Length; c++) lefts[c + 1] = lefts[c] + widths[c] * h;
-        double bottom = top - row * (rows.Count + 1);
-
-        cad.Layer("FORG_TABLE", 8);
-        for (int r = 0; r <= rows.Count + 1; r++) cad.Line(x, top - r * row, lefts[heads.Length], top - r * row);
-        foreach (double l in lefts) cad.Line(l, top, l, bottom);
-
-        cad.Layer("FORG_TEXT", 7);
-        for (int c = 0; c < heads.Length; c++) cad.Text(heads[c], lefts[c] + h * 0.4, top - row + h * 0.6, h);
-        for (int r = 0; r < rows.Count; r++)
-            for (int c = 0; c < heads.Length; c++)
-                if (!string.IsNullOrEmpty(rows[r][c]))
-                    cad.Text(rows[r][c], lefts[c] + h * 0.4, top - (r + 2) * row + h * 0.6, h);
-        return bottom;
     }
 
     static string N(double v, string format) { return v.ToString(format, CultureInfo.InvariantCulture); }

@@ -42,7 +42,7 @@ namespace Host.Tests
 
             string drawing = Path.Combine(run.Output, "Drawings", "P54 - BEAM DRAWINGS.dwg");
             Assert.Equal(drawing, (string)r["values"]["DrawingPath"]);
-            var dxf = Dxf.Read(drawing);
+            var dxf = DrawingDxf.Read(drawing);
             Assert.Superset(new HashSet<string> { "FORG_BEAM", "FORG_TIE", "FORG_BAR_TOP_LINE", "FORG_BAR_BOT_LINE", "FORG_SHEET" }, new HashSet<string>(dxf.Layers));
             var texts = dxf.Texts.Select(t => t.Text).ToList();
             Assert.Contains("B1 30x50", texts);
@@ -50,8 +50,7 @@ namespace Host.Tests
             Assert.Contains("TOP CONTINUOUS 2%%c16  -  FULL LENGTH OF FRAME", texts);
             Assert.Contains("PROJECT: P54", texts);
             // The listofer on the sheet: its cells in one line, lengths in cm.
-            var lines = dxf.Texts.Where(t => t.Layer == "FORG_TEXT").GroupBy(t => System.Math.Round(t.Y, 3))
-                .Select(g => string.Join("|", g.OrderBy(t => t.X).Select(t => t.Text))).ToList();
+            var lines = dxf.Lines("FORG_TEXT");
             Assert.Contains("3|3b|Story1|B30X50|STRAIGHT|18|590|2|11.8|23.6|TOP ADDED AT SUPPORT", lines);
             Assert.Contains("8|5b|Story1|FRAME T1|STRAIGHT|16|1040|2|20.8|32.8|BOTTOM CONTINUOUS", lines);
         }
@@ -96,28 +95,6 @@ namespace Host.Tests
         {
             var rows = r["tables"].First(t => (string)t["title"] == title)["rows"];
             return rows.Select(x => string.Join("|", new[] { 1, 2, 3, 4, 5, 9 }.Select(i => (string)x[i]))).ToList();
-        }
-
-        /// <summary>The layers and texts of a DXF file.</summary>
-        class Dxf
-        {
-            public List<string> Layers = new List<string>();
-            public List<(string Layer, double X, double Y, string Text)> Texts = new List<(string, double, double, string)>();
-
-            public static Dxf Read(string path)
-            {
-                var d = new Dxf();
-                string[] l = File.ReadAllLines(path);
-                for (int i = 0; i + 1 < l.Length; i += 2)
-                {
-                    if (l[i].Trim() != "0" || (l[i + 1] != "LAYER" && l[i + 1] != "TEXT")) continue;
-                    var f = new Dictionary<string, string>();
-                    for (int j = i + 2; j + 1 < l.Length && l[j].Trim() != "0"; j += 2) f[l[j].Trim()] = l[j + 1];
-                    if (l[i + 1] == "LAYER") d.Layers.Add(f["2"]);
-                    else d.Texts.Add((f["8"], double.Parse(f["10"], CultureInfo.InvariantCulture), double.Parse(f["20"], CultureInfo.InvariantCulture), f["1"]));
-                }
-                return d;
-            }
         }
     }
 }

@@ -51,10 +51,10 @@ namespace Host.Tests
 
             string drawing = Path.Combine(run.Output, "Drawings", "P72 - FLOOR FORMWORK PLAN Story1.dwg");
             Assert.Equal(drawing, (string)r["values"]["DrawingPath"]);
-            var dxf = Entities(drawing);
-            Assert.Equal(36, dxf.Count(e => e.Kind == "TEXT" && e.Layer == "FORG_MOULD" && e.Text == "M65x65"));
-            Assert.Equal(7, dxf.Count(e => e.Kind == "LINE" && e.Layer == "FORG_JOIST"));
-            var texts = dxf.Where(e => e.Kind == "TEXT").Select(e => e.Text).ToList();
+            var dxf = DrawingDxf.Read(drawing);
+            Assert.Equal(36, dxf.Texts.Count(t => t.Layer == "FORG_MOULD" && t.Text == "M65x65"));
+            Assert.Equal(7, dxf.Count("LINE", "FORG_JOIST"));
+            var texts = dxf.Texts.Select(t => t.Text).ToList();
             Assert.Contains("5T12 BOT L=600 (CSA1)", texts);
             Assert.Contains("4T12 TOP L=180 (CSA1)", texts);
             Assert.Contains("6T12 TOP L=180 (CSA1)", texts);
@@ -78,21 +78,6 @@ namespace Host.Tests
         static List<string> Rows(JObject r, string title)
         {
             return r["tables"].First(t => (string)t["title"] == title)["rows"].Select(x => string.Join("|", x.Select(c => (string)c))).ToList();
-        }
-
-        /// <summary>The LINE and TEXT entities of a DXF file.</summary>
-        static List<(string Kind, string Layer, string Text)> Entities(string path)
-        {
-            var list = new List<(string, string, string)>();
-            string[] l = File.ReadAllLines(path);
-            for (int i = 0; i + 1 < l.Length; i += 2)
-            {
-                if (l[i].Trim() != "0" || (l[i + 1] != "LINE" && l[i + 1] != "TEXT")) continue;
-                var f = new Dictionary<string, string>();
-                for (int j = i + 2; j + 1 < l.Length && l[j].Trim() != "0"; j += 2) f[l[j].Trim()] = l[j + 1];
-                list.Add((l[i + 1], f["8"], f.ContainsKey("1") ? f["1"] : ""));
-            }
-            return list;
         }
     }
 }
