@@ -36,8 +36,9 @@ namespace Host.Tests
             public int ExitCode;
         }
 
-        /// <summary>Writes job.json in a new run folder and starts ETABS.PluginHost.exe on it.</summary>
-        public static Run Start(string scriptFolder, string model, object settings = null, object inputs = null, string hostExe = "ETABS.PluginHost.exe")
+        /// <summary>Writes job.json in a new run folder and starts ETABS.PluginHost.exe on it; onPause gets each ⏸PAUSE line as it arrives.</summary>
+        public static Run Start(string scriptFolder, string model, object settings = null, object inputs = null, string hostExe = "ETABS.PluginHost.exe",
+            Action<string> onPause = null)
         {
             string work = Path.Combine(Path.GetTempPath(), "hosttests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(work);
@@ -67,9 +68,15 @@ namespace Host.Tests
             using (var p = Process.Start(psi))
             {
                 var err = p.StandardError.ReadToEndAsync();
-                string log = p.StandardOutput.ReadToEnd();
+                var log = new StringBuilder();
+                string line;
+                while ((line = p.StandardOutput.ReadLine()) != null)
+                {
+                    log.AppendLine(line);
+                    if (onPause != null && line.StartsWith("⏸PAUSE ", StringComparison.Ordinal)) onPause(line);
+                }
                 p.WaitForExit();
-                var run = new Run { Log = log + err.Result, Output = job.outputFolder, ExitCode = p.ExitCode };
+                var run = new Run { Log = log.ToString() + err.Result, Output = job.outputFolder, ExitCode = p.ExitCode };
                 if (File.Exists(job.resultPath)) run.Result = JObject.Parse(File.ReadAllText(job.resultPath, Encoding.UTF8));
                 return run;
             }

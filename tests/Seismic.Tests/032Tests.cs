@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -86,7 +84,12 @@ namespace Host.Tests
             form["KeepTemplateSettings"] = true;
 
             var pauses = new List<JObject>();
-            var result = StartAnswering(path, form, "1.1", pauses);
+            var result = HostRun.Start(HostRun.Plugin(Id), path, form, onPause: line =>
+            {
+                var q = JObject.Parse(line.Substring("⏸PAUSE ".Length));
+                pauses.Add(q);
+                File.WriteAllText((string)q["reply"], "1.1");
+            }).Result;
             var pause = Assert.Single(pauses);
             Assert.Equal("rho", (string)pause["kind"]);
             Assert.Equal(1.2, (double)pause["rhoY"], 3);
@@ -127,41 +130,6 @@ namespace Host.Tests
             Assert.True(run.Result != null, run.Log);
             Assert.False((bool)run.Result["passed"], run.Log);
             Assert.Contains("Story Forces", (string)run.Result["summary"]);
-        }
-
-        /// <summary>Runs the host as HostRun does, answering each ⏸PAUSE line by writing its reply file.</summary>
-        static JObject StartAnswering(string model, Dictionary<string, object> settings, string answer, List<JObject> pauses)
-        {
-            string work = Path.Combine(Path.GetTempPath(), "hosttests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(work);
-            var job = new JObject
-            {
-                ["scriptFolder"] = HostRun.Plugin(Id), ["modelPath"] = model, ["outputFolder"] = Path.Combine(work, "output"),
-                ["resultPath"] = Path.Combine(work, "result.json"), ["settings"] = JObject.FromObject(settings), ["inputs"] = new JObject(),
-                ["host"] = "etabs", ["hostExtension"] = ".edb",
-            };
-            File.WriteAllText(Path.Combine(work, "job.json"), job.ToString(), Encoding.UTF8);
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(HostRun.HostDir, "ETABS.PluginHost.exe") + "\" \"" + Path.Combine(work, "job.json") + "\"")
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = HostRun.HostDir,
-            };
-            psi.EnvironmentVariables["ETABS_EXE"] = Path.Combine(HostRun.HostDir, "ETABSv1.dll");
-            const string marker = "⏸PAUSE ";
-            using (var p = Process.Start(psi))
-                try
-                {
-                    string line;
-                    while ((line = p.StandardOutput.ReadLine()) != null)
-                        if (line.StartsWith(marker, StringComparison.Ordinal))
-                        {
-                            var q = JObject.Parse(line.Substring(marker.Length));
-                            pauses.Add(q);
-                            File.WriteAllText((string)q["reply"], answer);
-                        }
-                    p.WaitForExit();
-                }
-                finally { if (!p.HasExited) p.Kill(); }
-            return JObject.Parse(File.ReadAllText(Path.Combine(work, "result.json"), Encoding.UTF8));
         }
     }
 }

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -67,13 +64,13 @@ namespace Host.Tests
         public void Wall_design_pause_is_answered_by_reply_file()
         {
             string pause = null;
-            var r = StartAnswering(HostRun.Model("008/model.EDB"), Ed4(), line =>
+            var r = HostRun.Start(HostRun.Plugin(Id), HostRun.Model("008/model.EDB"), Ed4(), onPause: line =>
             {
                 pause = line;
                 var ask = JObject.Parse(line.Substring("⏸PAUSE ".Length));
                 Assert.Equal("walldesign", (string)ask["kind"]);
                 File.WriteAllText((string)ask["reply"], "done");
-            });
+            }).Result;
             Assert.NotNull(pause);
             Assert.True(r != null && (bool)r["ok"] && (bool)r["passed"], pause);
             Assert.Equal("done", (string)r["stage"]);
@@ -93,34 +90,6 @@ namespace Host.Tests
             Assert.False((bool)r["passed"]);
             Assert.Equal(0, (int)r["values"]["WallsChecked"]);
             Assert.Contains("خوانده نشد", (string)r["summary"]);
-        }
-
-        // HostRun.Start reads stdout to the end; this variant answers ⏸PAUSE lines as they arrive.
-        static JObject StartAnswering(string model, object settings, Action<string> onPause)
-        {
-            string work = Path.Combine(Path.GetTempPath(), "hosttests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(work);
-            string result = Path.Combine(work, "result.json"), jobPath = Path.Combine(work, "job.json");
-            File.WriteAllText(jobPath, JsonConvert.SerializeObject(new
-            {
-                scriptFolder = HostRun.Plugin(Id), modelPath = model, outputFolder = Path.Combine(work, "output"),
-                resultPath = result, settings, inputs = new Dictionary<string, object>(), host = "etabs", hostExtension = ".edb",
-            }), Encoding.UTF8);
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(HostRun.HostDir, "ETABS.PluginHost.exe") + "\" \"" + jobPath + "\"")
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = HostRun.HostDir,
-            };
-            psi.EnvironmentVariables["ETABS_EXE"] = Path.Combine(HostRun.HostDir, "ETABSv1.dll");
-            using (var p = Process.Start(psi))
-            {
-                var err = p.StandardError.ReadToEndAsync();
-                string line;
-                while ((line = p.StandardOutput.ReadLine()) != null)
-                    if (line.StartsWith("⏸PAUSE ")) onPause(line);
-                p.WaitForExit();
-                return File.Exists(result) ? JObject.Parse(File.ReadAllText(result, Encoding.UTF8)) : null;
-            }
         }
     }
 }
