@@ -7,7 +7,7 @@ using ETABSv1;
 
 /// <summary>
 /// نقشهٔ دیوارهای حائل (Pier های RW…): پلانِ کلید، مقطعِ هر تیپ با فشارِ خاکِ مدل و
-/// میلگردها، یادداشت‌ها، جدولِ میلگرد و کنترل‌های حداقلیِ مبحث ۹.
+/// میلگردها، یادداشت‌ها، جدولِ میلگرد، طراحیِ نوارِ یک‌متری و کنترل‌های مبحث ۹.
 /// </summary>
 public class Control : IControl
 {
@@ -32,6 +32,7 @@ public class Control : IControl
         };
         Dictionary<string, RwResult.Bar> modelBars = UniformBars(ctx);
         RwResult.Bar formV = ParseBar(ctx.GetText("VerticalBar", "")), formH = ParseBar(ctx.GetText("HorizontalBar", ""));
+        List<Dictionary<string, double>> combos = Combos(ctx, sap);
 
         var all = new List<RwResult>();
         foreach (RwStack s in stacks.Values)
@@ -46,8 +47,8 @@ public class Control : IControl
             r.VSoil = v; r.VIn = v;
             r.HIn = formH ?? MinimumHorizontal(r.T, o.Fy);
             Check(r, o);
-            r.Notes.Add("Mu, Vu AND phiVc OF THE STRIP ARE NOT WORKED OUT HERE - BARS " +
-                (v == mb && mb != null ? "FROM THE MODEL'S PIER OVERWRITES" : "FROM THE FORM") + ", TO BE CHECKED BY THE WALL DESIGN");
+            Design(r, o, combos);
+            r.Notes.Add("VERTICAL BARS " + (v == mb && mb != null ? "FROM THE MODEL'S PIER OVERWRITES" : "FROM THE FORM"));
             all.Add(r);
         }
         // Walls alike in thickness, height and bars share a section sheet.
@@ -75,7 +76,6 @@ public class Control : IControl
         var checks = new ResultTable("کنترل‌های دیوارِ حائل", "دیوار", "بند", "کنترل", "مقدار", "وضعیت");
         foreach (RwResult r in all) foreach (RwResult.Check c in r.Checks) checks.AddRow(r.Stack.Name, c.Clause, c.Item, c.Value, c.Status);
         result.AddTable(checks);
-        result.AddMessage("⚠ لنگر و برشِ نوارِ یک‌متریِ دیوار (پایهٔ گیردار و مفصلی، پوش) در این برنامه حساب نمی‌شود: پوشِ لنگر و کنترلِ برش روی برگه نیامده و میلگردها همان‌اند که مدل (Pier Overwrites) یا فرم می‌دهد؛ فقط حداقل‌های مبحث ۹ کنترل شد.");
         result.Passed = ok;
         if (!ok) result.Set("Status", "warning");
         result.Set("WallCount", all.Count);
@@ -121,6 +121,9 @@ public class Control : IControl
             else foreach (var kv in strip.Q) same.Q[kv.Key] = Math.Max(same.Q.TryGetValue(kv.Key, out double q0) ? q0 : 0, kv.Value);
         }
         double[] centre = Centre(sap);
+        int ns = 0; string[] sn = null, sim = null; double[] se = null, sh = null, sph = null; bool[] master = null, splice = null;
+        sap.Story.GetStories(ref ns, ref sn, ref se, ref sh, ref master, ref sim, ref splice, ref sph);
+        List<double> floors = (se ?? new double[0]).Select(e => e / 1000).ToList();
         foreach (RwStack s in stacks.Values)
         {
             List<double[]> c = corners[s.Name];
@@ -135,7 +138,9 @@ public class Control : IControl
             bool inward = (centre[0] - s.X) * nx + (centre[1] - s.Y) * ny > 0;
             s.Sx = inward ? -nx : nx; s.Sy = inward ? -ny : ny;
             s.Z0 = c.Min(p => p[2]);
-            s.Levels = c.Select(p => Math.Round(p[2], 3)).Distinct().OrderBy(z => z).ToList();
+            // Floors only: the foot, the top and the story levels between (not the load strips' edges).
+            double lo = c.Min(p => Math.Round(p[2], 3)), hi = c.Max(p => Math.Round(p[2], 3));
+            s.Levels = c.Select(p => Math.Round(p[2], 3)).Distinct().Where(z => z == lo || z == hi || floors.Any(f => Math.Abs(f - z) < 0.01)).OrderBy(z => z).ToList();
             s.Strips = s.Strips.OrderBy(x => x.Z0).ToList();
         }
         ctx.Log("دیوارهای حائل: " + string.Join("، ", stacks.Keys.ToArray()));
@@ -198,6 +203,142 @@ public class Control : IControl
         r.Checks.Add(new RwResult.Check { Clause = "9-13-6-2-2", Item = "rho_t >= " + minT.ToString("0.0000", CI), Value = rhoT.ToString("0.0000", CI), Status = rhoT >= minT ? "OK" : "NOT OK" });
         double sMax = Math.Min(3 * r.T, 350), s = new[] { r.VSoil, r.VIn, r.HIn }.Where(b => b != null).Select(b => b.S).DefaultIfEmpty(double.MaxValue).Max();
         r.Checks.Add(new RwResult.Check { Clause = "9-13-7-2-1", Item = "s <= min(3t, 350) = " + sMax.ToString("0", CI), Value = s == double.MaxValue ? "-" : s.ToString("0", CI), Status = s <= sMax ? "OK" : "NOT OK" });
+    }
+
+    /// <summary>Factors by load of each strength design combination (Shear Wall Design Load Combination Data; every combination when none).</summary>
+    static List<Dictionary<string, double>> Combos(ControlContext ctx, cSapModel sap)
+    {
+        var names = new List<string>();
+        try
+        {
+            Table t = ctx.Etabs.GetTable("Shear Wall Design Load Combination Data");
+            for (int i = 0; i < t.RowCount; i++)
+                if (t.Get(i, "Combo Type").StartsWith("Strength", StringComparison.OrdinalIgnoreCase)) names.Add(t.Get(i, "Combo Name"));
+        }
+        catch (Exception) { }
+        int n = 0; string[] all = null;
+        if (names.Count == 0 && sap.RespCombo.GetNameList(ref n, ref all) == 0) names.AddRange(all ?? new string[0]);
+        var combos = new List<Dictionary<string, double>>();
+        foreach (string c in names)
+        {
+            int m = 0; eCNameType[] types = null; string[] cases = null; double[] sf = null;
+            if (sap.RespCombo.GetCaseList(c, ref m, ref types, ref cases, ref sf) != 0) continue;
+            var f = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; i < m; i++) f[cases[i]] = (f.TryGetValue(cases[i], out double x) ? x : 0) + sf[i];
+            combos.Add(f);
+        }
+        return combos;
+    }
+
+    /// <summary>
+    /// The 1 m strip of the notes sheet: continuous from the foot to the top slab, pinned at every floor, base fixed
+    /// and pinned (envelope), under the soil loads of each design combination (none names them: 1.6H, 9-7-3-4-2).
+    /// Flexure 9-8-2 with phi from the net strain (9-7-2), shear 9-8-4 by eq. 9-8-13 at d from each support, and the
+    /// crack control of 9-19-3-2 (kN, m; bars and depths in mm).
+    /// </summary>
+    static void Design(RwResult r, RwSheetOptions o, List<Dictionary<string, double>> combos)
+    {
+        RwStack s = r.Stack;
+        var used = combos.Where(f => f.Keys.Any(k => s.Strips.Any(q => q.Q.ContainsKey(k)))).ToList();
+        if (used.Count == 0)
+        {
+            used.Add(new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase) { { "H", 1.6 } });
+            r.Notes.Add("NO DESIGN COMBINATION NAMES ITS SOIL LOADS - 1.6H (9-7-3-4-2)");
+        }
+        Func<RwResult.Bar, double> perM = b => b == null ? 0 : Math.PI * b.Dia * b.Dia / 4 * 1000 / b.S;
+        double dSoil = r.T - o.CoverSoil - (r.VSoil == null ? 0 : r.VSoil.Dia / 2), dIn = r.T - r.CoverIn - (r.VIn == null ? 0 : r.VIn.Dia / 2);
+        // 9-8-13 (no shear reinforcement): phiVc = 0.75·0.66·λs·ρw^(1/3)·√fc·bw·d ≤ 0.75·0.42·√fc·bw·d, λs = √(2/(1+0.004d)) ≤ 1
+        Func<bool, double> phiVc = soil =>
+        {
+            double d = soil ? dSoil : dIn, rho = perM(soil ? r.VSoil : r.VIn) / (1000 * d);
+            return 0.75 * Math.Min(0.66 * Math.Min(1, Math.Sqrt(2 / (1 + 0.004 * d))) * Math.Pow(rho, 1.0 / 3), 0.42) * Math.Sqrt(r.Fc) * d;
+        };
+        // 9-8-2: block 0.85fc over β1·c; phi 0.65 at εy to 0.9 at εt 0.005 (9-7-2)
+        Func<RwResult.Bar, double, double> phiMn = (b, d) =>
+        {
+            double As = perM(b), a = As * o.Fy / (0.85 * r.Fc * 1000), c = a / Math.Max(0.65, Math.Min(0.85, 0.85 - 0.05 * (r.Fc - 28) / 7));
+            double et = 0.003 * (d - c) / c, ey = o.Fy / 200000;
+            return Math.Max(0.65, Math.Min(0.9, 0.65 + 0.25 * (et - ey) / (0.005 - ey))) * As * o.Fy * (d - a / 2) / 1e6;
+        };
+        List<double> zs = s.Levels.Select(z => z - s.Z0).ToList();
+        // Stations: 20 a span, each support once.
+        var st = new List<int[]>();
+        for (int i = 0; i + 1 < zs.Count; i++) for (int k = i == 0 ? 0 : 1; k <= 20; k++) st.Add(new[] { i, k });
+        Func<int[], double> x = p => (zs[p[0] + 1] - zs[p[0]]) * p[1] / 20;
+        r.Z = st.Select(p => s.Z0 + zs[p[0]] + x(p)).ToArray();
+        r.MEnvPos = new double[st.Count]; r.MEnvNeg = new double[st.Count];
+        double dv = Math.Min(dSoil, dIn) / 1000, worst = -1;
+        foreach (var f in used) foreach (bool fixedBase in new[] { true, false })
+        {
+            var q = s.Strips.Select(b => new[] { b.Z0 - s.Z0, b.Z1 - s.Z0, f.Sum(kv => kv.Value * (b.Q.TryGetValue(kv.Key, out double v) ? v : 0)) }).ToList();
+            Func<int, double, double[]> strip = Strip(zs, q, fixedBase);
+            for (int k = 0; k < st.Count; k++)
+            {
+                double[] mv = strip(st[k][0], x(st[k]));
+                r.MEnvPos[k] = Math.Max(r.MEnvPos[k], mv[0]); r.MEnvNeg[k] = Math.Max(r.MEnvNeg[k], -mv[0]);
+                // The span's peak where the shear changes sign between stations.
+                if (st[k][1] == 0) continue;
+                double x1 = x(st[k]), x0 = x1 - (zs[st[k][0] + 1] - zs[st[k][0]]) / 20;
+                if (strip(st[k][0], x0)[1] * mv[1] >= 0) continue;
+                for (int it = 0; it < 50; it++) { double xm = (x0 + x1) / 2; if (strip(st[k][0], xm)[1] * mv[1] >= 0) x1 = xm; else x0 = xm; }
+                r.Mpos = Math.Max(r.Mpos, strip(st[k][0], x1)[0]);
+            }
+            for (int i = 0; i + 1 < zs.Count; i++)
+            {
+                double L = zs[i + 1] - zs[i];
+                foreach (double at in new[] { Math.Min(dv, L / 2), L - Math.Min(dv, L / 2) })
+                {
+                    double[] mv = strip(i, at);
+                    bool soil = mv[0] < 0;
+                    if (Math.Abs(mv[1]) / phiVc(soil) > worst) { worst = Math.Abs(mv[1]) / phiVc(soil); r.VuAtD = Math.Abs(mv[1]); r.PhiVc = phiVc(soil); }
+                }
+            }
+        }
+        r.Mpos = Math.Max(r.Mpos, r.MEnvPos.Max()); r.Mneg = r.MEnvNeg.Max();
+        double mIn = phiMn(r.VIn, dIn), mSoil = phiMn(r.VSoil, dSoil);
+        r.Checks.Add(new RwResult.Check { Clause = "9-8-2", Item = "Mu+ <= phiMn = " + mIn.ToString("0.0", CI) + " (INNER FACE)", Value = r.Mpos.ToString("0.0", CI), Status = r.Mpos <= mIn ? "OK" : "NOT OK" });
+        r.Checks.Add(new RwResult.Check { Clause = "9-8-2", Item = "Mu- <= phiMn = " + mSoil.ToString("0.0", CI) + " (SOIL FACE)", Value = r.Mneg.ToString("0.0", CI), Status = r.Mneg <= mSoil ? "OK" : "NOT OK" });
+        r.Checks.Add(new RwResult.Check { Clause = "9-8-4", Item = "Vu(d) <= phiVc = " + r.PhiVc.ToString("0.0", CI) + " (EQ. 9-8-13)", Value = r.VuAtD.ToString("0.0", CI), Status = r.VuAtD <= r.PhiVc ? "OK" : "NOT OK" });
+        // 9-19-3-2: s <= min(380(280/fs) - 2.5cc, 300(280/fs)), fs = 2fy/3, cc the face's clear cover
+        foreach (var face in new[] { Tuple.Create(r.VSoil, o.CoverSoil, "SOIL"), Tuple.Create(r.VIn, r.CoverIn, "INNER") }.Where(t => t.Item1 != null))
+        {
+            double k = 280 / (2 * o.Fy / 3), sMax = Math.Min(380 * k - 2.5 * face.Item2, 300 * k);
+            r.Checks.Add(new RwResult.Check { Clause = "9-19-3-2", Item = "s <= " + sMax.ToString("0", CI) + " (" + face.Item3 + " FACE)", Value = face.Item1.S.ToString("0", CI), Status = face.Item1.S <= sMax ? "OK" : "NOT OK" });
+        }
+    }
+
+    /// <summary>
+    /// The strip as a beam on the supports zs (m, bottom up) under the pressures q {z0, z1, kN/m²}: the support moments
+    /// by the three-moment equation (top pinned, base fixed or pinned), then M and V (kN·m, kN per m) at x up span i,
+    /// M positive with the inner face in tension.
+    /// </summary>
+    static Func<int, double, double[]> Strip(List<double> zs, List<double[]> q, bool fixedBase)
+    {
+        int n = zs.Count - 1;
+        Func<int, double> len = i => zs[i + 1] - zs[i];
+        // The loads of each span in its own x: {w, x0, x1}.
+        var span = Enumerable.Range(0, n).Select(i => q.Where(p => p[1] > zs[i] && p[0] < zs[i + 1])
+            .Select(p => new[] { p[2], Math.Max(p[0], zs[i]) - zs[i], Math.Min(p[1], zs[i + 1]) - zs[i] }).ToList()).ToList();
+        // ∫M0·x dx (right) or ∫M0·(L - x) dx of the simple span, from a load w at s: w·s(L - s)(L + s)/6 or w·s(L - s)(2L - s)/6.
+        Func<int, bool, double> area = (i, right) => span[i].Sum(p =>
+        {
+            double L = len(i);
+            Func<double, double> f = u => right ? L * L * u * u / 2 - Math.Pow(u, 4) / 4 : L * L * u * u - L * Math.Pow(u, 3) + Math.Pow(u, 4) / 4;
+            return p[0] / 6 * (f(p[2]) - f(p[1]));
+        });
+        // a·M(j-1) + b·M(j) + c·M(j+1) = d at each support, solved as a tridiagonal system.
+        double[] a = new double[n + 1], b = new double[n + 1], c = new double[n + 1], d = new double[n + 1], M = new double[n + 1];
+        b[0] = b[n] = 1;
+        if (fixedBase) { b[0] = 2 * len(0); c[0] = len(0); d[0] = -6 * area(0, false) / len(0); }
+        for (int j = 1; j < n; j++) { a[j] = len(j - 1); b[j] = 2 * (len(j - 1) + len(j)); c[j] = len(j); d[j] = -6 * (area(j - 1, true) / len(j - 1) + area(j, false) / len(j)); }
+        for (int j = 1; j <= n; j++) { double m = a[j] / b[j - 1]; b[j] -= m * c[j - 1]; d[j] -= m * d[j - 1]; }
+        for (int j = n; j >= 0; j--) M[j] = (d[j] - (j < n ? c[j] * M[j + 1] : 0)) / b[j];
+        return (i, x) =>
+        {
+            double L = len(i), ra = span[i].Sum(p => p[0] * (p[2] - p[1]) * (L - (p[1] + p[2]) / 2)) / L, m0 = ra * x, v = ra + (M[i + 1] - M[i]) / L;
+            foreach (double[] p in span[i]) { double e = Math.Min(p[2], x) - p[1]; if (e > 0) { m0 -= p[0] * e * (x - p[1] - e / 2); v -= p[0] * e; } }
+            return new[] { m0 + M[i] * (1 - x / L) + M[i + 1] * x / L, v };
+        };
     }
 
     static string Text(RwResult.Bar b) { return b == null ? "-" : b.Text; }

@@ -42,7 +42,7 @@ public class RwResult
     public double T, H, Fc, CoverIn;
     /// <summary>V1 on the soil face, V2 on the inner face, H1 on each face; null where none is given.</summary>
     public Bar VSoil, VIn, HIn;
-    /// <summary>Moment envelope of the strip at the stations Z (m); empty when no design gave it.</summary>
+    /// <summary>Moment envelope of the strip at the stations Z (m).</summary>
     public double[] Z = new double[0], MEnvPos = new double[0], MEnvNeg = new double[0];
     public double Mpos, Mneg, VuAtD, PhiVc;
     public List<Check> Checks = new List<Check>();

@@ -18,6 +18,12 @@ namespace Host.Tests
         //   V2: 192 + 895 + (6000 - 200 + 60) + 550 = 7497 → 524.8 m, 828.3 kg.
         //   H1: 14000 - 2×25 = 13950 > 12 m: one lap, 1.3ld with ld = 1.3·0.8/2.5 × 0.9×400/√30 × 10 = 273 → 300
         //       (minimum) → 390; 2 × ((6000 - 80)/200 + 1) = 60 bars → 60 × 14.34 = 860.4 m, 530.5 kg.
+        // The strip: spans 0-3 and 3-6 m (the upper wall's two panels meet at 4.5 m, no floor there), soil loads H and,
+        // above 3 m, HEYP 10; design combinations U1+1.6H, U5+1.6H (+HEYP), U5+0.9H (+HEYP): w = 64/32, 64/42, 36/28 kN/m.
+        //   Pinned base, middle floor: 2·M1·(3 + 3) = -(w1 + w2)·3³/4 → U1 -54.0, U5+1.6H -59.625 (fixed base: 6M0 + 3M1 =
+        //   -432, 3M0 + 12M1 = -715.5 → -48.2, -47.6) → Mu- 59.6. Mu+: U1 pinned, foot reaction 96 - 54/3 = 78, 78²/(2·64) = 47.5.
+        //   Vu at d = 300 - 50 - 8 = 242 below the middle floor, U5+1.6H pinned: 96 - 59.625/3 - 64 × 2.758 = -100.4 (soil face
+        //   in tension); 9-8-13: ρw = 1005.3/242000 = 0.004154, λs = 1, φVc = 0.75·0.66·0.004154^(1/3)·√30·242 = 105.5.
         [Fact]
         public void Draws_the_retaining_wall_sheets_with_their_bar_schedule()
         {
@@ -41,6 +47,8 @@ namespace Host.Tests
             Assert.Contains("SHEET R-03", texts);
             Assert.Contains("40.0 kN/m2", texts);
             Assert.Contains("V1  %%c16@20  (SOIL FACE, VERT.)", texts);
+            Assert.Contains("Mu+ 47.5  Mu- 59.6 kN.m/m;  Vu(d) 100.4 <= phiVc 105.5 kN/m", texts);
+            Assert.Contains("-59.6 (SOIL FACE)", texts);
             Assert.Contains("T1|H1|EACH FACE|10|20|60|13.95|1 x 390|860|530", dxf.Lines("FORG_NOTE"));
             // 30 horizontal bars on each face of the section.
             Assert.Equal(60, dxf.Count("POLYLINE", "FORG_BAR_HOR"));
