@@ -92,7 +92,7 @@ namespace BraroVel.Tests
         [Fact]
         public void FreeQuotaIsSpentByRunsAndThenClosesChainsButNotControls()
         {
-            var l = Use(new LicenseInfo { InstallId = AppPaths.InstallId, Plan = "free", QuotaLimit = 1, CostChain = 1, CostPack = 0.3, CostControl = 0.1, OfflineUnits = 2 });
+            var l = Use(new LicenseInfo { InstallId = AppPaths.InstallId, Plan = "free", QuotaLimit = 1, CostChain = 1, CostPack = 0.3, CostControl = 0.1, OfflineUnits = 2, LocalUtcAtSync = DateTime.UtcNow });
             var chain = Guid.NewGuid().ToString("N");
             Assert.True(Check("chain", chain).Allowed);
             PlanGate.Completed("chain", "site", "modeling", null, "r", chain);
@@ -103,6 +103,33 @@ namespace BraroVel.Tests
             var next = Check("chain", Guid.NewGuid().ToString("N"));
             Assert.False(next.Allowed);
             Assert.True(next.QuotaEnded);
+            Assert.True(Check("control", null).Allowed);
+        }
+
+        // Quick start runs Delta: the free plan is refused it (with quota left), an active trial is not.
+        [Fact]
+        public void QuickStartIsRefusedOnTheFreePlan()
+        {
+            Use(new LicenseInfo { InstallId = AppPaths.InstallId, Plan = "free", QuotaLimit = 5, CostChain = 1, OfflineUnits = 2, LocalUtcAtSync = DateTime.UtcNow });
+            var fast = Check("chain", Guid.NewGuid().ToString("N"), true);
+            Assert.False(fast.Allowed);
+            Assert.True(fast.FastBlocked);
+            Assert.True(Check("chain", Guid.NewGuid().ToString("N")).Allowed);
+
+            Use(new LicenseInfo { InstallId = AppPaths.InstallId, TrialDays = 7 });
+            Assert.True(Check("chain", "t3", true).Allowed);
+        }
+
+        // A blank BraroVelServerUrl keeps LocalLicenseClient, whose Free licence has every cost 0: no server
+        // issued it, so chains, packs and Delta stay shut and only single controls run.
+        [Fact]
+        public void LocalLicenceRunsSingleControlsOnly()
+        {
+            var reg = new LocalLicenseClient().RegisterAsync(new RegistrationRequest { InstallId = AppPaths.InstallId, FullName = "مهندس آزمون", Phone = "09120000000" }).Result;
+            Use(reg.License);
+            Assert.False(Check("chain", Guid.NewGuid().ToString("N")).Allowed);
+            Assert.False(Check("pack", null).Allowed);
+            Assert.False(PlanGate.CheckOptimizeAsync("site", "n").Result.Allowed);
             Assert.True(Check("control", null).Allowed);
         }
 

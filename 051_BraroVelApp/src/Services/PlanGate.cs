@@ -129,8 +129,7 @@ namespace BraroVel.App.Services
             if (l.Banned) return Refuse(string.IsNullOrWhiteSpace(l.BanMessage) ? "دسترسی شما بسته شده است." : l.BanMessage);
             if (l.IsPaid)
             {
-                if (fast && !l.IsPro)
-                    return new GateResult { FastBlocked = true, Message = "«شروع سریع» در پلن پایه نیست؛ در پلن حرفه\u200Cای در دسترس است. «شروع» معمولی همان نتیجه را می\u200Cدهد." };
+                if (fast && !l.IsPro) return FastRefused();
                 if (l.LocalUtcAtSync.HasValue && (DateTime.UtcNow - l.LocalUtcAtSync.Value).TotalDays > l.ProOfflineDays)
                     return Refuse("پلن شما " + Units(l.ProOfflineDays) + " روز است که با سرور هماهنگ نشده است. به اینترنت وصل شوید و برنامه را دوباره باز کنید.");
                 return new GateResult { Allowed = true };
@@ -147,7 +146,11 @@ namespace BraroVel.App.Services
                 }
                 return new GateResult { Allowed = true };
             }
+            // Quick start runs Delta, which is kept to pro and an active trial.
+            if (fast) return FastRefused();
             if (kind == "control" || single) return new GateResult { Allowed = true };
+            // A licence that no server issued (LocalLicenseClient) opens single controls only.
+            if (!l.LocalUtcAtSync.HasValue) return Refuse("این مجوز را سرور صادر نکرده است؛ با آن فقط کنترل\u200Cهای تکی اجرا می\u200Cشوند. برای اجرای زنجیره و بسته\u200Cها به سرور وصل شوید.");
             double cost = Charged(chainRun) ? 0 : Cost(l, kind);
             if (cost > Remaining(l) + 1e-9)
                 return new GateResult { QuotaEnded = true, Message = "سهم پلن رایگان تمام شده است (" + Units(Remaining(l)) + " واحد مانده، این اجرا " + Units(cost) + " واحد). برای ادامه یکی از پلن\u200Cها را انتخاب کنید." };
@@ -170,6 +173,11 @@ namespace BraroVel.App.Services
         }
 
         private static GateResult Refuse(string message) { return new GateResult { Message = message }; }
+
+        private static GateResult FastRefused()
+        {
+            return new GateResult { FastBlocked = true, Message = "«شروع سریع» در پلن پایه نیست؛ در پلن حرفه\u200Cای در دسترس است. «شروع» معمولی همان نتیجه را می\u200Cدهد." };
+        }
 
         /// <summary>After a successful run: the free plan's units are counted and the run waits for the next sync.</summary>
         public static void Completed(string kind, string project, string pack, string control, string runId, string chainRun)
