@@ -66,6 +66,21 @@ namespace Desktop.Tests
             }
         }
 
+        // A pack card's Run (the view calls PluginRunner.RunAsync with its form and the picked model) runs the pack's steps, each shown in the log.
+        [Fact]
+        public void PackCardRunsItsStepsThroughTheRunPath()
+        {
+            Desk.Init("ca", Desk.Plugins(new[] { "ca.automodel", "ca.drift" }, "capack"));
+            ProjectSession.SetOriginalModel(HostRun.Model("capack/model.EDB"));
+            var log = new List<string>();
+            var r = PluginRunner.RunAsync(Desk.Control("ca.test.pack"), new Dictionary<string, object>(), ProjectSession.CurrentModelPath, log.Add).Result;
+            Assert.True(r.Ok, r.Summary + "\n" + string.Join("\n", log));
+            Assert.False(r.Passed);
+            Assert.Contains(log, l => l.StartsWith("✅ Canadian AutoModel complete"));
+            Assert.Contains(log, l => l.StartsWith("✖ Interstorey drift"));
+            Assert.True(File.Exists(Path.Combine(r.OutputFolder, "_results", "02-ca.drift.json")));
+        }
+
         // A pack naming a control that is not installed is refused before any step runs.
         [Fact]
         public void PackWithAMissingStepIsRefusedBeforeItRuns()

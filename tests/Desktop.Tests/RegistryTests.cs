@@ -24,6 +24,16 @@ namespace Desktop.Tests
             Assert.False(ControlRegistry.Has("ca.drift"));
         }
 
+        // Every built Canadian control (21) is listed under Canada and none under Iran.
+        [Fact]
+        public void CanadianControlsListUnderCanadaOnly()
+        {
+            Desk.Init("ca");
+            Assert.Equal(21, ControlRegistry.All.Count(m => m.Id.StartsWith("ca.")));
+            Desk.Init();
+            Assert.DoesNotContain(ControlRegistry.All, m => m.Id.StartsWith("ca."));
+        }
+
         // A plug-in with a built-in's key hides it, a hidden one and a broken one are left out (the broken one reported).
         [Fact]
         public void PluginRulesHideReplaceAndReport()

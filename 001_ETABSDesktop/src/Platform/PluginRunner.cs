@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -122,6 +123,18 @@ namespace ETABS.Desktop.Platform
             // wallet, no pricing and no ban.
             if (!AppBrand.Standalone && Wallet.IsBanned)
                 return PluginRunResult.Error(Lang.T("pp.banned"));
+
+            // A pack card runs its steps through PackRunner with the form's values, as ChainRunner does.
+            if (manifest.IsPack && pack == null)
+            {
+                var run = await PackRunner.RunAsync(manifest, onLog, null, settings);
+                return new PluginRunResult
+                {
+                    Ok = run.Ok, Stage = run.Ok ? "done" : "error", Summary = run.Summary, OutputFolder = run.OutputFolder,
+                    Passed = run.Ok && run.Steps.All(s => s.Superseded || s.NotApplicable || s.Passed),
+                    ModelPath = run.FinalModel ?? ProjectSession.CurrentModelPath,
+                };
+            }
 
             // A pack run is charged once for the whole pack by its caller, so
             // the member controls of a pack do not gate themselves here.
