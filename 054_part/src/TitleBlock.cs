@@ -91,12 +91,12 @@ public static class TitleBlock
     }
 
     /// <summary>
-    /// Saves the drawing as Drawings\&lt;model&gt; - &lt;first sheet&gt;.dwg in the output folder and
-    /// returns its path; without saving it returns the path the drawing already has.
+    /// Saves the drawing as Drawings\&lt;model&gt; - &lt;first sheet&gt;.dwg in the output folder, when asked
+    /// or in a set, and returns its path; otherwise it returns the path the drawing already has.
     /// </summary>
     public static string Finish(ControlContext ctx, bool save)
     {
-        if (!save) return ctx.Cad.DrawingPath;
+        if (!save && !InSet(ctx)) return ctx.Cad.DrawingPath;
         string folder = Path.Combine(ctx.OutputFolder, "Drawings");
         Directory.CreateDirectory(folder);
         string name = ProjectOf(ctx) + " - " + (Drawn.Count > 0 ? Drawn[0] : "DRAWING");

@@ -76,10 +76,10 @@ public static class SteelAnalysisSetup
             if (rc == 0 && gn != null && gn.Length > 0)
             {
                 int nf = gn.Length;
-                int iName = FindCol(gn, "Name"), iX = FindCol(gn, "XDir"), iXP = FindCol(gn, "XDirPlusE"),
-                    iXN = FindCol(gn, "XDirMinusE"), iY = FindCol(gn, "YDir"), iYP = FindCol(gn, "YDirPlusE"),
-                    iYN = FindCol(gn, "YDirMinusE"), iEcc = FindCol(gn, "EccRatio"),
-                    iTop = FindCol(gn, "TopStory"), iBot = FindCol(gn, "BotStory"),
+                int iName = FindCol(gn, "Name"), iX = FindCol(gn, "X Dir?"), iXP = FindCol(gn, "X Dir Plus Ecc?"),
+                    iXN = FindCol(gn, "X Dir Minus Ecc?"), iY = FindCol(gn, "Y Dir?"), iYP = FindCol(gn, "Y Dir Plus Ecc?"),
+                    iYN = FindCol(gn, "Y Dir Minus Ecc?"), iEcc = FindCol(gn, "Ecc Ratio"),
+                    iTop = FindCol(gn, "Top Story"), iBot = FindCol(gn, "Bottom Story"),
                     iC = FindCol(gn, "C"), iK = FindCol(gn, "K");
 
                 var rows = new List<string[]>();
@@ -137,11 +137,11 @@ public static class SteelAnalysisSetup
         {
             int ng = 0, nr = 0; string[] gn = null, recs = null;
             int rc = sap.DatabaseTables.GetTableForEditingArray(
-                "Functions - Response Spectrum - User", "All", ref ng, ref gn, ref nr, ref recs);
+                "Functions - Response Spectrum - User Defined", "All", ref ng, ref gn, ref nr, ref recs);
             if (rc == 0 && gn != null && gn.Length > 0)
             {
                 int nf = gn.Length;
-                int iName = FindCol(gn, "Name"), iPer = FindCol(gn, "Period"), iAcc = FindCol(gn, "Accel"), iDamp = FindCol(gn, "Damp");
+                int iName = FindCol(gn, "Name"), iPer = FindCol(gn, "Period"), iAcc = FindCol(gn, "Value"), iDamp = FindCol(gn, "Damp");
                 // SpecSa must be at least as long as SpecT. Otherwise the exception is caught
                 // below and logged, and SPX and SPY are never created.
                 int rows = r.SpecT.Length;
@@ -156,7 +156,7 @@ public static class SteelAnalysisSetup
                     // and acceleration.
                     if (i == 0 && iDamp >= 0) flat[i * nf + iDamp] = "0.05";
                 }
-                sap.DatabaseTables.SetTableForEditingArray("Functions - Response Spectrum - User", ref ng, ref gn, rows, ref flat);
+                sap.DatabaseTables.SetTableForEditingArray("Functions - Response Spectrum - User Defined", ref ng, ref gn, rows, ref flat);
                 int ce=0,we=0,ie2=0,nw=0; string eb="";
                 sap.DatabaseTables.ApplyEditedTables(true, ref ce,ref we,ref ie2,ref nw, ref eb);
             }
@@ -429,12 +429,14 @@ public static class SteelAnalysisSetup
     }
 
     /// <summary>
-    /// Returns the first field whose name contains the key, ignoring case, or -1 when none does;
-    /// callers then skip that column. Because matching is by substring, "XDir" also matches a later
-    /// "XDirPlusE", so only the earliest match counts.
+    /// Returns the field named by the key, else the first whose name contains it, ignoring case,
+    /// or -1 when none does; callers then skip that column. An exact name wins, so "C" is the C
+    /// column and not "X Dir Plus Ecc?".
     /// </summary>
     static int FindCol(string[] fields, string contains)
     {
+        int exact = Array.FindIndex(fields, f => string.Equals(f, contains, StringComparison.OrdinalIgnoreCase));
+        if (exact >= 0) return exact;
         for (int i = 0; i < fields.Length; i++)
             if ((fields[i] ?? "").IndexOf(contains, StringComparison.OrdinalIgnoreCase) >= 0) return i;
         return -1;

@@ -20,8 +20,8 @@ namespace ETABSv1
             if (t.Find("Name", Name) == null)
             {
                 var r = t.Upsert("Name", Name);
-                t.Set(r, "MassSource", "MsSrc1"); t.Set(r, "ModalCase", "Modal"); t.Set(r, "ModalComb", "CQC"); t.Set(r, "DirComb", "SRSS");
-                t.Set(r, "EccenRatio", "0");
+                t.Set(r, "Mass Source", "MsSrc1"); t.Set(r, "Modal Case", "Modal"); t.Set(r, "Modal Combo", "CQC"); t.Set(r, "Dir Combo", "SRSS");
+                t.Set(r, "Eccentricity Ratio", "0");
             }
             return 0;
         }
@@ -39,7 +39,7 @@ namespace ETABSv1
         {
             var t = T; var r = t == null ? null : t.Find("Name", Name);
             if (r == null) return 1;
-            t.Set(r, "EccenRatio", Eccen);
+            t.Set(r, "Eccentricity Ratio", Eccen);
             M.Touch();
             return 0;
         }
@@ -48,7 +48,7 @@ namespace ETABSv1
         {
             var t = T; var r = t == null ? null : t.Find("Name", Name);
             if (r == null) return 1;
-            Eccen = t.Num(r, "EccenRatio");
+            Eccen = t.Num(r, "Eccentricity Ratio");
             return 0;
         }
 
@@ -64,7 +64,7 @@ namespace ETABSv1
                 if (i >= NumberLoads) continue;
                 t.Set(r, "LoadName", LoadName != null && i < LoadName.Length ? LoadName[i] : "");
                 t.Set(r, "Function", Func != null && i < Func.Length ? Func[i] : "");
-                t.Set(r, "TransAccSF", M.In(SF != null && i < SF.Length ? SF[i] : 1.0, 1));
+                t.Set(r, "Trans Accel SF", M.In(SF != null && i < SF.Length ? SF[i] : 1.0, 1));
                 t.Set(r, "CoordSys", CSys != null && i < CSys.Length && !string.IsNullOrEmpty(CSys[i]) ? CSys[i] : "Global");
                 t.Set(r, "Angle", Ang != null && i < Ang.Length ? Ang[i] : 0.0);
             }
@@ -80,7 +80,7 @@ namespace ETABSv1
             NumberLoads = rows.Count;
             LoadName = rows.Select(r => t.Get(r, "LoadName", "Load Name")).ToArray();
             Func = rows.Select(r => t.Get(r, "Function")).ToArray();
-            SF = rows.Select(r => M.Out(t.Num(r, "TransAccSF", "Scale Factor"), 1)).ToArray();
+            SF = rows.Select(r => M.Out(t.Num(r, "Trans Accel SF"), 1)).ToArray();
             CSys = rows.Select(r => t.Get(r, "CoordSys") == "" ? "Global" : t.Get(r, "CoordSys")).ToArray();
             Ang = rows.Select(r => t.Num(r, "Angle")).ToArray();
             return 0;

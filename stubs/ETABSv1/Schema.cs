@@ -96,7 +96,7 @@ namespace ETABSv1
             { Columns, new[] { "UniqueName", "Story", "ColumnBay", "UniquePtI", "UniquePtJ", "Length", "GUID" } },
             { Braces, new[] { "UniqueName", "Story", "BraceBay", "UniquePtI", "UniquePtJ", "Length", "GUID" } },
             { Floors, new[] { "UniqueName", "Story", "FloorBay", "NumOfPts", "UniquePt1", "UniquePt2", "UniquePt3", "UniquePt4", "GUID" } },
-            { Walls, new[] { "UniqueName", "Story", "WallBay", "NumOfPts", "UniquePt1", "UniquePt2", "UniquePt3", "UniquePt4", "GUID" } },
+            { Walls, new[] { "UniqueName", "Story", "WallBay", "UniquePt1", "UniquePt2", "UniquePt3", "UniquePt4", "NumOfPts", "GUID" } },
 
             { FrameSections, new[] { "Story", "Label", "UniqueName", "Shape", "Auto Select List", "Section Property" } },
             { FrameSummary, new[] { "Story", "Label", "UniqueName", "Design Type", "Length", "Analysis Section", "Design Section", "AxisAngle" } },
@@ -149,7 +149,7 @@ namespace ETABSv1
             { CasesSummary, new[] { "Name", "Type" } },
             { CasesStatic, new[] { "Name", "Exclude Group", "Mass Source", "Initial Condition", "Load Type", "Load Name", "Load SF" } },
             { CasesModal, new[] { "Name", "Exclude Group", "Mass Source", "Initial Condition", "Max Modes", "Min Modes", "Freq Shift", "Cutoff Freq", "Conv Tol" } },
-            { CasesRS, new[] { "Name", "Mass Source", "Modal Case", "Modal Combo", "Dir Combo", "Diaph Ecc", "Eccentricity Ratio", "Load Name", "Function", "Scale Factor", "CoordSys", "Angle" } },
+            { CasesRS, new[] { "Name", "Mass Source", "Modal Case", "Modal Combo", "Dir Combo", "Diaph Ecc", "Eccentricity Ratio", "Load Name", "Function", "Trans Accel SF", "CoordSys", "Angle" } },
             { Combos, new[] { "Name", "Type", "Is Auto", "Load Name", "SF" } },
             { "Load Pattern Definitions - Auto Seismic - User Coefficient", new[] { "Name", "Is Auto Load", "X Dir?", "X Dir Plus Ecc?", "X Dir Minus Ecc?", "Y Dir?", "Y Dir Plus Ecc?", "Y Dir Minus Ecc?", "Ecc Ratio", "Top Story", "Bottom Story", "Ecc Overwrite Story", "Ecc Overwrite Diaphragm", "Ecc Overwrite Length", "C", "K" } },
             { "Functions - Response Spectrum - User Defined", new[] { "Name", "Period", "Value", "Damping Ratio" } },

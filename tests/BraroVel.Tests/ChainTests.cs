@@ -21,8 +21,8 @@ namespace BraroVel.Tests
         // The first step of the concrete chain on the plan designer's drawing (10 × 12 m, the economic
         // option: 12 columns, a 4 m east wall, sheets STORY 1 and ROOF): the pack runs automodel through the
         // host on the program's template, which has no members. The built model holds 2 stories, 12 × 2 = 24
-        // columns and the wall split 3 along × 2 up (automodel's defaults) on each story = 12 wall areas;
-        // the step is recorded with that model and the project is saved.
+        // columns and the wall split 3 along × 2 up (automodel's defaults) on each story = 12 wall areas, and the
+        // template's drift patterns; the step is recorded with that model and the project is saved.
         [Fact]
         public void FirstStepBuildsTheModelFromTheDesignedPlan()
         {
@@ -46,6 +46,7 @@ namespace BraroVel.Tests
             Assert.Equal(2, Rows(model, "Story Definitions"));
             Assert.Equal(24, Rows(model, "Column Object Connectivity"));
             Assert.Equal(12, Rows(model, "Wall Object Connectivity"));
+            Assert.Contains(model["Tables"]["Load Pattern Definitions - Auto Seismic - User Coefficient"]["Rows"], r => (string)r[0] == "EYDRIFT");
             Assert.Equal(record.Model, p.InputModelFor(1));
             Assert.True(File.Exists(Path.Combine(p.Folder, "state.json")));
         }

@@ -81,6 +81,20 @@ namespace Desktop.Tests
             Assert.True(File.Exists(Path.Combine(r.OutputFolder, "_results", "02-ca.drift.json")));
         }
 
+        // The drawings pack on 043's model: the wall plan step, its form's SaveDrawing off, saves its sheets under
+        // the kept pack folder's Drawings/ and does not ask for Save in AutoCAD.
+        [Fact]
+        public void DrawingsPackSavesTheWallDrawing()
+        {
+            Desk.Init();
+            ProjectSession.SetOriginalModel(HostRun.Model("043/model.EDB"));
+            var r = PackRunner.RunAsync(Desk.Control("eldafen.pack.drawings"), new List<string>().Add).Result;
+            var wall = r.Steps.Single(s => s.ControlId == "eldafen.concrete.wallplan");
+            Assert.True(wall.Passed, wall.Summary);
+            Assert.DoesNotContain("ذخیره نشده", wall.Summary);
+            Assert.True(File.Exists(Path.Combine(r.OutputFolder, "Drawings", "model - SHEAR WALL DRAWINGS.dwg")), wall.Summary);
+        }
+
         // A pack naming a control that is not installed is refused before any step runs.
         [Fact]
         public void PackWithAMissingStepIsRefusedBeforeItRuns()

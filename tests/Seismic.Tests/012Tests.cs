@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using ETABSv1;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -50,6 +51,36 @@ namespace Host.Tests
             var pat = Rows(model, "Load Pattern Definitions - Auto Seismic - User Coefficient", out f);
             Assert.Equal(0.066125, Num(pat["EXN"], f, "Ecc Ratio"), 4);
             Assert.Equal(0.055125, Num(pat["EYP"], f, "Ecc Ratio"), 4);
+        }
+
+        // SPX and SPY made through the ETABS API, as an automodel makes them (SF g·I/Ru = 1.50872): scaled as above.
+        [Fact]
+        public void SpectrumCasesMadeThroughTheApiAreScaled()
+        {
+            string path = HostRun.Model("012/model.EDB");
+            var m = JObject.Parse(File.ReadAllText(path));
+            ((JObject)m["Tables"]).Remove("Load Case Definitions - Response Spectrum");
+            File.WriteAllText(path, m.ToString());
+            var etabs = new Helper().CreateObjectProgID(Helper.ProgId);
+            etabs.ApplicationStart();
+            var sap = etabs.SapModel;
+            sap.File.OpenFile(path);
+            foreach (var c in new[] { "SPX", "SPY" })
+            {
+                string[] dir = { c == "SPX" ? "U1" : "U2" }, fn = { "2800v5-Site" }, cs = { "Global" };
+                double[] sf = { 9.80665 / 6.5 }, ang = { 0 };
+                sap.LoadCases.ResponseSpectrum.SetCase(c);
+                sap.LoadCases.ResponseSpectrum.SetLoads(c, 1, ref dir, ref fn, ref sf, ref cs, ref ang);
+            }
+            etabs.ApplicationExit(true);
+
+            var run = HostRun.Start(HostRun.Plugin("eldafen.seismic.scale"), path, Form());
+            Assert.True(run.Result != null, run.Log);
+            var model = JObject.Parse(File.ReadAllText((string)run.Result["modelPath"]));
+            List<string> f;
+            var rs = Rows(model, "Load Case Definitions - Response Spectrum", out f);
+            Assert.Equal(2.15531, Num(rs["SPX"], f, "Trans Accel SF"), 4);
+            Assert.Equal(1.81046, Num(rs["SPY"], f, "Trans Accel SF"), 4);
         }
 
         [Fact]

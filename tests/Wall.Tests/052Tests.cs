@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using ETABSv1;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -62,6 +63,29 @@ namespace Host.Tests
             Assert.Equal("B30X60", Cell(main, "Frame Assignments - Section Properties", "B1", "Section Property"));
             Assert.Equal("0.12", Cell(main, "Load Pattern Definitions - Auto Seismic - User Coefficient", "EX", "C"));
             Assert.Contains("C40X40 → C50X50", File.ReadAllText(Path.Combine(run.Output, "Wall25_Report.txt")));
+        }
+
+        // Wall A1 made through the ETABS API as an upper panel, corners (4000,0,1500) (0,0,1500) (0,0,3000) (4000,0,3000):
+        // C1 (joints 2, 3) touches it at its fourth corner alone, joint 3, and is still tied to the wall.
+        [Fact]
+        public void Column_on_the_last_corner_of_a_wall_is_tied_to_it()
+        {
+            string model = HostRun.Model("052/model.EDB");
+            var o = JObject.Parse(File.ReadAllText(model));
+            ((JObject)o["Tables"]).Remove("Wall Object Connectivity");
+            File.WriteAllText(model, o.ToString());
+            var etabs = new Helper().CreateObjectProgID(Helper.ProgId);
+            etabs.ApplicationStart();
+            etabs.SapModel.File.OpenFile(model);
+            double[] x = { 4000, 0, 0, 4000 }, y = { 0, 0, 0, 0 }, z = { 1500, 1500, 3000, 3000 };
+            string name = "";
+            etabs.SapModel.AreaObj.AddByCoord(4, ref x, ref y, ref z, ref name, "W20", "A1");
+            etabs.ApplicationExit(true);
+
+            var run = HostRun.Start(HostRun.Plugin(Id), model,
+                new Dictionary<string, object> { { "Code2800Edition", 4 }, { "DualMethod4", Simplified } });
+            Assert.True(run.Result != null && (bool)run.Result["ok"], run.Log);
+            Assert.Equal(1, (int)run.Result["values"]["WallColumnsCount"]);
         }
 
         // No column design results: the run fails and the untouched main model is opened again.

@@ -66,6 +66,9 @@ namespace ETABS.Desktop.Platform
                 WorkFolder = Path.Combine(Path.GetTempPath(), AppBrand.DataFolderName, "Packs", Guid.NewGuid().ToString("N")),
             };
             var shared = Path.Combine(context.WorkFolder, "output");
+            // مقدارهای بسته کنارِ کپیِ کاریِ مدلِ هر مرحله، مثلِ کنارِ مدلِ بستهٔ نگه‌داشته (TitleBlock.InSet)
+            Directory.CreateDirectory(shared);
+            SavePackValues(shared, formValues, bag, shared);
 
             // «سریع»: همان بسته، ایتبس باز نگاه داشته می‌شود تا میانه دوباره باز کردنِ مدل را نخورد.
             var session = fast ? new FastSession(onLog, Path.Combine(context.WorkFolder, "_fast")) : null;
