@@ -316,6 +316,8 @@ public class CaFoundationDesign : IControl
             result.Set("caFndMaxUlsRatio", Math.Round(maxUlsRatio, 3));
             result.Set("caFndMaxPunchRatio", Math.Round(maxPunchRatio, 3));
             result.Set("caFndTieForceKn", Math.Round(maxTieForce, 1));
+            result.Set("caFoundationFailCount", failCount);
+            result.Set("caFoundationUlsBearingKpa", qrUls);
             result.Set("Status", pass ? "pass" : "fail");
             result.Set("lang", fr ? "fr" : "en");
 

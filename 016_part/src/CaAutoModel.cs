@@ -305,6 +305,7 @@ public class CaAutoModel : IControl
             result.Set("caImportance", selectedImportance.ToString());
             result.Set("caIE", ie);
             result.Set("caSC", seismCat.ToString());
+            result.Set("caSeismicCategory", seismCat.ToString());
             result.Set("caSfrs", selectedSfrs.NameEn);
             result.Set("caRd", selectedSfrs.Rd);
             result.Set("caRo", selectedSfrs.Ro);

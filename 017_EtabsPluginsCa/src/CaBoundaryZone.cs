@@ -430,7 +430,7 @@ namespace Etabs.Plugins.Ca
                     string.Format(inv, "{0} (Rd={1:0.0}, Ro={2:0.0})", sfrsLabel, sys.Rd, sys.Ro),
                     "NBC 2020 Table 4.1.8.9");
                 cmdata.AddRow(fr ? "Hauteur totale hw / Deplacement Delta_f" : "Total height hw / Displacement Delta_f",
-                    string.Format(inv, "hw = {0:0.00} m, Delta_f = {1:0.1} mm", heightM, deltaFmm),
+                    string.Format(inv, "hw = {0:0.00} m, Delta_f = {1:0.0} mm", heightM, deltaFmm),
                     "CSA A23.3-19 Cl. 21.5.7.2");
                 cmdata.AddRow(fr ? "Plancher minimal theta_id" : "Minimum theta_id floor",
                     sys.IsDuctile ? "0.0040 (Rd >= 3.5)" : sys.IsModDuctile ? "0.0030 (Rd = 2.0-2.5)" : "N/A (Cl. 21.6.3)",
@@ -764,9 +764,9 @@ namespace Etabs.Plugins.Ca
             try
             {
                 int n = 0; string[] names = null;
-                // Only linear static load cases are selected for table display. A failed call
-                // leaves the current selection unchanged.
-                if (sap.LoadCases.GetNameList(ref n, ref names, ETABSv1.eLoadCaseType.LinearStatic) == 0 &&
+                // All load cases are selected for table display, response spectra included. A failed
+                // call leaves the current selection unchanged.
+                if (sap.LoadCases.GetNameList(ref n, ref names) == 0 &&
                     names != null && names.Length > 0)
                     sap.DatabaseTables.SetLoadCasesSelectedForDisplay(ref names);
             }

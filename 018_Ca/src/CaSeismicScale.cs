@@ -146,8 +146,8 @@ public class CaSeismicScale : IControl
             {
                 summary = string.Format(inv,
                     fr
-                        ? "Vd >= {0:0.0}V dans les deux directions (X: {1:0.1}%, Y: {2:0.1}%). Aucune majoration requise (facteur = 1.000)."
-                        : "Vd >= {0:0.0}V in both directions (X: {1:0.1}%, Y: {2:0.1}%). No scale-up required (factor = 1.000).",
+                        ? "Vd >= {0:0.0}V dans les deux directions (X: {1:0.0}%, Y: {2:0.0}%). Aucune majoration requise (facteur = 1.000)."
+                        : "Vd >= {0:0.0}V in both directions (X: {1:0.0}%, Y: {2:0.0}%). No scale-up required (factor = 1.000).",
                     targetRatio,
                     V_x > 0d ? (Vd_x / V_x) * 100d : 0d,
                     V_y > 0d ? (Vd_y / V_y) * 100d : 0d);

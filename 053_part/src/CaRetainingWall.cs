@@ -390,6 +390,8 @@ public class CaRetainingWall : IControl
             result.Set("caRetWallPass", pass);
             result.Set("caRetWallZ", Math.Round(stemRebar.ZValue, 0));
             result.Set("caRetWallRebar", stemRebar.Callout);
+            result.Set("caRetainingWallFailCount", pass ? 0 : 1);
+            result.Set("caRetainingWallSlidingFos", Math.Round(governingSlideFs, 3));
             result.Set("Status", pass ? "pass" : "fail");
             result.Set("lang", fr ? "fr" : "en");
 

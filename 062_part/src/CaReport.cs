@@ -1376,7 +1376,7 @@ public class CaReport : IControl
         AppendKvRow(sb, CaText.T(lang, "Material Resistance Factors (CSA A23.3 Cl. 8.4)", "Coefficients de tenue des materiaux (CSA A23.3 art. 8.4)"), string.Format(inv, "phi_c = {0:0.00} (concrete), phi_s = {1:0.00} (rebar), Es = {2:0} MPa", 0.65, 0.85, 200000));
         AppendKvRow(sb, CaText.T(lang, "Concrete Properties (CSA A23.3 Cl. 8.6.2)", "Proprietes du beton (CSA A23.3 art. 8.6.2)"), string.Format(inv, "f'c = {0:0} MPa, Ec(8.6.2.3) = {1:0} MPa, Ec(8.6.2.2, 2400 kg/m3) = {2:0} MPa, fr = {3:0.00} MPa", d.FcMpa, ec, ec2400, CaConcrete.Fr(d.FcMpa, 1.0)));
         AppendKvRow(sb, CaText.T(lang, "Reinforcement (CSA G30.18)", "Armatures (CSA G30.18)"), d.RebarGradeLabel + " (fy = " + d.FyMpa.ToString("0", inv) + " MPa; weldable W grade mandatory for Rd > 2.5 per Cl. 21.2.7.1.1)");
-        AppendKvRow(sb, CaText.T(lang, "Effective Stiffness Modifiers (CSA A23.3 Table 21.1)", "Modificateurs de rigidite effective (CSA A23.3 Tableau 21.1)"), string.Format(inv, "Beams: Ie={0:0.2f}Ig | Columns: Ie=alpha_c*Ig (0.5-1.0) | Shear Walls: Axe=Ie={1:0.2f}Ag/Ig | Slabs: Ie={2:0.2f}Ig | Coupling Beams: Conv Ave=0.15Ag, Ie=0.40Ig; Diag Ave=0.45Ag, Ie=0.25Ig", 0.40, alphaW, 0.20));
+        AppendKvRow(sb, CaText.T(lang, "Effective Stiffness Modifiers (CSA A23.3 Table 21.1)", "Modificateurs de rigidite effective (CSA A23.3 Tableau 21.1)"), string.Format(inv, "Beams: Ie={0:0.00}Ig | Columns: Ie=alpha_c*Ig (0.5-1.0) | Shear Walls: Axe=Ie={1:0.00}Ag/Ig | Slabs: Ie={2:0.00}Ig | Coupling Beams: Conv Ave=0.15Ag, Ie=0.40Ig; Diag Ave=0.45Ag, Ie=0.25Ig", 0.40, alphaW, 0.20));
         AppendKvRow(sb, CaText.T(lang, "Seismic Mass Source (NBC 2020 Cl. 4.1.8.2)", "Source de masse sismique (CNB 2020 art. 4.1.8.2)"), "1.0D + 0.25S + 0.60L (storage areas) + 100% tank contents (residential/office L excluded)");
         AppendKvRow(sb, CaText.ClearCover(lang) + " (CSA A23.1 Table 17 — " + d.ExposureLabel + ")", string.Format(inv, "Beams/Columns: {0:0} mm | Slabs/Walls: {1:0} mm | Cast against earth: {2:0} mm", coverB, coverS, coverE));
         sb.AppendLine("</table>");
@@ -1391,14 +1391,14 @@ public class CaReport : IControl
             for (int i = 0; i < maxModes; i++)
             {
                 var m = d.Model.Modes[i];
-                sb.AppendLine("<tr><td>" + m.Mode + "</td><td>" + m.PeriodS.ToString("0.000", inv) + "</td><td>" + (m.Ux * 100).ToString("0.1", inv) + "%</td><td>" + (m.Uy * 100).ToString("0.1", inv) + "%</td><td>" + (m.Rz * 100).ToString("0.1", inv) + "%</td><td>" + (m.SumUx * 100).ToString("0.1", inv) + "%</td><td>" + (m.SumUy * 100).ToString("0.1", inv) + "%</td></tr>");
+                sb.AppendLine("<tr><td>" + m.Mode + "</td><td>" + m.PeriodS.ToString("0.000", inv) + "</td><td>" + (m.Ux * 100).ToString("0.0", inv) + "%</td><td>" + (m.Uy * 100).ToString("0.0", inv) + "%</td><td>" + (m.Rz * 100).ToString("0.0", inv) + "%</td><td>" + (m.SumUx * 100).ToString("0.0", inv) + "%</td><td>" + (m.SumUy * 100).ToString("0.0", inv) + "%</td></tr>");
             }
             sb.AppendLine("</tbody></table>");
 
             // 90% is checked against the largest cumulative fractions, which stay at 0 when only
             // the period table was available, so that case shows a warning.
             bool mpOk = (d.Model.SumUx >= 0.90 && d.Model.SumUy >= 0.90);
-            sb.AppendLine("<p class=\"small\">" + H(string.Format(inv, CaText.T(lang, "Cumulative modal mass participation: SumUX = {0:0.1}%, SumUY = {1:0.1}% (NBC 4.1.8.12.(2) >= 90%: {2}).", "Participation modale cumulee : SumUX = {0:0.1}%, SumUY = {1:0.1}% (CNB 4.1.8.12.(2) >= 90% : {2})."), d.Model.SumUx * 100, d.Model.SumUy * 100, mpOk ? CaText.Pass(lang) : CaText.Warning(lang))) + "</p>");
+            sb.AppendLine("<p class=\"small\">" + H(string.Format(inv, CaText.T(lang, "Cumulative modal mass participation: SumUX = {0:0.0}%, SumUY = {1:0.0}% (NBC 4.1.8.12.(2) >= 90%: {2}).", "Participation modale cumulee : SumUX = {0:0.0}%, SumUY = {1:0.0}% (CNB 4.1.8.12.(2) >= 90% : {2})."), d.Model.SumUx * 100, d.Model.SumUy * 100, mpOk ? CaText.Pass(lang) : CaText.Warning(lang))) + "</p>");
         }
         else
         {
@@ -1508,10 +1508,10 @@ public class CaReport : IControl
         sb.AppendLine("## " + CaText.T(lang, "Part B — Auditable Calculation Package", "Partie B — Note de calculs verifiable"));
         sb.AppendLine();
         sb.AppendLine("### B.1 " + CaText.T(lang, "Modeling Criteria & Hand Sanity Checks", "Criteres de modelisation et verifications manuelles"));
-        sb.AppendLine(string.Format(inv, "- **ETABS 22 / SAFE 20:** `{0}` (`phi_c={1:0.2f}`, `phi_s={2:0.2f}`, `f'c={3:0} MPa`, `fy={4:0} MPa`)", d.Model.ConcreteDesignCode, 0.65, 0.85, d.FcMpa, d.FyMpa));
+        sb.AppendLine(string.Format(inv, "- **ETABS 22 / SAFE 20:** `{0}` (`phi_c={1:0.00}`, `phi_s={2:0.00}`, `f'c={3:0} MPa`, `fy={4:0} MPa`)", d.Model.ConcreteDesignCode, 0.65, 0.85, d.FcMpa, d.FyMpa));
         sb.AppendLine("- **Stiffness Modifiers (CSA A23.3 Table 21.1):** Beams `0.40 Ig`, Columns `alpha_c*Ig`, Walls `alpha_w*Ag/Ig`, Slabs `0.20 Ig`.");
         sb.AppendLine("- **Mass Source (NBC 4.1.8.2):** `1.0D + 0.25S + 0.60L(storage)` + full tank contents.");
-        sb.AppendLine(string.Format(inv, "- **Hand Weight & Base Shear Sanity Check:** `hn={0:0.00} m` ({1} stories), `W_D={2:0.1} kN`, `Vx_hand={3:0.1} kN` (ETABS `{4:0.1} kN`), `Vy_hand={5:0.1} kN` (ETABS `{6:0.1} kN`).", d.HeightM, d.Model.Stories.Count, d.Model.DeadWeightKn, d.HandVxKn, d.Model.EtabsStaticVxKn, d.HandVyKn, d.Model.EtabsStaticVyKn));
+        sb.AppendLine(string.Format(inv, "- **Hand Weight & Base Shear Sanity Check:** `hn={0:0.00} m` ({1} stories), `W_D={2:0.0} kN`, `Vx_hand={3:0.0} kN` (ETABS `{4:0.0} kN`), `Vy_hand={5:0.0} kN` (ETABS `{6:0.0} kN`).", d.HeightM, d.Model.Stories.Count, d.Model.DeadWeightKn, d.HandVxKn, d.Model.EtabsStaticVxKn, d.HandVyKn, d.Model.EtabsStaticVyKn));
         sb.AppendLine();
 
         sb.AppendLine("### B.2 " + CaText.T(lang, "Consolidated Code Compliance Matrix", "Matrice consolidee de conformite"));

@@ -14,10 +14,16 @@ namespace Etabs.Sdk
             Values = new Dictionary<string, object>();
         }
 
-        public static ControlResult Ok(string summary) { return new ControlResult { Passed = true, Summary = summary }; }
-        public static ControlResult Failed(string summary) { return new ControlResult { Passed = false, Summary = summary }; }
+        public static ControlResult Ok(string summary) { var r = new ControlResult { Passed = true, Summary = summary }; r.Set("Status", "pass"); return r; }
+        public static ControlResult Failed(string summary) { var r = new ControlResult { Passed = false, Summary = summary }; r.Set("Status", "fail"); return r; }
 
-        public bool Passed { get; set; }
+        bool _passed;
+        /// <summary>نتیجه‌ای که Status آن "fail" است قبول نیست.</summary>
+        public bool Passed
+        {
+            get { object s; return _passed && !(Values.TryGetValue("Status", out s) && string.Equals(Convert.ToString(s, CultureInfo.InvariantCulture), "fail", StringComparison.OrdinalIgnoreCase)); }
+            set { _passed = value; }
+        }
         public string Summary { get; set; }
         public List<string> Messages { get; private set; }
         public List<ResultTable> Tables { get; private set; }

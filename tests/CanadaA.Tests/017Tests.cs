@@ -1,5 +1,7 @@
+using System.IO;
 using System.Linq;
 using Host.Tests;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace CanadaA.Tests
@@ -34,6 +36,21 @@ namespace CanadaA.Tests
             Assert.Equal(1, (int)v["caBoundaryZoneFailCount"]);
             Assert.False((bool)v["caBoundaryZoneOk"]);
             Assert.Equal("fail", (string)v["Status"]);
+            Assert.False((bool)run.Result["passed"]);
+        }
+
+        // The seismic results are a response spectrum (RSX) beside a linear static DEAD case: Δf = 30 mm still comes from RSX.
+        [Fact]
+        public void BoundaryZoneTakesRoofDisplacementFromResponseSpectrumCase()
+        {
+            string model = HostRun.Model("017/model.EDB");
+            var o = JObject.Parse(File.ReadAllText(model));
+            o["Tables"]["Load Case Definitions - Summary"] = JObject.Parse("{'Fields':['Name','Type'],'Rows':[['DEAD','Linear Static'],['RSX','Response Spectrum']]}");
+            o["Results"]["Story Displacements"]["Rows"][0][1] = "RSX";
+            File.WriteAllText(model, o.ToString());
+            var run = HostRun.Start(HostRun.Plugin("ca.boundaryzone"), model, null, null, "ETABS.PluginHost.CA.exe");
+            Assert.Equal("hw = 9.00 m, Delta_f = 30.0 mm", (string)run.Result["tables"][0]["rows"][1][1]);
+            Assert.Equal(0.01626, (double)run.Result["values"]["caBoundaryZoneMaxThetaId"], 5);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Host.Tests;
 using Xunit;
@@ -39,6 +40,16 @@ namespace CanadaA.Tests
             Assert.Equal(1.0, (double)v["caScaleTargetRatio"], 3);
             Assert.Equal(1.4286, (double)v["caScaleFactorX"], 4);
             Assert.Equal(1.1034, (double)v["caScaleFactorY"], 4);
+        }
+
+        // DynX = 2550 kN: X 2550/3000 = 85.0 %, Y 2900/3200 = 90.6 %, both at least 0.8·V, so nothing is scaled.
+        [Fact]
+        public void SeismicScalePrintsTheShareOfStaticShear()
+        {
+            string model = HostRun.Model("018/model.EDB");
+            File.WriteAllText(model, File.ReadAllText(model).Replace("[\"DynX\",\"2100\"", "[\"DynX\",\"2550\""));
+            var run = HostRun.Start(HostRun.Plugin("ca.seismicscale"), model, null, null, "ETABS.PluginHost.CA.exe");
+            Assert.StartsWith("Vd >= 0.8V in both directions (X: 85.0%, Y: 90.6%).", (string)run.Result["summary"]);
         }
 
         [Fact]

@@ -29,6 +29,7 @@ namespace CanadaA.Tests
             Assert.Equal(2, (int)v["caBeamFail"]);
             Assert.Equal(0.02841, (double)v["caMaxBeamRho"], 5);
             Assert.Equal("fail", (string)v["Status"]);
+            Assert.False((bool)run.Result["passed"]);
         }
 
         [Fact]

@@ -32,6 +32,7 @@ namespace CanadaA.Tests
             Assert.Equal(1.08, (double)v["caMaxPmmRatio"], 4);
             Assert.Equal(0.04584, (double)v["caMaxColRho"], 5);
             Assert.Equal("fail", (string)v["Status"]);
+            Assert.False((bool)run.Result["passed"]);
         }
 
         [Fact]

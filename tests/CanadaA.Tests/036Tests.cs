@@ -36,6 +36,7 @@ namespace CanadaA.Tests
             Assert.Equal(1, (int)v["caShearWallFailCount"]);
             Assert.Equal(1, (int)v["caCouplingBeamFailCount"]);
             Assert.Equal("fail", (string)v["Status"]);
+            Assert.False((bool)run.Result["passed"]);
         }
 
         [Fact]

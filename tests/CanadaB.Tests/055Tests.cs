@@ -55,7 +55,7 @@ namespace Host.Tests
         {
             var r = Start(HostRun.Model("055/model.EDB"), new Dictionary<string, object> { { "LoadCaseFilter", "DEAD" } }).Result;
             Assert.True((bool)r["passed"]);
-            Assert.Null(r["values"]["Status"]);
+            Assert.Equal("pass", (string)r["values"]["Status"]);
             Assert.Equal(2, (int)r["values"]["caTorsionNegligibleCount"]);
         }
 

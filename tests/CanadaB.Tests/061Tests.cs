@@ -29,6 +29,7 @@ namespace Host.Tests
             var r = Start(HostRun.Model("061/model.EDB"), null);
             var v = r["values"];
             Assert.Equal("fail", (string)v["Status"]);
+            Assert.False((bool)r["passed"]);
             Assert.Equal(4, (int)v["caScwbTotal"]);
             Assert.Equal(3, (int)v["caScwbEvaluated"]);
             Assert.Equal(2, (int)v["caScwbPass"]);

@@ -50,23 +50,36 @@ namespace Host.Tests
             string md = File.ReadAllText(Path.Combine(run.Output, "CA-Calculation-Package.md"));
             Assert.Contains("**Project:** Tower A", md);
             Assert.Contains("`Ta=0.453s`, `T_design=0.680s`", md);
-            Assert.Contains("<title>Tower A", File.ReadAllText(Path.Combine(run.Output, "CA-Calculation-Package.html")));
+            Assert.Contains("`phi_c=0.65`, `phi_s=0.85`", md);
+            Assert.Contains("`W_D=5000.0 kN`, `Vx_hand=375.2 kN`", md);
+            string html = File.ReadAllText(Path.Combine(run.Output, "CA-Calculation-Package.html"));
+            Assert.Contains("<title>Tower A", html);
+            Assert.Contains("Beams: Ie=0.40Ig", html);
+            Assert.Contains("<td>75.0%</td>", html);
+            Assert.Contains("SumUX = 92.0%, SumUY = 92.0%", html);
         }
 
-        // As a pack does: automodel (016) and foundation design (002) run first and their values become the report's inputs.
+        // As a pack does: automodel (016), foundation design (002) and the retaining wall (053) run first and their values
+        // become the report's inputs. BC with IE·S(1.0) = 0.35 > 0.3 → SC4. A mat on qr = 30 kPa fails at both supports;
+        // the default 4 m wall in SC2 slides (1.70, see 053's test).
         [Fact]
         public void Takes_province_and_foundation_results_from_earlier_steps()
         {
-            var auto = Start("ca.automodel", new Dictionary<string, object> { { "Province", "BC" } }, null).Result["values"];
-            var fnd = Start("ca.foundationdesign", null, auto).Result["values"];
-            var bag = (JObject)auto.DeepClone();
+            var run = Start("ca.automodel", new Dictionary<string, object> { { "Province", "BC" }, { "Sa10", 0.35 } }, null);
+            var bag = (JObject)run.Result["values"];
+            var fnd = Start("ca.foundationdesign", new Dictionary<string, object> { { "FoundationType", "Mat / Raft" }, { "QrUlsKpa", 30 } }, bag).Result["values"];
             bag.Merge(fnd);
+            bag.Merge(Start("ca.retainingwall", new Dictionary<string, object> { { "SeismicCategory", "SC2" } }, bag).Result["values"]);
 
-            var r = Start("ca.report", null, bag).Result;
+            run = Start("ca.report", null, bag);
+            var r = run.Result;
             Assert.Equal("BCBC 2024", Row(r, "Calculation Package Deliverables", "Governing Code")[1]);
+            Assert.Equal("SC4 / Normal (IE = 1.0)", Row(r, "Calculation Package Deliverables", "Seismic Category / Importance")[1]);
             Assert.Equal(new[] { "3 stories", "PASS" }, Row(r, Matrix, "ca.automodel").Skip(3));
-            string bearing = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Bearing D/C={0:0.00} (0 fail)", (double)fnd["caFndMaxUlsRatio"]);
-            Assert.Equal(new[] { bearing, "PASS" }, Row(r, Matrix, "ca.foundationdesign").Skip(3));
+            string bearing = string.Format(System.Globalization.CultureInfo.InvariantCulture, "Bearing D/C={0:0.00} (2 fail)", (double)fnd["caFndMaxUlsRatio"]);
+            Assert.Equal(new[] { bearing, "FAIL" }, Row(r, Matrix, "ca.foundationdesign").Skip(3));
+            Assert.Equal(new[] { "Sliding FoS=1.70 (1 fail)", "FAIL" }, Row(r, Matrix, "ca.retainingwall").Skip(3));
+            Assert.Contains("**Factored Bearing (ULS):** 30.0 kPa", File.ReadAllText(Path.Combine(run.Output, "CA-Calculation-Package.md")));
         }
 
         // A failed upstream step fails the package.

@@ -28,6 +28,7 @@ namespace Host.Tests
             var r = Start(HostRun.Model("061/model.EDB"));
             var v = r["values"];
             Assert.Equal("fail", (string)v["Status"]);
+            Assert.False((bool)r["passed"]);
             Assert.Equal(4, (int)v["caJsTotal"]);
             Assert.Equal(3, (int)v["caJsEvaluated"]);
             Assert.Equal(1, (int)v["caJsPass"]);

@@ -33,7 +33,7 @@ namespace Host.Tests
         {
             var r = Start(HostRun.Model("068/model.EDB"), Site);
             var v = r["values"];
-            Assert.Null(v["Status"]);
+            Assert.Equal("pass", (string)v["Status"]);
             Assert.Equal(11.0, (double)v["caHeightM"], 3);
             Assert.Equal(0.453, (double)v["caTaX"], 4);
             Assert.Equal(0.302, (double)v["caTaY"], 4);
