@@ -76,7 +76,8 @@ public class ColumnShearControl : IControl
             DesignRun.StartDesign(ctx, sap);
 
             // آیا یکی از دو جهت قاب خمشی ویژه است؟
-            string yText = ctx.InputText("LateralSystemY", "");
+            string yText = ctx.GetText("LateralSystemY", "");
+            if (string.IsNullOrWhiteSpace(yText)) { yText = ctx.InputText("LateralSystemY", ""); }
             // This is true when either direction maps to Sway Special through the catalog, or when
             // the raw X or Y form text contains the special-moment-frame phrase. A blank Y
             // direction counts only through the text check.
@@ -86,6 +87,8 @@ public class ColumnShearControl : IControl
                                   LateralSystemCatalog.ByName(yText, settings.LateralSystem)) == 1)
                        || ((ctx.GetText("LateralSystemX", "") ?? "")
                            .Contains("قاب خمشی ویژه"))
+                       || ((ctx.GetText("LateralSystemX", "") ?? "")
+                           .Contains("قاب خمشی بتنی ویژه"))
                        || ((ctx.GetText("LateralSystemY", "") ?? "")
                            .Contains("قاب خمشی ویژه"));
 
@@ -167,8 +170,6 @@ public class ColumnShearControl : IControl
             result.Set("WorkingModelPath", response.WorkingModelPath);
         }
 
-        ColumnShearReport.Build(result, settings, response);
-
         var shearTable = new ResultTable(
             "برشِ ستون‌ها — Av/s لازم و موجود (mm²/mm)",
             new string[] { "ستون", "طبقه", "مقطع", "لازم عمده", "موجود عمده",
@@ -209,6 +210,7 @@ public class ColumnShearControl : IControl
                 result.Set("Status", "fail");
             }
         }
+        ColumnShearReport.Build(result, settings, response);
         return result;
     }
 }

@@ -6,12 +6,10 @@ public static class ColumnShearReport
     public static void Build(ControlResult output, ColumnShearSettings settings, ColumnShearResponse response)
     {
         Report report = output.BeginReport();
-        string status = !response.Success ? "fail" : response.ModifiedBeams > 0 ? "warning" : "pass";
+        string status = !output.Passed ? "fail" : response.ModifiedBeams > 0 ? "warning" : "pass";
         string headline = !response.Success
             ? "خطا در اجرای کنترل برش ستون‌ها — " + response.Message
-            : response.ModifiedBeams > 0
-                ? $"تعداد {response.ModifiedBeams} ستون با اعمال ضریب اضافه‌مقاومت Ω₀ بازطراحی شد."
-                : "تمامی ستون‌ها بدون نیاز به اصلاح، الزامات برش قاب خمشی متوسط را برآورده می‌کنند.";
+            : output.Summary;
         report.SetSubtitle("بر اساس ضریب اضافه‌مقاومت Ω₀ — قاب خمشی متوسط");
         report.SetHeadline(headline, status);
         report.Indicator("ضریب اضافه‌مقاومت Ω₀", settings.Omega0.ToString("F1"));

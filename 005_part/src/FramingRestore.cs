@@ -51,7 +51,8 @@ public static class FramingRestore
             int framing = FramingOf(settings.LateralSystem);
 
             // اگر جهتِ Y سیستمِ دیگری دارد، سخت‌گیرانه‌ترین نوعِ قاب برداشته می‌شود.
-            string yText = ctx.InputText("LateralSystemY", "");
+            string yText = ctx.GetText("LateralSystemY", "");
+            if (string.IsNullOrWhiteSpace(yText)) { yText = ctx.InputText("LateralSystemY", ""); }
             // When a Y system is given, the stricter direction wins: X intermediate (2) with Y
             // special (1) gives 1. The Y name is looked up in the edition 5 table, and an
             // unmatched name falls back to the X system.

@@ -638,8 +638,12 @@ public class Control : IControl
         return t;
     }
 
-    static string Stirrups(double vsKn, double bw, double d, double fc, double fy)
+    static string Stirrups(double vsKn, double bw, double d, double fc, double fy) { double vs; return Stirrups(vsKn, bw, d, fc, fy, out vs); }
+
+    /// <summary>vs: Vs (kN) of the stirrups chosen, 0 when none fits.</summary>
+    internal static string Stirrups(double vsKn, double bw, double d, double fc, double fy, out double vs)
     {
+        vs = 0;
         // Vs is in kN, bw and d in mm, and Av/s in mm²/mm.
         double sq = Math.Sqrt(fc), avMin = Math.Max(0.062 * sq * bw / fy, 0.35 * bw / fy);   // ۹-۱۱-۵-۲-۲-۳
         double avs = Math.Max(vsKn * 1000 / (fy * d), avMin);
@@ -654,7 +658,7 @@ public class Control : IControl
             // bw = 1000, d = 500 and fc = 25 give Av/s = 1.0, smax = 250 and 3 legs, so Φ10 lands
             // at 225 mm.
             double s = Math.Floor(Math.Min(smax, ab / avs) / 25) * 25;
-            if (s >= 100) return legs + " ساق Φ" + bar + "@" + F(s, "0") + " (Av/s لازم " + F(avs, "0.00") + " mm²/mm)";
+            if (s >= 100) { vs = ab / s * fy * d / 1000; return legs + " ساق Φ" + bar + "@" + F(s, "0") + " (Av/s لازم " + F(avs, "0.00") + " mm²/mm)"; }
         }
         return "⚠ با Φ20@100 هم کافی نیست";
     }

@@ -388,7 +388,8 @@ public class FdSafe : IDisposable
     /// λs = 1 (9-15-2-5-2) and ρw from the designed tension steel, not below 0.0018Ag (9-15-3-1-7); φ = 0.75.
     /// A failing strip footing takes stirrups as a grade beam (Vc of 9-8-12 + Vs); a mat band or pad takes more
     /// tension steel up to the tension-controlled limit, else stirrups, over the failing zone. The final ratio is
-    /// the limit the remedy can reach (steel limit, or section size 9-8-4-1-3).
+    /// the one the remedy reaches (steel limit, or the stirrups chosen within section size 9-8-4-1-3); with no
+    /// stirrup that fits it stays the plain-concrete ratio.
     /// </summary>
     void OneWayShear(FdInput d, FdLayoutResult lay, FdSafeOptions o, FdSafeResult res, List<Strip> strips, List<Dictionary<string, string>> forces)
     {
@@ -427,6 +428,8 @@ public class FdSafe : IDisposable
             var gv = open.OrderByDescending(r => ratio(r.Vu, r.Top)).First();
             double plain = ratio(gv.Vu, gv.Top);
             double vc2 = 0.17 * sq * bw * dm / 1000, vsMax = 0.66 * sq * bw * dm / 1000;
+            // Vs ِ خاموتِ انتخاب‌شده، تا سقفِ مقطع؛ 0 اگر هیچ خاموتی نگنجد
+            Func<double, double> vsOf = need => { double vs; Control.Stirrups(need, bw, dm, o.Fc, o.Fy, out vs); return Math.Min(vs, vsMax); };
             double[] v = { gv.Vu, phiVc(asHave(gv.Top) / (bw * dm)), plain, gv.X, gv.Y, asHave(gv.Top), 0, 0, bw, dm };
             res.Shear[st.Name] = v;
             if (plain <= 1 || o.ShearRemedy == "none") continue;
@@ -434,7 +437,7 @@ public class FdSafe : IDisposable
             {
                 // نوارِ پیِ نواری مثلِ تیرِ پی خاموت می‌گیرد (۹-۸-۱۲ + ۹-۸-۱۶)
                 v[6] = 1; v[7] = Math.Max(0, gv.Vu / 0.75 - vc2);
-                res.ShearFixRatio[st.Name] = gv.Vu / (0.75 * (vc2 + vsMax));
+                if (vsOf(v[7]) > 0) res.ShearFixRatio[st.Name] = gv.Vu / (0.75 * (vc2 + vsOf(v[7])));
                 continue;
             }
             // failing zones: runs of open stations over the limit
@@ -462,7 +465,7 @@ public class FdSafe : IDisposable
                 }
                 else
                 {
-                    fx.Final = z.Vu / (0.75 * (vc2 + vsMax));
+                    fx.Final = vsOf(fx.VsReq) > 0 ? z.Vu / (0.75 * (vc2 + vsOf(fx.VsReq))) : fx.Plain;
                     fx.Remedy = fx.Final <= 1 ? 2 : 0;
                 }
                 res.ShearFix.Add(fx);

@@ -82,7 +82,8 @@ public static class CodeRebarLimit
         if (lsX.Length > 0 || lsY.Length > 0)
         {
             // Either direction being a special moment frame is enough, matched as a substring.
-            bool special = lsX.Contains("قاب خمشی ویژه") || lsY.Contains("قاب خمشی ویژه");
+            bool special = lsX.Contains("قاب خمشی ویژه") || lsY.Contains("قاب خمشی ویژه")
+                || lsX.Contains("قاب خمشی بتنی ویژه") || lsY.Contains("قاب خمشی بتنی ویژه");
             if (!special)
             {
                 ctx.Log("ℹ️ سیستم قاب خمشی ویژه نیست — سقف ۲٫۵٪ بند ۹-۲۰-۶-۲-۲-۱ اجباری نیست؛ حد فرم (" + settings.MaxRebarPercentage.ToString("P1") + ") به کار می‌رود.");

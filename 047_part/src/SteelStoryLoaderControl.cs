@@ -98,10 +98,10 @@ public class SteelStoryLoaderControl : Etabs.Sdk.IControl
 
                     // Each pattern name is non-null exactly when its load is positive, so these
                     // guards match the ones above.
-                    if (dead > 0) sap.AreaObj.SetLoadUniform(aName, dn, dead, 6, replace, "Global", ETABSv1.eItemType.Objects);
-                    if (live > 0) sap.AreaObj.SetLoadUniform(aName, ln, live, 6, replace, "Global", ETABSv1.eItemType.Objects);
-                    if (partition > 0) sap.AreaObj.SetLoadUniform(aName, pn, partition, 6, replace, "Global", ETABSv1.eItemType.Objects);
-                    if (snow > 0) sap.AreaObj.SetLoadUniform(aName, sn, snow, 6, replace, "Global", ETABSv1.eItemType.Objects);
+                    if (dead > 0) sap.AreaObj.SetLoadUniform(aName, dn, dead, 10, replace, "Global", ETABSv1.eItemType.Objects);
+                    if (live > 0) sap.AreaObj.SetLoadUniform(aName, ln, live, 10, replace, "Global", ETABSv1.eItemType.Objects);
+                    if (partition > 0) sap.AreaObj.SetLoadUniform(aName, pn, partition, 10, replace, "Global", ETABSv1.eItemType.Objects);
+                    if (snow > 0) sap.AreaObj.SetLoadUniform(aName, sn, snow, 10, replace, "Global", ETABSv1.eItemType.Objects);
 
                     applied++;
                     int c;

@@ -43,7 +43,8 @@ public class SCWBControl : IControl
             // is given and neither direction names a special moment frame.
             if (sysX.Length > 0 || sysY.Length > 0)
             {
-                bool specialMoment = sysX.Contains("قاب خمشی ویژه") || sysY.Contains("قاب خمشی ویژه");
+                bool specialMoment = sysX.Contains("قاب خمشی ویژه") || sysY.Contains("قاب خمشی ویژه")
+                    || sysX.Contains("قاب خمشی بتنی ویژه") || sysY.Contains("قاب خمشی بتنی ویژه");
                 if (!specialMoment)
                 {
                     ctx.Log($"ℹ️ سیستم سازه‌ای قاب خمشی ویژه نیست ({sysX} / {sysY}) — کنترل SCWB طبق مبحث ۹ الزامی نیست و بدون تغییر Framing Type رد شد.");

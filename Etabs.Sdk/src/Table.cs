@@ -35,11 +35,12 @@ namespace Etabs.Sdk
 
         public bool Has(string col) { return IndexOf(col) >= 0; }
 
-        /// <summary>مقدارِ خانه؛ ستونِ ناموجود یا ردیفِ بیرون از جدول رشتهٔ خالی می‌دهد.</summary>
+        /// <summary>مقدارِ خانه؛ ستونِ ناموجود null و ردیفِ بیرون از جدول رشتهٔ خالی می‌دهد.</summary>
         public string Get(int row, string col)
         {
             int c = IndexOf(col);
-            if (c < 0 || row < 0 || row >= Rows.Count) return "";
+            if (c < 0) return null;
+            if (row < 0 || row >= Rows.Count) return "";
             string[] r = Rows[row];
             return c < r.Length ? (r[c] ?? "") : "";
         }
@@ -49,7 +50,7 @@ namespace Etabs.Sdk
         public double GetNumber(int row, string col, double def)
         {
             double d;
-            return double.TryParse(Get(row, col).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : def;
+            return double.TryParse((Get(row, col) ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : def;
         }
     }
 }

@@ -57,6 +57,31 @@ namespace Host.Tests
             Assert.Contains("C1 | Story1 | C40X40 | 3.00 | 3.08", File.ReadAllText(Path.Combine(run.Output, "ColumnShear_Report.txt")));
         }
 
+        // A Y system chosen in the form (concrete special moment frame) makes the columns Sway Special.
+        [Fact]
+        public void Reads_the_Y_lateral_system_of_the_form()
+        {
+            var run = HostRun.Start(Plugin, HostRun.Model("005/model.EDB"), new Dictionary<string, object> { { "LateralSystemY", "قاب خمشی بتنی ویژه" } });
+            Assert.True(run.Result != null, run.Log);
+            var t = JObject.Parse(File.ReadAllText(Path.Combine(run.Output, "Model_ColumnShear.EDB")))["Tables"];
+            Assert.All(Rows(t["Concrete Frame Design Overwrites - ACI 318-14"], "UniqueName", "Framing Type").Values, v => Assert.Equal("Sway Special", v));
+        }
+
+        // C1 needs Av/s 30 that no ties give, and no larger section stands: the run fails, and so does its report.
+        [Fact]
+        public void Reports_a_column_that_stays_short_in_shear_as_failed()
+        {
+            string model = HostRun.Model("005/model.EDB");
+            var o = JObject.Parse(File.ReadAllText(model));
+            o["Results"]["Concrete Column Design Summary - ACI 318-14"]["Rows"][1][6] = 30.0;
+            File.WriteAllText(model, o.ToString());
+            var r = HostRun.Start(Plugin, model).Result;
+            Assert.False((bool)r["passed"]);
+            Assert.Equal(1, (int)r["values"]["ShearRemaining"]);
+            Assert.Equal("fail", (string)r["report"]["Status"]);
+            Assert.Equal((string)r["summary"], (string)r["report"]["Headline"]);
+        }
+
         // Without the design summary no shear demand is read: the run fails rather than report a pass.
         [Fact]
         public void Reports_a_model_without_column_design_results()

@@ -14,10 +14,12 @@ namespace Host.Tests
         // Both are top-or-low-rise (stack of two). Threshold 0.1·400·400·30 = 480000 N.
         // Frame 2: P(PUSH) 300000 < 480000 → ignored (9-20-6-4-5). Frame 1: 900000 ≥ 480000 → one step C40X40 → C50X50.
         // The stand-in designs nothing, so after the redesign frame 1 still reads 1.25: one column remains.
+        // The form names the catalog's concrete special moment frame, which the check must recognise.
         [Fact]
         public void Exempts_low_axial_top_column_and_upgrades_the_other()
         {
-            var run = HostRun.Start(Plugin, HostRun.Model("070/model.EDB"), new Dictionary<string, object> { { "MaxIterations", 1 } });
+            var run = HostRun.Start(Plugin, HostRun.Model("070/model.EDB"), new Dictionary<string, object>
+                { { "MaxIterations", 1 }, { "LateralSystemX", "قاب خمشی بتنی ویژه" }, { "LateralSystemY", "قاب خمشی بتنی متوسط" } });
             var r = run.Result;
             Assert.True(r != null, run.Log);
             Assert.True((bool)r["ok"], run.Log);

@@ -71,6 +71,38 @@ namespace Host.Tests
             Assert.Contains("ضخامت 450 → 450 mm، بتن 2.8 → 2.8 m³", (string)run.Result["summary"]);
         }
 
+        // The same pad on tables that spell "UniqueName" (the ETABS stand-in's own schema): reactions and column sizes are read.
+        [Fact]
+        public void Reads_tables_that_spell_UniqueName()
+        {
+            string model = HostRun.Model("010/model.EDB");
+            File.WriteAllText(model, File.ReadAllText(model).Replace("\"Unique Name\"", "\"UniqueName\""));
+            var run = HostRun.Start(Plugin, model, new Dictionary<string, object>
+            {
+                { "AllowableBearing", 200 }, { "SubgradeModulus", 20000 }, { "safePath", Path.Combine(HostRun.HostDir, "SAFEv1.dll") }
+            });
+            Assert.True(run.Result != null, run.Log);
+            Assert.True((bool)run.Result["passed"], run.Log);
+            Assert.Equal(0.84, (double)run.Result["values"]["PunchingRatioMax"]);
+        }
+
+        // Two columns 5 m apart on one strip footing 0.70 m wide, h fixed at 400 (d = 305): Vu = 526 kN needs
+        // Vs = 526/0.75 − 0.17·√25·700·305 = 520 kN > 0.33·√25·700·305 = 352 kN, so s ≤ d/4 = 76 < 100 mm:
+        // no stirrup fits, and the strip keeps its plain-concrete ratio 2.61, not OK.
+        [Fact]
+        public void Fails_a_strip_footing_where_no_stirrup_fits()
+        {
+            var run = HostRun.Start(Plugin, HostRun.Model("010/strip.EDB"), new Dictionary<string, object>
+            {
+                { "AllowableBearing", 500 }, { "SubgradeModulus", 20000 }, { "safePath", Path.Combine(HostRun.HostDir, "SAFEv1.dll") },
+                { "ThicknessMode", "ثابت" }, { "ThicknessMm", 400 }
+            });
+            Assert.True(run.Result != null, run.Log);
+            Assert.False((bool)run.Result["passed"]);
+            var row = run.Result["tables"].Single(t => ((string)t["title"]).StartsWith("برشِ یک‌طرفه"))["rows"].Single();
+            Assert.Equal(new[] { "526", "⚠ با Φ20@100 هم کافی نیست", "2.61", "NG" }, new[] { (string)row[1], (string)row[6], (string)row[8], (string)row[9] });
+        }
+
         [Fact]
         public void Stops_when_SAFE_is_not_found()
         {

@@ -10,12 +10,12 @@ namespace Host.Tests
     {
         const string Id = "eldafen.steel.storyloader";
 
-        static JArray LoadsOf(string edb, string area, string pattern)
+        static JArray LoadsOf(string edb, string area, string pattern, string field = "Load")
         {
             var t = JObject.Parse(File.ReadAllText(edb))["Tables"]["Area Load Assignments - Uniform"];
             var f = t["Fields"].Select(x => (string)x).ToList();
             return new JArray(t["Rows"].Where(r => (string)r[f.IndexOf("UniqueName")] == area && (string)r[f.IndexOf("Load Pattern")] == pattern)
-                .Select(r => (string)r[f.IndexOf("Load")]));
+                .Select(r => (string)r[f.IndexOf(field)]));
         }
 
         [Fact]
@@ -39,6 +39,8 @@ namespace Host.Tests
             Assert.Equal(new[] { "250" }, LoadsOf(edb, "F1", "Dead").Select(x => (string)x));
             Assert.Equal(new[] { "200" }, LoadsOf(edb, "F2", "LIVE").Select(x => (string)x));
             Assert.Equal(new[] { "100" }, LoadsOf(edb, "F2", "PARTITION").Select(x => (string)x));
+            // Floor loads act downward, as the model's own rows: gravity direction.
+            Assert.Equal(new[] { "Gravity" }, LoadsOf(edb, "F2", "LIVE", "Direction").Select(x => (string)x));
             Assert.Empty(LoadsOf(edb, "F3", "Dead"));
             Assert.Empty(LoadsOf(edb, "W1", "Dead"));
             var pats = JObject.Parse(File.ReadAllText(edb))["Tables"]["Load Pattern Definitions"]["Rows"].Select(x => (string)x[0]).ToList();
@@ -48,7 +50,7 @@ namespace Host.Tests
         [Fact]
         public void Add_mode_on_a_selected_story_sums_with_the_existing_load()
         {
-            // Story1 only, Add: F1 Dead = 100 + 300 = 400; F2 untouched.
+            // Story1 only, Add: F1 Dead (Gravity) = 100 + 300 = 400; F2 untouched.
             var run = HostRun.Start(HostRun.Plugin(Id), HostRun.Model("047/model.EDB"), new Dictionary<string, object>
             { { "TargetScope", "طبقات انتخابی" }, { "StoryList", "Story1" }, { "ApplyMode", "اضافه به بار موجود (Add)" },
               { "DeadKgM2", 300 }, { "LiveKgM2", 0 }, { "PartitionKgM2", 0 } });
