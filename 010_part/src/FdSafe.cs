@@ -437,7 +437,8 @@ public class FdSafe : IDisposable
             {
                 // نوارِ پیِ نواری مثلِ تیرِ پی خاموت می‌گیرد (۹-۸-۱۲ + ۹-۸-۱۶)
                 v[6] = 1; v[7] = Math.Max(0, gv.Vu / 0.75 - vc2);
-                if (vsOf(v[7]) > 0) res.ShearFixRatio[st.Name] = gv.Vu / (0.75 * (vc2 + vsOf(v[7])));
+                double vsChosen = vsOf(v[7]);
+                if (vsChosen > 0) res.ShearFixRatio[st.Name] = gv.Vu / (0.75 * (vc2 + vsChosen));
                 continue;
             }
             // failing zones: runs of open stations over the limit
@@ -465,7 +466,8 @@ public class FdSafe : IDisposable
                 }
                 else
                 {
-                    fx.Final = vsOf(fx.VsReq) > 0 ? z.Vu / (0.75 * (vc2 + vsOf(fx.VsReq))) : fx.Plain;
+                    double vsChosen = vsOf(fx.VsReq);
+                    fx.Final = vsChosen > 0 ? z.Vu / (0.75 * (vc2 + vsChosen)) : fx.Plain;
                     fx.Remedy = fx.Final <= 1 ? 2 : 0;
                 }
                 res.ShearFix.Add(fx);

@@ -289,8 +289,8 @@ public class Control : IControl
                 foreach (double at in new[] { Math.Min(dv, L / 2), L - Math.Min(dv, L / 2) })
                 {
                     double[] mv = strip(i, at);
-                    bool soil = mv[0] < 0;
-                    if (Math.Abs(mv[1]) / phiVc(soil) > worst) { worst = Math.Abs(mv[1]) / phiVc(soil); r.VuAtD = Math.Abs(mv[1]); r.PhiVc = phiVc(soil); }
+                    double pv = phiVc(mv[0] < 0);
+                    if (Math.Abs(mv[1]) / pv > worst) { worst = Math.Abs(mv[1]) / pv; r.VuAtD = Math.Abs(mv[1]); r.PhiVc = pv; }
                 }
             }
         }
