@@ -37,6 +37,9 @@ namespace ETABS.Controller
         /// </summary>
         private const double PHI_JOINT_SHEAR_INTERMEDIATE = 0.75;
 
+        /// <summary>φ برش چشمه‌ای که طبق نوع قاب اعمال شد (برای گزارش).</summary>
+        public double AppliedPhiJointShear { get; private set; }
+
         #region nesfbandi chashmne
         private double _majorRatioLimit = 1.0;
         private double _minorRatioLimit = 1.0;
@@ -132,7 +135,7 @@ namespace ETABS.Controller
                 // فاکتور مقاومت چشمه‌اتصال همیشه طبق نوع قاب تعیین می‌شود
                 // (ویژه=0.85 / متوسط=0.75) و مقدار ورودی در این مسیر نادیده گرفته می‌شود؛
                 // ولی در خروجی و گزارش همان مقدار واقعاً اعمال‌شده چاپ می‌شود.
-                double effectivePhi = ResolvePhiJointShearByFramingType(framingType, phiJointShear);
+                double effectivePhi = AppliedPhiJointShear = ResolvePhiJointShearByFramingType(framingType, phiJointShear);
 
                 _report.AppendLine("=".PadRight(60, '='));
                 _report.AppendLine("گزارش بهینه‌سازی تیر-ستون");

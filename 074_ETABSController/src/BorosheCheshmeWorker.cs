@@ -177,6 +177,8 @@ namespace ETABS.Controller
                 ReportProgressOnly(progress, 80, "در حال ایجاد فایل ZIP...", "Processing");
 
                 ReportPaths reportPaths = null;
+                // گزارش φ اعمال‌شده را چاپ کند، نه مقدار ورودی
+                parameters.PhiJointShear = boroshe.AppliedPhiJointShear;
                 // A report failure does not fail the job. WordError holds the message and the Word
                 // and PDF paths in the result stay null.
                 try

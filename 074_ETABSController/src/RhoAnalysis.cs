@@ -211,16 +211,15 @@ namespace ETABS.Controller
                 // ===========================================
                 // 10. ذخیره مدل و باز کردن دوباره
                 // ===========================================
+                // مسیر مدل اصلی پیش از Save As گرفته می‌شود تا همان (بدون آزادسازی) دوباره باز شود
+                string currentFilePath = SapModel.GetModelFilename(true);
                 string tempModelPath = Path.Combine(reportFolder,
                     $"Model_Weakened_{DateTime.Now:yyyyMMdd_HHmmss}.EDB");
                 // The name has one-second resolution, so two runs started in the same second write
                 // to the same EDB path.
                 ret = SapModel.File.Save(tempModelPath);
 
-                string currentFilePath = "";
-                ret = SapModel.File.GetFilePath(ref currentFilePath);
-                // The model is reloaded from the path ETABS reports after the save. Steps 11 and
-                // 12 analyse, design and read whatever model this call leaves open.
+                // Steps 11 and 12 analyse, design and read the original model reopened here.
                 ret = SapModel.File.OpenFile(currentFilePath);
 
                 // ===========================================

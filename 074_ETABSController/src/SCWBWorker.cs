@@ -161,7 +161,7 @@ namespace ETABS.Controller
                             Path.GetFileNameWithoutExtension(filePath),
                             Path.GetFileName(filePath));
                         var router = new ReportRouter();
-                        reportPaths = router.GenerateAll(report, outputFolder);
+                        reportPaths = router.GenerateAll(report, Path.Combine(outputFolder, jobId));
                         logger.LogInfo($"📄 Word: {reportPaths.WordPath}");
                         if (!string.IsNullOrEmpty(reportPaths.PdfPath))
                             logger.LogInfo($"📄 PDF: {reportPaths.PdfPath}");

@@ -190,7 +190,7 @@ namespace ETABS.Controller
                     {
                         var phase1Report = ShearWall50ReportTemplate.BuildPhase1(phase1Response, settings,
                             Path.GetFileNameWithoutExtension(filePath), Path.GetFileName(filePath));
-                        phase1Paths = new ReportRouter().GenerateAll(phase1Report, outputFolder);
+                        phase1Paths = new ReportRouter().GenerateAll(phase1Report, Path.Combine(outputFolder, jobId));
                         logger.LogInfo($"📄 Word فاز ۱: {phase1Paths.WordPath}");
                     }
                     catch (Exception rex)
@@ -462,8 +462,8 @@ namespace ETABS.Controller
 
                     ReportProgress(progress, 50, "در حال اجرای فاز ۲ - بررسی D/C Ratio دیوارها...", "Processing");
 
-                    // Phase 2 ignores caller settings and always uses defaults, and the report
-                    // below is built with a separate default instance as well.
+                    // Phase 2 ignores caller settings and always uses defaults. The report below
+                    // is built with the same instance, which then holds the D/C limit used.
                     var settings = new ShearWall50Settings();
                     var loadSettings = new LoadCaseSettings();
                     var service = new ShearWall50Service(SapModel, logger, settings, loadSettings, outputFolder);
@@ -475,9 +475,9 @@ namespace ETABS.Controller
                     ReportPaths phase2Paths = null;
                     try
                     {
-                        var phase2Report = ShearWall50ReportTemplate.BuildPhase2(result, new ShearWall50Settings(),
+                        var phase2Report = ShearWall50ReportTemplate.BuildPhase2(result, settings,
                             Path.GetFileNameWithoutExtension(filePath), Path.GetFileName(filePath));
-                        phase2Paths = new ReportRouter().GenerateAll(phase2Report, outputFolder);
+                        phase2Paths = new ReportRouter().GenerateAll(phase2Report, Path.Combine(outputFolder, jobId));
                         logger.LogInfo($"📄 Word فاز ۲: {phase2Paths.WordPath}");
                     }
                     catch (Exception rex)

@@ -142,7 +142,7 @@ namespace ETABS.Controller
                             System.IO.Path.GetFileNameWithoutExtension(filePath),
                             System.IO.Path.GetFileName(filePath));
                         // Reports are generated even when the check itself did not succeed.
-                        reports = new ReportRouter().GenerateAll(template, outputFolder);
+                        reports = new ReportRouter().GenerateAll(template, Path.Combine(outputFolder, jobId));
                         logger.LogInfo($"📄 Word: {reports.WordPath}");
                     }
                     catch (Exception repEx)

@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using ETABS.Controller;
+
+// workers keep static state (PMMRatioWorker, the ETABS stand-in): one test at a time
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Controller.Tests
 {
@@ -38,6 +42,36 @@ namespace Controller.Tests
             string dir = Path.Combine(Path.GetTempPath(), "c074_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        /// <summary>data/074/name copied under the same name into dir (a new folder when none is given).</summary>
+        public static string CopyModel(string name, string dir = null)
+        {
+            string model = Path.Combine(dir ?? NewDir(), name);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "074", name), model);
+            return model;
+        }
+
+        /// <summary>Text of word/document.xml of a docx.</summary>
+        public static string DocumentXml(Stream docx)
+        {
+            using (var zip = new ZipArchive(docx))
+            using (var reader = new StreamReader(zip.GetEntry("word/document.xml").Open()))
+                return reader.ReadToEnd();
+        }
+
+        /// <summary>Text of the one zip entry named prefix…suffix; for a docx, the text of its word/document.xml.</summary>
+        public static string ZipEntry(string zipPath, string prefix, string suffix)
+        {
+            using (var zip = ZipFile.OpenRead(zipPath))
+            {
+                var entry = zip.Entries.Single(e => e.Name.StartsWith(prefix) && e.Name.EndsWith(suffix, StringComparison.OrdinalIgnoreCase));
+                var buffer = new MemoryStream();
+                using (var s = entry.Open()) s.CopyTo(buffer);
+                buffer.Position = 0;
+                if (suffix == ".docx") return DocumentXml(buffer);
+                using (var reader = new StreamReader(buffer)) return reader.ReadToEnd();
+            }
         }
     }
 }

@@ -51,10 +51,9 @@ namespace ETABS.Core.Services
             if (!ok) return new AjAnalysisResult { Message = "برون‌محوری در مدل نوشته نشد" };
 
             if (!string.IsNullOrEmpty(parameters.OutputFolder))
-            {
                 CsvOut.Write(parameters.OutputFolder, "AJ_Stories.csv", "Story,Case,Aj", stories.Select(s => s.Story + "," + s.Case + "," + EtabsTables.Fmt(s.Aj)));
-                _sapModel.File.Save(Path.Combine(parameters.OutputFolder, "AJ_Model.EDB"));
-            }
+            // کارگر همان فایلِ بازشده را زیپ می‌کند: مدل در جای خود ذخیره می‌شود
+            _sapModel.File.Save("");
             return new AjAnalysisResult { Success = true, Message = "Aj اعمال شد: X = " + ajX.ToString("F3") + "، Y = " + ajY.ToString("F3") };
         }
 

@@ -16,6 +16,7 @@ namespace ETABS.Core.Services
     {
         const string BeamTable = "Concrete Beam Design Summary - ACI 318-14";
         const double CoverToCentroid = 0.06;
+        const double Mm2 = 1e6;   // m² → mm²، واحدی که گزارش چاپ می‌کند
 
         private readonly cSapModel _sapModel;
         private readonly ILogger _logger;
@@ -35,8 +36,8 @@ namespace ETABS.Core.Services
             var start = DateTime.Now;
             var response = new BeamRebarPercentageResponse();
             _sapModel.SetPresentUnits(eUnits.kN_m_C);
-            double limit = _settings.MaxRebarPercentage > 0 ? _settings.MaxRebarPercentage : 0.025;
-            int iterations = Math.Max(1, _settings.MaxIterations);
+            double limit = _settings.MaxRebarPercentage = _settings.MaxRebarPercentage > 0 ? _settings.MaxRebarPercentage : 0.025;
+            int iterations = _settings.MaxIterations = Math.Max(1, _settings.MaxIterations);
             var sections = JobSteps.RectSections(_sapModel);
 
             for (int it = 1; it <= iterations; it++)
@@ -64,7 +65,7 @@ namespace ETABS.Core.Services
                     {
                         Label = beam.Label, Story = beam.Story, OldSection = beam.DesignSection, NewSection = next.Name,
                         OldPercentage = beam.RebarPercentage,
-                        NewPercentage = beam.RebarPercentage * beam.SectionArea / (next.Width * (next.Depth - CoverToCentroid)),
+                        NewPercentage = beam.RebarPercentage * beam.SectionArea / Mm2 / (next.Width * (next.Depth - CoverToCentroid)),
                         Iteration = it
                     });
                     changed++;
@@ -105,7 +106,7 @@ namespace ETABS.Core.Services
                 list.Add(new BeamRebarDetail
                 {
                     Label = EtabsTables.Text(first, "Label"), Story = EtabsTables.Text(first, "Story"), DesignSection = sect,
-                    AsTop = top, AsBot = bot, TotalRebar = top + bot, SectionArea = bd, RebarPercentage = rho, Violates = rho > limit
+                    AsTop = top * Mm2, AsBot = bot * Mm2, TotalRebar = (top + bot) * Mm2, SectionArea = bd * Mm2, RebarPercentage = rho, Violates = rho > limit
                 });
             }
             return list;

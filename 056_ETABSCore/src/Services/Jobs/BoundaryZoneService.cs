@@ -23,7 +23,7 @@ namespace ETABS.Core.Services
 
         public BoundaryZoneResponse Execute(string outputFolder, string jobId)
         {
-            var response = new BoundaryZoneResponse { LengthUnit = "m" };
+            var response = new BoundaryZoneResponse { LengthUnit = "mm" };
             _sapModel.SetPresentUnits(eUnits.kN_m_C);
             OutputSelectionHelper.SelectAllCasesAndCombosForOutput(_sapModel, _logger);
             var rows = _sapModel.Analyze.RunAnalysis() == 0 ? EtabsTables.Read(_sapModel, PierTable) : null;
@@ -33,13 +33,14 @@ namespace ETABS.Core.Services
                 _logger.LogError(response.Message);
                 return response;
             }
+            // جدول به متر است؛ گزارش طول‌ها را با یک رقم اعشار می‌نویسد، پس به میلی‌متر
             foreach (var g in rows.GroupBy(r => EtabsTables.Text(r, "Story") + "|" + EtabsTables.Text(r, "Pier")))
                 response.Results.Add(new BoundaryZoneResult
                 {
                     Story = EtabsTables.Text(g.First(), "Story"),
                     PierLabel = EtabsTables.Text(g.First(), "Pier"),
-                    MaxBoundaryZoneLeft = g.Max(r => EtabsTables.Num(r, "Boundary Zone Left")),
-                    MaxBoundaryZoneRight = g.Max(r => EtabsTables.Num(r, "Boundary Zone Right"))
+                    MaxBoundaryZoneLeft = g.Max(r => EtabsTables.Num(r, "Boundary Zone Left")) * 1000,
+                    MaxBoundaryZoneRight = g.Max(r => EtabsTables.Num(r, "Boundary Zone Right")) * 1000
                 });
             response.TotalPiers = response.Results.Select(r => r.PierLabel).Distinct().Count();
             response.ReportUrl = CsvOut.Write(Path.Combine(outputFolder, jobId), "BoundaryZones.csv", "Story,Pier,Left,Right",

@@ -41,7 +41,8 @@ namespace ETABS.Core.Services
                 return Fail(result, "جدول «" + DriftTable + "» در نتایج مدل نیست");
 
             var skipped = SkippedStories(parameters);
-            int floors = parameters.FloorCount > 0 ? parameters.FloorCount : StoryElevations().Count;
+            if (parameters.FloorCount <= 0) parameters.FloorCount = StoryElevations().Count;
+            int floors = parameters.FloorCount;
             double allowable = AllowableRatio(floors);
             _logger.LogInfo("حد مجاز دریفت: " + allowable + " (" + floors + " طبقه)");
 

@@ -37,8 +37,9 @@ namespace ETABS.Core.Services
             var result = new PeriodControlResult { WorkingDirectory = workDir };
 
             _sapModel.SetPresentUnits(eUnits.kN_m_C);
-            double height = parameters.BuildingHeightMeters > 0 ? parameters.BuildingHeightMeters : BuildingHeight();
-            result.BuildingHeight = height;
+            // ارتفاع به‌کاررفته در پارامترها می‌ماند تا گزارش همان را نشان دهد
+            if (parameters.BuildingHeightMeters <= 0) parameters.BuildingHeightMeters = BuildingHeight();
+            double height = result.BuildingHeight = parameters.BuildingHeightMeters;
             _logger.LogInfo("ارتفاع ساختمان: " + height.ToString("F2") + " m");
 
             OutputSelectionHelper.SelectAllCasesAndCombosForOutput(_sapModel, _logger);
@@ -54,8 +55,8 @@ namespace ETABS.Core.Services
             double ty = EtabsTables.Num(modes.OrderByDescending(m => EtabsTables.Num(m, "UY")).First(), "Period");
             result.Periods = new PeriodData { Tx = tx, Ty = ty };
 
-            double empX = EmpiricalPeriod(height, bp.LateralSystemX);
-            double empY = EmpiricalPeriod(height, bp.LateralSystemY);
+            double empX = EmpiricalPeriod(height, bp.LateralSystemX, bp.HasPlanIrregularityX);
+            double empY = EmpiricalPeriod(height, bp.LateralSystemY, bp.HasPlanIrregularityY);
             result.LimitPeriods = new PeriodData { Tx = PeriodCap * empX, Ty = PeriodCap * empY };
             result.ComparisonResults["X"] = Compare(tx, result.LimitPeriods.Tx);
             result.ComparisonResults["Y"] = Compare(ty, result.LimitPeriods.Ty);
@@ -106,18 +107,19 @@ namespace ETABS.Core.Services
             };
         }
 
-        /// <summary>T تجربی (بند ۳-۳-۳-۳): قاب خمشی فولادی 0.08H^0.75، بتنی 0.05H^0.9، واگرا 0.08H^0.75، بقیه 0.05H^0.75.</summary>
-        public static double EmpiricalPeriod(double h, LateralSystemType system)
+        /// <summary>T تجربی (بند ۳-۳-۳-۳): قاب خمشی فولادی 0.08H^0.75، بتنی 0.05H^0.9 (قاب خمشی با میانقاب ×0.8)، واگرا 0.08H^0.75، بقیه 0.05H^0.75.</summary>
+        public static double EmpiricalPeriod(double h, LateralSystemType system, bool infill)
         {
             switch (system)
             {
                 case LateralSystemType.ConcreteSpecialMomentFrame:
                 case LateralSystemType.ConcreteIntermediateMomentFrame:
                 case LateralSystemType.ConcreteOrdinaryMomentFrame:
-                    return 0.05 * Math.Pow(h, 0.9);
+                    return 0.05 * Math.Pow(h, 0.9) * (infill ? 0.8 : 1.0);
                 case LateralSystemType.SteelSpecialMomentFrame:
                 case LateralSystemType.SteelIntermediateMomentFrame:
                 case LateralSystemType.SteelOrdinaryMomentFrame:
+                    return 0.08 * Math.Pow(h, 0.75) * (infill ? 0.8 : 1.0);
                 case LateralSystemType.SteelEccentricBraced:
                     return 0.08 * Math.Pow(h, 0.75);
                 default:
@@ -148,8 +150,9 @@ namespace ETABS.Core.Services
         /// <summary>C = A·B·I/Ru با B = B1·N (جدول ۲-۴ نوع زمین) و کف 0.12·A·I.</summary>
         public static double Coefficient(double t, BuildingParameters bp, double ru)
         {
-            double a = bp.DesignAcceleration > 0 ? bp.DesignAcceleration : 0.35;
-            double i = bp.ImportanceFactor > 0 ? bp.ImportanceFactor : 1.0;
+            // A و I به‌کاررفته در پارامترها می‌مانند تا گزارش همان را نشان دهد
+            double a = bp.DesignAcceleration = bp.DesignAcceleration > 0 ? bp.DesignAcceleration : 0.35;
+            double i = bp.ImportanceFactor = bp.ImportanceFactor > 0 ? bp.ImportanceFactor : 1.0;
             double t0, ts, s0, s;
             switch (bp.SoilType)
             {

@@ -35,7 +35,8 @@ namespace ETABS.Core.Services
             var start = DateTime.Now;
             var response = new SCWBCheckResponse();
             _sapModel.SetPresentUnits(eUnits.kN_m_C);
-            double limit = _settings.BCRatioLimit > 0 ? _settings.BCRatioLimit : 1.0;
+            double limit = _settings.BCRatioLimit = _settings.BCRatioLimit > 0 ? _settings.BCRatioLimit : 1.0;
+            _settings.MaxIterations = Math.Max(1, _settings.MaxIterations);
             var sections = JobSteps.RectSections(_sapModel);
             var ignored = new HashSet<string>();
 
@@ -75,8 +76,10 @@ namespace ETABS.Core.Services
             response.TotalIgnored = response.IgnoredColumns.Count;
             if (!string.IsNullOrEmpty(_outputFolder))
             {
-                _sapModel.File.Save(Path.Combine(_outputFolder, "SCWB_" + jobId + ".EDB"));
-                response.ReportFilePath = CsvOut.Write(_outputFolder, "SCWB_Columns.csv", "Story,Label,Old,New,BCMaj,BCMin,Iteration",
+                string folder = Path.Combine(_outputFolder, jobId);
+                Directory.CreateDirectory(folder);
+                _sapModel.File.Save(Path.Combine(folder, "SCWB_" + jobId + ".EDB"));
+                response.ReportFilePath = CsvOut.Write(folder, "SCWB_Columns.csv", "Story,Label,Old,New,BCMaj,BCMin,Iteration",
                     response.UpgradedColumns.Concat(response.IgnoredColumns).Select(c => c.Story + "," + c.Label + "," + c.OldSection + "," + c.NewSection
                         + "," + EtabsTables.Fmt(c.BCMajorRatio) + "," + EtabsTables.Fmt(c.BCMinorRatio) + "," + c.Iteration));
             }

@@ -10,7 +10,7 @@ namespace ETABS.Core.Services
     /// <summary>
     /// کنترل سهم دیوار در سیستم دوگانه. فاز ۱: سختی دیوارها (ترک‌خورده 0.35، وگرنه 0.7)، بار زلزله ضرب در
     /// Wall50Percent، تحلیل و ذخیرهٔ نسخهٔ کاهش‌یافته. فاز ۲: D/C هر پایه از جدول طراحی دیوار در برابر
-    /// Wall50Percent و خطاهای طراحی.
+    /// Wall50Percent و خطاهای طراحی. فایل‌ها در outputFolder/jobId نوشته می‌شوند (پوشه‌ای که Worker فشرده می‌کند).
     /// </summary>
     public class ShearWall50Service
     {
@@ -48,8 +48,8 @@ namespace ETABS.Core.Services
             int scaled = WallModel.ScaleSeismic(_sapModel, share);
             _logger.LogInfo(walls.Count + " دیوار، " + response.WallColumnsCount + " ستون متصل، " + scaled + " الگوی زلزله × " + share);
 
-            Directory.CreateDirectory(_outputFolder);
-            response.SavedFilePath = Path.Combine(_outputFolder, Path.GetFileNameWithoutExtension(filePath) + "_Wall50.EDB");
+            string folder = Directory.CreateDirectory(Path.Combine(_outputFolder, jobId)).FullName;
+            response.SavedFilePath = Path.Combine(folder, Path.GetFileNameWithoutExtension(filePath) + "_Wall50.EDB");
             if (_sapModel.File.Save(response.SavedFilePath) != 0 || !JobSteps.AnalyzeAndDesign(_sapModel, _logger))
             {
                 response.Message = "ذخیره یا تحلیل مدل کاهش‌یافته ناموفق بود";
@@ -70,7 +70,7 @@ namespace ETABS.Core.Services
                 response.Message = "جدول «" + PierTable + "» در نتایج مدل نیست";
                 return response;
             }
-            double limit = _settings.Wall50Percent > 0 ? _settings.Wall50Percent : 1.0;
+            double limit = _settings.Wall50Percent = _settings.Wall50Percent > 0 ? _settings.Wall50Percent : 1.0;
             foreach (var g in rows.GroupBy(r => EtabsTables.Text(r, "Story") + "|" + EtabsTables.Text(r, "Pier")))
             {
                 var first = g.First();
@@ -80,7 +80,7 @@ namespace ETABS.Core.Services
                     response.DesignErrors.Add(new WallDesignError { Story = EtabsTables.Text(r, "Story"), PierLabel = EtabsTables.Text(r, "Pier"), ErrorMessage = EtabsTables.Text(r, "ErrMsg") });
             }
             response.AllWallsOK = response.DCRatioResults.All(d => d.IsOK) && response.DesignErrors.Count == 0;
-            response.ReportUrl = CsvOut.Write(_outputFolder, "Wall50_DC.csv", "Story,Pier,DC,OK",
+            response.ReportUrl = CsvOut.Write(Path.Combine(_outputFolder, jobId), "Wall50_DC.csv", "Story,Pier,DC,OK",
                 response.DCRatioResults.Select(d => d.Story + "," + d.PierLabel + "," + EtabsTables.Fmt(d.DCRatio) + "," + (d.IsOK ? "OK" : "NG")));
             response.Success = true;
             response.Message = response.AllWallsOK ? "همهٔ دیوارها کافی‌اند" : response.DCRatioResults.Count(d => !d.IsOK) + " پایه D/C بیش از حد دارد";

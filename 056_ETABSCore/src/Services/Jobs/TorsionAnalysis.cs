@@ -66,7 +66,9 @@ namespace ETABS.Core.Services
             if (rows == null) return null;
             var fc = (EtabsTables.Read(_sapModel, ConcreteTable) ?? new List<Dictionary<string, string>>())
                 .ToDictionary(r => EtabsTables.Text(r, "Material"), r => EtabsTables.Num(r, "Fc"), StringComparer.OrdinalIgnoreCase);
-            double phi = _parameters.Phi > 0 ? _parameters.Phi : 0.75;
+            // φ به‌کاررفته همان است که گزارش می‌خواند
+            if (_parameters.Phi <= 0) _parameters.Phi = 0.75;
+            double phi = _parameters.Phi;
 
             var list = new List<ProblematicBeamData>();
             foreach (var g in rows.GroupBy(r => EtabsTables.Text(r, "Unique Name")))

@@ -41,9 +41,10 @@ namespace ETABS.Core.Services
             WallModel.SetWallStiffness(_sapModel, walls, 0.01);
             WallModel.ScaleSeismic(_sapModel, 0.25);
             var sections = JobSteps.RectSections(_sapModel);
-            double rhoLimit = _settings.RebarPercentageLimit > 0 ? _settings.RebarPercentageLimit : 0.025;
+            double rhoLimit = _settings.RebarPercentageLimit = _settings.RebarPercentageLimit > 0 ? _settings.RebarPercentageLimit : 0.025;
+            _settings.MaxIterations = Math.Max(1, _settings.MaxIterations);
 
-            for (int it = 1; it <= Math.Max(1, _settings.MaxIterations); it++)
+            for (int it = 1; it <= _settings.MaxIterations; it++)
             {
                 response.TotalIterations = it;
                 if (!JobSteps.AnalyzeAndDesign(_sapModel, _logger))
@@ -82,9 +83,10 @@ namespace ETABS.Core.Services
             }
             response.WallBeamsCount = response.BeamUpgrades.Select(b => b.UniqueName).Distinct().Count();
             response.IgnoredBeamsCount = response.IgnoredBeamLabels.Count;
-            Directory.CreateDirectory(_outputFolder);
-            _sapModel.File.Save(Path.Combine(_outputFolder, "Wall25_" + jobId + ".EDB"));
-            response.ReportUrl = CsvOut.Write(_outputFolder, "Wall25_Upgrades.csv", "Kind,Story,Label,Old,New,Iteration",
+            string folder = Path.Combine(_outputFolder, jobId);
+            Directory.CreateDirectory(folder);
+            _sapModel.File.Save(Path.Combine(folder, "Wall25_" + jobId + ".EDB"));
+            response.ReportUrl = CsvOut.Write(folder, "Wall25_Upgrades.csv", "Kind,Story,Label,Old,New,Iteration",
                 response.ColumnUpgrades.Select(c => "Column," + c.Story + "," + c.Label + "," + c.OldSection + "," + c.NewSection + "," + c.Iteration)
                 .Concat(response.BeamUpgrades.Select(b => "Beam," + b.Story + "," + b.Label + "," + b.OldSection + "," + b.NewSection + "," + b.Iteration)));
             response.Success = true;
