@@ -392,9 +392,8 @@ namespace ETABS.Controller
                 string criticalMember = "";
                 string criticalLoadCase = "";
 
-                // Reading starts at index 2 and skips two leading lines. The other tables in this
-                // class skip only one.
-                for (int i = 2; i < lines.Length; i++)
+                // The header line is skipped, as for the other tables in this class.
+                for (int i = 1; i < lines.Length; i++)
                 {
                     string[] parts = lines[i].Split(',');
                     if (parts.Length >= 10)

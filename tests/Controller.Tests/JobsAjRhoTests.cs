@@ -93,8 +93,8 @@ namespace Controller.Tests
         public void Rho_job_finds_the_critical_story_and_beam_and_settles_rho_1_on_the_original_model()
         {
             // Critical story: largest eccentric-case drift ratio outside the truss floor: Story2 1.3 (Pen 1.6 left out,
-            // Story1 1.2). Critical beam in Story2: largest |V| under a seismic case: frame 22 under EXP, 85 kN (Dead 120
-            // is not seismic). No ratio ≥ 1.4 outside Pen, so beam 22 is released (M2, M3 at both ends), the weakened
+            // Story1 1.2). Critical beam in Story2: largest |V| under a seismic case: frame 22 under EXP, 85 kN, the table's first row
+            // (Dead 120 is not seismic). No ratio ≥ 1.4 outside Pen, so beam 22 is released (M2, M3 at both ends), the weakened
             // results are read, the original model is opened again and its results read: the model's results are the
             // same both times → 0 % change → no condition met → ρ = 1.0.
             string json = "{\"IsIrregular\":false,\"TrussFloorName\":\"Pen\",\"NeedCheck\":true}";
