@@ -253,6 +253,7 @@ namespace ETABS.Desktop.Platform
                     Action onModel = () => { AdoptModel(view); };
                     ProjectSession.Changed += onModel;
                     view.Unloaded += (_, __) => { ProjectSession.Changed -= onModel; Lang.Changed -= onLanguage; };
+                    view.Loaded += (_, __) => { Lang.Changed -= onLanguage; Lang.Changed += onLanguage; ProjectSession.Changed -= onModel; ProjectSession.Changed += onModel; };
                 }
                 return view;
             }
