@@ -366,7 +366,7 @@ public static class StructLayers
         if (u.Contains("ROOF") || u.Contains("بام")) { sh.Roof = true; return; }
         // A basement keeps going, so its number is parsed too.
         if (u.Contains("BASEMENT") || u.Contains("زیرزمین")) sh.Basement = true;
-        var m = Regex.Match(u, @"(\d+)\s*(?:-|–|—|TO|تا)\s*(\d+)");
+        var m = Regex.Match(u, @"(\d+)\s*(?:-|–|—|TO|تا)\s*(?:[A-Z]+\s*-?\s*)?(\d+)");
         // Example: "3 TO 5" gives From 3, To 5; "5-3" is swapped below to 3–5.
         if (m.Success) { sh.From = int.Parse(m.Groups[1].Value); sh.To = int.Parse(m.Groups[2].Value); }
         else { m = Regex.Match(u, @"\d+"); if (m.Success) sh.From = sh.To = int.Parse(m.Value); }
@@ -712,8 +712,8 @@ public static class StructLayers
                     {
                         string text = d.Txt(1, 0, "");
                         for (int i = 0; i < d.Count(3); i++) text = d.Txt(3, i, "") + text;
-                        // Removes codes such as \P; and the grouping braces.
-                        text = Regex.Replace(text, @"\\[A-Za-z][^;]*;|[{}]", "");   // drop MTEXT formatting codes
+                        // A paragraph break \P becomes a space; codes such as \H2.5; and the grouping braces go.
+                        text = Regex.Replace(text.Replace("\\P", " "), @"\\[A-Za-z][^;]*;|[{}]", "");   // drop MTEXT formatting codes
                         list.Add(new Ent { Type = "TEXT", Layer = d.Layer, Text = text, Pts = { new P(d.Num(10, 0, double.NaN), d.Num(20, 0, double.NaN)) } });
                     }
                     break;
