@@ -613,6 +613,8 @@ namespace Eldafen.Steel.Scbf
             {
                 if (string.IsNullOrWhiteSpace(lc)) continue;
                 var u = lc.Trim().ToUpperInvariant();
+                // Response spectrum results carry no sign, so they cannot split tension from compression.
+                if (u.StartsWith("SPEC") || u.StartsWith("RS")) continue;
                 if (u.StartsWith("EX") || u.StartsWith("EY") || u.StartsWith("EQ") || u.StartsWith("SPEC") || u.StartsWith("RS") || u.Contains("SEIS") || u=="E" || u.StartsWith("E_") || u.StartsWith("E-")) list.Add(lc);
             }
             return list;
@@ -799,7 +801,8 @@ namespace Eldafen.Steel.Scbf
 
         /// <summary>
         /// Returns the maximum |P|, |V2| and |M3| over all stations and selected combos, with signs
-        /// dropped. All three are 0 when there are no combos, a call fails or an exception occurs.
+        /// dropped. All three are 0 when there are no combos or a call fails, and NaN when an
+        /// exception occurs, so the dependent checks do not pass.
         /// </summary>
         private static void ReadMaxGravityForces(ETABSv1.cSapModel sap, string frameName, List<string> combos, out double maxP, out double maxV, out double maxM)
         {
@@ -818,7 +821,7 @@ namespace Eldafen.Steel.Scbf
                     if (Math.Abs(m3[i]) > maxM) maxM = Math.Abs(m3[i]);
                 }
             }
-            catch { }
+            catch { maxP = double.NaN; maxV = double.NaN; maxM = double.NaN; }
         }
 
         private static double Dist3D(double x1,double y1,double z1,double x2,double y2,double z2){ double dx=x2-x1, dy=y2-y1, dz=z2-z1; return Math.Sqrt(dx*dx+dy*dy+dz*dz); }
