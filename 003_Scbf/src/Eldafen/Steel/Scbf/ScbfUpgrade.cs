@@ -131,7 +131,7 @@ namespace Eldafen.Steel.Scbf
             Dictionary<string, SteelSectionInfo> sections, ScbfParameters parameters, bool isBeam)
         {
             var cands = sections.Values
-                .Where(s => s.PropType == cur.PropType &&
+                .Where(s => s.PropType == cur.PropType && s.Material == cur.Material &&
                        (isBeam ? s.Z33 > cur.Z33 * 1.05 : s.Area > cur.Area * 1.05))
                 .OrderBy(s => isBeam ? s.Z33 : s.Area)
                 .ToList();
