@@ -211,8 +211,9 @@ private static bool ScaleStaticLinearCase(cSapModel sap, string caseName, double
                             if (ratios[i] > maxRatio) maxRatio = ratios[i];
                             if (errors != null && i < errors.Length && !string.IsNullOrWhiteSpace(errors[i])) error = errors[i];
                         }
+                    else error = "نتایج طراحی عضو در دسترس نیست";
                 }
-                catch { }
+                catch (Exception ex) { error = "خطا در خواندن نتایج طراحی: " + ex.Message; }
 
                 // A D/C up to dcLimit + 0.0001 still passes, so 1.0001 passes at a limit of 1.0.
                 // An error text fails the member even when the ratio is within the limit.
