@@ -83,6 +83,8 @@ public static class SteelCatalog25
                     // thicknesses equal to its wall.
                     h3 = od; b = od; tf = tt; tw = tt;
                 }
+                else
+                    sap.PropFrame.GetMaterial(nm, ref mt);
                 if (!string.IsNullOrEmpty(mt))
                 {
                     eMatType mat = eMatType.Steel;
