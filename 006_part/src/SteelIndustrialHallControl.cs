@@ -144,9 +144,9 @@ public class SteelIndustrialHallControl : IControl
                 if (isPortal)
                 {
                     double crown = span / 2.0;
-                    double crownY = eaveH + (isSingleSlope ? riseCenter : riseCenter);
+                    double crownY = eaveH + (isSingleSlope ? riseCenter * 0.5 : riseCenter);
                     string rafL = AddMem(sap, members, "RAFTER", "PG-RAF-TAP", 0.0, yg, eaveH, crown, yg, crownY, rafHEave * 1000.0, rafHRidge * 1000.0, flW * 1000.0, 65.0);
-                    string rafR = AddMem(sap, members, "RAFTER", "PG-RAF-TAP", span, yg, eaveH, crown, yg, crownY, rafHEave * 1000.0, rafHRidge * 1000.0, flW * 1000.0, 65.0);
+                    string rafR = AddMem(sap, members, "RAFTER", "PG-RAF-TAP", span, yg, eaveOuter, crown, yg, crownY, rafHEave * 1000.0, rafHRidge * 1000.0, flW * 1000.0, 65.0);
 
                     // The left rafter gets half the symmetric snow and the right gets
                     // snowUnbalKnM, which together form the SNOW_UNBAL pattern.
@@ -289,7 +289,7 @@ public class SteelIndustrialHallControl : IControl
             ApplyBaseRestraints(sap, fixedBase);
             DefineIndustrialCombos(sap, craneTons > 0.0);
 
-            foreach (string combo in new string[] { "LRFD_1_DEAD_SNOW", "LRFD_2_DEAD_UNBAL_SNOW", "LRFD_3_UPLIFT_WIND", "LRFD_4_CRANE" })
+            foreach (string combo in new string[] { "LRFD_1_DEAD_SNOW", "LRFD_2_DEAD_UNBAL_SNOW", "LRFD_3_UPLIFT_WIND", "LRFD_4_CRANE", "LRFD_5_DEAD_ROOF_LIVE" })
                 sap.DesignSteel.SetComboStrength(combo, true);
             foreach (string combo in new string[] { "SERV_DEFL", "SERV_WIND" })
                 sap.DesignSteel.SetComboDeflection(combo, true);
@@ -310,6 +310,7 @@ public class SteelIndustrialHallControl : IControl
             double driftLimitMm = (craneTons > 0.0) ? (eaveH * 1000.0 / 240.0) : (eaveH * 1000.0 / 60.0);
             double deflLimitMm = span * 1000.0 / 240.0;
             int iters = 0;
+            bool analysed = false;
 
             if (doAnalysis)
             {
@@ -324,6 +325,7 @@ public class SteelIndustrialHallControl : IControl
 
                     sap.DesignSteel.StartDesign();
                     ReadDesignAndDispl(sap, out maxDc, out maxDriftMm, out maxDeflMm);
+                    analysed = true;
 
                     ctx.Log(string.Format(CultureInfo.InvariantCulture,
                         "🔄 دور طراحی {0}: Max D/C = {1:0.00} | Drift = {2:0.0}mm (حد {3:0.0}) | Defl = {4:0.0}mm (حد {5:0.0})",
@@ -374,8 +376,8 @@ public class SteelIndustrialHallControl : IControl
             {
                 if (m.Role == "COL")
                 {
-                    m.DepthStartMm = colHBase * 1000.0; m.DepthEndMm = colHEave * 1000.0; m.WidthMm = flW * 1000.0;
-                    m.UnitWeightKgM = colWtKgM;
+                    m.DepthStartMm = (isPortal ? colHBase : colHEave) * 1000.0; m.DepthEndMm = colHEave * 1000.0; m.WidthMm = flW * 1000.0;
+                    m.UnitWeightKgM = isPortal ? colWtKgM : (colHEave * webT + 2.0 * flW * flT) * 7850.0;
                 }
                 else if (m.Role == "RAFTER")
                 {
@@ -416,7 +418,7 @@ public class SteelIndustrialHallControl : IControl
             ResultTable t1 = new ResultTable("خلاصه مهندسی، کنترل‌ها و صفحه پلیت‌های سوله", "بخش", "مشخصات طراحی‌شده", "وضعیت");
             t1.AddRow("سیستم و مقاطع نهایی", mainCol + " | " + mainRaf, iters > 0 ? ("Max D/C = " + maxDc.ToString("0.00", CultureInfo.InvariantCulture)) : "مدل ساخته شد");
             t1.AddRow("تغییرمکان جانبی و خیز", string.Format(CultureInfo.InvariantCulture, "Drift={0:0.0}mm (حد {1:0.0}) | Defl={2:0.0}mm (حد {3:0.0})",
-                maxDriftMm, driftLimitMm, maxDeflMm, deflLimitMm), (maxDriftMm <= driftLimitMm && maxDeflMm <= deflLimitMm) ? "PASS" : "بررسی شود");
+                maxDriftMm, driftLimitMm, maxDeflMm, deflLimitMm), (analysed && maxDriftMm <= driftLimitMm && maxDeflMm <= deflLimitMm) ? "PASS" : "بررسی شود");
             t1.AddRow("بیس‌پلیت و انکربولت (Uplift)", conn.BasePlateNote, "طراحی شد");
             t1.AddRow("اتصال پاشنه (Haunch Plate)", string.Format(CultureInfo.InvariantCulture,
                 "PL {0:0}x{1:0}x{2:0} + {3}xM{4} A325 + Stiff PL={5:0}mm",
@@ -460,7 +462,7 @@ public class SteelIndustrialHallControl : IControl
         double f = x / span;
         // Portal elevation is the rafter line itself. Truss branches add trussD to reach the top
         // chord.
-        if (isPortal) return eaveH + (1.0 - Math.Abs(2.0 * f - 1.0)) * rise;
+        if (isPortal) return eaveH + (isSingleSlope ? f : 1.0 - Math.Abs(2.0 * f - 1.0)) * rise;
         if (isSingleSlope) return eaveH + f * rise + trussD;
         if (isArched) return eaveH + (4.0 * rise * f * (1.0 - f)) + trussD;
         return eaveH + trussD + (1.0 - Math.Abs(2.0 * f - 1.0)) * rise;
@@ -543,6 +545,7 @@ public class SteelIndustrialHallControl : IControl
         AddCombo(sap, "LRFD_3_UPLIFT_WIND", Tuple.Create("DEAD", 0.90), Tuple.Create("WIND_UPLIFT", 1.00), Tuple.Create("WIND_X", 1.00));
         AddCombo(sap, "SERV_DEFL", Tuple.Create("DEAD", 1.00), Tuple.Create("SNOW_SYM", 1.00));
         AddCombo(sap, "SERV_WIND", Tuple.Create("DEAD", 1.00), Tuple.Create("WIND_X", 0.70));
+        AddCombo(sap, "LRFD_5_DEAD_ROOF_LIVE", Tuple.Create("DEAD", 1.20), Tuple.Create("LIVE_ROOF", 1.60));
         if (hasCrane)
         {
             AddCombo(sap, "LRFD_4_CRANE", Tuple.Create("DEAD", 1.20), Tuple.Create("CRANE_V", 1.60), Tuple.Create("CRANE_H", 1.60), Tuple.Create("SNOW_SYM", 0.50));
@@ -595,7 +598,7 @@ public class SteelIndustrialHallControl : IControl
     private static void ReadDesignAndDispl(cSapModel sap, out double maxDc, out double maxDriftMm, out double maxDeflMm)
     {
         maxDc = 0.0; maxDriftMm = 0.0; maxDeflMm = 0.0;
-        // Any failure while reading results leaves the maxima at zero.
+        // Any failure while reading results is passed on to the caller.
         try
         {
             int nDes = 0;
@@ -610,7 +613,7 @@ public class SteelIndustrialHallControl : IControl
                 for (int i = 0; i < nDes; i++) if (ratio[i] > maxDc && ratio[i] < 100.0) maxDc = ratio[i];
             }
         }
-        catch { }
+        catch { throw; }
         try
         {
             // Only the two service combos are selected, so no other case enters drift or
@@ -632,7 +635,7 @@ public class SteelIndustrialHallControl : IControl
                 }
             }
         }
-        catch { }
+        catch { throw; }
     }
 
     private static string AddMem(cSapModel sap, List<IndustrialMember3D> list, string role, string sec, double x1, double y1, double z1, double x2, double y2, double z2, double dStartMm, double dEndMm, double wMm, double wtKgM)
