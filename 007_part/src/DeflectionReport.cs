@@ -161,7 +161,9 @@ public static class DeflectionReport
         report.Paragraph(headline);
         // The note's severity is success only when the overall status is pass.
         report.Note(
-            response.FailedBeams == 0
+            nothingChecked
+                ? "هیچ تیری کنترل نشد، پس این گزارش دربارهٔ تأمین حداقل ارتفاع مقاطع یا لزوم محاسبهٔ خیز نتیجه‌ای ندارد."
+                : response.FailedBeams == 0
                 ? "ارتفاع مقاطع حداقل آیین‌نامه‌ای را تأمین می‌کند و محاسبهٔ جداگانهٔ خیز الزامی نیست."
                 : settings.ApplyChanges
                 ? "پس از اعمال ارتقاءها، ارتفاع مقطع همهٔ تیرها از حداقل آیین‌نامه‌ای کمتر نیست و محاسبهٔ جداگانهٔ خیز الزامی نمی‌شود."
