@@ -122,9 +122,9 @@ public static class CompactnessAutoUpgrader
                 if (step > 6) { d += 25; bf += 25; }
                 // Corner radius is kept at 2.0 or more.
                 double cr = Math.Max(rCorner, 2.0);
-                // Box names carry only depth and flange thickness, rounded to whole numbers in
-                // invariant culture; a name already present is reused as it stands.
-                name = string.Format(CultureInfo.InvariantCulture, "BOX{0:0}X{1:0}", d, tf);
+                // Box names carry depth, flange width and both plate thicknesses, rounded to whole
+                // numbers in invariant culture; a name already present is reused as it stands.
+                name = string.Format(CultureInfo.InvariantCulture, "BOX{0:0}X{1:0}-{2:0}X{3:0}", d, bf, tf, tw);
                 var b = EnsureBoxSection(sap, name, cur.Material, d, bf, tf, tw, cr, cur, sections);
                 if (b != null && CompactnessEngine.Evaluate(member, b, p).OverallPassed)
                 {
@@ -160,7 +160,7 @@ public static class CompactnessAutoUpgrader
             {
                 tf += 2; tw += 2;
                 if (step > 6) { d += 20; bf += 10; }
-                name = string.Format(CultureInfo.InvariantCulture, "CH{0:0}X{1:0}-{2:0}", d, bf, tf);
+                name = string.Format(CultureInfo.InvariantCulture, "CH{0:0}X{1:0}-{2:0}X{3:0}", d, bf, tf, tw);
                 var ch = EnsureChannelSection(sap, name, cur.Material, d, bf, tf, tw, cur, sections);
                 if (ch != null && CompactnessEngine.Evaluate(member, ch, p).OverallPassed)
                 {
