@@ -188,10 +188,11 @@ public static class CompactnessEngine
     /// </summary>
     public static double ComputeCa(SteelSectionInfo s, double puN)
     {
-        // This uses the raw section values, not the defaults applied in Evaluate. A zero
+        // A missing Ry takes the default of 1.2 used in Evaluate; the other values are raw. A zero
         // denominator gives Ca = 0. Example: Pu = 500000 N, Ry = 1.2, Fy = 240 and A = 5000 give a
         // denominator of 1296000 and Ca ≈ 0.386.
-        double denom = PhiC * s.Ry * s.Fy * s.A;
+        double ry = (s.Ry > 0.0) ? s.Ry : 1.2;
+        double denom = PhiC * ry * s.Fy * s.A;
         if (denom <= 1e-6) return 0.0;
         double ca = Math.Abs(puN) / denom;
         if (ca < 0) ca = 0;
