@@ -55,13 +55,24 @@ public class SteelCompactnessControl : IControl
             if (!hasAnalysisResults && p.DuctilityMode != CompactnessDuctilityMode.Ordinary)
             {
                 ctx.Log("🔄 مدل قفل/تحلیل نیست — اجرای تحلیل ETABS برای استخراج نیروی محوری Pu (محاسبهٔ Ca)...");
-                // A non-zero return leaves hasAnalysisResults false, so every Pu stays 0 and Ca is
-                // computed as 0.
+                // A non-zero return ends the control with a failure, because Pu cannot be read and
+                // Ca would be computed as 0.
                 int runRet = sap.Analyze.RunAnalysis();
                 if (runRet == 0)
                 {
                     analysesRun++;
                     hasAnalysisResults = true;
+                }
+                else
+                {
+                    ctx.Log("❌ تحلیل ETABS ناموفق بود (کد خطا: " + runRet + ") — نیروی محوری Pu در دسترس نیست.");
+                    var failRun = ControlResult.Failed("تحلیل ETABS ناموفق بود (کد خطا: " + runRet + ")؛ محاسبهٔ Ca برای حدود لرزه\u200cای ممکن نیست.");
+                    failRun.Set("TotalChecked", 0);
+                    failRun.Set("CompactnessFailures", 0);
+                    failRun.Set("SlendernessFailures", 0);
+                    failRun.Set("UpgradedCount", 0);
+                    failRun.Set("AnalysesRun", analysesRun);
+                    return failRun;
                 }
             }
 
