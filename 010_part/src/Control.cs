@@ -303,7 +303,7 @@ public class Control : IControl
         // Every key must transfer to SAFE within 1 %. The ETABS base-reaction comparison is
         // applied only to non-envelope keys, and a missing or NaN entry is not counted against the
         // result.
-        bool transferOk = sRes.Transfer.Values.All(v => v[2] <= 0.01) && d.Keys.Where(k => string.IsNullOrEmpty(k.Step)).All(k => { double[] a; return !d.EtabsCheck.TryGetValue(k.Key, out a) || double.IsNaN(a[2]) || a[2] <= 0.01; });
+        bool transferOk = sRes.Transfer.Values.All(v => v[2] <= 0.01) && d.Keys.All(k => sRes.Transfer.ContainsKey(k)) && d.Keys.Where(k => string.IsNullOrEmpty(k.Step)).All(k => { double[] a; return !d.EtabsCheck.TryGetValue(k.Key, out a) || double.IsNaN(a[2]) || a[2] <= 0.01; });
         bool soilOk = soil.Values.All(v => v[0] <= domSoilLim && v[5] <= 0.25);
         double pMax = punch.Count > 0 ? punch.Max(p => p.Final) : 0, pPlain = punch.Count > 0 ? punch.Max(p => p.Ratio) : 0;
         bool punchOk = pMax <= domPunchLim;
