@@ -302,8 +302,8 @@ public static class FdData
                 var cr = ctx.Etabs.GetTable("Frame Section Property Definitions - Concrete Circle");
                 for (int r = 0; r < cr.RowCount; r++)
                 {
-                    double dia = cr.GetNumber(r, "Diameter"); if (dia <= 0) dia = cr.GetNumber(r, "t3");
-                    if (dia <= 0) continue;
+                    double dia = cr.GetNumber(r, "Diameter"); if (!(dia > 0)) dia = cr.GetNumber(r, "t3");
+                    if (!(dia > 0)) continue;
                     // The equivalent-area side is d·√π/2. Example: d = 0.60 m gives 0.532 m, and
                     // both have an area of 0.283 m².
                     double sq = dia * Math.Sqrt(Math.PI) / 2.0;   // equivalent-area square side
