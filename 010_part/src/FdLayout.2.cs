@@ -349,12 +349,19 @@ public static class FdLayout
         foreach (var s in d.Supports.Where(q => q.IsColumn && !q.OnWall))
         {
             double v = pStrength(s) * 1000;
+            bool ok = false;
             for (double t = 0.150; t <= 1.5; t += 0.025)
             {
                 // The perimeter is taken t/2 from each face. Example: a 0.5×0.5 column at t = 0.3
                 // gives b0 = 3.2.
                 double b0 = 2 * (s.Cx + t) + 2 * (s.Cy + t);
-                if (0.2475 * sqrtFc * b0 * 1000 * t * 1000 >= v) { h = Math.Max(h, t); break; }
+                if (0.2475 * sqrtFc * b0 * 1000 * t * 1000 >= v) { h = Math.Max(h, t); ok = true; break; }
+            }
+            if (!ok)
+            {
+                // Beyond the stepped range, the depth comes from 4t² + 2(Cx + Cy)t = demand / unit capacity.
+                double p = 2 * (s.Cx + s.Cy), k = v / (0.2475 * sqrtFc * 1000 * 1000);
+                h = Math.Max(h, (-p + Math.Sqrt(p * p + 16 * k)) / 8);
             }
         }
         // Cover is added before rounding up, and the result is never below hMin. Example: h = 0.40
