@@ -1666,7 +1666,7 @@ public static class AnalysisPrep
     int deletedCombos = 0;
     // A combination still referenced by another may fail to delete until its parent is gone, so
     // deletion is retried up to 5 passes.
-    for (int pass = 0; pass < 5 && combos.Count > deletedCombos; pass++)
+    for (int pass = 0; pass < 5 && combos.Count > 0; pass++)
     {
       foreach (string name in combos.ToList())
       {
