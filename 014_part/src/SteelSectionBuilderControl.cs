@@ -144,7 +144,7 @@ public class SteelSectionBuilderControl : IControl
             {
                 // محاسبه خصوصیات هندسی مقاطع مرکب I-Shape
                 if (!Catalog.TryGetValue(baseProf, out ProfDim prof))
-                    prof = new ProfDim(240, 120, 6.2, 9.8);
+                    return ControlResult.Failed($"پروفیل «{baseProf}» در کاتالوگ موجود نیست.");
 
                 // Paired and CPE modes are detected only by substrings of the configuration text.
                 bool isTwoProfile = cfg.Contains("دوبل") || cfg.Contains("2IPE") || cfg.Contains("2UNP");
