@@ -253,6 +253,10 @@ public static class DriftAnalyzer
                 shearY[story] = vy;
         }
 
+        // One unit for the whole table: if any story shear is above 100000, all are taken as newtons
+        // and divided by 1000; otherwise all are used as kN. For example, 250000 becomes 250.
+        double shDiv = shearX.Values.Concat(shearY.Values).Any(v => v > 100000) ? 1000.0 : 1.0;
+
         foreach (var dir in new[] { "X", "Y" })
         {
             var kArr = new List<double>();
@@ -263,9 +267,7 @@ public static class DriftAnalyzer
                 double sh = 0;
                 if (dir == "X") shearX.TryGetValue(st.Name, out sh);
                 else shearY.TryGetValue(st.Name, out sh);
-                // A shear above 100000 is taken as newtons and divided by 1000; smaller values are
-                // used as kN unchanged. For example, 250000 becomes 250.
-                double shKn = sh > 100000 ? sh / 1000.0 : sh;
+                double shKn = sh / shDiv;
 
                 var drift = drifts.FirstOrDefault(d => string.Equals(d.Story, st.Name, StringComparison.OrdinalIgnoreCase) && d.Direction == dir);
                 // The 1e-6 floor avoids division by zero. A story with no drift row gets delta 0
