@@ -85,7 +85,7 @@ public static class Standard2800Steel
 
     public static int ParseSiteClass(string text)
     {
-        string t = (text ?? "").Trim().ToUpperInvariant();
+        string t = (text ?? "").Trim().ToUpperInvariant() + " ";
         // Longer numerals are tested first because "VI" starts with "V", and "IV" and "III" start
         // with "I". Unmatched text gives class 3.
         if (t.StartsWith("VI") || t.Contains("VI ")) return 6;
