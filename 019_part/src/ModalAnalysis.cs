@@ -35,6 +35,7 @@ public static class ModalAnalysis
 
         try
         {
+            File.WriteAllText(modalFilePath, "");
             int result = sap.DatabaseTables.GetTableForDisplayCSVFile(
                 ModalTable, ref fieldsToPass, "", ref tableVersion, modalFilePath, ",");
 
