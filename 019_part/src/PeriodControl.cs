@@ -42,12 +42,11 @@ public class PeriodControl : IControl
 
             string savePath = Path.Combine(workDir, "PERIOD.edb");
             int ret = sap.File.Save(savePath);
-            if (ret != 0) ctx.Log("خطا در ذخیره فایل PERIOD - کد: " + ret);
+            if (ret != 0) return Failed("خطا در ذخیره فایل PERIOD - کد: " + ret, parameters);
             else ctx.Log("فایل PERIOD ذخیره شد: " + savePath);
 
             // Saving under a new path makes PERIOD.edb the open model, so the stiffness and modal
-            // changes below land in the copy and not in the original. A failed save is only
-            // logged, and the run goes on.
+            // changes below land in the copy and not in the original. A failed save stops the run.
             sap.SetModelIsLocked(false);
 
             StiffnessModifierSummary stiffness = building.IsEdition4
