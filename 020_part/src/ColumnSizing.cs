@@ -1280,8 +1280,13 @@ public static class ColumnSizing
 				if (log != null) log.AppendLine(kv.Key + ": " + cur + " → " + kv.Value);
 			}
 		}
-		sap.File.Save(savePath);
+		int saved = sap.File.Save(savePath);
 		sap.SetPresentUnits(before);
+		if (saved != 0)
+		{
+			if (log != null) log.AppendLine("✖ Save " + savePath + " (" + saved + ")");
+			return -1;
+		}
 		return changed;
 	}
 	/// <summary>
