@@ -71,7 +71,7 @@ public static class SectionNameParser
         var info = new SectionInfo { Name = sectionName };
         
         // Pattern 1: B30 format (square)
-        var m = System.Text.RegularExpressions.Regex.Match(name, @"^B(\d+)$");
+        var m = System.Text.RegularExpressions.Regex.Match(name, @"^B(?!\d{4}$)(\d+)$");
         if (m.Success)
         {
             var size = double.Parse(m.Groups[1].Value);
