@@ -16,6 +16,7 @@ public class BorosheCheshmeControl : IControl
         // Optimization.Start returns.
         var res = new OptimizationResult { StartTime = DateTime.Now, EndTime = DateTime.Now };
         bool success = false;
+        bool restorePending = false;
         string message = "";
         // The static field outlives a run, so it is cleared here. Otherwise ReadOriginalPhi would
         // keep an earlier run's value and skip reading.
@@ -41,6 +42,7 @@ public class BorosheCheshmeControl : IControl
             state.Stories = StoryLevels.Load(ctx, sap);
 
             // ========== شروع بهینه‌سازی ==========
+            restorePending = true;
             res = Optimization.Start(ctx, sap, state, settings);
 
             ctx.Log("✅ کنترل برش چشمه کامل شد");
@@ -51,6 +53,7 @@ public class BorosheCheshmeControl : IControl
             // The code is restored before saving, so the saved file carries the pre-run design
             // code.
             DesignPreferences.Restore(ctx, sap);
+            restorePending = false;
 
             // در حالت غیرویژه، نوع قاب ستون‌های قائم به Sway Intermediate برگردانده می‌شود.
             if (!settings.IsSpecial)
@@ -119,6 +122,11 @@ public class BorosheCheshmeControl : IControl
             ctx.Log("❌ خطا: " + ex.Message);
             success = false;
             message = "خطا: " + ex.Message;
+            if (restorePending)
+            {
+                try { DesignPreferences.Restore(ctx, (cSapModel)ctx.Etabs.SapModel); }
+                catch { }
+            }
         }
 
         return Finish(res, settings, success, message);
