@@ -164,7 +164,7 @@ public static class ColumnUpgrade
         {
             // Every column with the same label at a lower level counts, even if the levels are not
             // consecutive. The strict comparison leaves out the current column.
-            if (col.Label == currentColumn.Label && state.Stories.LevelOf(col.Story) < currentLevel)
+            if (string.Equals(col.Label, currentColumn.Label, StringComparison.OrdinalIgnoreCase) && state.Stories.LevelOf(col.Story) < currentLevel)
             {
                 result.Add(col);
             }
