@@ -356,7 +356,7 @@ public static class CompositeEngine
         double mY = 0.7 * sec.Fy * sec.S33;
         if (slenderness < lrd)
             return mSquash - (mSquash - mY) * ((slenderness - lpd) / Math.Max(lrd - lpd, 1e-6));
-        return Math.Min(mSquash, sec.S33 * sec.Fy);
+        return Math.Min(mSquash, mY);
     }
 
     // محاسبهٔ مقاومت خمشی مقطع مختلط با PNA نسبت به بالای تیرِ فولادی
