@@ -215,8 +215,7 @@ public static class ColumnShearCheck
     {
         string mem = ColumnSizing.LayoutName(cur.B, cur.H, cur.NBars, cur.BarDia);
         // A shallow copy keeps bars, cover and materials. Only the tie fields below are replaced.
-        var c = (SizingSection)(typeof(SizingSection).GetMethod("MemberwiseClone",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(cur, null));
+        var c = cur.Clone();
         c.Name = mem + "-S" + d.ToString("0") + "@" + s.ToString("0") + "-" + l2 + "x" + l3;
         c.TieName = d.ToString("0"); c.TieDia = d; c.TieArea = a; c.TieSpacing = s;
         // Edge is the distance to the bar centre: cover + tie + half bar. S0 uses it for the core

@@ -29,6 +29,18 @@ namespace Etabs.PluginHost
             { "Socket",                "ارتباط با شبکه" },
             { "Marshal",               "فراخوانی کد بومی" },
             { "AppDomain",             "بارگذاری کد از جای دیگر" },
+            { "Activator",             "ساختن نمونه از راه بازتاب" },
+            { "GetMethod",             "دسترسی به اعضا از راه بازتاب" },
+            { "GetMethods",            "دسترسی به اعضا از راه بازتاب" },
+            { "GetMember",             "دسترسی به اعضا از راه بازتاب" },
+            { "GetMembers",            "دسترسی به اعضا از راه بازتاب" },
+            { "InvokeMember",          "دسترسی به اعضا از راه بازتاب" },
+            { "GetConstructor",        "دسترسی به اعضا از راه بازتاب" },
+            { "GetConstructors",       "دسترسی به اعضا از راه بازتاب" },
+            { "GetRuntimeMethod",      "دسترسی به اعضا از راه بازتاب" },
+            { "GetRuntimeMethods",     "دسترسی به اعضا از راه بازتاب" },
+            { "GetDeclaredMethod",     "دسترسی به اعضا از راه بازتاب" },
+            { "DeclaredMethods",       "دسترسی به اعضا از راه بازتاب" },
         };
 
         static readonly Dictionary<string, string> BannedCalls = new Dictionary<string, string>(StringComparer.Ordinal)
@@ -78,6 +90,23 @@ namespace Etabs.PluginHost
                 {
                     if (text == ns.Key || text.StartsWith(ns.Key + ".", StringComparison.Ordinal))
                         Add(problems, file, u, "استفاده از " + text + " مجاز نیست — " + ns.Value + ".");
+                }
+            }
+
+            foreach (var n in root.DescendantNodes())
+            {
+                if (!(n is QualifiedNameSyntax || n is MemberAccessExpressionSyntax)) continue;
+                if (n.Parent is QualifiedNameSyntax || n.Parent is MemberAccessExpressionSyntax) continue;
+                if (n.FirstAncestorOrSelf<UsingDirectiveSyntax>() != null) continue;
+                string text = string.Concat(n.ToString().Where(c => !char.IsWhiteSpace(c)));
+                if (text.StartsWith("global::", StringComparison.Ordinal)) text = text.Substring(8);
+                foreach (var ns in BannedNamespaces)
+                {
+                    if (text == ns.Key || text.StartsWith(ns.Key + ".", StringComparison.Ordinal))
+                    {
+                        Add(problems, file, n, "استفاده از " + ns.Key + " مجاز نیست — " + ns.Value + ".");
+                        break;
+                    }
                 }
             }
         }
