@@ -99,6 +99,7 @@ namespace Etabs.PluginHost
             if (Fast || AttachPid > 0) { OpenFast(exe, open); return; }
             _log("در حال باز کردن ETABS...");
 
+            if (_app != null) { try { _app.ApplicationExit(false); } catch { } _sap = null; _app = null; }
             ETABSv1.cHelper helper = new ETABSv1.Helper();
             _app = helper.CreateObject(exe);
             _app.ApplicationStart();
@@ -335,10 +336,11 @@ namespace Etabs.PluginHost
         /// </summary>
         public static int LaunchSpare(string readyFile, string etabsPath)
         {
+            ETABSv1.cOAPI app = null;
             try
             {
                 int pid;
-                ETABSv1.cOAPI app = FastEtabs.Launch(FindEtabsExe(etabsPath), false,
+                app = FastEtabs.Launch(FindEtabsExe(etabsPath), false,
                     delegate(string l) { Console.WriteLine("LOG " + l); }, out pid);
                 if (pid <= 0) { try { app.ApplicationExit(false); } catch { } File.WriteAllText(readyFile, "error|PID ِ ایتبسِ تازه پیدا نشد", Encoding.UTF8); return 1; }
 
@@ -351,6 +353,7 @@ namespace Etabs.PluginHost
             }
             catch (Exception ex)
             {
+                if (app != null) { try { app.ApplicationExit(false); } catch { } }
                 try { File.WriteAllText(readyFile, "error|" + ex.Message, Encoding.UTF8); } catch { }
                 return 1;
             }
