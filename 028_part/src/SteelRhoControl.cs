@@ -102,14 +102,21 @@ public class SteelRhoControl : IControl
                 sap.File.Save(removalPath);
             }
 
-            DirectionRhoOutcome outX = EvaluateDirection(ctx, sap, "X", members, storyHeights, reqRho, isIrregular, runTorsion, maxTests, ref analysesRun);
-            DirectionRhoOutcome outY = EvaluateDirection(ctx, sap, "Y", members, storyHeights, reqRho, isIrregular, runTorsion, maxTests, ref analysesRun);
-
-            // Reopens the user's model so the removal copy does not stay active. This is skipped
-            // when no path could be found or the file is missing.
-            if (runTorsion && !string.IsNullOrEmpty(origPath) && File.Exists(origPath))
+            DirectionRhoOutcome outX;
+            DirectionRhoOutcome outY;
+            try
             {
-                sap.File.OpenFile(origPath);
+                outX = EvaluateDirection(ctx, sap, "X", members, storyHeights, reqRho, isIrregular, runTorsion, maxTests, ref analysesRun);
+                outY = EvaluateDirection(ctx, sap, "Y", members, storyHeights, reqRho, isIrregular, runTorsion, maxTests, ref analysesRun);
+            }
+            finally
+            {
+                // Reopens the user's model so the removal copy does not stay active. This is skipped
+                // when no path could be found or the file is missing.
+                if (runTorsion && !string.IsNullOrEmpty(origPath) && File.Exists(origPath))
+                {
+                    sap.File.OpenFile(origPath);
+                }
             }
 
             // The overall factor is the larger of the two directions.
