@@ -398,8 +398,8 @@ public static class DirectAnalysisHelper
                     outcome.ModifiedModel = true;
                     outcome.Changes.Add("الگوی بار فرضی جهت X (" + nx + " با ضریب 0.002) ایجاد شد");
                     ctx.Log("   • الگوی بار فرضی " + nx + " ایجاد شد (Ni = 0.002 Yi)");
-                    // Failures while configuring are silent, and the change text above mentions
-                    // 0.002 either way.
+                    // Failures while writing or applying the table are added to Warnings, and the
+                    // change text above mentions 0.002 either way.
                     TryConfigureNotionalTable(sap, nx, baseDead, "X", outcome);
                 }
             }
@@ -474,11 +474,13 @@ public static class DirectAnalysisHelper
             if (sap.DatabaseTables.SetTableForEditingCSVString(tName, ref tVer, ref newCsv, ",") == 0)
             {
                 int fated = 0, logged = 0, skippedLocked = 0, skippedUnchanged = 0; string errors = "";
-                // The result of applying is not checked.
-                sap.DatabaseTables.ApplyEditedTables(true, ref fated, ref logged, ref skippedLocked, ref skippedUnchanged, ref errors);
+                // A failed apply is reported in Warnings.
+                if (sap.DatabaseTables.ApplyEditedTables(true, ref fated, ref logged, ref skippedLocked, ref skippedUnchanged, ref errors) != 0 || fated != 0 || logged != 0)
+                    outcome.Warnings.Add("اعمال جدول بار فرضی " + patternName + " با خطا مواجه شد: " + (errors ?? "").Trim());
             }
+            else outcome.Warnings.Add("تنظیم جدول بار فرضی " + patternName + " ناموفق بود.");
         }
-        catch { }
+        catch (Exception ex) { outcome.Warnings.Add("خطا در تنظیم جدول بار فرضی " + patternName + ": " + ex.Message); }
     }
 
     // ------------------------------------------------------------------
