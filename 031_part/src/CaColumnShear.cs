@@ -681,9 +681,9 @@ public class CaColumnShear : IControl
             double mf = Math.Max(m2, m3);
 
             bool isSeismic = LooksSeismic(caseName);
-            // Seismic is tested first, so a combination matching both patterns counts as seismic
-            // only. Cases matching neither pattern still feed the axial, moment and factored-shear
-            // envelopes.
+            // Seismic is tested first, so a combination matching both patterns counts towards
+            // neither the gravity nor the seismic shear. Cases matching neither pattern still feed
+            // the axial, moment and factored-shear envelopes.
             bool isGravity = !isSeismic && LooksGravity(caseName);
 
             // Prefer UniqueName match; fall back to (story|label).
@@ -700,7 +700,7 @@ public class CaColumnShear : IControl
             if (pf > acc.MaxAxialKn) acc.MaxAxialKn = pf;
             if (vf > acc.MaxFactoredShearKn) acc.MaxFactoredShearKn = vf;
             if (mf > acc.MaxMomentKnM) acc.MaxMomentKnM = mf;
-            if (isSeismic && vf > acc.MaxSeisShearKn) acc.MaxSeisShearKn = vf;
+            if (isSeismic && !LooksGravity(caseName) && vf > acc.MaxSeisShearKn) acc.MaxSeisShearKn = vf;
             // Only cases recognised as gravity (DEAD, LIVE, SNOW, 1.4D, 1.25D,
             // 1.0D) count towards the gravity shear.
             if (isGravity && vf > acc.MaxGravShearKn) acc.MaxGravShearKn = vf;
