@@ -479,6 +479,13 @@ public static class RedundancyCheck
         var qual = new HashSet<string>(o.Qualifying);
         var mech = new StoryMechanism(m, o.Axis);
         var axis = o.Axis;
+        foreach (var sn in o.Qualifying)
+        {
+            if (m.Story(sn).HasCM) continue;
+            o.Adequate = false; o.Rho = requiredRho;
+            o.Reasons.Add("امتداد " + axis.Name() + "، طبقه " + sn + ": مرکز جرم در جدول «Centers Of Mass And Rigidity» نیست — انتخاب عضو برای حذف ممکن نشد.");
+            return;
+        }
 
         // one beam and one wall candidate per side of the center of mass
         var picks = new List<object>();
