@@ -21,14 +21,16 @@ public static class ColumnInventory
         string[] frameNames = null;
         sap.FrameObj.GetNameList(ref frameCount, ref frameNames);
 
-        // Membership is decided by the section data, but the story key comes only from the frame
-        // name.
+        // Membership is decided by the section data; the story key comes from the model's frame
+        // label, and from the frame name only when the model gives no story.
         for (int i = 0; i < frameCount; i++)
         {
             if (!IsColumn(ctx, sap, state, frameNames[i])) continue;
             var info = Create(ctx, sap, state, frameNames[i]);
             if (info == null) continue;
-            string story = StoryOf(frameNames[i]);
+            string label = "", story = "";
+            if (sap.FrameObj.GetLabelFromName(frameNames[i], ref label, ref story) != 0 || string.IsNullOrEmpty(story)) story = StoryOf(frameNames[i]);
+            info.Story = story;
             if (!result.ContainsKey(story)) result[story] = new List<ColumnInfo>();
             result[story].Add(info);
         }
