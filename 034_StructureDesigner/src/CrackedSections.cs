@@ -90,7 +90,7 @@ public static class CrackedSections
 
             // عضوها پیدا شدند ولی هیچ ضریبی خوانده نشد — صف خالی نباید
             // «همه مجاز» به نظر بیاید.
-            if (outcome.Rows.Count == 0 && kinds.Count > 0)
+            if (outcome.Rows.Count == 0 && kinds.Count > 0 && kindOf.Count == 0)
             {
                 // Marking the outcome unread keeps Report, Table and Summary from showing a pass
                 // for factors that were never seen.
