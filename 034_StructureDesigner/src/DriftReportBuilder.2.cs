@@ -18,8 +18,8 @@ public static class DriftReportBuilder
     {
         var report = output.BeginReport();
 
-        int staticProblems = staticReport != null ? staticReport.ProblematicStories.Count : 0;
-        int dynamicProblems = dynamicReport != null ? dynamicReport.ProblematicStories.Count : 0;
+        int staticProblems = staticReport != null && staticReport.ProblematicStories != null ? staticReport.ProblematicStories.Count : 0;
+        int dynamicProblems = dynamicReport != null && dynamicReport.ProblematicStories != null ? dynamicReport.ProblematicStories.Count : 0;
         // This sums the two analyses' counts, so a story that fails in both static and dynamic
         // counts twice. For example, 2 static plus 3 dynamic shows 5.
         int totalProblematic = staticProblems + dynamicProblems;
