@@ -74,7 +74,7 @@ public static class LadderCalibration
             var before = ModalPeriods.LastWarnings;
             patternsChanged = DriftPatterns.UpdateFrom2800(ctx, sap, state, false);
             ModalPeriods.LastWarnings = System.Linq.Enumerable.Distinct(
-                System.Linq.Enumerable.Concat(before, ModalPeriods.LastWarnings ?? new System.Collections.Generic.List<string>())).ToList();
+                System.Linq.Enumerable.Concat(before ?? new System.Collections.Generic.List<string>(), ModalPeriods.LastWarnings ?? new System.Collections.Generic.List<string>())).ToList();
         }
 
         // همپایه‌سازی زلزلهٔ ۲۸۰۰
