@@ -254,12 +254,12 @@ public static class PlanIrregularity
         {
             // Y names are tested before X names, so a case name that contains both resolves to Y.
             // Names are matched as substrings, not whole names.
-            if (lc.Contains((loadCases.EyName ?? "EY").ToLowerInvariant())
-                || lc.Contains((loadCases.SpyDriftName ?? "").ToLowerInvariant())
-                || lc.Contains((loadCases.EyDriftName ?? "").ToLowerInvariant())) return "Y";
-            if (lc.Contains((loadCases.ExName ?? "EX").ToLowerInvariant())
-                || lc.Contains((loadCases.SpxDriftName ?? "").ToLowerInvariant())
-                || lc.Contains((loadCases.ExDriftName ?? "").ToLowerInvariant())) return "X";
+            if (HasName(lc, loadCases.EyName ?? "EY")
+                || HasName(lc, loadCases.SpyDriftName)
+                || HasName(lc, loadCases.EyDriftName)) return "Y";
+            if (HasName(lc, loadCases.ExName ?? "EX")
+                || HasName(lc, loadCases.SpxDriftName)
+                || HasName(lc, loadCases.ExDriftName)) return "X";
         }
         string dir = (dirText ?? "").ToUpperInvariant();
         // The Item text is used only when no configured case name matched, or when no names were
@@ -267,6 +267,11 @@ public static class PlanIrregularity
         if (dir.Contains(" Y") || dir.EndsWith("Y")) return "Y";
         if (dir.Contains(" X") || dir.EndsWith("X")) return "X";
         return null;
+    }
+
+    private static bool HasName(string lc, string name)
+    {
+        return !string.IsNullOrEmpty(name) && lc.Contains(name.ToLowerInvariant());
     }
 
     /// <summary>مقدارِ Item را به X یا Y تبدیل می‌کند (مثل SPXD 0 X).</summary>
