@@ -528,6 +528,7 @@ public static class SeismicScaling
         var inv = CultureInfo.InvariantCulture;
 
         bool fnOk = true;
+        int fnNotes = r.Notes.Count;
         Edit(sap, "Functions - Response Spectrum - User Defined", (hdr, rows) =>
         {
             int iName = Idx(hdr, "Name"), iPeriod = Idx(hdr, "Period"), iValue = Idx(hdr, "Value"), iDamp = Idx(hdr, "Damping Ratio");
@@ -558,7 +559,7 @@ public static class SeismicScaling
             }
             return null;
         }, r);
-        if (!fnOk) return null;
+        if (!fnOk || r.Notes.Count > fnNotes) return null;
 
         // Gravity in model units, e.g. 9.80665 / 0.001 = 9806.65 when the length unit is mm.
         double g = G / LengthToM(sap);
