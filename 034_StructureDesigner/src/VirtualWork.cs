@@ -375,7 +375,7 @@ public sealed class VirtualWork
                 if (!u.TryGetValue(changed.Key, out formula) || !_analyzedSection.TryGetValue(changed.Key, out oldSection) ||
                     oldSection == changed.Value) continue;
                 double[] old = SectI(oldSection), now = SectI(changed.Value);
-                if (old != null && now != null) shift += formula[1] * (1 - old[1] / now[1]) + formula[0] * (1 - old[0] / now[0]);
+                if (old != null && now != null) shift += formula[0] * (1 - old[1] / now[1]) + formula[1] * (1 - old[0] / now[0]);
             }
             // For example, r = 1.30, delta = 0.008 and shift = 0.002 give 1.30·0.75 = 0.975. The
             // 0.05 floor keeps r positive when shift reaches delta.
