@@ -89,7 +89,7 @@ public class PierSection
         {
             double[] cs = ClipArea(p, ux, 0, uRight - aLimited);   // بخشِ بتنِ فشاری
             N += 0.85 * fc * cs[0];
-            M += 0.85 * fc * (cs[1] - j * cs[0]);
+            M += 0.85 * fc * (cs[1] * ux - j * cs[0]);
         }
         foreach (WallBar b in Bars)
         {
