@@ -141,11 +141,13 @@ namespace Plugin_ffec7ba324684da39a6ecb0c0559a2cf
 
 			// ۲) مقطع‌های Section Designer: چندضلعیِ هر شکل؛ نامِ خالی یعنی همان مقطع/شکلِ ردیفِ پیشین.
 			string sn = "", shn = "";
+			bool skip = false;
 			foreach (var r in tbl("Section Designer Shapes - Concrete Polygon"))
 			{
 				string st = G(r, "Section Type");
-				// A blank type is kept because continuation rows leave it empty.
-				if (st != "" && !st.Equals("Pier", StringComparison.OrdinalIgnoreCase)) continue;
+				// A blank type follows the previous row's type because continuation rows leave it empty.
+				if (st != "") skip = !st.Equals("Pier", StringComparison.OrdinalIgnoreCase);
+				if (skip) continue;
 				if (G(r, "Section Name") != "") sn = G(r, "Section Name");
 				if (G(r, "Shape Name") != "") shn = G(r, "Shape Name");
 				List<SdShape> li;
