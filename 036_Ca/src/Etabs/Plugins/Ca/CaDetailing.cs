@@ -74,10 +74,10 @@ namespace Etabs.Plugins.Ca
             if (barDiameterMm <= 0 || fyMpa <= 0) return MinDevelopmentLengthMm;
 
             // fy 400 with a 20 mm bar gives 0.073 * 400 * 20 = 584 mm. fy 500 with a 20 mm bar
-            // gives (65 - 24) * 20 = 820 mm.
+            // gives (66.5 - 24) * 20 = 850 mm.
             double lb = fyMpa <= 400.0
                 ? 0.073 * fyMpa * barDiameterMm
-                : (0.13 * fyMpa - 24.0) * barDiameterMm;
+                : (0.133 * fyMpa - 24.0) * barDiameterMm;
             return Math.Max(MinDevelopmentLengthMm, lb);
         }
     }
