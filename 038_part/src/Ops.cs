@@ -39,7 +39,8 @@ public static class DrawingCheck
 
         int cnt = 0;
         string[] names = null;
-        if (sap.FrameObj.GetNameList(ref cnt, ref names) != 0 || names == null) return rows;
+        if (sap.FrameObj.GetNameList(ref cnt, ref names) != 0 || names == null)
+            throw new InvalidOperationException("FrameObj.GetNameList returned no frame names");
         foreach (string un in names)
         {
             string pI = "", pJ = "";
