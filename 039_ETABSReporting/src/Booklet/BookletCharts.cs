@@ -105,6 +105,7 @@ namespace ETABS.Reporting.Booklet
 
 			var all = series.SelectMany(s => s.Points.Select(p => p.X)).ToList();
 			if (limits != null) all.AddRange(limits.Select(l => l.Value));
+			if (all.Count == 0) return null;
 
 			float x0 = 0, x1 = Nice(all.Max() * 1.10f);
 			// Storeys sit at integer indices 0..n-1; the half-step padding keeps the first and
