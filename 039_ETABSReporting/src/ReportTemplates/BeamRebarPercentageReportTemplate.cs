@@ -118,7 +118,11 @@ namespace ETABS.Reporting.ReportTemplates
             b.Section((response.Upgrades != null && response.Upgrades.Count > 0 ? "۴" : "۳") + ". نتیجه‌گیری", level: 1)
                 .Paragraph(headline)
                 .Note(status != ReportStatus.Success ? NoteType.Warning : NoteType.Info,
-                       response.UpgradedBeams > 0
+                       !response.Success
+                           ? "به دلیل خطا در اجرا، درصد آرماتور تیرها به‌طور کامل کنترل نشد."
+                           : response.ViolatingBeams > 0
+                           ? "تعدادی از تیرها همچنان دارای درصد آرماتور بیش از حد مجاز هستند و نیاز به بازبینی دارند."
+                           : response.UpgradedBeams > 0
                            ? "پس از ارتقاء مقاطع، درصد آرماتور تمامی تیرها در محدودهٔ مجاز قرار گرفته است."
                            : "سازه از منظر درصد آرماتور تیرها مطلوب است.")
                 .EndSection();
