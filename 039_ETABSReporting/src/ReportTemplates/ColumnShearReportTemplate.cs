@@ -89,7 +89,9 @@ namespace ETABS.Reporting.ReportTemplates
             b.Section("۳. نتیجه‌گیری", level: 1)
                 .Paragraph(headline)
                 .Note(status != ReportStatus.Success ? NoteType.Warning : NoteType.Info,
-                       response.ModifiedBeams > 0
+                       !response.Success
+                           ? "به دلیل خطا در اجرای کنترل، کفایت برشی ستون‌ها قابل تأیید نیست."
+                           : response.ModifiedBeams > 0
                            ? "پس از اعمال ضریب اضافه‌مقاومت، ظرفیت برشی کلیه ستون‌ها کفایت می‌کند."
                            : "سازه از منظر برش ستون‌ها مطلوب است.")
                 .EndSection();
