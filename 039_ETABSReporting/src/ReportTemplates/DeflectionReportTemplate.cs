@@ -74,7 +74,9 @@ namespace ETABS.Reporting.ReportTemplates
             // ── Section 2: Check results ───────────────────────────────────
             var s2 = b.Section("۲. نتایج کنترل حداقل ارتفاع مقطع", level: 1)
                 .Paragraph($"از مجموع {response.ProcessedBeams} تیر مدل، {response.CheckedBeams} تیر مورد کنترل قرار گرفت. " +
-                    "هر جا ارتفاع مقطع از حداقل لازم کمتر بوده، ارتفاع به‌صورت خودکار افزایش یافته است.");
+                    (settings.ApplyChanges
+                        ? "هر جا ارتفاع مقطع از حداقل لازم کمتر بوده، ارتفاع به‌صورت خودکار افزایش یافته است."
+                        : "هر جا ارتفاع مقطع از حداقل لازم کمتر بوده، تیر مردود اعلام شده و مدل دست‌نخورده مانده است."));
             // A null Changes list and an empty one are treated alike. Either one produces the
             // success note instead of Table 2.
             if (response.Changes != null && response.Changes.Count > 0)
@@ -109,7 +111,9 @@ namespace ETABS.Reporting.ReportTemplates
             b.Section("۳. نتیجه‌گیری", level: 1)
                 .Paragraph(headline)
                 .Note(status != ReportStatus.Success ? NoteType.Warning : NoteType.Info,
-                       response.FailedBeams == 0
+                       noCheckable
+                           ? "هیچ تیری کنترل نشد؛ بنابراین دربارهٔ تأمین حداقل ارتفاع مقاطع نتیجه‌ای نمی‌توان گرفت."
+                       : response.FailedBeams == 0
                            ? "ارتفاع مقاطع حداقل آیین‌نامه‌ای را تأمین می‌کند و محاسبهٔ جداگانهٔ خیز الزامی نیست."
                            : settings.ApplyChanges
                                ? "پس از اعمال ارتقاءها، ارتفاع مقطع همهٔ تیرها از حداقل آیین‌نامه‌ای کمتر نیست و محاسبهٔ جداگانهٔ خیز الزامی نمی‌شود."
