@@ -25,8 +25,8 @@ namespace ETABS.Reporting.ReportTemplates
             // Counts from both analyses are added, so a story failing in both the static and the
             // dynamic run counts twice. For example, 2 static and 3 dynamic failures give 5.
             int problematicCount =
-                (result.StaticReport?.ProblematicStories.Count ?? 0) +
-                (result.DynamicReport?.ProblematicStories.Count ?? 0);
+                (result.StaticReport?.ProblematicStories?.Count ?? 0) +
+                (result.DynamicReport?.ProblematicStories?.Count ?? 0);
 
             // Any problematic story in either analysis makes the whole summary Danger. There is no
             // Warning level for drift.
@@ -50,11 +50,11 @@ namespace ETABS.Reporting.ReportTemplates
                     parameters.AnalysisType == 1 ? "دینامیکی" :
                     parameters.AnalysisType == 2 ? "استاتیکی" : "هر دو")
                 .AddIndicator("طبقات مشکل‌دار (استاتیکی)",
-                    (result.StaticReport?.ProblematicStories.Count ?? 0).ToString(),
-                    (result.StaticReport?.ProblematicStories.Count ?? 0) > 0 ? CellStatus.Fail : CellStatus.Pass)
+                    (result.StaticReport?.ProblematicStories?.Count ?? 0).ToString(),
+                    (result.StaticReport?.ProblematicStories?.Count ?? 0) > 0 ? CellStatus.Fail : CellStatus.Pass)
                 .AddIndicator("طبقات مشکل‌دار (دینامیکی)",
-                    (result.DynamicReport?.ProblematicStories.Count ?? 0).ToString(),
-                    (result.DynamicReport?.ProblematicStories.Count ?? 0) > 0 ? CellStatus.Fail : CellStatus.Pass);
+                    (result.DynamicReport?.ProblematicStories?.Count ?? 0).ToString(),
+                    (result.DynamicReport?.ProblematicStories?.Count ?? 0) > 0 ? CellStatus.Fail : CellStatus.Pass);
 
             // This indicator is added only when some analysis upgraded columns. Its value is the
             // sum over both analyses.
