@@ -143,9 +143,15 @@ namespace ETABS.Reporting.ReportTemplates
             // ── Conclusion ──────────────────────────────────────
             ReportBuilder tf = b.Section(ToPersianNumber(__pmmSec++) + ". نتیجه‌گیری", level: 1)
                 .Paragraph(headline)
-                .Note(status != ReportStatus.Success ? NoteType.Warning : NoteType.Info,
-                       result.TotalUpgradedColumns > 0
+                .Note(status != ReportStatus.Success || (cappedLockedColumns != null && cappedLockedColumns.Count > 0) ? NoteType.Warning : NoteType.Info,
+                       !result.Success
+                           ? "کنترل نسبت PMM با خطا متوقف شد و نتایج آن قابل استناد نیست."
+                           : (cappedLockedColumns != null && cappedLockedColumns.Count > 0)
+                           ? "برخی ستون‌ها به‌دلیل سقف ابعادی همچنان از حد مجاز PMM تجاوز می‌کنند و نیازمند تصمیم مهندسی‌اند."
+                           : result.TotalUpgradedColumns > 0
                            ? "پس از ارتقاء مقاطع، نسبت PMM تمامی ستون‌ها به محدودهٔ مجاز رسیده است."
+                           : result.TotalProblematicColumns > 0
+                           ? "ستون‌های متجاوز از حد مجاز PMM ارتقاء نیافتند و نیازمند بازنگری مهندسی‌اند."
                            : "سازه از منظر کنترل PMM ستون‌ها مطلوب است.");
             // The conclusion is always the last section, so its number is one more than the count
             // of sections emitted.
