@@ -104,10 +104,10 @@ namespace ETABS.Reporting.ReportTemplates
                 .Headers("جهت", "T تحلیلی (s)", "T تجربی (s)", "حد ۱.۲۵ × T_exp", "اختلاف %", "وضعیت")
                 .ColumnWidthRatios(1, 2, 2, 2, 2, 2)
                 .Row("X", tx.ToString("F3"), exX.ToString("F3"), limitX.ToString("F3"),
-                     (result.ComparisonResults?["X"].DifferencePercent.ToString("F1") + "%"),
+                     ((result.ComparisonResults != null && result.ComparisonResults.ContainsKey("X") ? result.ComparisonResults["X"].DifferencePercent.ToString("F1") : null) + "%"),
                      conditionX ? RptCell.Pass("OK") : RptCell.Fail("NOT OK"))
                 .Row("Y", ty.ToString("F3"), exY.ToString("F3"), limitY.ToString("F3"),
-                     (result.ComparisonResults?["Y"].DifferencePercent.ToString("F1") + "%"),
+                     ((result.ComparisonResults != null && result.ComparisonResults.ContainsKey("Y") ? result.ComparisonResults["Y"].DifferencePercent.ToString("F1") : null) + "%"),
                      conditionY ? RptCell.Pass("OK") : RptCell.Fail("NOT OK"))
                 .DescribeBelow("اگر T_تحلیلی بزرگ‌تر یا مساوی ۱٫۲۵ × T_exp باشد، وضعیت «قبول» است و می‌توان از T تحلیلی استفاده کرد. در غیر این صورت، باید از همان T تجربی استفاده شود و ضرایب C و K بر این مبنا محاسبه گردند."));
 
