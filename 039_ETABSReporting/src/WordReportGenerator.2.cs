@@ -68,16 +68,16 @@ private Paragraph BuildPara(string text, int fontSize = 24, bool bold = false,
 
     var pProps = new ParagraphProperties(
         new BiDi(),                                          // RTL پاراگراف
-        new Justification
-        {
-            Val = alignment ?? JustificationValues.Both      // تراز دوطرفه به‌طور پیش‌فرض
-        },
         new SpacingBetweenLines
         {
             Before   = "60",
             After    = "120",
             Line     = "330",                                //  فاصله خطوط بهتر برای فارسی
             LineRule = LineSpacingRuleValues.Auto
+        },
+        new Justification
+        {
+            Val = alignment ?? JustificationValues.Both      // تراز دوطرفه به‌طور پیش‌فرض
         }
     );
     para.AppendChild(pProps);
@@ -183,30 +183,30 @@ private void AddHeading(Body body, string text, int level)
     //  فاصله قبل از عنوان بیشتر از فاصله بعد از آن
     pProps.RemoveAllChildren<SpacingBetweenLines>();
     // This drops BuildPara's 330 line spacing as well, so headings use the default line height.
-    pProps.AppendChild(new SpacingBetweenLines { Before = "360", After = "180" });
+    pProps.SpacingBetweenLines = new SpacingBetweenLines { Before = "360", After = "180" };
 
     // OutlineLevel is zero-based, so heading level 1 becomes 0.
-    pProps.AppendChild(new OutlineLevel { Val = level - 1 }); //  قابل مشاهده در پنل ناوبری
+    pProps.OutlineLevel = new OutlineLevel { Val = level - 1 }; //  قابل مشاهده در پنل ناوبری
 
     if (level == 1)
     {
-        pProps.AppendChild(new Shading
+        pProps.Shading = new Shading
         {
             Val = ShadingPatternValues.Clear,
             Fill = "D9E1F2"
-        });
-        pProps.AppendChild(new ParagraphBorders(
-            new RightBorder { Val = BorderValues.Single, Size = 24, Color = "1F4E79", Space = 8 },
+        };
+        pProps.ParagraphBorders = new ParagraphBorders(
             new TopBorder   { Val = BorderValues.Single, Size = 4,  Color = "1F4E79", Space = 1 },
-            new BottomBorder{ Val = BorderValues.Single, Size = 4,  Color = "1F4E79", Space = 1 }
-        ));
-        pProps.AppendChild(new Indentation { Right = "200" });
+            new BottomBorder{ Val = BorderValues.Single, Size = 4,  Color = "1F4E79", Space = 1 },
+            new RightBorder { Val = BorderValues.Single, Size = 24, Color = "1F4E79", Space = 8 }
+        );
+        pProps.Indentation = new Indentation { Right = "200" };
     }
     else if (level == 2)
     {
-        pProps.AppendChild(new ParagraphBorders(
+        pProps.ParagraphBorders = new ParagraphBorders(
             new BottomBorder { Val = BorderValues.Single, Size = 8, Color = COLOR_SECONDARY, Space = 4 }
-        ));
+        );
     }
 
     body.AppendChild(KeepWithNext(p));
