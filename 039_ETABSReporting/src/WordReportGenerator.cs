@@ -266,15 +266,15 @@ namespace ETABS.Reporting
                 // BuildPara may or may not emit paragraph properties, so they are created when
                 // absent.
                 var pProps = para.GetFirstChild<ParagraphProperties>() ?? para.PrependChild(new ParagraphProperties());
-                pProps.AppendChild(new Indentation { Right = indentRight.ToString() });
+                pProps.Indentation = new Indentation { Right = indentRight.ToString() };
             }
             if (borderRightColor != null)
             {
                 var pProps = para.GetFirstChild<ParagraphProperties>();
                 if (pProps == null) pProps = para.PrependChild(new ParagraphProperties());
-                pProps.AppendChild(new ParagraphBorders(
+                pProps.ParagraphBorders = new ParagraphBorders(
                     new RightBorder { Val = BorderValues.Single, Size = 12, Color = borderRightColor, Space = 8 }
-                ));
+                );
             }
 
             body.AppendChild(para);
