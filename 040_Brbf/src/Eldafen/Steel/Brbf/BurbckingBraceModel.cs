@@ -407,11 +407,11 @@ namespace Eldafen.Steel.Brbf
 
                     // The lower column keeps its section only if area, depth and width are all at
                     // least the upper's, with a 0.001 tolerance. If any one of them falls short,
-                    // it takes the upper column's exact section.
+                    // it takes the upper column's exact section, unless that would reduce its area.
                     bool isLarger = (lowerSec.Area >= upperSec.Area - 0.001)
                                  && (lowerSec.Depth >= upperSec.Depth - 0.001)
                                  && (lowerSec.Width >= upperSec.Width - 0.001);
-                    if (!isLarger)
+                    if (!isLarger && upperSec.Area >= lowerSec.Area - 0.001)
                     {
                         if (sap.FrameObj.SetSection(lower.UniqueName, upperSec.Name, eItemType.Objects, 0.0, 0.0) == 0)
                         {
