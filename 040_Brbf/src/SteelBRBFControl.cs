@@ -129,12 +129,12 @@ public class SteelBRBFControl : IControl
             if (!sap.GetModelIsLocked())
             {
                 sap.Analyze.RunAnalysis();
-                // Design errors are ignored without a log entry, while analysis errors are logged.
-                // Neither stops evaluation.
+                // Design errors are ignored without a log entry, while analysis errors are logged
+                // and stop the run.
                 try { sap.DesignSteel.StartDesign(); } catch { }
             }
         }
-        catch (Exception ex) { ctx.Log("⚠ هشدار در اجرای تحلیل/طراحی: " + ex.Message); }
+        catch (Exception ex) { ctx.Log("⚠ هشدار در اجرای تحلیل/طراحی: " + ex.Message); throw; }
     }
 
     private static ControlResult BuildResult(BrbfParameters parameters, BrbfEvaluationSnapshot snap,
