@@ -594,12 +594,12 @@ var outList = new List<ColumnDemand>();
         double asReq = colArea != null ? t.GetNumber(r, colArea, 0.0) : 0.0;
         if (asReq <= 0 && colPct != null)
         {
-            // ETABS %: treated as percent if >1 else as a fraction of the gross section
+            // ETABS %: treated as percent if the column is a "%" column or the value is >1, else as a fraction of the gross section
             double pct = t.GetNumber(r, colPct, 0.0);
             double ag = geom.IsCircular ? Math.PI * geom.WidthMm * geom.WidthMm / 4.0 : geom.WidthMm * geom.DepthMm;
-            // Values above 1 are read as percent and others as a fraction. Example: 2.5 and 0.025
+            // Values in a "%" column, or above 1, are read as percent and others as a fraction. Example: 2.5 and 0.025
             // both give 0.025 × Ag.
-            asReq = (pct > 1.0 ? pct / 100.0 * ag : pct * ag);
+            asReq = ((pct > 1.0 || colPct.IndexOf('%') >= 0) ? pct / 100.0 * ag : pct * ag);
         }
         // Rows with no usable area or ratio are dropped; a later row for the same column can still
         // add it.
