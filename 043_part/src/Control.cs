@@ -74,9 +74,10 @@ public class Control : IControl
         // Passed to false.
         var withDesign = model.Piers.Where(p => p.Stories.Count == 0
             || p.Stories.Any(s => !model.Sections.ContainsKey(s.Section ?? ""))).ToList();
-        // This fires when every pier misses a section somewhere, even if some of its stories do
-        // have one. In that case only the layout plan is drawn.
-        if (withDesign.Count == model.Piers.Count)
+        // This fires only when no pier has a Section Designer section in any story. In that case
+        // only the layout plan is drawn.
+        if (withDesign.Count == model.Piers.Count
+            && model.Piers.All(p => p.Stories.All(s => !model.Sections.ContainsKey(s.Section ?? ""))))
         {
             string planOnly = DrawPlanOnly(ctx, model);
             // دیوار در مدل هست ولی آرماتورشان تعریف/طراحی نشده: این ناتمامِ شناخته‌شده است، خطا نیست
