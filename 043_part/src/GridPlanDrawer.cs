@@ -79,7 +79,7 @@ public static class GridPlanDrawer
         DrawChain(cad, ys.Select(g => g.Ordinate + topEdgeY).ToList(), yChainX, h, horizontal: false);
 
         cad.Layer("FORG_TEXT", 7);
-        double titleY = xChainY - h * DimOffsetRatio;
+        double titleY = xChainY - h * 3 - h * DimOffsetRatio;
         // The scale is truncated for the title, so 100 prints "1:100".
         cad.Text("GRID PLAN   Scale 1:" + (int)scale, minX, titleY, h * BulbRadiusRatio);
         titleY -= h * 2.2;
