@@ -143,9 +143,11 @@ public static class BeamRebarReport
         report.Section(hasUpgrades ? "۴. نتیجه‌گیری" : "۳. نتیجه‌گیری", 1);
         report.Paragraph(headline);
         report.Note(
-            response.UpgradedBeams > 0
+            response.Success && response.UpgradedBeams > 0
                 ? "پس از ارتقاء مقاطع، درصد آرماتور تمامی تیرها در محدودهٔ مجاز قرار گرفته است."
-                : "سازه از منظر درصد آرماتور تیرها مطلوب است.",
+                : level == "pass"
+                    ? "سازه از منظر درصد آرماتور تیرها مطلوب است."
+                    : "درصد آرماتور تمامی تیرها در محدودهٔ مجاز تأیید نشده است؛ بررسی بیشتر لازم است.",
             level == "pass" ? "success" : "info");
         report.EndSection();
     }
