@@ -88,6 +88,8 @@ namespace Etabs.PluginHost.CA
                 throw NotRegistered(exe);
             }
 
+            // A start that failed after ETABS came up left it running; close it before starting again.
+            if (_app != null) { try { _app.ApplicationExit(false); } catch { } _sap = null; _app = null; }
             var helper = new ETABSv1.Helper();
             // This snapshot is taken before the start, so CloseOrphans can only ever kill
             // processes that appeared after it.
