@@ -173,9 +173,19 @@ namespace Etabs16Bridge
                     if (entry == null || entry.batch == null) continue;
 
                     // هر آیتم روی فایل اصلی و خام اولیه اعمال می‌شود
-                    if (i > 0 && !string.IsNullOrEmpty(modelPath) && File.Exists(modelPath))
+                    if (i > 0)
                     {
-                        try { SapModel.File.OpenFile(modelPath); } catch { }
+                        bool reopened = false;
+                        if (!string.IsNullOrEmpty(modelPath) && File.Exists(modelPath))
+                        {
+                            try { reopened = SapModel.File.OpenFile(modelPath) == 0; } catch { }
+                        }
+                        if (!reopened)
+                        {
+                            MessageBox.Show("بازگشایی فایل اصلی مدل ممکن نشد؛ موارد باقی‌مانده بسته اعمال نشدند.",
+                                "ETABS 2016", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                            break;
+                        }
                     }
 
                     // Example of the prefix: "[2 از 3] Title — ". It is empty when there is one
