@@ -162,7 +162,7 @@ static HttpRequestMessage Request(HttpMethod m, string path)
                 if (!ok)
                 {
                     failStreak++;
-                    if (chunk > minChunk && failStreak >= 2) { chunk = Math.Max(minChunk, chunk / 2); failStreak = 0; }
+                    if (chunk > minChunk && failStreak >= 1) { chunk = Math.Max(minChunk, chunk / 2); failStreak = 0; }
                     else
                     {
                         // Discards the partial upload on the server before reporting; a failing
