@@ -247,10 +247,10 @@ namespace BraroVel.App.Services
                     if (tmplEntry != null) AddFile(zip, tmplEntry, userTemplate);
                     if (tmplTextEntry != null) AddFile(zip, tmplTextEntry, userTemplateText);
                 }
-                // On .NET Framework, File.Move throws when the destination exists, so the target
-                // is deleted first.
-                if (File.Exists(target)) File.Delete(target);
-                File.Move(temp, target);
+                // On .NET Framework, File.Move throws when the destination exists, so an existing
+                // target is swapped with File.Replace instead.
+                if (File.Exists(target)) File.Replace(temp, target, null);
+                else File.Move(temp, target);
             }
             finally
             {
