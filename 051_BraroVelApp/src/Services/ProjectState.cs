@@ -335,6 +335,9 @@ namespace BraroVel.App.Services
                     Minutes = 0, FinishedAt = past.FinishedAt
                 });
             }
+            if (OnlyStep >= ChainStep.Analysis) OnlyStep++;
+            if (StartStep >= ChainStep.Analysis) StartStep++;
+            if (StopAfter >= ChainStep.Analysis) StopAfter++;
             Schema = CurrentSchema;
         }
 
