@@ -127,7 +127,8 @@ ChainStep[] steps = ChainStep .ForMaterial(isSteel), other = ChainStep.ForMateri
                 m.MigrateHeights(saved);
             }
             // With no pack filter, every key in the plugin's own file is taken.
-            m.Overlay(ReadJson(ControlSettingsStore.PathFor(isSteel ? "brarovel-steel" : "brarovel")), null);
+            var ownSaved = ReadJson(ControlSettingsStore.PathFor(isSteel ? "brarovel-steel" : "brarovel"));
+            m.Overlay(ownSaved, null);
             foreach (var f in m.Fields.Values) {
                 // A saved value that is not among the options (compared case-insensitively) falls
                 // back to the default, or the first option when there is no default.
@@ -144,7 +145,7 @@ ChainStep[] steps = ChainStep .ForMaterial(isSteel), other = ChainStep.ForMateri
             if (m.Number(KsKg) <= 0 && m.Number("SubgradeModulus") > 0)
                 m.Values[KsKg] = Math.Round(m.Number("SubgradeModulus") / KgCm3ToKnM3, 2);
             // True when the X and Y texts differ; two empty values count as the same system.
-            if (!m.Values.ContainsKey(DifferentY) || m.Values[DifferentY] == null)
+            if (ownSaved == null || !ownSaved.ContainsKey(DifferentY) || ownSaved[DifferentY] == null)
                 m.Values[DifferentY] = !string.Equals(m.Text("LateralSystemX"), m.Text("LateralSystemY"), StringComparison.Ordinal);
             // Keeps the global edition in step with the loaded value before any caller reads it.
             Code2800.Current = m.Edition;
