@@ -481,6 +481,7 @@ namespace BraroVel.App.Services
             double x1 = double.NaN, y1 = double.NaN, x2 = double.NaN, y2 = double.NaN;
             var polyPts = new List<PlanPt>();
             bool closed = false;
+            bool inVertex = false;
 
             void Flush()
             {
@@ -493,7 +494,7 @@ namespace BraroVel.App.Services
                     if (closed && polyPts.Count >= 3)
                         segs.Add(new UnderlaySeg { X1 = polyPts[polyPts.Count - 1].X, Y1 = polyPts[polyPts.Count - 1].Y, X2 = polyPts[0].X, Y2 = polyPts[0].Y });
                 }
-                x1 = y1 = x2 = y2 = double.NaN; polyPts.Clear(); closed = false;
+                x1 = y1 = x2 = y2 = double.NaN; polyPts.Clear(); closed = false; inVertex = false;
             }
 
             for (int i = 0; i + 1 < lines.Length; i += 2)
@@ -505,7 +506,7 @@ namespace BraroVel.App.Services
                 {
                     // VERTEX records do not flush, so the points of a POLYLINE keep collecting
                     // until SEQEND.
-                    if (val == "VERTEX") { continue; }
+                    if (val == "VERTEX") { inVertex = true; continue; }
                     if (val == "SEQEND") { Flush(); curType = null; continue; }
                     // Each new entity first emits the previous one, so its coordinates must be
                     // complete by now.
@@ -530,7 +531,7 @@ namespace BraroVel.App.Services
                         // vertex and code 20 sets its Y, so an X must come before its Y. Z values
                         // are ignored.
                         if (code == "70" && ((int)d & 1) != 0) closed = true;
-                        else if (code == "10") polyPts.Add(new PlanPt(d, 0));
+                        else if (code == "10" && (curType == "LWPOLYLINE" || inVertex)) polyPts.Add(new PlanPt(d, 0));
                         else if (code == "20" && polyPts.Count > 0) polyPts[polyPts.Count - 1].Y = d;
                     }
                 }
