@@ -65,15 +65,15 @@ namespace BraroVel.App.Services
 
                     // ادغام طبقات متوالی غیرخاص در یک شیت همشکل "X-Y"
                     int j = i;
-                    while (j + 1 <= typMax && !specials.Contains(j + 1)) j++;
+                    while (j + 1 <= typMax && !specials.Contains(j + 1) && !(j + 1 == plan.BalconyFromStory && plan.Boxes.Any(b => b.Kind == PlanBoxKind.Balcony))) j++;
                     string storyLabel = j > i ? $"STORY {i}-{j} H={plan.StoryHeight.ToString("0.##", CultureInfo.InvariantCulture)}"
                                                : $"STORY {i} H={plan.StoryHeight.ToString("0.##", CultureInfo.InvariantCulture)}";
-                    // A merged sheet is filtered with its first story number, so a balcony
-                    // starting higher inside the run is not drawn on it.
+                    // A merged sheet is filtered with its first story number, and runs are split
+                    // at the first balcony story, so every story in a run has the same balconies.
                     WriteSheet(sb, plan, offset, storyLabel, "all", i, false, false, !originWritten);
                     originWritten = true; offset += step;
-                    // After the outer i++, the next pass starts at j+1, which is either a special
-                    // story or past typMax.
+                    // After the outer i++, the next pass starts at j+1, which is a special story,
+                    // the first balcony story, or past typMax.
                     i = j; // ادامه از طبقهٔ بعدی (خاص)، حلقهٔ بیرونی i++ آن را می‌پوشاند
                 }
             }
