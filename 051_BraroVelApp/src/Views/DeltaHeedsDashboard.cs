@@ -733,15 +733,14 @@ namespace BraroVel.App.Views
         }
         /// <summary>
         /// An index of -1 or one out of range clears the pin. Pinning also makes the design
-        /// current. Setting the slider then runs its handler, which turns following back on if the
-        /// pinned step is the last one.
+        /// current, and following stays on only when the pinned step is the last one.
         /// </summary>
         void PinDesign(int idx)
         {
             _pinnedIdx = (idx >= 0 && idx < _points.Count) ? idx : -1;
             if (_pinnedIdx >= 0)
             {
-                _followLatest = false;
+                _followLatest = (_pinnedIdx == _points.Count - 1);
                 _curIdx = _pinnedIdx;
                 _slider.Value = _curIdx;
             }
