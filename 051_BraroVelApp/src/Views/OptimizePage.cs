@@ -528,6 +528,14 @@ namespace BraroVel.App.Views
             // which falls back to an empty dictionary.
             DeltaRunResult res = await _run.ResumeJobAsync(jobId, model, form, kind);
             FinishRun(res, false);
+
+            // ساخت خودکار پی در SAFE روی مدل نهایی
+            if (!res.Cancelled && res.Reason == null && _cbAutoSafe.IsChecked == true && !string.IsNullOrWhiteSpace(_finalModel) && File.Exists(_finalModel))
+            {
+                IDictionary<string, object?> fndForm = form ?? new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+                MergeFoundationSettings(fndForm, _shell.Project);
+                await RunAutoSafeAsync(_finalModel!, fndForm);
+            }
         }
 
         // =============================================================== اجرا
