@@ -641,7 +641,7 @@ namespace BraroVel.App.Views
             // Moving from a concrete project to a steel one reloads.
             if (Settings != null && Settings.Packs.Count > 0 && Settings.IsSteel == steel) return true;
             try { Settings = SettingsModel.Load(steel); }
-            catch (Exception ex) { AppLog.Write("settings: " + ex); }
+            catch (Exception ex) { AppLog.Write("settings: " + ex); Settings = null; }
             // Any missing part refuses the screen. Canada mode explains that its checks aren't
             // installed, and every other mode asks for a reinstall.
             if (Settings == null || Settings.Missing.Count > 0)
