@@ -39,6 +39,10 @@ namespace BraroVel.App.Views
             var pageFlow = new StackPanel { Margin = new Thickness(36, 28, 36, 28), MaxWidth = 780, HorizontalAlignment = HorizontalAlignment.Left };
             pageFlow.Children.Add(Ui.H1("روی مدل " + Path.GetFileName(model) + " چه کاری انجام شود؟"));
             pageFlow.Children.Add(Ui.Muted("مدل شما تغییری نمی‌کند؛ کار روی کپی آن در پوشهٔ خروجی انجام می‌شود.", 13.5));
+            _rbConcrete = new RadioButton { Content = "سازهٔ بتنی", GroupName = "material", IsChecked = true, Margin = new Thickness(0, 10, 0, 2) };
+            _rbSteel = new RadioButton { Content = "سازهٔ فولادی", GroupName = "material", Margin = new Thickness(0, 2, 0, 10) };
+            _rbConcrete.Checked += OnConcreteChecked; _rbSteel.Checked += OnSteelChecked;
+            pageFlow.Children.Add(_rbConcrete); pageFlow.Children.Add(_rbSteel);
             pageFlow.Children.Add(_optionsHost);
             RebuildOptions();
             // Only this button is kept. The scope is read from it alone, and checked means run the
