@@ -19,7 +19,8 @@ namespace BraroVel.App.Views
         private void Redraw()
         {
             // The canvas is rebuilt from scratch on every call. Children added later draw on top,
-            // so the order of the sections below sets the layering.
+            // so apart from the lot shape, which is sent to the back, the order of the sections
+            // below sets the layering.
             UpdateModeBanner();
             _canvas.Children.Clear();
             // Before first layout ActualWidth/ActualHeight can be 0, so anything up to 100 px
@@ -79,6 +80,7 @@ namespace BraroVel.App.Views
                 };
                 foreach (var p in _plan.LotPolygon)
                     lotShape.Points.Add(W2S(p.X, p.Y));
+                Panel.SetZIndex(lotShape, -1);
                 _canvas.Children.Add(lotShape);
             }
             else
@@ -90,6 +92,7 @@ namespace BraroVel.App.Views
                 // below use y + height for the same reason.
                 Point o = W2S(0, _plan.Length);
                 Canvas.SetLeft(lot, o.X); Canvas.SetTop(lot, o.Y);
+                Panel.SetZIndex(lot, -1);
                 _canvas.Children.Add(lot);
             }
 
