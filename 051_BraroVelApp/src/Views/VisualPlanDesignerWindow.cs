@@ -446,6 +446,7 @@ namespace BraroVel.App.Views
             if (e.Key == Key.Back && _tool == "drawPath" && _selManualStall != null && _selManualStall.CustomPath.Count > 1)
             {
                 e.Handled = true;
+                PushUndo();
                 _selManualStall.CustomPath.RemoveAt(_selManualStall.CustomPath.Count - 1);
                 Redraw(); return;
             }
