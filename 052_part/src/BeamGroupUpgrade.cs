@@ -35,7 +35,7 @@ public static class BeamGroupUpgrade
     /// <summary>
     /// Returns true only when at least one failing beam got a larger section in this call.
     /// checkOnly, errors and groups with nothing to fix return false. The model is unlocked for
-    /// section changes and relocked in finally on every path, including checkOnly.
+    /// section changes except under checkOnly, and relocked in finally on every path.
     /// </summary>
     public static bool CheckAndUpgrade(
         ControlContext ctx,
@@ -51,7 +51,10 @@ public static class BeamGroupUpgrade
         try
         {
             // ETABS rejects section changes while the model is locked.
-            sap.SetModelIsLocked(false);
+            if (!checkOnly)
+            {
+                sap.SetModelIsLocked(false);
+            }
 
             bool upgraded = false;
 
