@@ -206,7 +206,7 @@ public class CaRetainingWall : IControl
             {
                 vSlidingSeismic = (1.0 * gammaSoilYStatic + 0.5 * pAqStatic) +
                                   (1.0 * (gammaSoilYSeismic + seismicInertiaKnM));
-                vFrictionSeismic = 1.04 * (1.0 * nTotalUls * muBase);
+                vFrictionSeismic = PhiSliding * (1.0 * nTotalUls * muBase);
                 slideFsSeismic = vFrictionSeismic > 0.0 ? vSlidingSeismic / vFrictionSeismic : 99.0;
 
                 mOverturnSeismic = (1.0 * mSoilGammaStaticEx + 0.5 * mAqStaticEx) +
