@@ -105,6 +105,7 @@ public class BeamBarFit
     public bool FitsTwoRows(int nc, double dc, int na, double da)
     {
         if (RowFits(nc, dc, na, da)) return true;
+        if (!RowFits(nc, dc, 0, da)) return false;
         int added = AddedFirstRowCount(nc, dc, na, da);
         int rest = na - added;
         // The second row holds whatever stays out of the first and must itself fit in one row of
