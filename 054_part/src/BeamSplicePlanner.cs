@@ -147,9 +147,13 @@ public static class BeamSplicePlanner
                 while (InJoint(frame, startNext, lapLength) && startNext > reached && fuse++ < 40)
                     startNext -= lapLength * 0.5;
             }
-            // When no forward step is possible, planning stops and the last piece takes the whole
-            // remainder.
-            if (startNext <= reached || startNext <= a) break;
+            // When no forward step is possible, planning stops, the last piece takes the whole
+            // remainder and the range is flagged.
+            if (startNext <= reached || startNext <= a)
+            {
+                bar.Problem = "NO LAP POSITION CLEAR OF JOINT REGIONS - PIECE LONGER THAN STOCK LENGTH, CHECK";
+                break;
+            }
             starts.Add(startNext);
             bar.Splices.Add(new BarSplice { Start = startNext, Length = lapLength, AtPreferredPlace = atPreferred });
             reached = startNext;
