@@ -272,7 +272,7 @@ public class Control : IControl {
                                                 + " mm - 9-19-3-1-1");
             if (frames.Count > 0)
                 sheetInfo.Material("CONTINUOUS BARS", "ONE SIZE PER FRAME, MIN %%c" + (int)settings.MinContinuousBar);
-            sheetInfo.Material("DRAWING UNITS", "ALL DIMENSIONS IN cm, BAR DIAMETERS IN mm");
+            sheetInfo.Material("DRAWING UNITS", "ALL DIMENSIONS IN " + settings.Units.Suffix + ", BAR DIAMETERS IN mm");
             sheetInfo.Material("STOCK BAR LENGTH", (settings.StockBarLength / 1000d).ToString("0.#") + " m");
 
             sheetInfo.Note("CONTINUOUS BARS RUN THE FULL FRAME - ADDED BARS VARY BY LOCATION");
