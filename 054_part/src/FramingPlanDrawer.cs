@@ -274,9 +274,10 @@ public static class FramingPlanDrawer {
         if (angle > 90 || angle < -90) {
             angle += 180;
             ux = -ux; uy = -uy;
+            nx = -nx; ny = -ny;
         }
-        // The normal is not flipped, so the label always lies to the left of X1→X2, 0.4 text
-        // heights clear of the edge.
+        // The normal follows the reading direction, so the label always lies above the beam as
+        // read, 0.4 text heights clear of the edge.
         double tx = mx - ux * width / 2 + nx * (half + height * 0.4);
         double ty = my - uy * width / 2 + ny * (half + height * 0.4);
         cad.Layer("FORG_ELEMENT_CAP", 6);
