@@ -154,7 +154,7 @@ public static class GridPlanDrawer {
         DrawChain(cad, horz.Select(g => g.Ordinate + dy).ToList(), chainX, h, false);
 
         cad.Layer("FORG_TEXT", 7);
-        double titleY = chainY - h * DimOffsetRatio;
+        double titleY = chainY - h * 3.0 - h * DimOffsetRatio;
         cad.Text("GRID PLAN   Scale 1:" + (int)scale, left, titleY, h * BulbRadiusRatio);
         titleY -= h * 2.2;
         cad.Text("GRID SPACINGS IN MILLIMETRES, CENTRE TO CENTRE", left, titleY, h * 0.9);
