@@ -274,6 +274,7 @@ namespace ETABS.Core.Services
                 lineDef[m.Groups[1].Value] = Tuple.Create(m.Groups[2].Value.ToUpperInvariant(), m.Groups[3].Value, m.Groups[4].Value);
 
             var areaDef = new Dictionary<string, Tuple<string, List<string>>>(StringComparer.OrdinalIgnoreCase);
+            var areaOffsets = new Dictionary<string, List<int>>(StringComparer.OrdinalIgnoreCase);
             foreach (string line in SplitLines(SectionOf(txt, "AREA CONNECTIVITIES")))
             {
                 var m = Regex.Match(line, "AREA\\s+\"([^\"]+)\"\\s+(FLOOR|WALL|PANEL)\\s+(\\d+)\\s+(.*)");
@@ -282,6 +283,7 @@ namespace ETABS.Core.Services
                 // Only the first count quoted names are taken, so trailing quoted values on the
                 // line are ignored. Fewer than two points drops the area.
                 var names2 = Regex.Matches(m.Groups[4].Value, "\"([^\"]+)\"").Cast<Match>().Take(pts).Select(x => x.Groups[1].Value).ToList();
+                areaOffsets[m.Groups[1].Value] = Regex.Replace(m.Groups[4].Value, "\"[^\"]*\"", " ").Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).Take(pts).Select(x => (int)ParseD(x, 0)).ToList();
                 if (names2.Count >= 2) areaDef[m.Groups[1].Value] = Tuple.Create(m.Groups[2].Value.ToUpperInvariant(), names2);
             }
 
@@ -377,17 +379,21 @@ namespace ETABS.Core.Services
                 }
                 else
                 {
-                    // Floors need at least three points, all placed at the story level. A single
-                    // unknown point skips the whole area.
+                    // Areas need at least three points, each placed at the story level lowered by
+                    // its story offset. A single unknown point skips the whole area.
                     if (pts.Count < 3) continue;
                     n = pts.Count;
                     xs = new double[n]; ys = new double[n]; zs = new double[n];
                     bool okP = true;
+                    List<int> offs; areaOffsets.TryGetValue(ar, out offs);
                     for (int i = 0; i < n; i++)
                     {
                         double[] pp;
                         if (!ptCoords.TryGetValue(pts[i], out pp)) { okP = false; break; }
-                        xs[i] = pp[0]; ys[i] = pp[1]; zs[i] = storyH;
+                        string lv = story, nb;
+                        for (int k = 0; offs != null && i < offs.Count && k < offs[i]; k++) lv = storyBelow.TryGetValue(lv, out nb) ? nb : "Base";
+                        double zl;
+                        xs[i] = pp[0]; ys[i] = pp[1]; zs[i] = storyZ.TryGetValue(lv, out zl) ? zl : baseElev;
                     }
                     if (!okP) continue;
                 }
@@ -728,7 +734,7 @@ namespace ETABS.Core.Services
                 double[] xy; double z;
                 if (!ptCoords.TryGetValue(include, out xy) || !storyZ.TryGetValue(story, out z)) continue;
                 // Created objects have new names, so text points are matched by location: the
-                // first ETABS point within 2 model length units on every axis. Under N-mm units,
+                // nearest ETABS point within 2 model length units on every axis. Under N-mm units,
                 // for example, that means within 2 mm.
                 string fdot = FindPointAt(all, xy[0], xy[1], z);
                 if (fdot == null) continue;
@@ -935,7 +941,7 @@ namespace ETABS.Core.Services
                 {
                     List<Tuple<string, double>> lst;
                     if (sets.TryGetValue(om.Groups[1].Value, out lst))
-                        foreach (var s in lst) sap.AreaObj.SetLoadUniform(fr, s.Item1, s.Item2, 6, false, "Global");
+                        foreach (var s in lst) sap.AreaObj.SetLoadUniform(fr, s.Item1, s.Item2, 10, false, "Global");
                 }
                 else if (Regex.Match(line, "TYPE\\s+\"UNIFF\"").Success)
                 {
@@ -1367,11 +1373,15 @@ namespace ETABS.Core.Services
 
         static string FindPointAt(List<Tuple<string, double, double, double>> pts, double x, double y, double z)
         {
-            // The first point within 2 units on each axis wins, even if a closer one follows.
+            // The nearest point among those within 2 units on each axis wins.
+            string best = null; double bestD = double.MaxValue;
             foreach (var p in pts)
                 if (Math.Abs(p.Item2 - x) < 2 && Math.Abs(p.Item3 - y) < 2 && Math.Abs(p.Item4 - z) < 2)
-                    return p.Item1;
-            return null;
+                {
+                    double d = (p.Item2 - x) * (p.Item2 - x) + (p.Item3 - y) * (p.Item3 - y) + (p.Item4 - z) * (p.Item4 - z);
+                    if (d < bestD) { bestD = d; best = p.Item1; }
+                }
+            return best;
         }
 
         static eUnits ParseUnits(string ctrlBlock)
@@ -1460,8 +1470,8 @@ namespace ETABS.Core.Services
             {
                 case "X": return 4; case "Y": return 5; case "Z": return 6;
                 case "LOCAL 1": return 1; case "LOCAL 2": return 2; case "LOCAL 3": return 3;
-                // For areas, unrecognized text, including GRAV, maps to 6.
-                default: return 6;
+                // For areas, unrecognized text, including GRAV, maps to gravity (10).
+                default: return 10;
             }
         }
 
