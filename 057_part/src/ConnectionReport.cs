@@ -142,7 +142,7 @@ public static class ConnectionReport
                 string webStr = "PL" + ((int)m.WebPlateHeightMm) + "×" + ((int)m.WebPlateWidthMm) + "×" + ((int)m.WebPlateThicknessMm) + " (" + m.WebBoltCount + "M" + ((int)m.WebBoltDiaMm) + ", aw=" + ((int)m.WebWeldSizeMm) + ")";
                 // A zero or negative thickness means no plate and shows as a dash.
                 string cpDp = (m.ContinuityPlateMm > 0 ? "CP" + ((int)m.ContinuityPlateMm) : "—") + " / " + (m.DoublerPlateMm > 0 ? "DP" + ((int)m.DoublerPlateMm) : "—");
-                sb.AppendLine("| " + m.Id + " | " + m.Story + " | " + m.JointId + " | " + m.Direction + " | " + m.BeamSection + " | " + m.ColumnSection + " | " + m.ConnectionType + " | " + m.MprKnM.ToString("F1") + " | " + m.MfKnM.ToString("F1") + " | " + m.VuKn.ToString("F1") + " | " + FormatMomentDetail(m) + " | " + webStr + " | " + cpDp + " | " + m.DCR.ToString("F2") + " | " + (m.Passed ? "تأیید" : "بازبینی") + " |");
+                sb.AppendLine("| " + m.Id + " | " + m.Story + " | " + m.JointId + " | " + m.Direction + " | " + m.BeamSection + " | " + m.ColumnSection + " | " + m.ConnectionType + " | " + m.MprKnM.ToString("F1") + " | " + m.MfKnM.ToString("F1") + " | " + m.VuKn.ToString("F1") + " | " + FormatMomentDetail(m).Replace(" | ", " / ") + " | " + webStr + " | " + cpDp + " | " + m.DCR.ToString("F2") + " | " + (m.Passed ? "تأیید" : "بازبینی") + " |");
             }
             sb.AppendLine();
         }
@@ -200,7 +200,7 @@ public static class ConnectionReport
             foreach (ColumnSpliceResult cs in summary.ColumnSplices)
             {
                 // The backing bar spec is appended only when present.
-                string typeStr = cs.SpliceType + (!string.IsNullOrEmpty(cs.BackingBarSpec) ? " | " + cs.BackingBarSpec : "");
+                string typeStr = cs.SpliceType + (!string.IsNullOrEmpty(cs.BackingBarSpec) ? " / " + cs.BackingBarSpec : "");
                 // A filler plate is listed only when its thickness is positive. Otherwise the
                 // "none" label is used.
                 sb.AppendLine("| " + cs.Id + " | " + cs.Story + " | " + cs.JointId + " | " + cs.LowerSection + " → " + cs.UpperSection + " | " + typeStr + " | " + cs.TuOmegaKn.ToString("F1") + " | " + cs.VuKn.ToString("F1") + " | " + cs.MuKnM.ToString("F1") + " | PL" + ((int)cs.FlangePlateWidthMm) + "×" + ((int)cs.FlangePlateLengthMm) + "×" + ((int)cs.FlangePlateThicknessMm) + " | " + (cs.FillerPlateThicknessMm > 0 ? "PL" + ((int)cs.FillerPlateThicknessMm) : "ندارد") + " | " + ((int)cs.WeldSizeMm) + " | " + cs.DCR.ToString("F2") + " |");
