@@ -78,9 +78,9 @@ public static class GussetPlateDesigner
                 // not reached here.
                 int braceCount = jointMap.TryGetValue(jointKey, out joined) ? joined.Count : 1;
 
-                // Three or more brace ends at one coordinate key, with neither a column nor a beam
+                // Two or more brace ends at one coordinate key, with neither a column nor a beam
                 // there, form a crossing node. It is spliced once per key.
-                if (!onColumn && hostBeam == null && braceCount >= 3)//بریس وسط تا ستون نیست و به تیر هم گره ندارد بلکه در نقطه تقاطع با همدیگر وصله شده اند
+                if (!onColumn && hostBeam == null && braceCount >= 2)//بریس وسط تا ستون نیست و به تیر هم گره ندارد بلکه در نقطه تقاطع با همدیگر وصله شده اند
                 {//وصله میانه X
 
                     if (!settings.DesignMidBraceSplice || splicedJoints.Contains(jointKey))
