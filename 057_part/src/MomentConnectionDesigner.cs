@@ -498,7 +498,7 @@ public static class MomentConnectionDesigner
                 if (checkRatio <= 0.98) break;
             }
 
-            // A failing 4ES is redone as 8ES. This pass has no slip-critical reduction.
+            // A failing 4ES is redone as 8ES. This pass also applies the slip-critical reduction.
             if (!use8ES && boltRatio > 1.0)
             {
                 use8ES = true;
@@ -519,6 +519,13 @@ public static class MomentConnectionDesigner
 
                     double ratioBolt8 = MfTap / Math.Max(2.0 * bCap8 * (y_col + yr2 + y_beam + yr1), 1.0);
                     double shearRatio8 = VuBeam / Math.Max(totalBolts * s.GetBoltEffectiveShearCapacityN(dia8, 1, 1.0), 1.0);
+                    if (s.IsSlipCritical)
+                    {
+                        double TbSoln8 = MfTap / (rows * effectiveDepth);
+                        double Ksc8 = s.GetSlipTensionReductionKsc(TbSoln8, dia8);
+                        double RnVbp8 = totalBolts * s.GetBoltSlipCapacityN(dia8, 1, 1.0) * Math.Max(Ksc8, 0.15);
+                        shearRatio8 = Math.Max(shearRatio8, VuBeam / Math.Max(RnVbp8, 1.0));
+                    }
                     double check8 = Math.Max(ratioBolt8, shearRatio8);
 
                     selDia = dia8;
