@@ -825,7 +825,8 @@ namespace Eldafen.Steel.Ebf
         }
 
         /// <summary>
-        /// All three results stay zero on an empty combo list or on any API error.
+        /// All three results stay zero on an empty combo list or a failed API call, and are NaN
+        /// when reading the results throws, so the dependent checks do not pass.
         /// </summary>
         private static void ReadMaxFrameForces(cSapModel sap, string frameName, List<string> combos, out double maxP, out double maxV, out double maxM)
         {
@@ -850,7 +851,10 @@ namespace Eldafen.Steel.Ebf
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                maxP = double.NaN; maxV = double.NaN; maxM = double.NaN;
+            }
         }
 
         public static double ComputeFcr(double fy, double eMod, double klr)
