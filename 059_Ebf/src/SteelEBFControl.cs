@@ -127,9 +127,10 @@ public class SteelEBFControl : IControl
         }
         catch (Exception ex)
         {
-            // Analysis errors are logged but not rethrown, so the round continues and evaluates
-            // whatever results exist.
+            // Analysis errors are logged and rethrown, so the run stops instead of evaluating
+            // stale or missing results.
             ctx.Log("⚠ هشدار در اجرای تحلیل/طراحی: " + ex.Message);
+            throw;
         }
     }
 
