@@ -222,8 +222,9 @@ public static class CastellatedBeamCheck
         double maxNetFlex = 0;
 
         // If FrameForce fails or returns no rows, every ratio stays 0. The row then reports a
-        // governing ratio of 0 and passes.
-        if (ret == 0 && nRes > 0 && m3 != null && v2 != null)
+        // governing ratio of 0 and does not pass.
+        bool forcesRead = ret == 0 && nRes > 0 && m3 != null && v2 != null;
+        if (forcesRead)
         {
             for (int i = 0; i < nRes; i++)
             {
@@ -282,7 +283,7 @@ public static class CastellatedBeamCheck
             DeflectionMagFactor = wc,
             GoverningRatio = governing,
             GoverningMode = gov,
-            Passed = governing <= dcLimit + 1e-6,
+            Passed = forcesRead && governing <= dcLimit + 1e-6,
         };
     }
 
