@@ -366,10 +366,12 @@ namespace Plugin_76ce203c199d40f1bf8771bfa90602cf
             // Section 7 — Conclusion
             report.Section(ToPersianNumber(secIndex++) + ". نتیجه‌گیری", 1);
             report.Paragraph(headline);
-            // The note text is chosen from FailedMembers and UpgradedMembers only. Its colour
+            // The note text is chosen from FailedMembers, overallStatus and UpgradedMembers. Its colour
             // follows overallStatus, which also reflects the K and castellated checks.
             report.Note(result.FailedMembers > 0
                 ? "تعداد " + result.FailedMembers + " عضو فولادی همچنان رد است. تعداد دورها را افزایش دهید، گزینهٔ «اجازهٔ ساخت مقطع فولادی تازه» را فعال کنید یا سقف ابعادی ستون‌ها را بازنگری نمایید."
+                : overallStatus != "pass"
+                    ? "کنترل اعضای فولادی به‌طور کامل پذیرفته نشد؛ جزئیات در عنوان گزارش و بندهای فوق آمده است."
                 : result.UpgradedMembers > 0
                     ? "تمامی اعضای فولادی پس از ارتقای پله‌پله و تحلیل تأیید نهایی در حد مجاز قرار گرفتند."
                     : "تمامی اعضای فولادی سازه بدون نیاز به تغییر مقطع در محدودهٔ مجاز هستند.",
