@@ -165,7 +165,7 @@ public static class SteelDesignReader
 
                 // بیشترین نسبت را محفوظ می‌داریم
                 if (!demand.TryGetValue(unique, out SteelDesignDemand prev) ||
-                    d.GoverningRatio > prev.GoverningRatio ||
+                    (d.GoverningRatio > prev.GoverningRatio && (d.HasDesignError || !prev.HasDesignError)) ||
                     (d.HasDesignError && !prev.HasDesignError))
                 {
                     // For a member listed more than once, an errored row replaces a clean one even
