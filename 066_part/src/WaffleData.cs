@@ -56,7 +56,7 @@ public static class WaffleData {
 
         var waffle = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         for (int i = 0; i < secs.RowCount; i++)
-            if (string.Equals(S(secs, i, "Property Type", "SlabType"), "Waffle", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(S(secs, i, "Property Type", "SlabType", "Slab Type"), "Waffle", StringComparison.OrdinalIgnoreCase))
                 waffle.Add(S(secs, i, "Name"));
         for (int i = 0; i < asg.RowCount; i++) {
             var st = S(asg, i, "Story");
