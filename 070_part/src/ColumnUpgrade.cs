@@ -125,6 +125,8 @@ public static class ColumnUpgrade
                     // as a change, so the redesign still runs.
                     if (candidates.Count == 0)
                     {
+                        if (response.UpgradedColumns.Any(u => u.UniqueName == col.UniqueName && u.WasArticulated))
+                            continue;
                         ctx.Log($"   ⚠️ {col.Label}/{col.Story}: مقطعِ بزرگ\u200Cتری نیست → مفصلی کردن");
                         Articulate(ctx, sap, col.UniqueName);
                         response.TotalArticulated++;
