@@ -88,7 +88,7 @@ public static class ModelReader
             }
             else if (sap.PropFrame.GetChannel(name, ref fileName, ref matProp, ref d, ref w, ref tf, ref tw, ref iDum, ref shape, ref color) == 0)
             {
-                info.Family = name.ToUpperInvariant().Contains("2") ? "2UNP" : "UNP";
+                info.Family = name.ToUpperInvariant().Contains("2U") ? "2UNP" : "UNP";
                 if (d > 0) info.DepthMm = d; if (w > 0) info.WidthMm = w; if (tf > 0) info.TfMm = tf; if (tw > 0) info.TwMm = tw;
             }
             else if (sap.PropFrame.GetPipe(name, ref fileName, ref matProp, ref d, ref tw, ref iDum, ref shape, ref color) == 0)
