@@ -358,7 +358,10 @@ public static class Sheet5Model3D
         double gy = y1 + (dy / L) * (size * 0.6);
         double gz = z1 + (dz / L) * (size * 0.6);
 
-        EmitAxisBox(sb, layer, gx - size * 0.5, gy - thick * 0.5, gz - size * 0.5, size, thick, size);
+        if (Math.Abs(dy) > Math.Abs(dx))
+            EmitAxisBox(sb, layer, gx - thick * 0.5, gy - size * 0.5, gz - size * 0.5, thick, size, size);
+        else
+            EmitAxisBox(sb, layer, gx - size * 0.5, gy - thick * 0.5, gz - size * 0.5, size, thick, size);
     }
 
     private static void EmitOrientedPrism(StringBuilder sb, string layer, 
