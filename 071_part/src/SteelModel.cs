@@ -309,7 +309,7 @@ public static class ConnectionsJsonReader
           FlangePlateL    = GetDbl(d, 460, "flangePlateLengthMm", "FlangePlateL", "PlateL"),
           FlangePlateT    = GetDbl(d, 14,  "flangePlateThicknessMm", "FlangePlateT", "PlateT"),
           WebPlateH       = GetDbl(d, 200, "webPlateHeightMm", "WebPlateH"),
-          WebPlateL       = GetDbl(d, 380, "flangePlateLengthMm", "WebPlateL"),
+          WebPlateL       = GetDbl(d, 380, "webPlateLengthMm", "WebPlateL", "flangePlateLengthMm"),
           WebPlateT       = GetDbl(d, 10,  "webPlateThicknessMm", "WebPlateT"),
           BoltCountPerSide = (int)Math.Round(GetDbl(d, 4, "boltCountPerSide", "BoltCountPerSide", "BoltCount")),
           BoltDiaMm       = (int)Math.Round(GetDbl(d, 20, "boltDiaMm", "BoltDiaMm", "BoltDia")),
