@@ -236,6 +236,7 @@ public static class SteelLayerParser
         string t = (text ?? "").Trim();
         sh.Label = t;
         string u = t.ToUpperInvariant();
+        u = new string(u.Select(ch => char.IsDigit(ch) ? (char)('0' + (int)char.GetNumericValue(ch)) : ch).ToArray());
         // A height given as H=value is accepted only between 1.8 and 10. Other values leave
         // HeightOverride unchanged.
         var mH = Regex.Match(u, @"H\s*=\s*([0-9]+(?:\.[0-9]+)?)");
@@ -362,6 +363,7 @@ public static class SteelLayerParser
     {
         if (string.IsNullOrEmpty(s)) return "";
         // This removes MTEXT formatting codes that start with a backslash and end at a semicolon.
+        s = s.Replace("\\P", " ");
         s = Regex.Replace(s, @"\\[A-Za-z][^;]*;", " ");
         s = s.Replace("{", "").Replace("}", "").Replace("\\P", " ");
         return Regex.Replace(s, @"\s+", " ").Trim();
