@@ -142,11 +142,14 @@ namespace ETABS.Controller
                             if (File.Exists(zipFilePath))
                                 File.Delete(zipFilePath);
 
-                            System.IO.Compression.ZipFile.CreateFromDirectory(sourceDir, zipFilePath, System.IO.Compression.CompressionLevel.Optimal, false);
+                            var tempZipPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+                            System.IO.Compression.ZipFile.CreateFromDirectory(sourceDir, tempZipPath, System.IO.Compression.CompressionLevel.Optimal, false);
+                            File.Move(tempZipPath, zipFilePath);
                             _logger.LogInfo("📦 ZIP ساخته شد: " + zipFilePath);
                         }
                         catch (Exception zipEx)
                         {
+                            zipFilePath = null;
                             _logger.LogError("⚠️ خطا در ساخت ZIP: " + zipEx.Message, null);
                         }
                     }
