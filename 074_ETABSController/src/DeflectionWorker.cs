@@ -90,6 +90,7 @@ namespace ETABS.Controller
 
                 ETABSv1.cOAPI myEtabs = null;
                 ETABSv1.cSapModel mySapModel = null;
+                bool saveModel = false;
 
                 try
                 {
@@ -120,6 +121,7 @@ namespace ETABS.Controller
                     var service = new DeflectionCheckService(mySapModel, logger, settings);
                     ReportProgress(progress, 40, "در حال اجرای کنترل خیز...");
                     var result2 = service.Execute(@outputFolder, jobId);
+                    saveModel = result2.Success;
                     logger.LogInfo($"✅ کنترل خیز تمام شد - Success: {result2.Success}");
 
                     // ── خانواده گزارش واحد (Word/PDF) ───────────────────────────
@@ -162,13 +164,18 @@ namespace ETABS.Controller
 
                             // false keeps the folder's contents at the archive root, with no
                             // top-level folder entry.
-                            ZipFile.CreateFromDirectory(jobOutputFolder, zipFilePath, CompressionLevel.Optimal, false);
+                            // The archive is built outside the folder being zipped and then moved
+                            // into place.
+                            string tempZipPath = Path.Combine(Path.GetTempPath(), $"Deflection_Report_{jobId}_{Guid.NewGuid():N}.zip");
+                            ZipFile.CreateFromDirectory(jobOutputFolder, tempZipPath, CompressionLevel.Optimal, false);
+                            File.Move(tempZipPath, zipFilePath);
                             logger.LogInfo($"📦 ZIP ساخته شد: {zipFilePath}");
                         }
                         catch (Exception zEx)
                         {
                             // A ZIP failure is only logged. The job keeps its status and zipFile
                             // stays null.
+                            zipFilePath = null;
                             logger.LogError($"⚠️ خطا در ساخت ZIP: {zEx.Message}");
                         }
                     }
@@ -200,12 +207,12 @@ namespace ETABS.Controller
                     // records the error.
                     logger.LogInfo("🔒 در حال بستن ETABS...");
 
-                    if (mySapModel != null)
+                    if (mySapModel != null && saveModel)
                     {
                         try
                         {
-                            // Save and exit each have their own catch, so a failed save still lets
-                            // ETABS exit.
+                            // Only a successful check is saved. Save and exit each have their own
+                            // catch, so a failed save still lets ETABS exit.
                             mySapModel.File.Save("");
                             mySapModel = null;
                         }
