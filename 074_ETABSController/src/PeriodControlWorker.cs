@@ -328,6 +328,8 @@ namespace ETABS.Controller
                     return;
                 }
 
+                ETABSv1.cOAPI etabsInstance = null;
+
                 try
                 {
                     // ✅ تغییر Status به Processing
@@ -337,7 +339,7 @@ namespace ETABS.Controller
                     context.SaveChanges();
                     logger.Info("وضعیت: Processing");
 
-                    var etabsInstance = new ETABSv1.Helper().CreateObject(EtabsPath.Resolve());
+                    etabsInstance = new ETABSv1.Helper().CreateObject(EtabsPath.Resolve());
 
                     if (etabsInstance == null)
                     {
@@ -412,6 +414,15 @@ namespace ETABS.Controller
                 catch (Exception ex)
                 {
                     HandleJobError(context, job, ex);
+                    try
+                    {
+                        if (etabsInstance != null)
+                        {
+                            etabsInstance.ApplicationExit(false);
+                            Marshal.ReleaseComObject(etabsInstance);
+                        }
+                    }
+                    catch { }
                 }
             }
             finally
@@ -456,6 +467,8 @@ namespace ETABS.Controller
                     return;
                 }
 
+                ETABSv1.cOAPI etabsInstance = null;
+
                 try
                 {
                     // ✅ تغییر Status به Processing
@@ -463,7 +476,7 @@ namespace ETABS.Controller
                     context.SaveChanges();
                     logger.Info("وضعیت: Processing");
 
-                    var etabsInstance = new ETABSv1.Helper().CreateObject(EtabsPath.Resolve());
+                    etabsInstance = new ETABSv1.Helper().CreateObject(EtabsPath.Resolve());
 
                     if (etabsInstance == null)
                     {
@@ -530,6 +543,15 @@ namespace ETABS.Controller
                 catch (Exception ex)
                 {
                     HandleJobError(context, job, ex);
+                    try
+                    {
+                        if (etabsInstance != null)
+                        {
+                            etabsInstance.ApplicationExit(false);
+                            Marshal.ReleaseComObject(etabsInstance);
+                        }
+                    }
+                    catch { }
                 }
             }
             finally
