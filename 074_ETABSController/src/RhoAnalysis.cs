@@ -151,6 +151,9 @@ namespace ETABS.Controller
                 // ETABS locks the model after an analysis, and releases cannot be changed while it
                 // is locked. The return code is stored but not tested.
                 ret = SapModel.SetModelIsLocked(false);
+                // The member's own releases, put back on the reopened model in step 10.
+                bool[] ownI = null, ownJ = null; double[] ownSI = null, ownSJ = null;
+                ret = SapModel.FrameObj.GetReleases(CriticalMember, ref ownI, ref ownJ, ref ownSI, ref ownSJ);
                 SetPartialFixity(CriticalMember, true);
                 _logger.Info("✅ Partial Fixity فعال شد");
 
@@ -221,6 +224,15 @@ namespace ETABS.Controller
 
                 // Steps 11 and 12 analyse, design and read the original model reopened here.
                 ret = SapModel.File.OpenFile(currentFilePath);
+                // ETABS saves the model before each analysis, so the reopened file can carry the
+                // release of step 4; the member's own releases are then put back.
+                bool[] nowI = null, nowJ = null; double[] nowSI = null, nowSJ = null;
+                ret = SapModel.FrameObj.GetReleases(CriticalMember, ref nowI, ref nowJ, ref nowSI, ref nowSJ);
+                if (ownI != null && nowI != null && !(ownI.SequenceEqual(nowI) && ownJ.SequenceEqual(nowJ)))
+                {
+                    ret = SapModel.SetModelIsLocked(false);
+                    ret = SapModel.FrameObj.SetReleases(CriticalMember, ref ownI, ref ownJ, ref ownSI, ref ownSJ, eItemType.Objects);
+                }
 
                 // ===========================================
                 // 11. تحلیل و طراحی مجدد
@@ -470,12 +482,12 @@ namespace ETABS.Controller
                 bool ret1 = true;
                 eItemType Item = eItemType.Objects;
 
-                // If selection fails, the method returns before any release is changed.
+                // If selection fails, the method throws before any release is changed.
                 int ret = SapModel.FrameObj.SetSelected(memberName, ret1, Item);
                 if (ret != 0)
                 {
                     _logger.Warn($"خطا در انتخاب عضو: {memberName}");
-                    return;
+                    throw new Exception($"خطا در انتخاب عضو: {memberName}");
                 }
 
                 bool[] Release_PartFix_i = new bool[6];
@@ -504,11 +516,14 @@ namespace ETABS.Controller
                     Release_PartFix_j[5] = true;
                 }
 
-                // The return code of SetReleases is not tested. The report line below is appended
-                // either way.
+                // A non-zero return code of SetReleases throws before the report line below.
                 ret = SapModel.FrameObj.SetReleases(memberName,
                     ref Release_PartFix_i, ref Release_PartFix_j,
                     ref StartValue, ref EndValue, Item);
+                if (ret != 0)
+                {
+                    throw new Exception($"خطا در تنظیم آزادسازی عضو: {memberName} - کد: {ret}");
+                }
 
                 // انتخاب را لغو کن
                 ret1 = false;
@@ -518,8 +533,9 @@ namespace ETABS.Controller
             }
             catch (Exception ex)
             {
-                // Errors are only logged here, and the caller continues to the reanalysis.
+                // Errors are logged here and passed on to the caller.
                 _logger.Error($"خطا در SetPartialFixity: {ex.Message}");
+                throw;
             }
         }
 
