@@ -101,6 +101,7 @@ namespace ETABS.Controller
                 // باز کردن ETABS
                 cOAPI etabsObject = null;
                 cSapModel sapModel = null;
+                bool saveModel = false;
 
                 try
                 {
@@ -148,6 +149,7 @@ namespace ETABS.Controller
                     var scwbService = new SCWBService(sapModel, logger, settings, outputFolder);
                     logger.LogInfo($"🚀 فراخوانی Execute...");
                     var result = scwbService.Execute(jobId);
+                    saveModel = result.Success;
 
                     logger.LogInfo($"✅ کنترل SCWB تمام شد - Success: {result.Success}");
                     logger.LogInfo($"📊 نتایج: Problematic={result.TotalProblematic}, Upgraded={result.TotalUpgraded}, Ignored={result.TotalIgnored}");
@@ -192,13 +194,17 @@ namespace ETABS.Controller
                             // deletes the earlier archive first.
                             if (File.Exists(zipPath))
                                 File.Delete(zipPath);
+                            // The archive is built outside the folder being archived and then moved in.
+                            string tempZipPath = Path.Combine(Path.GetTempPath(), $"SCWB_Report_{jobId}_{Guid.NewGuid():N}.zip");
                             System.IO.Compression.ZipFile.CreateFromDirectory(
-                                outputFilesDir, zipPath, System.IO.Compression.CompressionLevel.Optimal, false);
+                                outputFilesDir, tempZipPath, System.IO.Compression.CompressionLevel.Optimal, false);
+                            File.Move(tempZipPath, zipPath);
 
                             logger.LogInfo($"📦 ZIP ساخته شد: {zipPath}");
                         }
                         catch (Exception zipEx)
                         {
+                            zipPath = null;
                             logger.LogError($"⚠️ خطا در ساخت ZIP: {zipEx.Message}");
                         }
                     }
@@ -266,9 +272,9 @@ namespace ETABS.Controller
                     // Cleanup ETABS - ALWAYS ALWAYS ALWAYS
                     logger.LogInfo($"🧹 شروع Cleanup...");
 
-                    // The save runs in finally, so the model is saved even after a failure. An
+                    // The save runs in finally, but only after a successful check. An
                     // empty name saves over the file that was opened at filePath.
-                    if (sapModel != null)
+                    if (sapModel != null && saveModel)
                     {
                         try
                         {
@@ -288,8 +294,8 @@ namespace ETABS.Controller
                         try
                         {
                             logger.LogInfo($"🚪 بستن ETABS...");
-                            // Passing false exits without another save, since the model was saved
-                            // just above.
+                            // Passing false exits without another save; the model was saved
+                            // just above when the check succeeded.
                             etabsObject.ApplicationExit(false);
                             logger.LogInfo($"✅ ETABS بسته شد");
                             etabsObject = null;
