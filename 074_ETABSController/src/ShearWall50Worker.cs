@@ -85,6 +85,7 @@ namespace ETABS.Controller
                 : Path.Combine(outputFolder, $"ShearWall50_Phase1_Log_{jobId}.txt");
             var logger = string.IsNullOrEmpty(logPath) ? new FileLogger() : new FileLogger(logPath);
             var dbContext = new ApplicationDbContext();
+            var etabsHeld = false;
             
             try
             {
@@ -100,6 +101,7 @@ namespace ETABS.Controller
                 // this process. This matters because the step below kills every running ETABS
                 // process, which would end another job's session mid-run.
                 _etabsSemaphore.Wait();
+                etabsHeld = true;
                 logger.LogInfo("✅ دسترسی به ETABS گرفته شد");
                 
                 // آپدیت وضعیت در Database
@@ -116,9 +118,11 @@ namespace ETABS.Controller
                 
                 job.Status = "Processing";
                 dbContext.SaveChanges();
+                etabsHeld = false;
                 
                 cOAPI ETABSObject = null;
                 cSapModel SapModel = null;
+                bool saveModel = false;
                 
                 try
                 {
@@ -178,6 +182,7 @@ namespace ETABS.Controller
                     // A result with Success false does not throw. It leads to status "Failed"
                     // through the normal path, not through the catch.
                     var phase1Response = service.ExecutePhase1(jobId, filePath);
+                    saveModel = phase1Response.Success;
                     
                     logger.LogInfo($"✅ فاز 1 تمام شد - Success: {phase1Response.Success}");
 
@@ -211,7 +216,7 @@ namespace ETABS.Controller
                             string phase1ZipDir = Path.Combine(outputFolder, jobId);
                             // zipFilePath is assigned before the directory check. Result.zipPath
                             // is therefore non-null whenever Success is true, even when the folder
-                            // is missing or zipping fails and no archive exists.
+                            // is missing and no archive exists; a failed zip sets it back to null.
                             zipFilePath = Path.Combine(outputFolder, $"ShearWall50_Phase1_Report_{jobId}.zip");
                             // ZipFile.CreateFromDirectory throws if the destination file already
                             // exists, so an archive from an earlier run of the same jobId is
@@ -232,6 +237,7 @@ namespace ETABS.Controller
                         }
                         catch (Exception zipEx)
                         {
+                            zipFilePath = null;
                             logger.LogError($"⚠️ خطا در ساخت ZIP: {zipEx.Message}", null);
                         }
                     }
@@ -285,14 +291,13 @@ namespace ETABS.Controller
                 {
                     logger.LogInfo("🧹 شروع Cleanup...");
                     
-                    if (SapModel != null)
+                    if (SapModel != null && saveModel)
                     {
                         try
                         {
                             logger.LogInfo("💾 ذخیره فایل...");
-                            // With an empty name the model is saved under the name it was opened
-                            // with, so the file at filePath is overwritten. This runs in finally,
-                            // so it happens on failure too.
+                            // With an empty name the model is saved under its current name. This
+                            // runs in finally, but only after a successful phase 1.
                             SapModel.File.Save("");
                             SapModel = null;
                         }
@@ -336,6 +341,7 @@ namespace ETABS.Controller
             }
             catch (Exception ex)
             {
+                if (etabsHeld) _etabsSemaphore.Release();
                 logger.LogError($"❌ خطای کلی: {ex.Message}", null);
                 logger.LogError($"❌ StackTrace: {ex.StackTrace}", null);
                 
@@ -401,6 +407,7 @@ namespace ETABS.Controller
                 : Path.Combine(outputFolder, $"ShearWall50_Phase2_Log_{jobId}.txt");
             var logger = string.IsNullOrEmpty(logPath) ? new FileLogger() : new FileLogger(logPath);
             var dbContext = new ApplicationDbContext();
+            var etabsHeld = false;
             
             try
             {
@@ -413,6 +420,7 @@ namespace ETABS.Controller
                 
                 logger.LogInfo("⏳ در صف برای دسترسی به ETABS...");
                 _etabsSemaphore.Wait();
+                etabsHeld = true;
                 logger.LogInfo("✅ دسترسی به ETABS گرفته شد");
                 
                 var job = dbContext.Jobs.FirstOrDefault(j => j.JobId == jobId);
@@ -425,6 +433,7 @@ namespace ETABS.Controller
                 
                 job.Status = "Processing";
                 dbContext.SaveChanges();
+                etabsHeld = false;
                 
                 cOAPI ETABSObject = null;
                 cSapModel SapModel = null;
@@ -512,6 +521,7 @@ namespace ETABS.Controller
                         }
                         catch (Exception ex)
                         {
+                            zipFilePath = null;
                             logger.LogError($"⚠️ خطا در ساخت ZIP: {ex.Message}", null);
                         }
                     }
@@ -564,6 +574,7 @@ namespace ETABS.Controller
             }
             catch (Exception ex)
             {
+                if (etabsHeld) _etabsSemaphore.Release();
                 logger.LogError($"❌ خطا: {ex.Message}", null);
                 
                 try
