@@ -177,12 +177,16 @@ namespace ETABS.Controller
                             if (File.Exists(zipUrl))
                                 File.Delete(zipUrl);
                             
-                            ZipFile.CreateFromDirectory(folderForZip, zipUrl, CompressionLevel.Optimal, false);
+                            // The archive is built outside the source folder and then moved into place.
+                            string tempZip = Path.Combine(Path.GetTempPath(), $"Wall25_Report_{jobId}_{Guid.NewGuid():N}.zip");
+                            ZipFile.CreateFromDirectory(folderForZip, tempZip, CompressionLevel.Optimal, false);
+                            File.Move(tempZip, zipUrl);
                             logger.LogInfo($"📦 ZIP ساخته شد: {zipUrl}");
                         }
                         catch (Exception zipEx)
                         {
                             // Log but don't fail the job
+                            zipUrl = null;
                             logger.LogError($"⚠️ خطا در ساخت ZIP: {zipEx.Message}");
                         }
                     }
