@@ -132,8 +132,8 @@ public class SteelSCBFControl : IControl
 
     /// <summary>
     /// Analysis and design run only on an unlocked model; a locked model is evaluated against its
-    /// existing results. A failure in steel design is ignored. Other errors are logged and not
-    /// rethrown, so evaluation still proceeds.
+    /// existing results. A failure in steel design is ignored. Other errors are logged and
+    /// rethrown, so the run stops instead of evaluating stale results.
     /// </summary>
     private static void RunAnalysisSafe(ControlContext ctx, cSapModel sap)
     {
@@ -148,6 +148,7 @@ public class SteelSCBFControl : IControl
         catch (Exception ex)
         {
             ctx.Log("⚠ هشدار در اجرای تحلیل/طراحی: " + ex.Message);
+            throw;
         }
     }
 

@@ -133,7 +133,7 @@ public class SteelSPSWControl : IControl
 
     /// <summary>
     /// Analysis runs only on an unlocked model. Steel design errors are swallowed silently, and
-    /// analysis errors are logged but not rethrown, so evaluation continues either way.
+    /// analysis errors are logged and rethrown, so the run stops.
     /// </summary>
     private static void RunAnalysisSafe(ControlContext ctx, cSapModel sap)
     {
@@ -145,7 +145,7 @@ public class SteelSPSWControl : IControl
                 try { sap.DesignSteel.StartDesign(); } catch { }
             }
         }
-        catch (Exception ex) { ctx.Log("⚠ هشدار در اجرای تحلیل/طراحی: " + ex.Message); }
+        catch (Exception ex) { ctx.Log("⚠ هشدار در اجرای تحلیل/طراحی: " + ex.Message); throw; }
     }
 
     /// <summary>
