@@ -1054,7 +1054,8 @@ namespace Eldafen.Steel.Spsw
         private static void ReadMaxGravityForces(ETABSv1.cSapModel sap, string frameName, List<string> combos, out double maxP, out double maxV, out double maxM)
         {
             maxP = 0.0; maxV = 0.0; maxM = 0.0;
-            // With no gravity combinations, or when the read throws, all three forces stay 0.
+            // With no gravity combinations all three forces stay 0; when the read throws they are
+            // NaN, so the dependent checks do not pass.
             if (combos.Count == 0) return;
             try
             {
@@ -1074,7 +1075,7 @@ namespace Eldafen.Steel.Spsw
                     }
                 }
             }
-            catch { }
+            catch { maxP = double.NaN; maxV = double.NaN; maxM = double.NaN; }
         }
 
         private static void AddMap<T>(Dictionary<string, List<T>> map, string key, T val)

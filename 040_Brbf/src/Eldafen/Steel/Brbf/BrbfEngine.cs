@@ -773,7 +773,8 @@ namespace Eldafen.Steel.Brbf
         }
 
         /// <summary>
-        /// All three outputs stay 0 when there are no combos, or when a read fails or throws.
+        /// All three outputs stay 0 when there are no combos or a read fails, and are NaN when it
+        /// throws, so the dependent checks do not pass.
         /// Moment is taken from mz and shear from vu2.
         /// </summary>
         private static void ReadMaxGravityForces(cSapModel sap, string frameName, List<string> combos, out double maxP, out double maxV, out double maxM)
@@ -797,7 +798,7 @@ namespace Eldafen.Steel.Brbf
                     if (Math.Abs(mz[k]) > maxM) maxM = Math.Abs(mz[k]);
                 }
             }
-            catch { }
+            catch { maxP = double.NaN; maxV = double.NaN; maxM = double.NaN; }
         }
 
         // Geometry helpers
