@@ -19,7 +19,7 @@ public static class SteelRhoMath
 
     public static int ParseSiteClass(string text)
     {
-        string t = (text ?? "").Trim().ToUpperInvariant();
+        string t = (text ?? "").Trim().ToUpperInvariant() + " ";
         // Longer numerals are tested first: "VI" before "V", "IV" and "III" before "II" and "I",
         // so "IV" never falls through to class 1. Unrecognised text gives class 3.
         if (t.StartsWith("VI") || t.Contains("VI "))  return 6;
