@@ -30,7 +30,7 @@ public static class ColumnChainUpgrade
                 uq => columns.TryGetValue(uq, out var c) ? c.Section : null);
             // Unlocked only after the demands are read (unlocking discards the results) so sections
             // can be changed. The finally block always re-locks it, whatever its lock state on entry.
-            sap.SetModelIsLocked(false);
+            if (!checkOnly) sap.SetModelIsLocked(false);
 
             // Only wall-tied columns with read demands are judged. The 1.000001 tolerance lets a
             // level at 1.0 plus rounding noise pass.
