@@ -59,8 +59,9 @@ public static class DrawingCheck
         var inPlan = new HashSet<string>(wanted.Select(b => b.UniqueName), StringComparer.OrdinalIgnoreCase);
 
         int n = 0; string[] names = null;
-        // If the name list cannot be read, no rows are returned at all.
-        if (sap.FrameObj.GetNameList(ref n, ref names) != 0 || names == null) return rows;
+        // If the name list cannot be read, the check fails rather than passing on no rows.
+        if (sap.FrameObj.GetNameList(ref n, ref names) != 0 || names == null)
+            throw new InvalidOperationException("FrameObj.GetNameList returned no frame names");
 
         foreach (string name in names)
         {
