@@ -793,7 +793,7 @@ namespace ETABS.Controller
             // الگوهای مختلف برای تیر:
 
             // الگوی 1: B + عدد تک (B30, B50, B80) - مقطع مربعی
-            var pattern1 = Regex.Match(name, @"^B(\d+)$");
+            var pattern1 = Regex.Match(name, @"^B(?!\d{4}$)(\d+)$");
             if (pattern1.Success)
             {
                 var width = double.Parse(pattern1.Groups[1].Value);
@@ -1943,9 +1943,8 @@ namespace ETABS.Controller
             foreach (var column in allColumns)
             {
                 // Lower means a strictly smaller level; a column on the same level is never
-                // included. Label equality here is case-sensitive, unlike the set used during
-                // enrichment.
-                if (column.Label == currentColumn.Label &&
+                // included. Labels match ignoring case, as in the set used during enrichment.
+                if (string.Equals(column.Label, currentColumn.Label, StringComparison.OrdinalIgnoreCase) &&
                     GetStoryLevel(column.Story) < currentLevel)
                 {
                     lowerColumns.Add(column);
