@@ -68,5 +68,51 @@ namespace BraroVel.Tests
             Assert.True(File.Exists(Path.Combine(work, "bundle", "manifest.json")));
             Assert.Null(res.FinalModel);
         }
+
+        // A model whose text must be rebuilt (kN, m): a 4 × 5 floor F1 on Story1 (3 m over the base) under 2 kN/m²
+        // of Dead toward gravity, and a wall W1 from point 1 to 2 whose text corners "1" "2" "2" "1" lie 1 1 0 0
+        // stories down. The rebuilt wall runs from the base (z 0) up to Story1 (z 3), and the floor's load points
+        // down (Gravity), as the frame loads do.
+        [Fact]
+        public void ARebuiltModelKeepsWallHeightsAndGravityFloorLoads()
+        {
+            App.Init();
+            var dir = App.Temp("rebuild");
+            var txt = Path.Combine(dir, "m.$et");
+            File.WriteAllText(txt, string.Join("\n",
+                "$ PROGRAM INFORMATION", "  PROGRAM  \"ETABS\"  VERSION \"21.0.0\"",
+                "$ CONTROLS", "  UNITS  \"KN\"  \"M\"  \"C\"",
+                "$ STORIES - IN SEQUENCE FROM TOP", "  STORY \"Story1\"  HEIGHT 3  MASTERSTORY \"Yes\"", "  STORY \"Base\"  ELEV 0",
+                "$ POINT COORDINATES", "  POINT \"1\"  0  0", "  POINT \"2\"  4  0", "  POINT \"3\"  4  5", "  POINT \"4\"  0  5",
+                "$ AREA CONNECTIVITIES", "  AREA \"F1\"  FLOOR  4  \"1\"  \"2\"  \"3\"  \"4\"  0  0  0  0",
+                "  AREA \"W1\"  PANEL  4  \"1\"  \"2\"  \"2\"  \"1\"  1  1  0  0",
+                "$ AREA ASSIGNS", "  AREAASSIGN \"F1\"  \"Story1\"", "  AREAASSIGN \"W1\"  \"Story1\"",
+                "$ LOAD PATTERNS", "  LOADPATTERN \"Dead\"  TYPE  \"Dead\"  SELFWEIGHT  1",
+                "$ SHELL OBJECT LOADS", "  AREALOAD  \"F1\"  \"Story1\"  TYPE \"UNIFF\"  DIR \"GRAV\"  LC \"Dead\"  FVAL 2",
+                "$ END OF MODEL FILE", ""));
+            var cv = ETABS.Core.Services.Etabs21ModelConverter.EnsureCleanEtabs21(txt, Path.Combine(dir, "cache"), null,
+                Path.Combine(HostRun.HostDir, "ETABSv1.dll"), true);
+            Assert.True(cv.Ok, cv.Message);
+
+            var sap = new ETABSv1.Helper().CreateObject(Path.Combine(HostRun.HostDir, "ETABSv1.dll")).SapModel;
+            Assert.Equal(0, sap.File.OpenFile(cv.ModelPath));
+            int n = 0; string[] names = null, pts = null;
+            sap.AreaObj.GetNameList(ref n, ref names);
+            Assert.Equal(2, n);
+            var zs = new List<double>();
+            foreach (var a in names)
+            {
+                int np = 0; sap.AreaObj.GetPoints(a, ref np, ref pts);
+                double x = 0, y = 0, z = 0, lo = double.MaxValue, hi = double.MinValue;
+                foreach (var p in pts) { sap.PointObj.GetCoordCartesian(p, ref x, ref y, ref z); lo = Math.Min(lo, z); hi = Math.Max(hi, z); }
+                zs.Add(lo); zs.Add(hi);
+            }
+            Assert.Equal(new[] { 3.0, 3.0, 0.0, 3.0 }, zs);
+            int nl = 0; string[] an = null, lp = null, cs = null; int[] d = null; double[] v = null;
+            sap.AreaObj.GetLoadUniform(names[0], ref nl, ref an, ref lp, ref cs, ref d, ref v);
+            Assert.Equal(1, nl);
+            Assert.Equal(10, d[0]);
+            Assert.Equal(2.0, v[0], 6);
+        }
     }
 }

@@ -60,5 +60,41 @@ namespace BraroVel.Tests
             Assert.Equal(6, shearWall.Average(v => v[1]), 2);
             Assert.Contains(File.ReadAllLines(dxf), l => l.Trim() == "ROOF H=3.2");
         }
+
+        // Balconies from story 3 on a plan of 4 typical stories (the ground story gets its own sheet):
+        // every story sheet that reaches story 3 carries them on S-ZONE-BALKON, the sheets below do not.
+        [Fact]
+        public void BalconiesFromAnUpperStoryAreOnEverySheetFromThatStory()
+        {
+            var plan = Lot();
+            plan.StoryCount = 5; plan.BalconyFromStory = 3;
+            plan.Boxes.Add(new VisualBox { Kind = PlanBoxKind.Balcony, X = 2, Y = 12, W = 4, H = 1.2 });
+            var dxf = Path.Combine(App.Temp(), "balcony.dxf");
+            VisualPlanDxfExporter.Export(plan, dxf);
+
+            var lines = File.ReadAllLines(dxf).Select(l => l.Trim()).ToList();
+            var sheets = new List<Tuple<double, string>>();
+            var balconyX = new List<double>();
+            string type = null, layer = null;
+            double x = 0;
+            for (int i = 0; i + 1 < lines.Count; i += 2)
+            {
+                if (lines[i] == "0") { type = lines[i + 1]; layer = null; }
+                else if (lines[i] == "8") layer = lines[i + 1];
+                else if (lines[i] == "10")
+                {
+                    x = double.Parse(lines[i + 1], System.Globalization.CultureInfo.InvariantCulture);
+                    if (type == "VERTEX" && layer == "S-ZONE-BALKON") balconyX.Add(x);
+                }
+                else if (lines[i] == "1" && type == "TEXT" && layer == "S-STORY" && lines[i + 1].StartsWith("STORY ")) sheets.Add(Tuple.Create(x, lines[i + 1]));
+            }
+            Assert.NotEmpty(sheets);
+            foreach (var sheet in sheets)
+            {
+                // "STORY 2-4 H=3.2": the sheet stands for stories 2 to 4; sheets lie 25 m apart.
+                int last = int.Parse(sheet.Item2.Split(' ')[1].Split('-').Last());
+                Assert.True(last >= 3 == balconyX.Any(bx => bx >= sheet.Item1 && bx < sheet.Item1 + 25), sheet.Item2);
+            }
+        }
     }
 }

@@ -59,5 +59,16 @@ namespace BraroVel.Tests
             File.WriteAllText(notZip, "not a zip");
             Assert.Throws<ProjectFile.Problem>(() => ProjectFile.Check(notZip));
         }
+
+        // A project saved before the analysis step existed (schema 1), set to run only its design step,
+        // which was step 1 then: once loaded it still runs the design step, now step 2.
+        [Fact]
+        public void OldProjectStillRunsTheStepItWasSetTo()
+        {
+            var file = Path.Combine(App.Temp(), "state.json");
+            File.WriteAllText(file, "{\"Schema\":1,\"Mode\":\"single\",\"OnlyStep\":1}");
+            var p = ProjectState.Load(file);
+            Assert.Equal(ChainStep.Design, p.OnlyStep);
+        }
     }
 }

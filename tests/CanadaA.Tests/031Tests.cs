@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Host.Tests;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace CanadaA.Tests
@@ -37,6 +39,20 @@ namespace CanadaA.Tests
             Assert.Equal(1, (int)v["caColShearAshWarnCount"]);
             Assert.Equal(1, (int)v["caColShearCap13GovCount"]);
             Assert.False((bool)v["caColShearConvExempt"]);
+        }
+
+        // A gravity-plus-earthquake combination on C1 (V 45) feeds the factored shear, not V_seis: Vcap stays
+        // 20 + 25*5.231 = 150.8 (taken as seismic it would be 20 + 45*5.231 = 255.4 and V_des 196.1).
+        [Fact]
+        public void ColumnShearLeavesGravityPlusEarthquakeCombinationsOutOfSeismicShear()
+        {
+            string model = HostRun.Model("031/model.EDB");
+            var m = JObject.Parse(File.ReadAllText(model));
+            ((JArray)m["Results"]["Element Forces - Columns"]["Rows"]).Add(new JArray("Story1", "C1", "1", "1.0D+0.5L+1.0EQX", "-650", "45", "0", "0", "100"));
+            File.WriteAllText(model, m.ToString());
+            var run = HostRun.Start(HostRun.Plugin("ca.columnshear"), model, null, null, "ETABS.PluginHost.CA.exe");
+            var c1 = run.Result["tables"][0]["rows"][1].ToObject<string[]>();
+            Assert.Equal(new[] { "C1", "20.0", "25.0", "150.8", "150.8" }, new[] { c1[1], c1[5], c1[6], c1[7], c1[8] });
         }
 
         [Fact]

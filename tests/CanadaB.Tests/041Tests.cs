@@ -54,6 +54,21 @@ namespace Host.Tests
             Assert.Equal(1, (int)two["values"]["caRebarTwoLayerBeams"]);
         }
 
+        // Only "Rebar %" given: 1.00 is 1 % of Ag 160000 = 1600 mm², not the whole section.
+        [Fact]
+        public void Reads_a_Rebar_percent_column_of_1_as_one_percent()
+        {
+            string model = HostRun.Model("041/model.EDB");
+            var o = JObject.Parse(File.ReadAllText(model));
+            var cols = o["Results"]["Concrete Column Design Summary - CSA A23 3-19"];
+            cols["Fields"][4] = "Rebar %";
+            cols["Rows"][0][4] = 1.0;
+            File.WriteAllText(model, o.ToString());
+            var r = Start(model, null);
+            Assert.True((bool)r["passed"], (string)r["summary"]);
+            Assert.Equal("1600", Row(r, 2, 0)[3]);
+        }
+
         [Fact]
         public void Reports_a_model_without_design_results()
         {

@@ -42,6 +42,16 @@ namespace Host.Tests
             Assert.True((bool)r["values"]["caRetWallPass"]);
         }
 
+        // The same wall in SC3, PGA 0.30 → kh 0.15, θ 8.53°: Mononobe-Okabe Kae = 0.379, ΔKae = 0.379 − 0.278 = 0.101.
+        // Seismic sliding: 30.55 + 0.5·4.73 + 0.5·19·3.4²·0.101 (11.10) + 0.15·(21.6 + 28.8) (7.56) = 51.57
+        //   over 0.8·1.0·170.1·0.6 = 81.65 → 0.63; the static 0.72 still governs.
+        [Fact]
+        public void Seismic_sliding_takes_the_sliding_resistance_factor()
+        {
+            var settings = new Dictionary<string, object>(Wall) { ["SeismicCategory"] = "SC3", ["PgaG"] = 0.30 };
+            Assert.Equal(new[] { "Sliding", "0.72", "0.63", "0.72" }, Row(Start(settings), 0, 0).Take(4).ToArray());
+        }
+
         // The default 4 m wall on μ 0.45: sliding 1.5·(52.33 + 14.85)/(0.8·0.9·183.28·0.45) = 1.70 > 1 → fails.
         [Fact]
         public void Fails_a_wall_that_slides()

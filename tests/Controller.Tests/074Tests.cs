@@ -70,6 +70,24 @@ namespace Controller.Tests
         }
 
         [Fact]
+        public void Period_worker_still_zips_a_report_when_the_model_has_no_modal_results()
+        {
+            string id = JobHost.Insert("{}");
+            string dir = JobHost.NewDir();
+            string model = JobHost.CopyModel("model.EDB", dir);
+            var o = JObject.Parse(File.ReadAllText(model));
+            ((JObject)o["Results"]).Remove("Modal Participating Mass Ratios");
+            File.WriteAllText(model, o.ToString());
+
+            PeriodControlWorker.ProcessPeriodControlStatic(id, model, JobHost.Row(id).Parameters, dir, new Steps());
+
+            Assert.Equal("Failed", JobHost.Row(id).Status);
+            // no comparison for X or Y: both rows read NOT OK
+            string text = JobHost.ZipEntry(Path.Combine(dir, "PeriodControl_Report_" + id + ".zip"), "", ".docx");
+            Assert.Equal(2, Regex.Matches(text, "NOT OK").Count);
+        }
+
+        [Fact]
         public void Drift_job_row_of_the_period_worker_flags_the_story_over_the_limit()
         {
             // Static only, 3 stories → 0.025; EYDRIFT Story2 0.03 → ratio 1.2, the one problem story.

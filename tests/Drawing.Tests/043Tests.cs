@@ -70,6 +70,25 @@ namespace Host.Tests
             Assert.Contains("SW1|9-20-7-4-4-A|BOUNDARY 417 (c = 717) <= MODEL 500|OK", Rows(r, "کنترل‌های مبحث ۹"));
         }
 
+        // Story3 left to ETABS's simplified design (no Section Designer section): P1 still has SW1 on Story1-2, so
+        // its sheets are drawn for those stories and Story3 is reported as missing its bars.
+        [Fact]
+        public void Draws_the_sheets_of_a_pier_that_lacks_a_section_on_one_story()
+        {
+            string model = HostRun.Model("043/model.EDB");
+            var o = JObject.Parse(File.ReadAllText(model));
+            var row = (JArray)o["Tables"]["Shear Wall Pier Design Overwrites - ACI 318-14"]["Rows"][2];
+            row[3] = "Simplified T and C"; row[4] = "";
+            File.WriteAllText(model, o.ToString());
+            var run = HostRun.Start(Plugin, model, Settings(""));
+            var r = run.Result;
+            Assert.True(r != null && (bool)r["ok"], run.Log);
+            Assert.False((bool)r["passed"]);
+            Assert.StartsWith("نقشهٔ دیوار برشی کشیده شد", (string)r["summary"]);
+            Assert.Equal("P1|Story1 - Story2|SW1", string.Join("|", Rows(r, "مقطعِ هر گروهِ طبقه")[0].Split('|').Take(3)));
+            Assert.Contains(r["messages"], m => ((string)m).Contains("Pier P1") && ((string)m).Contains("(Story3)"));
+        }
+
         [Fact]
         public void Fails_without_walls()
         {

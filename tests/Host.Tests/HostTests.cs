@@ -63,6 +63,16 @@ namespace Host.Tests
             Assert.Equal(300, double.Parse(row[fields.IndexOf("t3")], System.Globalization.CultureInfo.InvariantCulture), 3);
         }
 
+        // A base profile missing from the catalog is refused rather than built with IPE240's sizes.
+        [Fact]
+        public void SectionBuilderRefusesAProfileNotInTheCatalog()
+        {
+            var run = HostRun.Start(HostRun.Plugin("eldafen.steel.sectionbuilder"), HostRun.Model("014/model.EDB"),
+                new Dictionary<string, object> { { "BaseProfile", "IPE400" } });
+            Assert.False((bool)run.Result["passed"]);
+            Assert.Contains("IPE400", (string)run.Result["summary"]);
+        }
+
         [Fact]
         public void ACompileErrorGivesStageCompileWithTheError()
         {

@@ -48,6 +48,25 @@ namespace Host.Tests
             Assert.Contains(t["Functions - Response Spectrum - User Defined"]["Rows"], x => (string)x[0] == "SPEC2800" && (double)x[1] == 1.0 && (double)x[2] == 0.4);
         }
 
+        // The same drawing with its sheet label in Persian digits, «STORY ۱-۲», as such drawings often have: the same
+        // three stories and twelve columns.
+        [Fact]
+        public void Reads_a_story_label_written_in_Persian_digits()
+        {
+            string model = HostRun.Model("073/blank.EDB");
+            string dxf = Path.Combine(Path.GetDirectoryName(model), "steel.dxf");
+            File.WriteAllText(dxf, File.ReadAllText(HostRun.Data("073/steel.dxf")).Replace("STORY 1-2", "STORY ۱-۲"));
+            var run = HostRun.Start(Plugin, model, new Dictionary<string, object>
+            {
+                { "ArchDrawing", dxf }, { "ProjectName", "Steel1" }, { "StoryCount", 3 },
+            });
+            Assert.True(run.Result != null, run.Log);
+            Assert.True((bool)run.Result["passed"], string.Join("\n", run.Result["messages"]));
+            var t = JObject.Parse(File.ReadAllText(Path.Combine(run.Output, "Steel1.EDB")))["Tables"];
+            Assert.Equal(3, t["Story Definitions"]["Rows"].Count());
+            Assert.Equal(12, t["Column Object Connectivity"]["Rows"].Count());
+        }
+
         [Fact]
         public void Refuses_a_drawing_without_structural_layers()
         {

@@ -51,6 +51,27 @@ namespace Host.Tests
             Assert.All((JArray)assigned["Rows"], row => Assert.Equal("BOX150X150X10", (string)row[col]));
         }
 
+        // A spectrum case (SPECX) carries unsigned forces, both braces +120 kN: it cannot split tension from
+        // compression and stays out of the 30-70 % check, so only EX is checked and the line passes.
+        [Fact]
+        public void SpectrumCaseIsLeftOutOfTheBalanceCheck()
+        {
+            string model = HostRun.Model("003/model.EDB");
+            var o = JObject.Parse(File.ReadAllText(model));
+            ((JArray)o["Tables"]["Load Case Definitions - Summary"]["Rows"]).Add(new JArray("SPECX", "Response Spectrum"));
+            var rows = (JArray)o["Results"]["Element Forces - Frames"]["Rows"];
+            foreach (var b in new[] { new[] { "D1", "1" }, new[] { "D2", "2" } })
+                rows.Add(new JArray("Story1", b[0], b[1], "SPECX", "0", "120000", "0", "0", "0", "0", "0"));
+            File.WriteAllText(model, o.ToString());
+            var run = HostRun.Start(HostRun.Plugin(Id), model, new Dictionary<string, object>());
+            var r = run.Result;
+            Assert.True(r != null, run.Log);
+            Assert.True((bool)r["passed"], run.Log);
+            Assert.Equal(0, (int)r["values"]["FailedBalanceLines"]);
+            var balance = (JArray)r["tables"][1]["rows"];
+            Assert.DoesNotContain(balance, row => (string)row[3] == "SPECX");
+        }
+
         // No braces in the model: the control reports it and fails.
         [Fact]
         public void ModelWithoutBracesIsReported()

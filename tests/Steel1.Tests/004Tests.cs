@@ -45,6 +45,28 @@ namespace Host.Tests
             Assert.Contains("IPE330", File.ReadAllText(Path.Combine(run.Output, "SteelBrace25_Report.txt"), Encoding.UTF8));
         }
 
+        // C2 has no design summary row, so it was never checked: it fails instead of passing with D/C 0.
+        // No upgrade, limit 1.3: C1 0.55 and B1 1.25 pass.
+        [Fact]
+        public void MemberWithoutDesignResultsIsNotPassed()
+        {
+            string model = HostRun.Model("004/model.EDB");
+            var o = JObject.Parse(File.ReadAllText(model));
+            var rows = (JArray)o["Results"]["Steel Design 1 - Summary Data - AISC 360-16"]["Rows"];
+            rows.First(x => (string)x[2] == "2").Remove();
+            File.WriteAllText(model, o.ToString());
+            var s = new Dictionary<string, object> { { "AutoUpgrade", false }, { "DCRatioLimit", 1.3 } };
+            var run = HostRun.Start(HostRun.Plugin(Id), model, s);
+            var r = run.Result;
+            Assert.True(r != null, run.Log);
+            Assert.Equal("done", (string)r["stage"]);
+            Assert.False((bool)r["passed"]);
+            Assert.Equal(1, (int)r["values"]["FailedMembers"]);
+            var c2 = ((JArray)r["tables"][0]["rows"]).First(x => (string)x[0] == "C2");
+            Assert.Equal("0.000", (string)c2[4]);
+            Assert.NotEqual("قبول", (string)c2[5]);
+        }
+
         // Neither direction is dual: the check does not apply and nothing is analysed.
         [Fact]
         public void NonDualSystemIsSkipped()

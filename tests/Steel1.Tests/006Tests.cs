@@ -54,6 +54,23 @@ namespace Host.Tests
             Assert.Equal(4, ((JArray)t["Joint Assignments - Restraints"]["Rows"]).Count);
             Assert.Equal((string)r["values"]["ModelPath"], Path.Combine(run.Output, "Hall6.EDB"));
         }
+        // Gable truss, span 6, analysis off. Columns are the prismatic PG-COL at the eave depth 0.50 m:
+        //   (0.50·0.008 + 2·0.20·0.014)·7850 = 75.4 kg/m; 4 × 6.5 m plus 4 extensions up to the top chord (1.2 m) = 30.8 m → 2321.1 kg.
+        // Nothing was analysed, so drift and deflection are not passed.
+        [Fact]
+        public void TrussHallWithoutAnalysisWeighsPrismaticColumnsAndLeavesDriftUnchecked()
+        {
+            var s = Hall(6);
+            s["HallType"] = "خرپای دوطرفه (Gable Truss)";
+            s["RunAnalysisAndDesign"] = false;
+            var run = HostRun.Start(HostRun.Plugin(Id), HostRun.Model("006/model.EDB"), s);
+            var r = run.Result;
+            Assert.True(r != null, run.Log);
+            Assert.Equal("done", (string)r["stage"]);
+            var bom = File.ReadAllLines(Path.Combine(run.Output, "Industrial_BOM_Schedule.csv"), Encoding.UTF8);
+            Assert.Contains("COL,PG-COL,8,30.80,75.4,2321.1,2.321", bom);
+            Assert.Equal("بررسی شود", (string)r["tables"][0]["rows"][1][2]);
+        }
         // Out-of-range input is clamped: span 2 m → 6 m, and a blank project name falls back to Industrial_Hall.
         [Fact]
         public void ClampsSpanAndBlankProjectName()

@@ -40,6 +40,24 @@ namespace Host.Tests
             Assert.Contains("TIR: 1.150", File.ReadAllText(Path.Combine(run.Output, "SteelDrift_Report.txt"), Encoding.UTF8));
         }
 
+        // Story shears given in newtons, 300 000 below and 80 000 above: both are taken as N, so
+        // k1 = 300/15.75 = 19.05, k2 = 80/9.6 = 8.33 → 2.29, normal (not 80 000 kN above).
+        [Fact]
+        public void StoryShearsInNewtonsKeepOneUnitForAllStories()
+        {
+            string model = HostRun.Model("015/model.EDB");
+            var o = JObject.Parse(File.ReadAllText(model));
+            var rows = (JArray)o["Results"]["Story Forces"]["Rows"];
+            rows[0][5] = "-80000";
+            rows[1][5] = "-300000";
+            File.WriteAllText(model, o.ToString());
+            var run = HostRun.Start(HostRun.Plugin(Id), model, new Dictionary<string, object> { { "AnalysisType", "استاتیکی" } });
+            Assert.True(run.Result != null, run.Log);
+            Assert.False((bool)run.Result["values"]["HasSoftStory"]);
+            var soft = (JArray)run.Result["tables"][1]["rows"];
+            Assert.Equal(new[] { "Story1", "X", "300.0", "15.75", "19.0", "2.29", "2.29", "عادی" }, soft[0].ToObject<string[]>());
+        }
+
         // Site class VI has no design spectrum in edition 5: the control stops before touching the model.
         [Fact]
         public void SiteClassSixIsRejected()

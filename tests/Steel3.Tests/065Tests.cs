@@ -39,6 +39,24 @@ namespace Host.Tests
             Assert.True(File.Exists(Path.Combine(run.Output, "Model_SteelPMM.EDB")));
         }
 
+        // C1 listed twice: first with a design error (O/S, ratio 0.30), then clean at 0.62 ≤ 1. The error stays,
+        // so C1 fails beside B1.
+        [Fact]
+        public void KeepsTheDesignErrorOfAMemberListedTwice()
+        {
+            string model = HostRun.Model("065/model.EDB");
+            var o = JObject.Parse(File.ReadAllText(model));
+            var rows = (JArray)o["Results"]["Steel Design 1 - Summary Data - AISC 360-16"]["Rows"];
+            rows.Insert(0, new JArray("Story1", "C1", "1", "BOX200X200X10", "O/S #3", "DStlS1", "0.30", "0.30", "0", "0", "0", "0"));
+            File.WriteAllText(model, o.ToString());
+            var run = HostRun.Start(HostRun.Plugin(Id), model, CheckOnly());
+            var r = run.Result;
+            Assert.True(r != null, run.Log);
+            Assert.True((bool)r["ok"], run.Log);
+            Assert.Equal(2, (int)r["values"]["FailedMembers"]);
+            Assert.Equal(1, (int)r["values"]["FailedColumns"]);
+        }
+
         // No steel design results in the model: the control refuses to report.
         [Fact]
         public void MissingDesignResultsAreReported()
