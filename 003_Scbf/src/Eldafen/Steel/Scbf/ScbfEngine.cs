@@ -615,7 +615,7 @@ namespace Eldafen.Steel.Scbf
                 var u = lc.Trim().ToUpperInvariant();
                 // Response spectrum results carry no sign, so they cannot split tension from compression.
                 if (u.StartsWith("SPEC") || u.StartsWith("RS")) continue;
-                if (u.StartsWith("EX") || u.StartsWith("EY") || u.StartsWith("EQ") || u.StartsWith("SPEC") || u.StartsWith("RS") || u.Contains("SEIS") || u=="E" || u.StartsWith("E_") || u.StartsWith("E-")) list.Add(lc);
+                if (u.StartsWith("EX") || u.StartsWith("EY") || u.StartsWith("EQ") || u.Contains("SEIS") || u=="E" || u.StartsWith("E_") || u.StartsWith("E-")) list.Add(lc);
             }
             return list;
         }
