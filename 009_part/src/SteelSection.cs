@@ -319,9 +319,9 @@ public static class SteelSectionReader
 
         // مدول
         double E = 0, U = 0, A = 0, G = 0;
-        // E at or below 1000, or a failed read, falls back to 200000, the same value as DefaultE.
+        // E at or below 1000, or a failed read, falls back to SteelMaterialHelper.DefaultE (MPa).
         if (sap.PropMaterial.GetMPIsotropic(mat, ref E, ref U, ref A, ref G, 0) == 0 && E > 1000)
             s.E = E;
-        else s.E = 200000;
+        else s.E = SteelMaterialHelper.DefaultE;
     }
 }

@@ -190,7 +190,7 @@ public static class ColumnFrameType
 
             // The same value is used for every column, independent of settings.FramingType. The
             // settings only change the report text.
-            int frameType = 1;
+            int frameType = SwaySpecialValue;
 
             // حتی اگر نوع قاب مدل «متوسط» باشد، طراحی با Sway Special انجام می‌شود.
             string currText = settings.FramingTypeText;   // «Special» | «Intermediate» (نام استاندارد)

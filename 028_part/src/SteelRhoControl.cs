@@ -196,7 +196,7 @@ public class SteelRhoControl : IControl
             double loss = (dir == "X" ? worst.ShearCapX : worst.ShearCapY) / storyShear;
 
             if (loss > outcome.MaxStrengthLoss) { outcome.MaxStrengthLoss = loss; outcome.WorstStrengthMember = worst.Label + " (" + g.Key + ")"; }
-            if (loss > 0.33)
+            if (loss > SteelRhoMath.StrengthLossLimit)
             {
                 outcome.PassedStrength = false;
                 outcome.Notes.Add(string.Format(CultureInfo.InvariantCulture, "امتداد {0} طبقه {1}: حذف {2} موجب {3:P1} کاهش مقاومت (> 33%) می‌شود.", dir, g.Key, worst.Label, loss));
@@ -218,7 +218,7 @@ public class SteelRhoControl : IControl
                 SteelRhoAnalyzer.RemoveAndRestoreTest(ctx, sap, member, dir, out tirAfter, ref analysesRun);
 
                 if (tirAfter > outcome.MaxTirAfterRemoval) { outcome.MaxTirAfterRemoval = tirAfter; outcome.WorstTorsionMember = member.Label + " (" + member.Story + ")"; }
-                if (tirAfter > 1.4)
+                if (tirAfter > SteelRhoMath.ExtremeTorsionLimit)
                 {
                     outcome.PassedTorsion = false;
                     outcome.Notes.Add(string.Format(CultureInfo.InvariantCulture, "امتداد {0}: حذف {1} ({2}) موجب نامنظمی پیچشی شدید TIR={3:F2} (> 1.4) شد.", dir, member.Label, member.Story, tirAfter));

@@ -71,10 +71,8 @@ public static class StabilityReport
 
         if (stab != null && stab.Checked)
         {
-            // 0.1 here is the same threshold as StabilityCheck.ThetaNegligible and has to stay in
-            // step with it.
-            r.Indicator("بیشینهٔ θx", stab.MaxThetaX.ToString("F4", inv), stab.MaxThetaX > p.ThetaMaxX ? "fail" : (stab.MaxThetaX > 0.1 ? "warning" : "pass"));
-            r.Indicator("بیشینهٔ θy", stab.MaxThetaY.ToString("F4", inv), stab.MaxThetaY > p.ThetaMaxY ? "fail" : (stab.MaxThetaY > 0.1 ? "warning" : "pass"));
+            r.Indicator("بیشینهٔ θx", stab.MaxThetaX.ToString("F4", inv), stab.MaxThetaX > p.ThetaMaxX ? "fail" : (stab.MaxThetaX > StabilityCheck.ThetaNegligible ? "warning" : "pass"));
+            r.Indicator("بیشینهٔ θy", stab.MaxThetaY.ToString("F4", inv), stab.MaxThetaY > p.ThetaMaxY ? "fail" : (stab.MaxThetaY > StabilityCheck.ThetaNegligible ? "warning" : "pass"));
         }
 
         if (dam != null)

@@ -58,7 +58,7 @@ public static class BeamLadder
         var exhausted = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // طبقه‌هایی که نردبان جواب نداد (دوباره امتحان نمی‌شوند)
 
         // دورهای نردبان (حداکثر سه): دورِ دیگر طبقه‌هایی که هنوز/دوباره ردّ می‌شوند
-        for (int pass = 1; pass <= 3; pass++)
+        for (int pass = 1; pass <= MaxPasses; pass++)
         {
             // Pass 1 reuses the stories found above. Later passes re-read the drifts, because
             // upgrading one storey can push another over the limit. Stories already given up on

@@ -353,7 +353,7 @@ public static class SoftStoryAnalysis
         }
         o.ExemptChecked = true; o.WorstDriftJump = worstJump; o.WorstDriftStory = worstStory;
         // The limit is inclusive: a ratio of exactly 1.30 still qualifies for the exemption.
-        o.Exempt = worstJump <= 1.30;
+        o.Exempt = worstJump <= DriftJump;
         ctx.Log("ℹ تبصرهٔ ۳-۳-۲-ث: بیشینهٔ نسبتِ دریفتِ طبقه به طبقهٔ فوقانی = " + worstJump.ToString("0.00") + " در "
                 + worstStory + (o.Exempt ? " ≤ ۱٫۳ ← نامنظمیِ سختی را می\u200Cتوان نادیده گرفت"
                                          : " > ۱٫۳ ← تبصره برقرار نیست"));

@@ -184,10 +184,10 @@ public class Standard2800Calculator
             return sds * (0.4 + 0.6 * T / t0);
         if (T <= ts)
             return sds;
-        // The 6.0 here equals the TL constant; past it Sa decays with 1/T².
-        if (T <= 6.0)
+        // Past TL, Sa decays with 1/T².
+        if (T <= TL)
             return sd1 / T;
-        return sd1 * 6.0 / (T * T);
+        return sd1 * TL / (T * T);
     }
 
     // ========== زمان تناوب تجربی ==========

@@ -263,7 +263,7 @@ public static class BeamRebarChoice
         BarChoice selection = ChooseAdded(requiredArea, continuous, primary, fit);
         if (!selection.Run.Any) return selection;
         // حداکثر ۴ میلگرد، در یک ردیف، بی‌ایراد و در سقف مجموع
-        if (selection.Run.Count <= 4 && !selection.SecondRow && selection.Problem == null &&
+        if (selection.Run.Count <= ComfortableAddedCount && !selection.SecondRow && selection.Problem == null &&
             (maxTotal <= 0 || continuous.Count + selection.Run.Count <= maxTotal)) return selection;
 
         // Larger sizes come from the allowed list when one is given, otherwise from the table.
@@ -275,7 +275,7 @@ public static class BeamRebarChoice
         {
             BarChoice candidate = ChooseAdded(requiredArea, continuous, qd, fit);
             if (!candidate.Run.Any) continue;
-            if (candidate.Run.Count <= 4 && !candidate.SecondRow && candidate.Problem == null &&
+            if (candidate.Run.Count <= ComfortableAddedCount && !candidate.SecondRow && candidate.Problem == null &&
                 (maxTotal <= 0 || continuous.Count + candidate.Run.Count <= maxTotal)) return candidate;
         }
         // در میان همه گزینه‌ها کمترین تعداد
