@@ -215,7 +215,7 @@ public static class FndDrawer {
         // اجتماع پنل‌ها: لبه‌های مشترک کشیده نمی‌شوند
         _unionEdges = null; _unionPolys = null;
         var polys = m.Panels.Where(p => !p.Hidden && p.Corners.Count >= 3)
-                     .Select(p => Area(p.Corners) >= 0 ? p.Corners : ((List<double[]>)p.Corners).AsEnumerable().Reverse().ToList()).ToList();
+                     .Select(p => Area(p.Corners) >= 0 ? p.Corners : p.Corners.AsEnumerable().Reverse().ToList()).ToList();
         // _unionEdges and _unionPolys stay null with fewer than two visible panels or when
         // outlines exist, and Background then draws each panel on its own.
         if (polys.Count < 2 || m.Outlines.Count > 0) return;

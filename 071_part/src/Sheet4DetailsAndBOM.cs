@@ -181,8 +181,8 @@ public static class Sheet4DetailsAndBOM
 
         // The plate drawing is clamped to 220–420, but the dimension and callout show the real
         // value. For example, TopPlateL = 500 draws 420 long but is labelled 500.
-        double topWidth = Math.Min(420.0, Math.Max(220.0, (double)mc.TopPlateL));
-        double thk = Math.Max(14.0, (double)mc.TopPlateT);
+        double topWidth = Math.Min(420.0, Math.Max(220.0, mc.TopPlateL));
+        double thk = Math.Max(14.0, mc.TopPlateT);
         dxf.AddRect("S-PLATE", ox + colW, by + beamD, topWidth, thk, 4.0, null);
         dxf.AddRect("S-PLATE", ox + colW, by - thk, topWidth + 30.0, thk, 4.0, null);
         dxf.AddSolidTriangle("S-WELD", ox + colW, by + beamD, ox + colW + 22.0, by + beamD + thk, ox + colW, by + beamD + thk);
@@ -202,7 +202,7 @@ public static class Sheet4DetailsAndBOM
             dxf.AddCircle("S-BOLT", ox + colW + 65.0, yy, 11.0, null);
         }
 
-        dxf.AddDimLinear(ox + colW, by + beamD + thk, ox + colW + topWidth, by + beamD + thk, 90.0, th * 0.8, Math.Round((double)mc.TopPlateL).ToString("0", CultureInfo.InvariantCulture));
+        dxf.AddDimLinear(ox + colW, by + beamD + thk, ox + colW + topWidth, by + beamD + thk, 90.0, th * 0.8, Math.Round(mc.TopPlateL).ToString("0", CultureInfo.InvariantCulture));
         dxf.AddLeader(ox + colW + topWidth * 0.6, by + beamD + thk, ox + colW + topWidth + 80.0, by + beamD + 220.0, ox + colW + topWidth + 220.0,
             "TOP PL " + Math.Round(mc.TopPlateW) + "x" + Math.Round(mc.TopPlateL) + "x" + Math.Round(mc.TopPlateT), th * 0.8);
         dxf.AddLeader(ox + colW + topWidth * 0.6, by - thk, ox + colW + topWidth + 80.0, by - 190.0, ox + colW + topWidth + 220.0,
@@ -233,8 +233,8 @@ public static class Sheet4DetailsAndBOM
 
         // The tab height is capped at beamD − 40 = 220 so it stays inside the beam depth. The
         // callout still prints the unclamped PlateH and PlateW.
-        double plateW = Math.Max(90.0, Math.Min(150.0, (double)sc.PlateW));
-        double plateH = Math.Max(140.0, Math.Min(beamD - 40.0, (double)sc.PlateH));
+        double plateW = Math.Max(90.0, Math.Min(150.0, sc.PlateW));
+        double plateH = Math.Max(140.0, Math.Min(beamD - 40.0, sc.PlateH));
         // Centres the tab in the beam depth. For example, plateH = 180 gives py = by + 40.
         double py = by + 0.5 * (beamD - plateH);
 

@@ -96,7 +96,7 @@ namespace ETABS.Controller
                 {
                     logger.LogInfo("📂 در حال باز کردن ETABS...");
                     ETABSv1.Helper helper = new ETABSv1.Helper();
-                    myEtabs = helper.CreateObject(ETABS.Core.Services.EtabsPath.Resolve()) as ETABSv1.cOAPI;
+                    myEtabs = helper.CreateObject(ETABS.Core.Services.EtabsPath.Resolve());
                     EtabsLaunch.Start(myEtabs);
                     mySapModel = myEtabs.SapModel;
                     logger.LogInfo("✅ ETABS باز شد");

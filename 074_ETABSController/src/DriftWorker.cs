@@ -56,7 +56,7 @@ namespace ETABS.Controller
                 }
                 
                 var _h = new Helper();
-                etabs = _h.CreateObject(ETABS.Core.Services.EtabsPath.Resolve()) as cOAPI;
+                etabs = _h.CreateObject(ETABS.Core.Services.EtabsPath.Resolve());
                 EtabsLaunch.Start(etabs);
                 sapModel = etabs.SapModel;
                 

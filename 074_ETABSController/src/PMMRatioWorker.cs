@@ -105,7 +105,7 @@ namespace ETABS.Controller
                 ReportProgressOnly(progress, 10, "در حال باز کردن ETABS...", "Processing");
 
                 var helper = new Helper();
-                myAPIHelper = (cOAPI)helper.CreateObject(ETABS.Core.Services.EtabsPath.Resolve());
+                myAPIHelper = helper.CreateObject(ETABS.Core.Services.EtabsPath.Resolve());
 
                 UpdateJobStatus(jobId, "Processing", 15, "در حال بارگذاری فایل...");
                 EtabsLaunch.Start(myAPIHelper);

@@ -35,8 +35,7 @@ namespace ETABSv1
                 || (!t.Has(r, "Unique Name", "UniqueName") && string.Equals(t.Get(r, "Frame", "Label"), f.Label, StringComparison.OrdinalIgnoreCase)
                     && string.Equals(t.Get(r, "Story"), f.Story, StringComparison.OrdinalIgnoreCase)));
             var rows = Selected(t).Where(r => of(r) != null).ToList();
-            int n = rows.Count;
-            NumberResults = n;
+            NumberResults = rows.Count;
             Obj = rows.Select(r => of(r).Name).ToArray();
             Elm = rows.Select(r => { string e = t.Get(r, "Element"); return e == "" ? of(r).Name : e; }).ToArray();
             ObjSta = rows.Select(r => M.Out(t.Num(r, "Station"), 1)).ToArray();

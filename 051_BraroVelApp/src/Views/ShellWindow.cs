@@ -59,7 +59,7 @@ namespace BraroVel.App.Views
             _body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             // The stepper column narrows below 1000 px so project names stay readable
             // on small screens instead of wrapping word by word.
-            var sideColumn = (ColumnDefinition)_body.ColumnDefinitions[0];
+            var sideColumn = _body.ColumnDefinitions[0];
             SizeChanged += (_, __) => sideColumn.Width = new GridLength(ActualWidth < 1000 ? 180 : 230);
 
             _side.Background = Theme.B(Theme.Side);
@@ -707,8 +707,7 @@ namespace BraroVel.App.Views
                 row.Child = dock;
                 // A finished stage can be opened again. The current one and
                 // anything not reached are not links.
-                int gotoIndex = i;
-                var nav = SideNavAction(gotoIndex, done, now);
+                var nav = SideNavAction(i, done, now);
                 if (nav != null)
                 {
                     row.Cursor = Cursors.Hand;
