@@ -68,19 +68,19 @@ public static class LoadCaseSelection
     // نمایشِ همهٔ مودها و همهٔ مودهای کمانشی در جدول‌ها، اگر از پیش روشن نباشند.
     private static void AllModes(ETABSv1.cSapModel sap)
     {
-        bool disp = false, rep = false, new2 = false;
-        double f1 = 0, f2 = 0, f3 = 0;
-        int stepType = 0, stepNum = 0, numberModes = 0, modalHist = 0, modalNonlin = 0;
-        int mphA = 0, mphD = 0, mphV = 0, mphP = 0;
-        if (sap.DatabaseTables.GetOutputOptionsForDisplay(ref disp, ref f1, ref f2, ref f3,
-                ref rep, ref stepType, ref stepNum, ref new2, ref numberModes,
-                ref modalHist, ref modalNonlin, ref mphA, ref mphD, ref mphV, ref mphP) != 0)
+        bool userBaseReaction = false, allModes = false, allBucklingModes = false;
+        double baseX = 0, baseY = 0, baseZ = 0;
+        int startMode = 0, endMode = 0, startBucklingMode = 0, endBucklingMode = 0, multistepStatic = 0;
+        int nonlinearStatic = 0, modalHistory = 0, directHistory = 0, combo = 0;
+        if (sap.DatabaseTables.GetOutputOptionsForDisplay(ref userBaseReaction, ref baseX, ref baseY, ref baseZ,
+                ref allModes, ref startMode, ref endMode, ref allBucklingModes, ref startBucklingMode,
+                ref endBucklingMode, ref multistepStatic, ref nonlinearStatic, ref modalHistory, ref directHistory, ref combo) != 0)
             return;
-        if (rep && new2) return;                 // همه از پیش روشن‌اند ← دست نزن
+        if (allModes && allBucklingModes) return;                 // همه از پیش روشن‌اند ← دست نزن
         // Only the two flags checked above are set to true. Every other option is written back as
         // it was read.
-        sap.DatabaseTables.SetOutputOptionsForDisplay(disp, f1, f2, f3,
-            true, stepType, stepNum, true, numberModes,
-            modalHist, modalNonlin, mphA, mphD, mphV, mphP);
+        sap.DatabaseTables.SetOutputOptionsForDisplay(userBaseReaction, baseX, baseY, baseZ,
+            true, startMode, endMode, true, startBucklingMode,
+            endBucklingMode, multistepStatic, nonlinearStatic, modalHistory, directHistory, combo);
     }
 }

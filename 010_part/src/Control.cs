@@ -154,7 +154,7 @@ public class Control : IControl
         // letter plus the line coordinate to 0.01 m, a link's Key, or "P" plus the support Id.
         // Entries are never removed, so a widened member stays at least that wide.
         var userPads = new Dictionary<string, double>();
-        bool power = false;
+        bool forceMat = false;
         double bump = 0;
         FdLayoutResult lay = null;
         FdSafeResult sRes = null;
@@ -200,7 +200,7 @@ public class Control : IControl
                     }
                 }
             }
-            if (seedPlatform == "mat") power = true;
+            if (seedPlatform == "mat") forceMat = true;
             if (seedHm >= 0.30)
             {
                 // The delta thickness is the floor for lay.H. In dominance mode it is also kept no
@@ -214,7 +214,7 @@ public class Control : IControl
                 // The layout is rebuilt from the original h every iteration, not from lay.H.
                 // Thickness growth carries across iterations only through bump, and width growth
                 // only through userPads.
-                lay = FdLayout.Make(d, qa, h, ov, pSvc, pU, power, userPads);
+                lay = FdLayout.Make(d, qa, h, ov, pSvc, pU, forceMat, userPads);
                 // An auto-thickness mat is at least 0.50 m.
                 if (lay.Mat && thickModeCs == "auto") lay.H = Math.Max(lay.H, Math.Max(0.50, h));
                 // ضخامتِ شروع از نتیجهٔ دلتا کفِ ضخامت است
@@ -258,7 +258,7 @@ public class Control : IControl
                 if (soilBad && lay.Mat) fix.Add("گسترده — فشار هنوز بیش از مجاز");
                 // Trial layout with the widened members and mat mode off. If widening alone
                 // already turns it into a mat, the next iteration is built as a mat.
-                if (!lay.Mat && fix.Count > 0 && FdLayout.Make(d, qa, h, ov, pSvc, pU, false, userPads).Mat) { power = true; fix.Add("تبدیل به گسترده"); }
+                if (!lay.Mat && fix.Count > 0 && FdLayout.Make(d, qa, h, ov, pSvc, pU, false, userPads).Mat) { forceMat = true; fix.Add("تبدیل به گسترده"); }
                 // e1 is the worst punching ratio after remedies. e2 is the same with plain
                 // concrete only.
                 double e1 = punch.Count > 0 ? punch.Max(p => p.Final) : 0, e2 = punch.Count > 0 ? punch.Max(p => p.Ratio) : 0;

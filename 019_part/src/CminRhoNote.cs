@@ -161,10 +161,10 @@ public static class CminRhoNote
         // submitted; the returned text is not used.
         sap.DatabaseTables.GetTableForEditingCSVString("Load Pattern Definitions - Auto Seismic - User Coefficient", "", ref tv, ref tcsv, ",");
         string rcsv = cs.ToString();
-        int fWarn = 0, fErr = 0, ng = 0, nf = 0; string msg = "";
+        int fatal = 0, err = 0, warn = 0, info = 0; string msg = "";
         if (sap.DatabaseTables.SetTableForEditingCSVString("Load Pattern Definitions - Auto Seismic - User Coefficient", ref tv, ref rcsv, ",") != 0
-            || sap.DatabaseTables.ApplyEditedTables(true, ref fWarn, ref fErr, ref ng, ref nf, ref msg) != 0
-            || fWarn + fErr > 0)
+            || sap.DatabaseTables.ApplyEditedTables(true, ref fatal, ref err, ref warn, ref info, ref msg) != 0
+            || fatal + err > 0)
         {
             log.Add("⚠ تبصرهٔ ρ: C ِ تازه در مدل ننشست (" + (msg ?? "").Trim() + ") — C ِ قبلی ماند (جهتِ اطمینان).");
             return log;

@@ -205,11 +205,11 @@ public static class StiffnessModifiers
     private static List<string> Names(Context ctx, cSapModel sap, string table)
     {
         var names = new List<string>();
-        int fieldsKeysIncluded = 0, nRec = 0;
+        int tableVersion = 0, nRec = 0;
         string[] fields = null; string[] data = null;
         // Data is a flat row-major array in which row i starts at i × fields.Length. The first
         // field of each row is taken as the object name.
-        int ret = sap.DatabaseTables.GetTableForEditingArray(table, "", ref fieldsKeysIncluded, ref fields, ref nRec, ref data);
+        int ret = sap.DatabaseTables.GetTableForEditingArray(table, "", ref tableVersion, ref fields, ref nRec, ref data);
         if (ret != 0 || fields == null || data == null)
         { ctx.Log("خطا در خواندن " + table + " - کد: " + ret); return names; }
         for (int i = 0; i < nRec; i++)

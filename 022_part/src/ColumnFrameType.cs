@@ -30,11 +30,11 @@ public static class ColumnFrameType
 
             // استخراج Frame Assignments به CSV
             string csvFilePath = state.FilePath("FrameAssignments_" + BorosheCheshmeState.TimeStamp() + ".csv");
-            string[] tableVersion = null;
+            string[] fieldKeys = null;
             int ret = 0;
-            int fieldsKeysIncluded = 0;
+            int tableVersion = 0;
             // The separator must stay "," because the file is later split on plain commas.
-            ret = sap.DatabaseTables.GetTableForDisplayCSVFile(FrameAssignmentsTable, ref tableVersion, "", ref fieldsKeysIncluded, csvFilePath, ",");
+            ret = sap.DatabaseTables.GetTableForDisplayCSVFile(FrameAssignmentsTable, ref fieldKeys, "", ref tableVersion, csvFilePath, ",");
 
             if (ret != 0)
                 throw new Exception("خطا در استخراج Frame Assignments - کد: " + ret);

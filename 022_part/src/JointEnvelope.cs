@@ -29,11 +29,11 @@ public static class JointEnvelope
         {
             ctx.Log("استخراج نتایج Concrete Joint Envelope...");
 
-            string[] tableVersion = null;
-            int fileFormat = 0;
+            string[] fieldKeys = null;
+            int tableVersion = 0;
             // Only a return of 0 counts as success. Any other code is turned into an exception
             // below.
-            int result = sap.DatabaseTables.GetTableForDisplayCSVFile(TableName, ref tableVersion, "", ref fileFormat, csvFilePath, ",");
+            int result = sap.DatabaseTables.GetTableForDisplayCSVFile(TableName, ref fieldKeys, "", ref tableVersion, csvFilePath, ",");
 
             if (result == 0)
             {

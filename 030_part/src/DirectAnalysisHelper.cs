@@ -359,16 +359,16 @@ public static class DirectAnalysisHelper
             ret = sap.DatabaseTables.SetTableForEditingCSVString(PDeltaTableName, ref tVer, ref newCsv, ",");
             if (ret == 0)
             {
-                int fated = 0, logged = 0, skippedLocked = 0, skippedUnchanged = 0; string errors = "";
-                // Changes are reported only when the call returns 0 and both fated and logged are
+                int numFatalErrors = 0, numErrorMsgs = 0, numWarnMsgs = 0, numInfoMsgs = 0; string importLog = "";
+                // Changes are reported only when the call returns 0 and both numFatalErrors and numErrorMsgs are
                 // zero. Otherwise a warning is added and the change list is discarded.
-                if (sap.DatabaseTables.ApplyEditedTables(true, ref fated, ref logged, ref skippedLocked, ref skippedUnchanged, ref errors) == 0 && fated == 0 && logged == 0)
+                if (sap.DatabaseTables.ApplyEditedTables(true, ref numFatalErrors, ref numErrorMsgs, ref numWarnMsgs, ref numInfoMsgs, ref importLog) == 0 && numFatalErrors == 0 && numErrorMsgs == 0)
                 {
                     outcome.ModifiedModel = true;
                     outcome.Changes.AddRange(changes);
                     foreach (var c in changes) ctx.Log("   • " + c);
                 }
-                else outcome.Warnings.Add("اعمال جدول P-Δ با خطا مواجه شد: " + (errors ?? "").Trim());
+                else outcome.Warnings.Add("اعمال جدول P-Δ با خطا مواجه شد: " + (importLog ?? "").Trim());
             }
         }
         catch (Exception ex) { outcome.Warnings.Add("خطا در تنظیم P-Δ: " + ex.Message); }
@@ -473,10 +473,10 @@ public static class DirectAnalysisHelper
 
             if (sap.DatabaseTables.SetTableForEditingCSVString(tName, ref tVer, ref newCsv, ",") == 0)
             {
-                int fated = 0, logged = 0, skippedLocked = 0, skippedUnchanged = 0; string errors = "";
+                int numFatalErrors = 0, numErrorMsgs = 0, numWarnMsgs = 0, numInfoMsgs = 0; string importLog = "";
                 // A failed apply is reported in Warnings.
-                if (sap.DatabaseTables.ApplyEditedTables(true, ref fated, ref logged, ref skippedLocked, ref skippedUnchanged, ref errors) != 0 || fated != 0 || logged != 0)
-                    outcome.Warnings.Add("اعمال جدول بار فرضی " + patternName + " با خطا مواجه شد: " + (errors ?? "").Trim());
+                if (sap.DatabaseTables.ApplyEditedTables(true, ref numFatalErrors, ref numErrorMsgs, ref numWarnMsgs, ref numInfoMsgs, ref importLog) != 0 || numFatalErrors != 0 || numErrorMsgs != 0)
+                    outcome.Warnings.Add("اعمال جدول بار فرضی " + patternName + " با خطا مواجه شد: " + (importLog ?? "").Trim());
             }
             else outcome.Warnings.Add("تنظیم جدول بار فرضی " + patternName + " ناموفق بود.");
         }

@@ -196,11 +196,11 @@ public static class DynamicDriftAnalysis
             }
              
             // در ویرایش ۴ ضریب c (بند ۳-۴-۱-۴) در نسبت برش‌ها ضرب می‌شود
-            double enei = ctx.Is2800Edition4 ? state.ScaleCoefficient : 1;
+            double c = ctx.Is2800Edition4 ? state.ScaleCoefficient : 1;
             // For example, c = 0.85, static 1200 and dynamic 900 give 0.85 × 1200 / 900 = 1.133. A
             // zero dynamic shear gives 1. For edition 5, c is 1.
-            scaleFactorX = (dynamicVx != 0) ? (enei * staticVx / dynamicVx) : 1;
-            scaleFactorY = (dynamicVy != 0) ? (enei * staticVy / dynamicVy) : 1;
+            scaleFactorX = (dynamicVx != 0) ? (c * staticVx / dynamicVx) : 1;
+            scaleFactorY = (dynamicVy != 0) ? (c * staticVy / dynamicVy) : 1;
              
             // فکتور مقیاس کمتر از ۱ قرار داده نمی‌شود
             if (scaleFactorX < 1) scaleFactorX = 1;

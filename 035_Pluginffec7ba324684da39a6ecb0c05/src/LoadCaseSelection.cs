@@ -82,15 +82,15 @@ public static class LoadCaseSelection
     static void AllModes(cSapModel sap)
     {
         // خواندن-اصلاح-بازنویسیِ گزینه‌های نمایشِ خروجی؛ دو گزینهٔ خاموش روشن می‌شوند
-        bool ignored = false, ua = false, ur = false;
-        double a = 0, b = 0, c = 0;
-        int t1 = 0, t2 = 0, t3 = 0, t4P = 0, t4T = 0, fm = 0, ac = 0, o1 = 0, o2 = 0;
+        bool userBaseReaction = false, allModes = false, allBucklingModes = false;
+        double baseX = 0, baseY = 0, baseZ = 0;
+        int startMode = 0, endMode = 0, startBucklingMode = 0, endBucklingMode = 0, multistepStatic = 0, nonlinearStatic = 0, modalHistory = 0, directHistory = 0, combo = 0;
         if (sap.DatabaseTables.GetOutputOptionsForDisplay(
-                ref ignored, ref a, ref b, ref c, ref ua,
-                ref t1, ref t2, ref ur, ref t3, ref t4P, ref t4T,
-                ref fm, ref ac, ref o1, ref o2) != 0) return;
-        if (ua && ur) return;
-        sap.DatabaseTables.SetOutputOptionsForDisplay(ignored, a, b, c, true,
-            t1, t2, true, t3, t4P, t4T, fm, ac, o1, o2);
+                ref userBaseReaction, ref baseX, ref baseY, ref baseZ, ref allModes,
+                ref startMode, ref endMode, ref allBucklingModes, ref startBucklingMode, ref endBucklingMode, ref multistepStatic,
+                ref nonlinearStatic, ref modalHistory, ref directHistory, ref combo) != 0) return;
+        if (allModes && allBucklingModes) return;
+        sap.DatabaseTables.SetOutputOptionsForDisplay(userBaseReaction, baseX, baseY, baseZ, true,
+            startMode, endMode, true, startBucklingMode, endBucklingMode, multistepStatic, nonlinearStatic, modalHistory, directHistory, combo);
     }
 }

@@ -53,7 +53,7 @@ public class RebarLayoutControl : IControl {
             new string[] { "ستون", "طبقه", "مقطعِ قبل", "As ایتبس (mm²)", "As مبنا (mm²)", "مقطعِ بعد", "As (mm²)", "علت" });
         List<string> failed = new List<string>();
         // ستون‌هایی که این کنترل چیدمانشان را عوض کرده؛ فقط این‌ها دوباره با PMM ِ ایتبس وارسی می‌شوند
-        HashSet<string> debted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        HashSet<string> relaid = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int converted = 0, hierarchy = 0, grown = 0, verified = 0, analysesRun = 0;
         bool stable = false;
 
@@ -175,7 +175,7 @@ public class RebarLayoutControl : IControl {
                             }
                         } else {
                             double ratio = demand == null ? double.NaN : demand.EtabsRatio;
-                            if (debted.Contains(col.Name) && demand != null &&
+                            if (relaid.Contains(col.Name) && demand != null &&
                                 (demand.Failed && !demand.ShearError || !double.IsNaN(ratio) && ratio > ratioLimit + 1e-6)) {
                                 // وارسیِ PMM روی چیدمانِ واقعی: فولادِ بیشتر، وگرنه یک پله ابعاد
                                 double needAs = cur.As + 1.0;
@@ -231,7 +231,7 @@ public class RebarLayoutControl : IControl {
                             else grown++;
                             changed++;
                             // Columns marked here get the PMM check in later passes.
-                            debted.Add(col.Name);
+                            relaid.Add(col.Name);
                             table.AddRow(new object[] { col.Label, col.Story, cur.Name, fAs, fNeed, picked.Name,
                                 picked.Designed ? "—" : picked.As.ToString("0"), reason + (it > 1 ? " (دورِ " + it + ")" : "") });
                             detail.AppendLine(label + ": " + cur.Name + " → " + picked.Name + " (" + reason + ")");
