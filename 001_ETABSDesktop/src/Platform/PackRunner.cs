@@ -1243,8 +1243,11 @@ namespace ETABS.Desktop.Platform
                     Ran = PluginRunner.IsSuccess(pr), Passed = pr != null && pr.Passed,
                     Summary = pr == null ? "" : pr.Summary, Result = pr,
                 };
-                outcome.Steps.Add(ran2);
-                last[manifest.Id + "#final"] = ran2;
+                lock (outcome)
+                {
+                    outcome.Steps.Add(ran2);
+                    last[manifest.Id + "#final"] = ran2;
+                }
                 if (ran2.Ran) Harvest(bag, pr, onLog);
                 current = UpgradedByFinal(pr, current, log);
                 var fcosted = AnalysesOf(pr);
