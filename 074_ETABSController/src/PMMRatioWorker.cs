@@ -1062,15 +1062,17 @@ namespace ETABS.Controller
                 else
                 {
                     DebugPrint("خطا در استخراج نتایج طراحی ستون‌ها");
+                    throw new Exception($"خطا در استخراج نتایج طراحی ستون‌ها - کد: {ret}");
                 }
             }
             catch (Exception ex)
             {
                 DebugPrint($"خطا در استخراج نتایج ستون‌ها: {ex.Message}");
+                throw new Exception($"خطا در استخراج نتایج ستون‌ها: {ex.Message}");
             }
 
-            // An empty list is what the caller reads as "every column passes", so a failed table
-            // export or CSV read ends the optimization loop.
+            // An empty list is what the caller reads as "every column passes"; a failed table
+            // export or CSV read throws instead, and the job fails.
             return problematicColumns;
         }
 
@@ -1376,8 +1378,9 @@ namespace ETABS.Controller
                             if (ratio > _pmmRatioLimit)
                             {
                                 // The table has one row per column per station or combination, so
-                                // the same unique name can be added more than once.
-                                problematicColumns.Add(uniqueName);
+                                // each unique name is added once.
+                                if (!problematicColumns.Contains(uniqueName))
+                                    problematicColumns.Add(uniqueName);
                                 analysisLog.AppendLine($"🚨 مشکل دار: {uniqueName} - Ratio: {ratio} (حد مجاز: {_pmmRatioLimit})");
                             }
                         }
@@ -1847,9 +1850,8 @@ namespace ETABS.Controller
             try
             {
                 string lowerSection = lowerColumn.Section;
-                // The candidate is chosen by area and rebar against the upper section, not by
-                // width and depth separately. A lower column can therefore pass here and still be
-                // narrower than the column above.
+                // The candidate must be at least as wide and deep as the upper section (within
+                // 0.05 cm) and match its rebar.
                 string appropriateSection = FindAppropriateSectionForLowerColumn(lowerSection, targetSectionData, availableSections, lowerColumn.Name);
 
                 if (string.IsNullOrEmpty(appropriateSection) || appropriateSection == lowerSection)
@@ -2033,9 +2035,10 @@ namespace ETABS.Controller
         }
 
         /// <summary>
-        /// Returns the first section, in ascending order and within the cap, whose area, bar size
-        /// and bar count are all at least the target's. It returns currentSection when none
-        /// qualifies or the current section is unknown, and callers treat that as "cannot upgrade".
+        /// Returns the first section, in ascending order and within the cap, whose area, width,
+        /// depth (within 0.05 cm), bar size and bar count are all at least the target's. It returns
+        /// currentSection when none qualifies or the current section is unknown, and callers treat
+        /// that as "cannot upgrade".
         /// </summary>
         private static string FindAppropriateSectionForLowerColumn(string currentSection, ColumnSectionData targetSectionData, List<ColumnSectionData> availableSections, string columnUniqueNameForCap)
         {
@@ -2052,6 +2055,7 @@ namespace ETABS.Controller
                 if (IsBeamSection(candidate.Name)) { DebugPrint($"⚠️ سکشن تیر نادیده گرفته شد در FindAppropriateSectionForLowerColumn: {candidate.Name}"); continue; }
                 if (!WithinColumnCap(columnUniqueNameForCap, candidate.Width, candidate.Depth)) continue; // سقف ابعادی
                 if (candidate.Width * candidate.Depth >= targetArea &&
+                    candidate.Width >= targetSectionData.Width - 0.05 && candidate.Depth >= targetSectionData.Depth - 0.05 &&
                     candidate.RebarSize >= targetSectionData.RebarSize &&
                     candidate.RebarCount >= targetSectionData.RebarCount)
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using ETABS.Controller;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -51,6 +52,80 @@ namespace Controller.Tests
             var result = JObject.Parse(row.Result);
             Assert.Equal(2, (int)result["totalProblematicColumns"]);
             Assert.Equal(3, (int)result["totalUpgradedColumns"]);
+        }
+
+        [Fact]
+        public void PMMRatio_job_fails_when_the_design_summary_cannot_be_exported()
+        {
+            string json = "{\"PMMRatioLimit\":1.0,\"MaxIterations\":1,\"ColumnDimensionCaps\":\"\"}";
+            string id = JobHost.Insert(json);
+            string model = PmmModel(o => ((JObject)o["Results"]).Remove("Concrete Column Design Summary - ACI 318-14"));
+
+            PMMRatioWorker.ProcessPMMRatioStatic(id, model, json, Path.GetDirectoryName(model), null);
+
+            Assert.Equal("Failed", JobHost.Row(id).Status);
+        }
+
+        [Fact]
+        public void PMMRatio_job_takes_a_column_failing_at_two_stations_once_and_one_section_up()
+        {
+            // Frame 3 fails at stations 0 and 3: still 2 problem columns, and frame 3 steps C4040 → C5050, not on to C6060.
+            string json = "{\"PMMRatioLimit\":1.0,\"MaxIterations\":1,\"ColumnDimensionCaps\":\"\"}";
+            string id = JobHost.Insert(json);
+            string model = PmmModel(o =>
+            {
+                Rows(o["Results"], "Concrete Column Design Summary - ACI 318-14").Add(new JArray("Story1", "C2", "3", "C4040", "3", "1.1"));
+                Rows(o["Tables"], "Frame Section Property Definitions - Concrete Rectangular").Add(new JArray("C6060", "C25", "0.6", "0.6"));
+            });
+
+            PMMRatioWorker.ProcessPMMRatioStatic(id, model, json, Path.GetDirectoryName(model), null);
+
+            var row = JobHost.Row(id);
+            Assert.Equal("Completed", row.Status);
+            Assert.Equal(2, (int)JObject.Parse(row.Result)["totalProblematicColumns"]);
+            Assert.Equal("C5050", SavedSection(model, id, "3"));
+        }
+
+        [Fact]
+        public void PMMRatio_job_keeps_the_lower_column_as_wide_as_the_upper_one()
+        {
+            // Frame 1's cap (depth 30 cm) skips C3060 and takes C6030 (60 wide); frame 2 below it needs width 60 and depth 30:
+            // C3060 has the same area but is 30 wide, so frame 2 goes to C6030.
+            string json = "{\"PMMRatioLimit\":1.0,\"MaxIterations\":1,\"ColumnDimensionCaps\":\"1: 100x30\"}";
+            string id = JobHost.Insert(json);
+            string model = PmmModel(o =>
+            {
+                var sections = Rows(o["Tables"], "Frame Section Property Definitions - Concrete Rectangular");
+                sections.Add(new JArray("C3060", "C25", "0.6", "0.3"));
+                sections.Add(new JArray("C6030", "C25", "0.3", "0.6"));
+            });
+
+            PMMRatioWorker.ProcessPMMRatioStatic(id, model, json, Path.GetDirectoryName(model), null);
+
+            Assert.Equal("Completed", JobHost.Row(id).Status);
+            Assert.Equal("C6030", SavedSection(model, id, "1"));
+            Assert.Equal("C6030", SavedSection(model, id, "2"));
+        }
+
+        static string PmmModel(Action<JObject> edit)
+        {
+            string model = JobHost.CopyModel("pmm.EDB");
+            var o = JObject.Parse(File.ReadAllText(model));
+            edit(o);
+            File.WriteAllText(model, o.ToString());
+            return model;
+        }
+
+        static JArray Rows(JToken tables, string name)
+        {
+            return (JArray)tables[name]["Rows"];
+        }
+
+        /// <summary>The section of a frame in the model the job saved into its folder.</summary>
+        static string SavedSection(string model, string jobId, string frame)
+        {
+            var saved = JObject.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(model), jobId, Path.GetFileName(model))));
+            return (string)Rows(saved["Tables"], "Frame Assignments - Section Properties").First(r => (string)r[0] == frame)[1];
         }
     }
 }
