@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 namespace Etabs.PluginHost
@@ -47,6 +48,9 @@ namespace Etabs.PluginHost
         {
             { "File.Delete",           "پاک کردن فایل کاربر" },
             { "Directory.Delete",      "پاک کردن پوشهٔ کاربر" },
+            { "FileInfo.Delete",       "پاک کردن فایل کاربر" },
+            { "DirectoryInfo.Delete",  "پاک کردن پوشهٔ کاربر" },
+            { "FileSystemInfo.Delete", "پاک کردن فایل یا پوشهٔ کاربر" },
             { "Environment.Exit",      "بستن ناگهانی برنامه" },
             { "Environment.FailFast",  "بستن ناگهانی برنامه" },
             { "Assembly.Load",         "بارگذاری کد از جای دیگر" },
@@ -68,6 +72,8 @@ namespace Etabs.PluginHost
         public static List<CompileError> Check(IEnumerable<SyntaxTree> trees)
         {
             var problems = new List<CompileError>();
+            // نوعِ نمونه‌ها (مثل FileInfo) از mscorlib شناخته می‌شود.
+            var types = CSharpCompilation.Create(null, trees, new[] { MetadataReference.CreateFromFile(typeof(object).Assembly.Location) });
             foreach (SyntaxTree tree in trees)
             {
                 SyntaxNode root = tree.GetRoot();
@@ -75,7 +81,7 @@ namespace Etabs.PluginHost
                 CheckUsings(root, file, problems);
                 CheckUnsafeAndExtern(root, file, problems);
                 CheckIdentifiers(root, file, problems);
-                CheckMemberCalls(root, file, problems);
+                CheckMemberCalls(root, types.GetSemanticModel(tree), file, problems);
             }
             return problems;
         }
@@ -145,7 +151,7 @@ namespace Etabs.PluginHost
         }
 
         /// <summary>فراخوانی‌هایی مثل File.Delete، زیرا خودِ File و Directory مجازند.</summary>
-        static void CheckMemberCalls(SyntaxNode root, string file, List<CompileError> problems)
+        static void CheckMemberCalls(SyntaxNode root, SemanticModel model, string file, List<CompileError> problems)
         {
             foreach (var node in root.DescendantNodes().OfType<MemberAccessExpressionSyntax>())
             {
@@ -154,6 +160,9 @@ namespace Etabs.PluginHost
 
                 int dot = target.LastIndexOf('.');
                 if (dot >= 0 && dot + 1 < target.Length) target = target.Substring(dot + 1);
+                // نمونه‌ای مثل new FileInfo(path) نامِ کلاسش را در متن ندارد؛ نوعِ System.IO آن جایش می‌نشیند.
+                ITypeSymbol type = model.GetTypeInfo(node.Expression).Type;
+                if (type != null && type.ContainingNamespace?.ToDisplayString() == "System.IO") target = type.Name;
 
                 string call = target + "." + action;
                 string why;

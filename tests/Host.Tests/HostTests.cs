@@ -85,11 +85,14 @@ namespace Host.Tests
             Assert.Equal(4, (int)err["Line"]);
         }
 
-        [Fact]
-        public void CodeGuardRefusesABannedCall()
+        // guarded-info deletes through a FileInfo instance, whose text never names File.
+        [Theory]
+        [InlineData("guarded")]
+        [InlineData("guarded-info")]
+        public void CodeGuardRefusesABannedCall(string folder)
         {
             string model = HostRun.Model("014/model.EDB");
-            var run = HostRun.Start(HostRun.Data("guarded"), model);
+            var run = HostRun.Start(HostRun.Data(folder), model);
             Assert.Equal("compile", (string)run.Result["stage"]);
             Assert.Equal("SEC", (string)run.Result["errors"].Single()["Code"]);
             Assert.True(File.Exists(model));

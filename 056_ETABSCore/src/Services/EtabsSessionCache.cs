@@ -98,12 +98,11 @@ namespace ETABS.Core.Services
                 }
             }
 
-            // بارگذاری مدل یا استفادهٔ مجدد از نشست موجود
-            GetGeometry(edbFilePath, progress);
-
             lock (_lock)
             {
-                // This reads from whichever session is current once the lock is taken again.
+                // بارگذاری مدل یا استفادهٔ مجدد از نشست موجود
+                GetGeometry(edbFilePath, progress);
+                // The lock is held from loading to reading, so this reads the session just loaded.
                 return _session.ReadLoadCases();
             }
         }
