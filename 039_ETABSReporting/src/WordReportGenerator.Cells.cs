@@ -16,14 +16,14 @@ namespace ETABS.Reporting
             // a fixed dark fill.
             cell.AppendChild(new WP.TableCellProperties(
                 new WP.TableCellWidth { Width = width.ToString(), Type = WP.TableWidthUnitValues.Dxa },
-                new WP.TableCellVerticalAlignment { Val = WP.TableVerticalAlignmentValues.Center },
                 new WP.Shading { Val = WP.ShadingPatternValues.Clear, Fill = "1F4E79" },
                 new WP.TableCellMargin(
                     new WP.TopMargin    { Width = "40", Type = WP.TableWidthUnitValues.Dxa },
-                    new WP.BottomMargin { Width = "40", Type = WP.TableWidthUnitValues.Dxa },
                     new WP.LeftMargin   { Width = "40", Type = WP.TableWidthUnitValues.Dxa },
+                    new WP.BottomMargin { Width = "40", Type = WP.TableWidthUnitValues.Dxa },
                     new WP.RightMargin  { Width = "40", Type = WP.TableWidthUnitValues.Dxa }
-                )
+                ),
+                new WP.TableCellVerticalAlignment { Val = WP.TableVerticalAlignmentValues.Center }
             ));
             // Header text is always white, bold and centered, whatever the column.
             var para = BuildPara(text, 16, true, false, "FFFFFF", WP.JustificationValues.Center);
@@ -66,14 +66,14 @@ namespace ETABS.Reporting
             // rows sit tighter.
             tc.AppendChild(new WP.TableCellProperties(
                 new WP.TableCellWidth { Width = width.ToString(), Type = WP.TableWidthUnitValues.Dxa },
-                new WP.TableCellVerticalAlignment { Val = WP.TableVerticalAlignmentValues.Center },
                 new WP.Shading { Val = WP.ShadingPatternValues.Clear, Fill = fillColor },
                 new WP.TableCellMargin(
                     new WP.TopMargin    { Width = "30", Type = WP.TableWidthUnitValues.Dxa },
-                    new WP.BottomMargin { Width = "30", Type = WP.TableWidthUnitValues.Dxa },
                     new WP.LeftMargin   { Width = "40", Type = WP.TableWidthUnitValues.Dxa },
+                    new WP.BottomMargin { Width = "30", Type = WP.TableWidthUnitValues.Dxa },
                     new WP.RightMargin  { Width = "40", Type = WP.TableWidthUnitValues.Dxa }
-                )
+                ),
+                new WP.TableCellVerticalAlignment { Val = WP.TableVerticalAlignmentValues.Center }
             ));
 
             // A null Text is passed on as an empty string. fontColor stays null for cells with no
@@ -116,15 +116,15 @@ namespace ETABS.Reporting
             // in eighths of a point, so 4 gives a half-point line and 24 gives the 3-point thick
             // right edge. BiDiVisual lays the table out right to left.
             tbl.AppendChild(new WP.TableProperties(
-                new WP.TableWidth { Width = "9000", Type = WP.TableWidthUnitValues.Dxa },
                 new WP.BiDiVisual(),
+                new WP.TableWidth { Width = "9000", Type = WP.TableWidthUnitValues.Dxa },
+                new WP.TableJustification { Val = WP.TableRowAlignmentValues.Center },
                 new WP.TableBorders(
                     new WP.TopBorder    { Val = WP.BorderValues.Single, Size = 4, Color = textColor },
-                    new WP.BottomBorder { Val = WP.BorderValues.Single, Size = 4, Color = textColor },
                     new WP.LeftBorder   { Val = WP.BorderValues.Single, Size = 4, Color = textColor },
+                    new WP.BottomBorder { Val = WP.BorderValues.Single, Size = 4, Color = textColor },
                     new WP.RightBorder  { Val = WP.BorderValues.Single, Size = 24, Color = textColor }
-                ),
-                new WP.TableJustification { Val = WP.TableRowAlignmentValues.Center }
+                )
             ));
             // The one grid column matches the 9000 table and cell width, so the note box is a
             // single full-width cell.
@@ -138,8 +138,8 @@ namespace ETABS.Reporting
                 new WP.Shading { Val = WP.ShadingPatternValues.Clear, Fill = borderColor },
                 new WP.TableCellMargin(
                     new WP.TopMargin    { Width = "120", Type = WP.TableWidthUnitValues.Dxa },
-                    new WP.BottomMargin { Width = "120", Type = WP.TableWidthUnitValues.Dxa },
                     new WP.LeftMargin   { Width = "200", Type = WP.TableWidthUnitValues.Dxa },
+                    new WP.BottomMargin { Width = "120", Type = WP.TableWidthUnitValues.Dxa },
                     new WP.RightMargin  { Width = "200", Type = WP.TableWidthUnitValues.Dxa }
                 )
             ));

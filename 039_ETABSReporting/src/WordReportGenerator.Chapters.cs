@@ -117,14 +117,14 @@ namespace ETABS.Reporting
             // Widths are in twentieths of a point, so 9000 dxa is 6.25 inches. Border sizes are in
             // eighths of a point, so the right edge is 3 pt against 0.5 pt on the other sides.
             table.AppendChild(new TableProperties(
-                new TableWidth { Width = "9000", Type = TableWidthUnitValues.Dxa },
                 new BiDiVisual(),
+                new TableWidth { Width = "9000", Type = TableWidthUnitValues.Dxa },
+                new TableJustification { Val = TableRowAlignmentValues.Right },
                 new TableBorders(
                     new TopBorder    { Val = BorderValues.Single, Size = 4, Color = fg2 },
-                    new BottomBorder { Val = BorderValues.Single, Size = 4, Color = fg2 },
                     new LeftBorder   { Val = BorderValues.Single, Size = 4, Color = fg2 },
-                    new RightBorder  { Val = BorderValues.Single, Size = 24, Color = fg2 }),
-                new TableJustification { Val = TableRowAlignmentValues.Right }));
+                    new BottomBorder { Val = BorderValues.Single, Size = 4, Color = fg2 },
+                    new RightBorder  { Val = BorderValues.Single, Size = 24, Color = fg2 })));
             // The grid column matches the 9000 table and cell widths, so all three must change
             // together.
             table.AppendChild(new TableGrid(new GridColumn { Width = "9000" }));
@@ -135,8 +135,8 @@ namespace ETABS.Reporting
                 new Shading { Val = ShadingPatternValues.Clear, Fill = fill2 },
                 new TableCellMargin(
                     new TopMargin    { Width = "100", Type = TableWidthUnitValues.Dxa },
-                    new BottomMargin { Width = "100", Type = TableWidthUnitValues.Dxa },
                     new LeftMargin   { Width = "200", Type = TableWidthUnitValues.Dxa },
+                    new BottomMargin { Width = "100", Type = TableWidthUnitValues.Dxa },
                     new RightMargin  { Width = "200", Type = TableWidthUnitValues.Dxa })));
             cell.AppendChild(BuildPara(label, fontSize: 24, bold: true, color: fg2));
             // بنر وضعیت فقط در حالت «اجرا نشده» متن می‌گیرد.

@@ -45,15 +45,15 @@ namespace ETABS.Reporting
 
             // Single column table with explicit border + shading via cell properties
             var props = new TableProperties(
-                new TableWidth { Width = "9000", Type = TableWidthUnitValues.Dxa },
                 new BiDiVisual(),
+                new TableWidth { Width = "9000", Type = TableWidthUnitValues.Dxa },
+                new TableJustification { Val = TableRowAlignmentValues.Center },
                 new TableBorders(
                     new TopBorder { Val = BorderValues.Single, Size = 12, Color = bannerFg },
-                    new BottomBorder { Val = BorderValues.Single, Size = 12, Color = bannerFg },
                     new LeftBorder { Val = BorderValues.Single, Size = 12, Color = bannerFg },
+                    new BottomBorder { Val = BorderValues.Single, Size = 12, Color = bannerFg },
                     new RightBorder { Val = BorderValues.Single, Size = 12, Color = bannerFg }
-                ),
-                new TableJustification { Val = TableRowAlignmentValues.Center }
+                )
             );
             table.AppendChild(props);
 
@@ -69,8 +69,8 @@ namespace ETABS.Reporting
                 new Shading { Val = ShadingPatternValues.Clear, Fill = bannerBg },
                 new TableCellMargin(
                     new TopMargin { Width = "200", Type = TableWidthUnitValues.Dxa },
-                    new BottomMargin { Width = "200", Type = TableWidthUnitValues.Dxa },
                     new LeftMargin { Width = "200", Type = TableWidthUnitValues.Dxa },
+                    new BottomMargin { Width = "200", Type = TableWidthUnitValues.Dxa },
                     new RightMargin { Width = "200", Type = TableWidthUnitValues.Dxa })
             );
             // tcPr must be the cell's first child, ahead of its paragraphs.
@@ -121,11 +121,11 @@ namespace ETABS.Reporting
             Header hdr = new Header();
             Paragraph paragraph = new Paragraph();
             ParagraphProperties paraProps = new ParagraphProperties(
-                new BiDi(),
-                new Justification { Val = JustificationValues.Center },
                 new ParagraphBorders(
                     new BottomBorder { Val = BorderValues.Single, Size = 6, Color = COLOR_SECONDARY, Space = 1 }
-                )
+                ),
+                new BiDi(),
+                new Justification { Val = JustificationValues.Center }
             );
             // pPr must precede the runs in the paragraph.
             paragraph.AppendChild(paraProps);
@@ -156,11 +156,11 @@ namespace ETABS.Reporting
             Footer ftr = new Footer();
             Paragraph paragraph = new Paragraph();
             ParagraphProperties paraProps = new ParagraphProperties(
-                new BiDi(),
-                new Justification { Val = JustificationValues.Center },
                 new ParagraphBorders(
                     new TopBorder { Val = BorderValues.Single, Size = 6, Color = COLOR_SECONDARY, Space = 1 }
-                )
+                ),
+                new BiDi(),
+                new Justification { Val = JustificationValues.Center }
             );
             paragraph.AppendChild(paraProps);
 

@@ -123,10 +123,10 @@ private Run BuildRun(string text, int fontSize = 24, bool bold = false,
         new FontSizeComplexScript { Val = fontSizeToUse.ToString() }
     );
     if (!isLatin)
-        rPr.AppendChild(new RightToLeftText());
-    if (bold)   { rPr.AppendChild(new Bold());   rPr.AppendChild(new BoldComplexScript()); }
-    if (italic) { rPr.AppendChild(new Italic()); rPr.AppendChild(new ItalicComplexScript()); }
-    if (!string.IsNullOrEmpty(color)) rPr.AppendChild(new Color { Val = color });
+        rPr.RightToLeftText = new RightToLeftText();
+    if (bold)   { rPr.Bold = new Bold();     rPr.BoldComplexScript = new BoldComplexScript(); }
+    if (italic) { rPr.Italic = new Italic(); rPr.ItalicComplexScript = new ItalicComplexScript(); }
+    if (!string.IsNullOrEmpty(color)) rPr.Color = new Color { Val = color };
 
     var run = new Run();
     run.AppendChild(rPr);

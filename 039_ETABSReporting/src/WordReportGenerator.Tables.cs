@@ -24,12 +24,12 @@ namespace ETABS.Reporting
             // Border sizes are in eighths of a point, so 6 is 0.75 pt and 4 is 0.5 pt. BiDiVisual
             // lays the columns out right to left, which puts the key column on the right.
             var props = new TableProperties(
-                new TableWidth { Width = widthDxa.ToString(), Type = TableWidthUnitValues.Dxa },
                 new BiDiVisual(),
+                new TableWidth { Width = widthDxa.ToString(), Type = TableWidthUnitValues.Dxa },
                 new TableBorders(
                     new TopBorder           { Val = BorderValues.Single, Size = 6, Color = COLOR_SECONDARY },
-                    new BottomBorder        { Val = BorderValues.Single, Size = 6, Color = COLOR_SECONDARY },
                     new LeftBorder          { Val = BorderValues.Single, Size = 6, Color = COLOR_SECONDARY },
+                    new BottomBorder        { Val = BorderValues.Single, Size = 6, Color = COLOR_SECONDARY },
                     new RightBorder         { Val = BorderValues.Single, Size = 6, Color = COLOR_SECONDARY },
                     new InsideHorizontalBorder { Val = BorderValues.Single, Size = 4, Color = "BFBFBF" },
                     new InsideVerticalBorder   { Val = BorderValues.Single, Size = 4, Color = "BFBFBF" }
@@ -39,7 +39,7 @@ namespace ETABS.Reporting
 
             // Justification is optional. Without it, the table follows the paragraph alignment.
             if (centered)
-                props.AppendChild(new TableJustification { Val = TableRowAlignmentValues.Center });
+                props.TableJustification = new TableJustification { Val = TableRowAlignmentValues.Center };
 
             table.AppendChild(props);
 
@@ -77,13 +77,13 @@ namespace ETABS.Reporting
             // Margins are in twentieths of a point, so 80 is 4 pt and 120 is 6 pt.
             var cellProps = new TableCellProperties(
                 new TableCellWidth { Width = width.ToString(), Type = TableWidthUnitValues.Dxa },
-                new TableCellVerticalAlignment { Val = TableVerticalAlignmentValues.Center },
                 new TableCellMargin(
                     new TopMargin    { Width = "80",  Type = TableWidthUnitValues.Dxa },
-                    new BottomMargin { Width = "80",  Type = TableWidthUnitValues.Dxa },
                     new LeftMargin   { Width = "120", Type = TableWidthUnitValues.Dxa },
+                    new BottomMargin { Width = "80",  Type = TableWidthUnitValues.Dxa },
                     new RightMargin  { Width = "120", Type = TableWidthUnitValues.Dxa }
-                )
+                ),
+                new TableCellVerticalAlignment { Val = TableVerticalAlignmentValues.Center }
             );
 
             // ── Background ──────────────────────────────────────────────────────
@@ -99,7 +99,7 @@ namespace ETABS.Reporting
             else if (status == CellStatus.Fail)    { fill = COLOR_FAIL_BG; textColor = COLOR_FAIL_FG; }
             else if (status == CellStatus.Warning) { fill = COLOR_WARN_BG; textColor = COLOR_WARN_FG; }
 
-            cellProps.AppendChild(new Shading { Val = ShadingPatternValues.Clear, Fill = fill });
+            cellProps.Shading = new Shading { Val = ShadingPatternValues.Clear, Fill = fill };
 
             // Cell properties are appended before the paragraph because the schema expects them as
             // the cell's first child.
@@ -135,17 +135,17 @@ namespace ETABS.Reporting
 
             // Table properties: borders, RTL visual, centered, fixed layout
             var props = new TableProperties(
-                new TableWidth { Width = TABLE_WIDTH_DXA.ToString(), Type = TableWidthUnitValues.Dxa },
                 new BiDiVisual(),
+                new TableWidth { Width = TABLE_WIDTH_DXA.ToString(), Type = TableWidthUnitValues.Dxa },
+                new TableJustification { Val = TableRowAlignmentValues.Center },
                 new TableBorders(
                     new TopBorder           { Val = BorderValues.Single, Size = 8, Color = "1F4E79" },
-                    new BottomBorder        { Val = BorderValues.Single, Size = 8, Color = "1F4E79" },
                     new LeftBorder          { Val = BorderValues.Single, Size = 4, Color = COLOR_SECONDARY },
+                    new BottomBorder        { Val = BorderValues.Single, Size = 8, Color = "1F4E79" },
                     new RightBorder         { Val = BorderValues.Single, Size = 4, Color = COLOR_SECONDARY },
                     new InsideHorizontalBorder { Val = BorderValues.Single, Size = 4, Color = "BFBFBF" },
                     new InsideVerticalBorder   { Val = BorderValues.Single, Size = 4, Color = "BFBFBF" }
                 ),
-                new TableJustification { Val = TableRowAlignmentValues.Center },
                 new TableLayout { Type = TableLayoutValues.Fixed }
             );
 

@@ -315,23 +315,23 @@ namespace ETABS.Reporting
             // is 13 pt.
             var para = new Paragraph(
                 new ParagraphProperties(
-                    new Justification { Val = JustificationValues.Center },
-                    new BiDi { Val = false },
-                    new SpacingBetweenLines { Before = "200", After = "200" },
-                    new Shading { Val = ShadingPatternValues.Clear, Fill = "D9E1F2" },
                     new ParagraphBorders(
                         new TopBorder { Val = BorderValues.Single, Size = 4, Color = COLOR_SECONDARY },
-                        new BottomBorder { Val = BorderValues.Single, Size = 4, Color = COLOR_SECONDARY },
                         new LeftBorder { Val = BorderValues.Single, Size = 4, Color = COLOR_SECONDARY },
+                        new BottomBorder { Val = BorderValues.Single, Size = 4, Color = COLOR_SECONDARY },
                         new RightBorder { Val = BorderValues.Single, Size = 4, Color = COLOR_SECONDARY }
-                    )
+                    ),
+                    new Shading { Val = ShadingPatternValues.Clear, Fill = "D9E1F2" },
+                    new BiDi { Val = false },
+                    new SpacingBetweenLines { Before = "200", After = "200" },
+                    new Justification { Val = JustificationValues.Center }
                 ),
                 new Run(
                     new RunProperties(
                         new RunFonts { Ascii = EnglishFont, HighAnsi = EnglishFont, ComplexScript = EnglishFont },
-                        new FontSize { Val = "26" },
+                        new Bold(),
                         new Color { Val = COLOR_PRIMARY },
-                        new Bold()
+                        new FontSize { Val = "26" }
                     ),
                     new Text(f.Formula ?? "") { Space = SpaceProcessingModeValues.Preserve }
                 )

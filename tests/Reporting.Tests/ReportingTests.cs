@@ -142,6 +142,41 @@ namespace Reporting.Tests
                 Assert.Equal(2, doc.MainDocumentPart.ImageParts.Count());
         }
 
+        [Fact]
+        public void GeneratedReport_PassesTheOpenXmlSchemaValidator()
+        {
+            // Banner, key-value, data and note tables, formula, header and footer all keep their
+            // children in schema order.
+            var report = DriftReportTemplate.Build(DriftResult(true),
+                new DriftAnalysisParameters { FloorCount = 3, AnalysisType = 2, BaseStoryName = "Base" }, "Tower A", "Tower.EDB");
+            var path = new ReportRouter().GenerateWordOnly(report, TempDir(), "valid");
+            using (var doc = WordprocessingDocument.Open(path, false))
+                Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(doc)
+                    .Select(e => e.Path.XPath + " " + e.Description));
+        }
+
+        [Fact]
+        public void BoundaryZoneReport_HeadsTheLeftAndRightEdgeColumns()
+        {
+            var report = BoundaryZoneReportTemplate.Build(new BoundaryZoneResponse
+            {
+                Success = true, TotalPiers = 1, LengthUnit = "mm",
+                Results = { new BoundaryZoneResult { Story = "Story1", PierLabel = "P1", MaxBoundaryZoneLeft = 450, MaxBoundaryZoneRight = 300 } }
+            });
+            var rows = TableRows(new ReportRouter().GenerateWordOnly(report, TempDir(), "bz"));
+            Assert.Contains(rows, r => r.SequenceEqual(new[] { "ردیف", "طبقه", "Pier Label", "ناحیه مرزی چپ (mm)", "ناحیه مرزی راست (mm)" }));
+            Assert.Contains(rows, r => r.SequenceEqual(new[] { "1", "Story1", "P1", "450.0", "300.0" }));
+        }
+
+        [Fact]
+        public void Wall25Report_FailedCheck_DoesNotConcludeTheDualSystemIsSatisfactory()
+        {
+            var report = Wall25ReportTemplate.Build(new Wall25CheckResponse { Success = false, Message = "خطا در تحلیل یا طراحی مدل ۲۵٪" }, new Wall25Settings());
+            var text = BodyText(new ReportRouter().GenerateWordOnly(report, TempDir(), "w25"));
+            Assert.Contains("خطا در اجرای کنترل ۲۵٪ قاب", text);
+            Assert.DoesNotContain("مطلوب است", text);
+        }
+
         static void CopyDir(string from, string to)
         {
             foreach (var d in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))

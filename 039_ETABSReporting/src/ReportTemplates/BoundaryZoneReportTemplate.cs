@@ -60,7 +60,7 @@ namespace ETABS.Reporting.ReportTemplates
                      string lenSuffix = string.IsNullOrEmpty(response.LengthUnit)
                          ? "؟" : response.LengthUnit;
                      t.Headers(ETABS.Models.Loc.T("ردیف"), ETABS.Models.Loc.T("طبقه"), "Pier Label",
-                               ETABS.Models.Loc.T("({0})", lenSuffix), ETABS.Models.Loc.T("({0})", lenSuffix));
+                               ETABS.Models.Loc.T("ناحیه مرزی چپ ({0})", lenSuffix), ETABS.Models.Loc.T("ناحیه مرزی راست ({0})", lenSuffix));
                      int i = 1;
                      foreach (var r in response.Results)
                      {

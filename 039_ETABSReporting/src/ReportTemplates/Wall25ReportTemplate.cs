@@ -166,10 +166,12 @@ namespace ETABS.Reporting.ReportTemplates
              .Paragraph(claim, false)
              .Note(
                 status == ReportStatus.Pass ? NoteType.Success : NoteType.Info,
-                totalUpgrades > 0
-                    ? "پس از ارتقاء اعضاء قاب، الزام تحمل ۲۵٪ بار جانبی توسط قاب خمشی "
-                      + "مستقل از دیوارها برقرار است."
-                    : "سازه از منظر سیستم دوگانه (قاب + دیوار) مطلوب است.")
+                !response.Success
+                    ? "کنترل ۲۵٪ قاب کامل نشد؛ سیستم دوگانه تأیید نشده است و پس از رفع خطا باید دوباره اجرا شود."
+                    : totalUpgrades > 0
+                        ? "پس از ارتقاء اعضاء قاب، الزام تحمل ۲۵٪ بار جانبی توسط قاب خمشی "
+                          + "مستقل از دیوارها برقرار است."
+                        : "سازه از منظر سیستم دوگانه (قاب + دیوار) مطلوب است.")
              .EndSection();
 
             return b.Build();
