@@ -182,11 +182,14 @@ public class SteelDriftControl : IControl
                         }
                     }
 
-                    // When nothing changed, the loop stops without reanalysing, and the rows from
-                    // the previous analysis remain the final result.
+                    // When nothing changed, the loop stops and the rows from the previous analysis
+                    // remain the final result; the unlock discarded its results, so it is rerun.
                     if (changedThisPass == 0)
                     {
                         ctx.Log("⚠ مقطع بزرگ‌تری برای ارتقا یافت نشد — پایان حلقه ارتقا.");
+                        sapModel.Analyze.RunAnalysis();
+                        analysesRun++;
+                        DriftAnalyzer.SelectAllCasesForOutput(sapModel);
                         break;
                     }
 

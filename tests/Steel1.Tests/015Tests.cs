@@ -58,6 +58,20 @@ namespace Host.Tests
             Assert.Equal(new[] { "Story1", "X", "300.0", "15.75", "19.0", "2.29", "2.29", "عادی" }, soft[0].ToObject<string[]>());
         }
 
+        // Auto-upgrade on a model with no steel frames: the pass unlocks the model and finds nothing
+        // to upgrade, so it reanalyses before TIR and soft story are read (1.15, soft table kept).
+        [Fact]
+        public void UpgradePassWithNothingToUpgradeStillReadsResults()
+        {
+            var s = new Dictionary<string, object> { { "AnalysisType", "استاتیکی" }, { "AutoUpgrade", true } };
+            var run = HostRun.Start(HostRun.Plugin(Id), HostRun.Model("015/model.EDB"), s);
+            Assert.True(run.Result != null, run.Log);
+            var v = run.Result["values"];
+            Assert.Equal(1.15, (double)v["MaxTIR"], 6);
+            Assert.Equal(2, ((JArray)run.Result["tables"]).Count);
+            Assert.Equal(0, (int)v["UpgradedMembers"]);
+        }
+
         // Site class VI has no design spectrum in edition 5: the control stops before touching the model.
         [Fact]
         public void SiteClassSixIsRejected()
