@@ -290,17 +290,28 @@ public static class SteelAnalysisSetup
             count++;
         };
 
+        // Under direct analysis each gravity combo is repeated with the notional load in ±X and ±Y,
+        // at the combo's dead factor (AISC 360-16 C2.2b).
+        Action<string, List<Tuple<string, double>>> Gravity = (name, terms) =>
+        {
+            Combo(name, terms, true);
+            if (!opt.ApplyDirectAnalysis) return;
+            foreach (string n in new[] { "NOTIONAL_X", "NOTIONAL_Y" })
+                foreach (double s in new[] { 1.0, -1.0 })
+                    Combo(name + (s > 0 ? "+" : "-") + n, terms.Concat(new[] { Tuple.Create(n, s * terms[0].Item2) }).ToList(), true);
+        };
+
         // ترکیبات پایه بر اساس مبحث دهم مقررات ملی و AISC 360-16
-        Combo("LRFD_1_1.4D", Terms(DL, 1.4), true);
+        Gravity("LRFD_1_1.4D", Terms(DL, 1.4));
         // LROOF and SNOW must already exist in the model, since this class defines neither.
-        Combo("LRFD_2a_1.2D+1.6L+0.5Lr", Terms(DL, 1.2)
-            .Concat(new[] { Tuple.Create("LIVE", 1.6), Tuple.Create("LROOF", 0.5) }).ToList(), true);
-        Combo("LRFD_2b_1.2D+1.6L+0.5S", Terms(DL, 1.2)
-            .Concat(new[] { Tuple.Create("LIVE", 1.6), Tuple.Create("SNOW", 0.5) }).ToList(), true);
-        Combo("LRFD_3a_1.2D+1.6Lr+0.5L", Terms(DL, 1.2)
-            .Concat(new[] { Tuple.Create("LROOF", 1.6), Tuple.Create("LIVE", 0.5) }).ToList(), true);
-        Combo("LRFD_3b_1.2D+1.6S+0.5L", Terms(DL, 1.2)
-            .Concat(new[] { Tuple.Create("SNOW", 1.6), Tuple.Create("LIVE", 0.5) }).ToList(), true);
+        Gravity("LRFD_2a_1.2D+1.6L+0.5Lr", Terms(DL, 1.2)
+            .Concat(new[] { Tuple.Create("LIVE", 1.6), Tuple.Create("LROOF", 0.5) }).ToList());
+        Gravity("LRFD_2b_1.2D+1.6L+0.5S", Terms(DL, 1.2)
+            .Concat(new[] { Tuple.Create("LIVE", 1.6), Tuple.Create("SNOW", 0.5) }).ToList());
+        Gravity("LRFD_3a_1.2D+1.6Lr+0.5L", Terms(DL, 1.2)
+            .Concat(new[] { Tuple.Create("LROOF", 1.6), Tuple.Create("LIVE", 0.5) }).ToList());
+        Gravity("LRFD_3b_1.2D+1.6S+0.5L", Terms(DL, 1.2)
+            .Concat(new[] { Tuple.Create("SNOW", 1.6), Tuple.Create("LIVE", 0.5) }).ToList());
 
         // Vertical seismic effect is folded into the dead factors. Example: EvFactor=0.14 gives
         // f12=1.34 and f09=0.76.

@@ -39,6 +39,8 @@ namespace Host.Tests
             var loads = t["Area Load Assignments - Uniform"]["Rows"].Select(x => (string)x[0] + " " + (string)x[3] + " " + (string)x[5]).ToList();
             Assert.Equal(new[] { "Story1 SDEAD 2.5", "Story1 LIVE 2", "Story2 SDEAD 2.5", "Story2 LIVE 2", "Story3 SDEAD 2.5", "Story3 LROOF 1.5", "Story3 SNOW 0.7" }, loads);
             Assert.Contains(t["Load Combination Definitions"]["Rows"], x => (string)x[0] == "LRFD_1_1.4D" && (string)x[3] == "DEAD" && (double)x[4] == 1.4);
+            // Direct analysis (on by default): the notional load joins the gravity combos at the dead factor.
+            Assert.Contains(t["Load Combination Definitions"]["Rows"], x => (string)x[0] == "LRFD_1_1.4D-NOTIONAL_Y" && (string)x[3] == "NOTIONAL_Y" && (double)x[4] == -1.4);
             // EX: X Dir, C = SDS·Ie/Ru = 0.6667 / 6 (SCBF) = 0.1111; SPEC2800 (SPX, SPY) at T = 1.0 s: SD1/T = 0.4.
             var us = t["Load Pattern Definitions - Auto Seismic - User Coefficient"];
             var uf = us["Fields"].Select(x => (string)x).ToList();
