@@ -67,6 +67,24 @@ namespace Host.Tests
             Assert.NotEqual("قبول", (string)c2[5]);
         }
 
+        // The design gives zero ratios, so the summary table is read as a fallback; it spells the column
+        // «Unique Name», which that read does not know: the members fail instead of passing with D/C 0.
+        [Fact]
+        public void FailedFallbackReadDoesNotPassMembers()
+        {
+            string model = HostRun.Model("004/model.EDB");
+            var o = JObject.Parse(File.ReadAllText(model));
+            var t = o["Results"]["Steel Design 1 - Summary Data - AISC 360-16"];
+            t["Fields"][2] = "Unique Name";
+            foreach (var x in (JArray)t["Rows"]) x[5] = "0";
+            File.WriteAllText(model, o.ToString());
+            var run = HostRun.Start(HostRun.Plugin(Id), model, new Dictionary<string, object> { { "AutoUpgrade", false } });
+            var r = run.Result;
+            Assert.True(r != null, run.Log);
+            Assert.False((bool)r["passed"]);
+            Assert.Equal(3, (int)r["values"]["FailedMembers"]);
+        }
+
         // Neither direction is dual: the check does not apply and nothing is analysed.
         [Fact]
         public void NonDualSystemIsSkipped()

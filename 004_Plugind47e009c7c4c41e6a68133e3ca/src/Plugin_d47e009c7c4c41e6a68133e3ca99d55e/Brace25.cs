@@ -257,7 +257,16 @@ private static bool ScaleStaticLinearCase(cSapModel sap, string caseName, double
                     r.Status = r.Passed ? "قبول" : "مردود (D/C > حد مجاز)";
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // A failed read leaves the members it did not reach unchecked, so they fail with
+                // the error text, as a failed API read does.
+                foreach (SteelDesignMemberResult r in results.Where(x => x.DCRatio == 0))
+                {
+                    r.Passed = false;
+                    r.Status = "خطا در خواندن نتایج طراحی: " + ex.Message;
+                }
+            }
         }
 
         public static void SelectAllForOutput(cSapModel sap)
