@@ -309,18 +309,18 @@ public class EtabsSectionReader
             switch ((int)pu)
             {
                 case 1:
-                case 7:
+                case 3:
                     return 2.54;
                 case 2:
-                case 8:
+                case 4:
                     return 30.48;
-                case 3:
                 case 5:
+                case 7:
                 case 9:
                 case 11:
                     return 0.1;
-                case 4:
                 case 6:
+                case 8:
                 case 10:
                 case 12:
                     return 100;

@@ -63,6 +63,24 @@ namespace Host.Tests
             Assert.Equal("0.75", ColumnShear005Tests.Rows(t["Concrete Frame Design Preferences - ACI 318-19"], "Item", "Value")["Phi (Joint Shear)"]);
         }
 
+        // A kgf-mm model (lengths still mm): the section table is read in those units, 400 mm → 40 cm. Without bar sizes
+        // the sizing catalog is empty, so C1 goes up by the section table: C40X40 (40×40) → C50X50 (50×50).
+        [Fact]
+        public void Reads_section_sizes_of_a_kgf_mm_model_in_cm()
+        {
+            string model = HostRun.Model("022/model.EDB");
+            var o = JObject.Parse(File.ReadAllText(model));
+            o["Units"] = "kgf_mm_C";
+            ((JObject)o["Tables"]).Remove("Reinforcing Bar Sizes");
+            o["Tables"]["Material Properties - Concrete Data"]["Rows"][0][1] = 3.059;
+            o["Tables"]["Material Properties - Rebar Data"]["Rows"][0] = new JArray("A3", 40.79, 61.18);
+            File.WriteAllText(model, o.ToString());
+            var run = HostRun.Start(Plugin, model);
+            Assert.True(run.Result != null, run.Log);
+            Assert.Equal(1, (int)run.Result["values"]["UpgradedColumns"]);
+            Assert.Contains("از C40X40 (40×40) - 8#20 به C50X50 (50×50) - 8#20", run.Log);
+        }
+
         // Without the joint envelope the JS ratios cannot be read: the run fails rather than report a pass.
         [Fact]
         public void Reports_a_model_without_joint_results()
