@@ -361,6 +361,11 @@ public static class SteelSizing
             // treats both alike.
             width2 = 2.0 * width2 + spacing;
         }
+        else if (pt == eFramePropType.General)
+        {
+            sap.PropFrame.GetGeneral(name, ref fileName, ref matOut, ref depth3, ref width2, ref area, ref as2, ref as3,
+                ref torsion, ref i22, ref i33, ref s22, ref s33, ref z22, ref z33, ref r22, ref r33, ref color, ref notes, ref guid);
+        }
         else if (pt == eFramePropType.Pipe || pt == eFramePropType.Cold_Pipe)
         {
             sap.PropFrame.GetPipe(name, ref fileName, ref matOut, ref depth3, ref tw, ref color, ref notes, ref guid);
@@ -484,6 +489,16 @@ public static class SteelSizing
             double bf = Math.Max(10.0, (sec.Width - sec.Spacing) * 0.5);
             ret = sap.PropFrame.SetDblChannel(sec.Name, mat, sec.Depth, bf, sec.Tf, sec.Tw,
                 sec.Spacing > 0 ? sec.Spacing : 10.0, -1, "SteelSizing", "");
+        }
+        else if (sec.Family == SteelFamily.DblIPE)
+        {
+            // The pair goes in as a general section with the catalog's properties; Width and Tw
+            // hold both IPEs, so the shear areas and J below add up the two.
+            double hw = Math.Max(0.0, sec.Depth - 2.0 * sec.Tf);
+            double j = (2.0 * sec.Width * Math.Pow(sec.Tf, 3) + hw * Math.Pow(sec.Tw, 3) / 4.0) / 3.0;
+            ret = sap.PropFrame.SetGeneral(sec.Name, mat, sec.Depth, sec.Width, sec.Area, sec.Depth * sec.Tw,
+                5.0 / 3.0 * sec.Width * sec.Tf, j, sec.I22, sec.I33, sec.S22, sec.S33, sec.Z22, sec.Z33,
+                sec.R22, sec.R33, -1, "SteelSizing", "");
         }
         else
             ret = sap.PropFrame.SetISection(sec.Name, mat, sec.Depth, sec.Width, sec.Tf, sec.Tw,

@@ -295,6 +295,18 @@ namespace ETABSv1
             return GetShape(Name, "Frame Section Property Definitions - Steel Double Channel", ref FileName, ref MatProp, ref T3, ref T2, ref Tf, ref Tw, ref Dis, ref Color, ref Notes, ref GUID);
         }
 
+        /// <summary>A general section: its overall dimensions and properties (present units).</summary>
+        public int GetGeneral(string Name, ref string FileName, ref string MatProp, ref double T3, ref double T2, ref double Area, ref double As2,
+            ref double As3, ref double Torsion, ref double I22, ref double I33, ref double S22, ref double S33, ref double Z22, ref double Z33,
+            ref double R22, ref double R33, ref int Color, ref string Notes, ref string GUID)
+        {
+            TableData t; List<string> r;
+            if (!Of(Name, Schema.SecGeneral, out t, out r)) return 1;
+            Common(t, r, ref FileName, ref MatProp, ref Color, ref Notes, ref GUID);
+            T3 = M.Out(t.Num(r, "t3"), 1); T2 = M.Out(t.Num(r, "t2"), 1);
+            return GetSectProps(Name, ref Area, ref As2, ref As3, ref Torsion, ref I22, ref I33, ref S22, ref S33, ref Z22, ref Z33, ref R22, ref R33);
+        }
+
         /// <summary>Every section with its type, dimensions (t3, t2, tf, tw, t2b, tfb) and area, present units.</summary>
         public int GetAllFrameProperties_2(ref int NumberNames, ref string[] MyName, ref eFramePropType[] PropType, ref double[] t3, ref double[] t2,
             ref double[] tf, ref double[] tw, ref double[] t2b, ref double[] tfb, ref double[] Area)
